@@ -108,7 +108,7 @@ namespace CyneZo
             ReadOnlyDiv = 5
         }
 
-        public enum JSONPropertyMapping { ID = 1, GID = 2, Caption = 3 }
+        public enum JSONPropertyMapping { ID = 1, GID = 2, Caption = 3, FieldNameAsPropertyName = 4 }
 
         private string _boundControlName;
         private string _caption;
