@@ -66,10 +66,10 @@ namespace VNSetupNet
             ExtConnectorSetup extConnectorSetup = new ExtConnectorSetup();
             // Each connector folder is placed under the data export folder, and the setups run one
             // after another.
-            extConnectorSetup.Setup(Path.Combine(VIZORInstallationPaths.DataExportFolder(), "SCCM"));
-            extConnectorSetup.Setup(Path.Combine(VIZORInstallationPaths.DataExportFolder(), "VAM"));
-            extConnectorSetup.Setup(Path.Combine(VIZORInstallationPaths.DataExportFolder(), "Lansweeper"));
-            extConnectorSetup.Setup(Path.Combine(VIZORInstallationPaths.DataExportFolder(), "Solarwinds"));
+            extConnectorSetup.Setup(Path.Combine(BRAVOVIOInstallationPaths.DataExportFolder(), "SCCM"));
+            extConnectorSetup.Setup(Path.Combine(BRAVOVIOInstallationPaths.DataExportFolder(), "VAM"));
+            extConnectorSetup.Setup(Path.Combine(BRAVOVIOInstallationPaths.DataExportFolder(), "Lansweeper"));
+            extConnectorSetup.Setup(Path.Combine(BRAVOVIOInstallationPaths.DataExportFolder(), "Solarwinds"));
         }
 
         static private void StopStartServices(bool startServices)

@@ -1,0 +1,219 @@
+using CyneZo;
+using MqUtilsNET;
+
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace MqCenCore
+{
+    public class SetupParams
+    {
+        public bool ExecutedFromDailyTask { get; set; }
+    }
+
+    /// <summary>
+    /// Creates or brings up to date the installation: its folders, the logon info and session
+    /// files, the data stores, every project with its table and fields, and the configuration
+    /// records. What exists already is left as it is, so a second run changes nothing.
+    /// </summary>
+    public class ApplicationSetup
+    {
+        public const string SERVICE_USER = "VNService";
+        public const string DEFAULT_PUBLIC_URL = "http://localhost/connect/";
+        /// <summary>
+        /// Scheduled tasks start enabled, once a day.
+        /// </summary>
+        public const int DEFAULT_INTERVAL_MINUTES = 1440;
+
+        private static readonly Dictionary<VNDataStore.DataStoreType, string> StoreFiles = new Dictionary<VNDataStore.DataStoreType, string>
+        {
+            { VNDataStore.DataStoreType.DATASTORE_DTSDB, "dts.db" },
+            { VNDataStore.DataStoreType.DATASTORE_WEB, "web.db" },
+            { VNDataStore.DataStoreType.cenUsers, "users.db" },
+            { VNDataStore.DataStoreType.Mail, "mail.db" }
+        };
+
+        private class ProjectDefinition
+        {
+            public VNProject.ProjTemplate Template;
+            public string Name;
+            public string Table;
+            public VNDataStore.DataStoreType Store;
+            public Type Fields;
+        }
+
+        private static readonly ProjectDefinition[] Projects =
+        {
+            new ProjectDefinition { Template = VNProject.ProjTemplate.Configuration, Name = "Configuration", Table = "tblConfigurationItems", Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(ConfigurationItem.DtsFields) },
+            new ProjectDefinition { Template = VNProject.ProjTemplate.Asset, Name = "Resources", Table = Asset.Defs.AssetsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(Asset.DtsFields) },
+            new ProjectDefinition { Template = VNProject.ProjTemplate.Users, Name = "Users", Table = UserAccount.Defs.UsersTableName, Store = VNDataStore.DataStoreType.cenUsers, Fields = typeof(UserAccount.DtsFields) },
+            new ProjectDefinition { Template = VNProject.ProjTemplate.SWInstallations, Name = "SWInstallations", Table = SWInstallation.Defs.SWInstallationsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(SWInstallation.DtsFields) }
+        };
+
+        /// <summary>
+        /// The service pass runs this before its tasks.
+        /// </summary>
+        public void Setup(SetupParams setupParams)
+        {
+            ForceSetup();
+        }
+
+        public void ForceSetup()
+        {
+            try
+            {
+                MqEventLog.LogInformation("Application setup of " + BRAVOVIOInstallationPaths.InstallationFolder());
+                foreach (string folder in new[] { BRAVOVIOInstallationPaths.InstallationFolder(), BRAVOVIOInstallationPaths.DataExportFolder(),
+                    BRAVOVIOInstallationPaths.ExternalImportsFolder(), BRAVOVIOInstallationPaths.CommonFilesMQFolder(), BRAVOVIOInstallationPaths.TempFolder(),
+                    WindowsService.ServicesFolder() })
+                {
+                    Directory.CreateDirectory(folder);
+                }
+
+                string logonInfoFile = VNLogonInfoFile.GetServiceLogonInfoFile();
+                if (!File.Exists(logonInfoFile))
+                    File.WriteAllLines(logonInfoFile, new[] { VNLogonInfoFile.KEY_USER + "=" + SERVICE_USER, VNLogonInfoFile.KEY_SESSION_FILE + "=" + BRAVOVIOInstallationPaths.SessionFile() });
+                VNLogonInfoFile logonInfo = new VNLogonInfoFile(logonInfoFile);
+                if (!File.Exists(logonInfo.CenSessionFile))
+                    File.WriteAllLines(logonInfo.CenSessionFile, StoreFiles.Select(s => s.Key + "=" + s.Value).Concat(new[] { MqCensusSessionCore.KEY_PUBLIC_URL + "=" + DEFAULT_PUBLIC_URL }));
+
+                MqCensusSessionCore session = new MqCensusSessionCore();
+                if (!session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, VNLogonInfoFile.CenSessionKey))
+                {
+                    MqEventLog.LogWarning("Application setup could not open a session");
+                    return;
+                }
+                // Opening a store creates its database file.
+                foreach (VNDataStore store in session.DataStores.All)
+                    store.ExecuteScalar("SELECT 1");
+                VNDataStore dts = session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB);
+                CreateTable(dts, VNProjectCollection.PROJECTS_TABLE, new[] { VNProject.FLD_ID + " INTEGER PRIMARY KEY", VNProject.FLD_NAME + " TEXT COLLATE NOCASE",
+                    VNProject.FLD_TEMPLATE_ID + " INTEGER", VNProject.FLD_TABLE_NAME + " TEXT", VNProject.FLD_TABLE_DS_TYPE + " INTEGER", VNProject.FLD_FEATURES + " TEXT" });
+                CreateTable(dts, FieldCollection.FIELDS_TABLE, new[] { FieldCollection.FLD_PROJECT_ID + " INTEGER" }
+                    .Concat(typeof(DtsFieldDef.FieldNames).GetFields().Select(f => (string)f.GetValue(null)).Select(c => c + (c.StartsWith("t") ? " TEXT" : " INTEGER"))).ToArray());
+
+                foreach (ProjectDefinition project in Projects)
+                    SetupProject(session, project);
+                session.CloseSession();
+
+                // A new session reads the projects as they are now.
+                session = new MqCensusSessionCore();
+                session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, VNLogonInfoFile.CenSessionKey);
+                SetupConfigurationItems(session);
+                session.CloseSession();
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+        }
+
+        private static void SetupProject(MqCensusSessionCore session, ProjectDefinition project)
+        {
+            VNDataStore dts = session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB);
+            int projectID = (int)project.Template;
+            if (session.Projects.Get(projectID) == null)
+            {
+                SQLStatementBuilder insert = new SQLStatementBuilder();
+                insert.Start_Insert(VNProjectCollection.PROJECTS_TABLE);
+                insert.AddUpdateSet(VNProject.FLD_ID, projectID);
+                insert.AddUpdateSet(VNProject.FLD_NAME, project.Name);
+                insert.AddUpdateSet(VNProject.FLD_TEMPLATE_ID, projectID);
+                insert.AddUpdateSet(VNProject.FLD_TABLE_NAME, project.Table);
+                insert.AddUpdateSet(VNProject.FLD_TABLE_DS_TYPE, (int)project.Store);
+                insert.AddUpdateSet(VNProject.FLD_FEATURES, "");
+                dts.ExecuteScalar(insert);
+            }
+
+            List<DeclaredDtsField> fields = DeclaredFields(project.Fields);
+            CreateTable(session.DataStore(project.Store), project.Table, new[] { RecordCollection.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", DtsRecord.FLD_REVISION + " INTEGER DEFAULT 1" }
+                .Concat(fields.Where(f => f.ID != DtsRecord.FLD_ID_ID && f.Name != DtsRecord.FLD_REVISION).Select(f => f.Name + " " + ColumnType(f.DataType))).ToArray());
+
+            FieldCollection existing = new FieldCollection(session.DataStores, projectID);
+            foreach (DeclaredDtsField field in fields.Where(f => !existing.Exists(f.ID)))
+            {
+                DtsFieldDef def = new DtsFieldDef(field) { Table = project.Table, TableDSType = project.Store, CanQueryBy = true, EditableInFieldEditor = true,
+                    ChoiceTable_IDField = ChoiceTable.FLD_ID, ChoiceTable_NameField = ChoiceTable.FLD_NAME };
+                if (field.DataType == DataType.Text) def.DataSize = 255;
+                SQLStatementBuilder insert = new SQLStatementBuilder();
+                insert.Start_Insert(FieldCollection.FIELDS_TABLE);
+                insert.AddUpdateSet(FieldCollection.FLD_PROJECT_ID, projectID);
+                // The query string of the definition gives each column its value.
+                var values = System.Web.HttpUtility.ParseQueryString(def.ToString());
+                foreach (FieldInfo column in typeof(DtsFieldDef.FieldNames).GetFields())
+                {
+                    int key = (int)typeof(DtsFieldDef).GetField(column.Name.Replace("FLD_", "FLD_ID_")).GetValue(null);
+                    string value = values[key.ToString()];
+                    if (value != null) insert.AddUpdateSet((string)column.GetValue(null), value == "True" ? 1 : value == "False" ? (object)0 : value);
+                }
+                dts.ExecuteScalar(insert);
+            }
+        }
+
+        private static void SetupConfigurationItems(MqCensusSessionCore session)
+        {
+            VNProject config = session.Projects.Get(VNProject.ProjTemplate.Configuration);
+            VNDataStore store = config.DataStore(config.TableDSType);
+            var items = Enum.GetValues(typeof(ConfigurationItem.RecordIDs)).Cast<Enum>().Select(e => (e, ConfigurationItem.TypeOption.ScheduledTask))
+                .Concat(Enum.GetValues(typeof(ConfigurationItemManager.Setting)).Cast<Enum>().Select(e => (e, ConfigurationItem.TypeOption.Setting)))
+                .Concat(Enum.GetValues(typeof(ConfigurationItemManager.Property)).Cast<Enum>().Select(e => (e, ConfigurationItem.TypeOption.Property)));
+            foreach (var (item, type) in items)
+            {
+                int id = Convert.ToInt32(item);
+                if (config.Records.GetRecord(id) != null) continue;
+                SQLStatementBuilder insert = new SQLStatementBuilder();
+                insert.Start_Insert(config.TableName);
+                insert.AddUpdateSet(ConfigurationItem.DtsFields.ID.Name, id);
+                insert.AddUpdateSet(ConfigurationItem.DtsFields.Type.Name, (int)type);
+                insert.AddUpdateSet(ConfigurationItem.DtsFields.Name.Name, item.ToString());
+                if (type == ConfigurationItem.TypeOption.ScheduledTask)
+                {
+                    insert.AddUpdateSet(ConfigurationItem.DtsFields.Interval.Name, DEFAULT_INTERVAL_MINUTES);
+                    insert.AddUpdateSet(ConfigurationItem.DtsFields.Enabled.Name, (int)YesNo.Values.Yes);
+                    insert.AddUpdateSet(ConfigurationItem.DtsFields.Run_Now.Name, 0);
+                }
+                store.ExecuteScalar(insert);
+            }
+        }
+
+        /// <summary>
+        /// Creates the table with the columns, or adds the columns that it lacks.
+        /// </summary>
+        private static void CreateTable(VNDataStore store, string table, string[] columns)
+        {
+            DataSet ds = store.ExecuteQuery("PRAGMA table_info(" + table + ")");
+            List<string> existing = ds.Tables[0].Rows.Cast<DataRow>().Select(r => VNDataRow.Get(r, "name").ToLower()).ToList();
+            if (existing.Count == 0)
+                store.ExecuteNonQuery("CREATE TABLE " + table + " (" + string.Join(", ", columns) + ")");
+            else
+            {
+                foreach (string column in columns.Where(c => !existing.Contains(c.Split(' ')[0].ToLower())))
+                    store.ExecuteNonQuery("ALTER TABLE " + table + " ADD COLUMN " + column);
+            }
+        }
+
+        private static List<DeclaredDtsField> DeclaredFields(Type holder)
+        {
+            return holder.GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => f.FieldType == typeof(DeclaredDtsField))
+                .Select(f => (DeclaredDtsField)f.GetValue(null)).ToList();
+        }
+
+        private static string ColumnType(DataType dataType)
+        {
+            switch (dataType)
+            {
+                case DataType.Number:
+                case DataType.SingleChoice:
+                    return "INTEGER";
+                case DataType.DateTime:
+                    return "DATETIME";
+                default:
+                    return "TEXT COLLATE NOCASE";
+            }
+        }
+    }
+}

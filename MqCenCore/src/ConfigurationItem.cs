@@ -1,0 +1,51 @@
+using CyneZo;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// A record of the configuration project: a setting, a property, a scheduled task or an
+    /// import rule. Fixed items have fixed record IDs.
+    /// </summary>
+    public class ConfigurationItem
+    {
+        public enum RecordIDs
+        {
+            ConnectorSCCM = 1,
+            ConnectorSolarWinds = 2,
+            ConnectorVecDiscovery = 3,
+            SWDisc = 4,
+            AssetLifeCycleActions = 5,
+            DepreciationCalculator = 6,
+            Users_Change_Status_To_after_Not_Seen_Recently = 7,
+            frmAssetReconciliation = 8,
+            DELETESAMPLEDATA = 9
+        }
+
+        public enum TypeOption
+        {
+            Setting = 1,
+            Property = 2,
+            ScheduledTask = 3,
+            ImportRule = 4
+        }
+
+        public static class DtsFields
+        {
+            public static readonly DeclaredDtsField ID = new DeclaredDtsField(1, "nID", DataType.Number);
+            public static readonly DeclaredDtsField Type = new DeclaredDtsField(2, "Type", DataType.Number);
+            public static readonly DeclaredDtsField Name = new DeclaredDtsField(3, "Name");
+            public static readonly DeclaredDtsField Value = new DeclaredDtsField(4, "Value");
+            /// <summary>
+            /// The schedule of a task: minutes between runs, the last run, a request to run now
+            /// (1) and whether it is enabled (YesNo).
+            /// </summary>
+            public static readonly DeclaredDtsField Interval = new DeclaredDtsField(5, "Interval", DataType.Number);
+            public static readonly DeclaredDtsField Last_Run = new DeclaredDtsField(6, "Last_Run", DataType.DateTime);
+            public static readonly DeclaredDtsField Run_Now = new DeclaredDtsField(7, "Run_Now", DataType.Number);
+            public static readonly DeclaredDtsField Enabled = new DeclaredDtsField(8, "Enabled", DataType.Number);
+            public static readonly DeclaredDtsField RefreshToken = new DeclaredDtsField(9, "RefreshToken");
+            public static readonly DeclaredDtsField Change_the_Status_of_the_User_to = new DeclaredDtsField(10, "Change_the_Status_of_the_User_to", DataType.Number);
+            public static readonly DeclaredDtsField UseLocalConnector = new DeclaredDtsField(11, "UseLocalConnector", DataType.Number);
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using MqUtilsNET;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// The settings, properties and other configuration items of a session. A setting or a
+    /// property is the configuration record whose ID is its number; its value is in the Value
+    /// field.
+    /// </summary>
+    public class ConfigurationItemManager
+    {
+        public enum Setting
+        {
+            Days_since_last_imported_or_updated_for_User_to_be_considered_Not_Seen_Recently = 1001,
+            AzureAuthentication = 1002,
+            DefaultLocale = 1003,
+            Census_DomainControllerName = 1004,
+            ICLOUD40480GOOGLEAUTHENTICATION = 1005,
+            CompareUserFields_Import = 1006,
+            Import_AssetUniqueFieldID = 1007,
+            UserResolutionUseTidyToPullTextFromHtmlEmailBodies = 1008,
+            EMailIntegrationSpecifyHttpProxySettingsTemplate = 1009,
+            EMailIntegrationDoNotSetPeekOnTheMailbox = 1010
+        }
+
+        public enum Property
+        {
+            POP_Bundle_Size = 2001,
+            POP_Connect_Timeout = 2002,
+            POP_Read_Timeout = 2003,
+            EMailIntegrationMailConnectTimeout = 2004,
+            EMailIntegrationMailReadTimeout = 2005
+        }
+
+        private readonly MqCensusSessionCore _session;
+
+        public ConfigurationItemManager(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        private VNProject ConfigProject => _session.Projects.Get(VNProject.ProjTemplate.Configuration);
+
+        /// <summary>
+        /// Null when there is no such item.
+        /// </summary>
+        public DtsRecord GetRecord(ConfigurationItem.RecordIDs recordID) => ConfigProject?.Records.GetRecord((int)recordID);
+
+        /// <summary>
+        /// "" when the setting has no value.
+        /// </summary>
+        public string GetSettingValue(Setting setting)
+        {
+            return ConfigProject?.Records.GetRecord((int)setting)?.GetFieldValueS(ConfigurationItem.DtsFields.Value) ?? "";
+        }
+
+        public int GetSettingValueL(Setting setting) => GetSettingValue(setting).IfNullL();
+
+        public YesNo.Values GetSettingValueYN(Setting setting)
+        {
+            return MqCenUtils.IfNullBoolean(GetSettingValue(setting)) ? YesNo.Values.Yes : YesNo.Values.No;
+        }
+
+        public string GetPropertyValue(Property property)
+        {
+            return ConfigProject?.Records.GetRecord((int)property)?.GetFieldValueS(ConfigurationItem.DtsFields.Value) ?? "";
+        }
+
+        public ScheduledTask GetScheduledTask(ConfigurationItem.RecordIDs recordID) => new ScheduledTask(ConfigProject, recordID);
+    }
+}

@@ -1,0 +1,135 @@
+using CyneZo;
+using MqUtilsNET;
+
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// One record of a project, as read from its table, with the means to change it.
+    /// </summary>
+    public class DtsRecord
+    {
+        /// <summary>
+        /// Field 1 of every project is the record ID, column nID.
+        /// </summary>
+        public const int FLD_ID_ID = 1;
+        /// <summary>
+        /// Every project table counts the record's revisions in this column.
+        /// </summary>
+        public const string FLD_REVISION = "nRevision";
+
+        private DataRow _row;
+
+        internal DtsRecord(VNProject project, DataRow row)
+        {
+            Project = project;
+            _row = row;
+            ID = VNDataRow.GetL(row, RecordCollection.FLD_ID);
+        }
+
+        public int ID { get; }
+
+        public VNProject Project { get; }
+
+        /// <summary>
+        /// The stored value: null for an empty field, an int for a whole number that fits.
+        /// </summary>
+        public object GetFieldValue(int fieldID) => GetValue(ColumnOf(fieldID));
+
+        public object GetFieldValue(DeclaredDtsField field) => GetValue(field.Name);
+
+        public string GetFieldValueS(DeclaredDtsField field) => MqCenUtils.IfNull(GetFieldValue(field));
+
+        public string GetFieldValueS(int fieldID) => MqCenUtils.IfNull(GetFieldValue(fieldID));
+
+        public int GetFieldValueL(DeclaredDtsField field) => GetFieldValue(field).IfNullL();
+
+        public int GetFieldValueL(int fieldID) => GetFieldValue(fieldID).IfNullL();
+
+        /// <summary>
+        /// DateTime.MinValue for an empty field.
+        /// </summary>
+        public DateTime GetFieldValueD(DeclaredDtsField field)
+        {
+            object value = GetFieldValue(field);
+            if (value is DateTime date) return date;
+            return DateTime.TryParse(MqCenUtils.IfNull(value), out date) ? date : DateTime.MinValue;
+        }
+
+        public MultiChoiceValues GetFieldValueMC(DeclaredDtsField field) => new MultiChoiceValues(GetFieldValueS(field));
+
+        public FieldValueCollection GetFieldValues(params DeclaredDtsField[] fields)
+        {
+            FieldValueCollection values = new FieldValueCollection(Project);
+            foreach (DeclaredDtsField field in fields)
+                values.Add(field, GetFieldValue(field));
+            return values;
+        }
+
+        public FieldValueCollection GetFieldValues(int[] fieldIDs)
+        {
+            FieldValueCollection values = new FieldValueCollection(Project);
+            foreach (int fieldID in fieldIDs)
+            {
+                Field field = Project.Fields.GetField(fieldID);
+                if (field != null) values.Add(field, GetFieldValue(fieldID));
+            }
+            return values;
+        }
+
+        public bool UpdateField(DeclaredDtsField field, object value)
+        {
+            FieldValueCollection values = new FieldValueCollection(Project);
+            values.Add(field, value);
+            return Update(values);
+        }
+
+        public bool UpdateField(int fieldID, object value)
+        {
+            Field field = Project.Fields.GetField(fieldID);
+            if (field == null) return false;
+            FieldValueCollection values = new FieldValueCollection(Project);
+            values.Add(field, value);
+            return Update(values);
+        }
+
+        /// <summary>
+        /// Saves the values into the record; the record then reads them back.
+        /// </summary>
+        public bool Update(FieldValueCollection values)
+        {
+            if (!Project.Records.Update(ID, values)) return false;
+            _row = Project.Records.GetRecord(ID)?._row ?? _row;
+            return true;
+        }
+
+        public int GetRevision() => GetValue(FLD_REVISION).IfNullL();
+
+        /// <summary>
+        /// The record's columns and values as a JSON object.
+        /// </summary>
+        public string GetJSON()
+        {
+            Dictionary<string, object> values = _row.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => GetValue(c.ColumnName));
+            return VNString.JSON_Serialize(values);
+        }
+
+        private string ColumnOf(int fieldID)
+        {
+            if (fieldID == FLD_ID_ID) return RecordCollection.FLD_ID;
+            return Project.Fields.GetField(fieldID)?.Name;
+        }
+
+        private object GetValue(string column)
+        {
+            if (!VNDataRow.ColumnExists(_row, column) || _row[column] == DBNull.Value) return null;
+            object value = _row[column];
+            if (value is long number && number >= int.MinValue && number <= int.MaxValue) return (int)number;
+            return value;
+        }
+    }
+}

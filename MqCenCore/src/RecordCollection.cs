@@ -1,0 +1,166 @@
+using CyneZo;
+using MqUtilsNET;
+
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// The records of a project: the rows of its table, keyed by nID.
+    /// </summary>
+    public class RecordCollection
+    {
+        public const string FLD_ID = "nID";
+
+        private readonly VNProject _project;
+
+        internal RecordCollection(VNProject project)
+        {
+            _project = project;
+        }
+
+        private VNDataStore Store => _project.DataStore(_project.TableDSType);
+
+        /// <summary>
+        /// Null when there is no record with that ID.
+        /// </summary>
+        public DtsRecord GetRecord(int id) => GetRecord(id, false);
+
+        public DtsRecord GetRecord(int id, bool forUpdate)
+        {
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(FLD_ID, id);
+            DataTable table = Get(sql, 1, null);
+            return table != null && table.Rows.Count > 0 ? new DtsRecord(_project, table.Rows[0]) : null;
+        }
+
+        /// <summary>
+        /// The IDs of the records that meet the builder's conditions; empty when none does.
+        /// </summary>
+        public int[] GetIDs(SQLStatementBuilder sql) => GetIDs(sql, 0);
+
+        public int[] GetIDs(ConditionExpressionCollection conditions, int topN)
+        {
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddConditions(conditions);
+            return GetIDs(sql, topN);
+        }
+
+        private int[] GetIDs(SQLStatementBuilder sql, int topN)
+        {
+            DataTable table = Get(sql, topN, new[] { FLD_ID });
+            return table == null ? new int[0] : table.Rows.Cast<DataRow>().Select(r => VNDataRow.GetL(r, FLD_ID)).ToArray();
+        }
+
+        public int GetCount(ConditionExpressionCollection conditions)
+        {
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddConditions(conditions);
+            sql.Select("COUNT(*)", _project.TableName);
+            return Store.ExecuteScalar(sql).IfNullL();
+        }
+
+        public List<DtsRecord> GetRecords(ConditionExpressionCollection conditions, int topN, bool forUpdate)
+        {
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddConditions(conditions);
+            DataTable table = Get(sql, topN, null);
+            return table == null ? new List<DtsRecord>() : table.Rows.Cast<DataRow>().Select(r => new DtsRecord(_project, r)).ToList();
+        }
+
+        /// <summary>
+        /// The columns (all with null) of the records that meet the where text; null on an error.
+        /// </summary>
+        public DataTable Get(string where, string[] columns)
+        {
+            string sql = "SELECT " + ColumnList(columns) + " FROM " + _project.TableName + (string.IsNullOrWhiteSpace(where) ? "" : " WHERE " + where);
+            DataSet ds = Store.ExecuteQuery(sql);
+            return ds != null && ds.Tables.Count > 0 ? ds.Tables[0] : null;
+        }
+
+        /// <summary>
+        /// At most topN (all with 0) records that meet the builder's conditions.
+        /// </summary>
+        public DataTable Get(SQLStatementBuilder sql, int topN, string[] columns)
+        {
+            sql.Select(ColumnList(columns), _project.TableName);
+            sql.MaxRows = topN;
+            DataSet ds = Store.ExecuteQuery(sql);
+            return ds != null && ds.Tables.Count > 0 ? ds.Tables[0] : null;
+        }
+
+        /// <summary>
+        /// Adds a record with the values and returns its ID, or 0 when that fails.
+        /// </summary>
+        public int Create(FieldValueCollection fieldValues)
+        {
+            try
+            {
+                SQLStatementBuilder sql = new SQLStatementBuilder();
+                sql.Start_Insert(_project.TableName);
+                foreach (FieldValue value in fieldValues)
+                {
+                    if (value.ID != DtsRecord.FLD_ID_ID) sql.AddUpdateSet(ColumnOf(value), value.Value);
+                }
+                return Store.ExecuteScalar(sql).IfNullL();
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Writes the values into every listed record. False when a write fails.
+        /// </summary>
+        public bool Update(IEnumerable<int> ids, FieldValueCollection fieldValues)
+        {
+            bool result = true;
+            foreach (int id in ids)
+                result &= Update(id, fieldValues);
+            return result;
+        }
+
+        internal bool Update(int id, FieldValueCollection fieldValues)
+        {
+            if (fieldValues.Count == 0) return true;
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.Start_Update(_project.TableName);
+            foreach (FieldValue value in fieldValues)
+            {
+                if (value.ID != DtsRecord.FLD_ID_ID) sql.AddUpdateSet(ColumnOf(value), value.Value);
+            }
+            sql.AddEqualCondition(FLD_ID, id);
+            return Store.ExecuteNonQuery(sql) == 1;
+        }
+
+        /// <summary>
+        /// Deletes the listed records. For each one that cannot be deleted a message is added to
+        /// errors and the result is false.
+        /// </summary>
+        public bool Delete(IEnumerable<int> ids, ref List<string> errors)
+        {
+            bool result = true;
+            foreach (int id in ids)
+            {
+                SQLStatementBuilder sql = new SQLStatementBuilder();
+                sql.Start_Delete(_project.TableName);
+                sql.AddEqualCondition(FLD_ID, id);
+                if (Store.ExecuteNonQuery(sql) != 1)
+                {
+                    result = false;
+                    errors.Add("Record " + id + " of project " + _project.Name + " could not be deleted");
+                }
+            }
+            return result;
+        }
+
+        private string ColumnOf(FieldValue value) => value.Name ?? _project.Fields.GetField(value.ID)?.Name;
+
+        private static string ColumnList(string[] columns) => columns == null || columns.Length == 0 ? "*" : string.Join(", ", columns);
+    }
+}
