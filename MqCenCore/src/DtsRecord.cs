@@ -110,12 +110,11 @@ namespace MqCenCore
         public int GetRevision() => GetValue(FLD_REVISION).IfNullL();
 
         /// <summary>
-        /// The record's columns and values as a JSON object.
+        /// The values of the listed fields as a JSON object keyed by field ID.
         /// </summary>
-        public string GetJSON()
+        public string GetJSON(params int[] fieldIDs)
         {
-            Dictionary<string, object> values = _row.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => GetValue(c.ColumnName));
-            return VNString.JSON_Serialize(values);
+            return VNString.JSON_Serialize(fieldIDs.Distinct().ToDictionary(id => id.ToString(), id => GetFieldValue(id)));
         }
 
         private string ColumnOf(int fieldID)

@@ -55,6 +55,17 @@ namespace MqCenCore
             return table == null ? new int[0] : table.Rows.Cast<DataRow>().Select(r => VNDataRow.GetL(r, FLD_ID)).ToArray();
         }
 
+        /// <summary>
+        /// The ID of the first record whose field holds the value, or 0 when none does.
+        /// </summary>
+        public int GetIDFromURL(string value, Field field)
+        {
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(field.Name, value);
+            int[] ids = GetIDs(sql, 1);
+            return ids.Length > 0 ? ids[0] : 0;
+        }
+
         public int GetCount(ConditionExpressionCollection conditions)
         {
             SQLStatementBuilder sql = new SQLStatementBuilder();
