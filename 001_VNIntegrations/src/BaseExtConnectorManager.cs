@@ -36,7 +36,7 @@ namespace VNIntegrations
             MqEventLog.LogInformation("BaseExtConnectorManager.BaseExtConnectorManager Connector initializing:" + configItemID);
 
             ExtConnectorSetup extConnectorSetup = new ExtConnectorSetup();
-            extConnectorSetup.Setup(System.IO.Path.Combine(VIZORInstallationPaths.DataExportFolder(), DATA_EXPORT_FOLDER));
+            extConnectorSetup.Setup(System.IO.Path.Combine(BRAVOVIOInstallationPaths.DataExportFolder(), DATA_EXPORT_FOLDER));
         }
 
         public bool Enabled { get { return _importRec.Enabled == MqUtilsNET.YesNo.Values.Yes; } }
@@ -108,7 +108,7 @@ namespace VNIntegrations
         {
             try
             {
-                string path = System.IO.Path.Combine(VIZORInstallationPaths.DataExportFolder(), DATA_EXPORT_FOLDER, ExtConnector.EXPORTER_EXE);
+                string path = System.IO.Path.Combine(BRAVOVIOInstallationPaths.DataExportFolder(), DATA_EXPORT_FOLDER, ExtConnector.EXPORTER_EXE);
                 VNProcess process = new VNProcess();
                 // Returns true whenever RunCommand does not throw; the exporter's own outcome is
                 // not inspected.
