@@ -92,55 +92,44 @@ namespace CyneZo
 
         private DataSet Query(string sql, List<KeyValuePair<string, object>> parameters)
         {
-            try
+            return Run(sql, parameters, "ExecuteQuery", null, command =>
             {
-                using (SqliteConnection connection = Open())
-                using (SqliteCommand command = CreateCommand(connection, sql, parameters))
                 using (SqliteDataAdapter adapter = new SqliteDataAdapter(command))
                 {
                     DataSet ds = new DataSet();
                     adapter.Fill(ds);
                     return ds;
                 }
-            }
-            catch (Exception ex)
-            {
-                MqEventLog.LogError(ex, "VNDataStore.ExecuteQuery failed: " + sql);
-                return null;
-            }
+            });
         }
 
         private int NonQuery(string sql, List<KeyValuePair<string, object>> parameters)
         {
-            try
-            {
-                using (SqliteConnection connection = Open())
-                using (SqliteCommand command = CreateCommand(connection, sql, parameters))
-                {
-                    return command.ExecuteNonQuery();
-                }
-            }
-            catch (Exception ex)
-            {
-                MqEventLog.LogError(ex, "VNDataStore.ExecuteNonQuery failed: " + sql);
-                return -1;
-            }
+            return Run(sql, parameters, "ExecuteNonQuery", -1, command => command.ExecuteNonQuery());
         }
 
         private object Scalar(string sql, List<KeyValuePair<string, object>> parameters)
+        {
+            return Run(sql, parameters, "ExecuteScalar", null, command => command.ExecuteScalar() ?? DBNull.Value);
+        }
+
+        /// <summary>
+        /// Runs the command on a new connection; on an error it logs and gives onError.
+        /// </summary>
+        private T Run<T>(string sql, List<KeyValuePair<string, object>> parameters, string method, T onError, Func<SqliteCommand, T> execute)
         {
             try
             {
                 using (SqliteConnection connection = Open())
                 using (SqliteCommand command = CreateCommand(connection, sql, parameters))
                 {
-                    return command.ExecuteScalar() ?? DBNull.Value;
+                    return execute(command);
                 }
             }
             catch (Exception ex)
             {
-                MqEventLog.LogError(ex, "VNDataStore.ExecuteScalar failed: " + sql);
-                return null;
+                MqEventLog.LogError(ex, "VNDataStore." + method + " failed: " + sql);
+                return onError;
             }
         }
 

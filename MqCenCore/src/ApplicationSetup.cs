@@ -98,11 +98,7 @@ namespace MqCenCore
 
                 foreach (ProjectDefinition project in Projects)
                     SetupProject(session, project);
-                session.CloseSession();
-
-                // A new session reads the projects as they are now.
-                session = new MqCensusSessionCore();
-                session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, VNLogonInfoFile.CenSessionKey);
+                // The session reads the projects when first asked, which is only now.
                 SetupConfigurationItems(session);
                 session.CloseSession();
             }
@@ -116,7 +112,10 @@ namespace MqCenCore
         {
             VNDataStore dts = session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB);
             int projectID = (int)project.Template;
-            if (session.Projects.Get(projectID) == null)
+            SQLStatementBuilder exists = new SQLStatementBuilder();
+            exists.Select(VNProject.FLD_ID, VNProjectCollection.PROJECTS_TABLE);
+            exists.AddEqualCondition(VNProject.FLD_ID, projectID);
+            if (dts.ExecuteScalar(exists) == DBNull.Value)
             {
                 SQLStatementBuilder insert = new SQLStatementBuilder();
                 insert.Start_Insert(VNProjectCollection.PROJECTS_TABLE);

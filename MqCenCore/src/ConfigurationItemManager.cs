@@ -49,10 +49,7 @@ namespace MqCenCore
         /// <summary>
         /// "" when the setting has no value.
         /// </summary>
-        public string GetSettingValue(Setting setting)
-        {
-            return ConfigProject?.Records.GetRecord((int)setting)?.GetFieldValueS(ConfigurationItem.DtsFields.Value) ?? "";
-        }
+        public string GetSettingValue(Setting setting) => ItemValue((int)setting);
 
         public int GetSettingValueL(Setting setting) => GetSettingValue(setting).IfNullL();
 
@@ -61,9 +58,11 @@ namespace MqCenCore
             return MqCenUtils.IfNullBoolean(GetSettingValue(setting)) ? YesNo.Values.Yes : YesNo.Values.No;
         }
 
-        public string GetPropertyValue(Property property)
+        public string GetPropertyValue(Property property) => ItemValue((int)property);
+
+        private string ItemValue(int recordID)
         {
-            return ConfigProject?.Records.GetRecord((int)property)?.GetFieldValueS(ConfigurationItem.DtsFields.Value) ?? "";
+            return ConfigProject?.Records.GetRecord(recordID)?.GetFieldValueS(ConfigurationItem.DtsFields.Value) ?? "";
         }
 
         public ScheduledTask GetScheduledTask(ConfigurationItem.RecordIDs recordID) => new ScheduledTask(ConfigProject, recordID);
