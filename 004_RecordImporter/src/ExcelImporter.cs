@@ -242,7 +242,8 @@ namespace RecordImporter
                         }
                         break;
                     case var name when name.EndsWith(EXT_XLS):
-                        retVal = GetSrcData_xls(filePath);
+                        // ExcelDataReader reads .xls workbooks too; the Jet provider is not here.
+                        retVal = GetSrcData_xlsx(filePath);
                         if (retVal != null)
                         {
                             if (trimValues)
@@ -387,7 +388,7 @@ namespace RecordImporter
             try
             {
                 //load the raw JSON data into a DataTable
-                retVal = VNString.JSON_Deserialize<DataTable>(filepath);
+                retVal = VNString.JSON_Deserialize<DataTable>(File.ReadAllText(filepath));
             }
             catch (Exception e)
             {

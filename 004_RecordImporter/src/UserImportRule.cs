@@ -5,7 +5,7 @@ using System.Data;
 using System.Text;
 
 using CyneZo;
-using CyneZo.VNDataStore;
+using static CyneZo.VNDataStore;
 using MqCenCore;
 using MqUtilsNET;
 using MqRulesNET;

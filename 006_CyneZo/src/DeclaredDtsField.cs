@@ -6,8 +6,9 @@ namespace CyneZo
     /// </summary>
     public class DeclaredDtsField
     {
-        public DeclaredDtsField(int id, string name, DataType dataType = DataType.Text)
+        public DeclaredDtsField(int id, string name, DataType dataType = DataType.Text, string choiceTable = null)
         {
+            ChoiceTable = choiceTable;
             ID = id;
             Name = name;
             GID = name;
@@ -26,5 +27,9 @@ namespace CyneZo
         public bool KeepHistory { get; }
         public bool Visible { get; } = true;
         public int Tab { get; }
+        /// <summary>
+        /// The table of a choice field's values.
+        /// </summary>
+        public string ChoiceTable { get; }
     }
 }

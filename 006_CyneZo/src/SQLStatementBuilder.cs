@@ -32,7 +32,7 @@ namespace CyneZo
         private string _table;
         private string _fields;
         private readonly List<KeyValuePair<string, object>> _sets = new List<KeyValuePair<string, object>>();
-        private readonly List<Condition> _conditions = new List<Condition>();
+        private List<Condition> _conditions = new List<Condition>();
 
         /// <summary>
         /// Limits a SELECT to this many rows when above 0.
@@ -97,6 +97,16 @@ namespace CyneZo
         public void AddConditions(ConditionExpressionCollection conditions)
         {
             _conditions.Add(new Condition { Group = conditions });
+        }
+
+        /// <summary>
+        /// A builder with the same statement and conditions, to add further conditions to.
+        /// </summary>
+        public SQLStatementBuilder Clone()
+        {
+            SQLStatementBuilder copy = (SQLStatementBuilder)MemberwiseClone();
+            copy._conditions = new List<Condition>(_conditions);
+            return copy;
         }
 
         private void AddCondition(string column, string op, object value)

@@ -20,6 +20,11 @@ namespace CyneZo
 
         public int GetL(string column) => GetL(DataRow, column);
 
+        /// <summary>
+        /// The cells of the columns, joined by "-"; "" when no column is given.
+        /// </summary>
+        public string Get(string[] columns) => columns == null ? "" : string.Join("-", System.Linq.Enumerable.Select(columns, Get));
+
         public static string Get(DataRow row, string column)
         {
             return ColumnExists(row, column) ? MqCenUtils.IfNull(row[column]) : "";

@@ -37,6 +37,14 @@ namespace MqCenCore
             { VNDataStore.DataStoreType.Mail, "mail.db" }
         };
 
+        /// <summary>
+        /// Choice tables whose choices are the members of an enum, with its numbers as IDs.
+        /// </summary>
+        private static readonly Dictionary<string, Type> ChoiceSeeds = new Dictionary<string, Type>
+        {
+            { UserAccount.DtsFields.Category.ChoiceTable, typeof(UserAccount.CategoryEnum) }
+        };
+
         private class ProjectDefinition
         {
             public VNProject.ProjTemplate Template;
@@ -96,6 +104,10 @@ namespace MqCenCore
                 CreateTable(dts, FieldCollection.FIELDS_TABLE, new[] { FieldCollection.FLD_PROJECT_ID + " INTEGER" }
                     .Concat(typeof(DtsFieldDef.FieldNames).GetFields().Select(f => (string)f.GetValue(null)).Select(c => c + (c.StartsWith("t") ? " TEXT" : " INTEGER"))).ToArray());
 
+                CreateTable(dts, MappedField.MAPPINGS_TABLE, new[] { RecordCollection.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", MappedField.FLD_RULE_ID + " INTEGER",
+                    MappedField.FLD_FIELD_ID + " INTEGER", MappedField.FLD_EXTERNAL_NAME + " TEXT COLLATE NOCASE", MappedField.FLD_DEFAULT_VALUE + " TEXT",
+                    MappedField.FLD_DISABLED + " INTEGER DEFAULT 0", MappedField.FLD_CREATE_CHOICE + " INTEGER DEFAULT 0" });
+
                 foreach (ProjectDefinition project in Projects)
                     SetupProject(session, project);
                 // The session reads the projects when first asked, which is only now.
@@ -132,12 +144,26 @@ namespace MqCenCore
             CreateTable(session.DataStore(project.Store), project.Table, new[] { RecordCollection.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", DtsRecord.FLD_REVISION + " INTEGER DEFAULT 1" }
                 .Concat(fields.Where(f => f.ID != DtsRecord.FLD_ID_ID && f.Name != DtsRecord.FLD_REVISION).Select(f => f.Name + " " + ColumnType(f.DataType))).ToArray());
 
+            // Choice tables are in the DTS store, whichever store the project's table is in.
+            foreach (DeclaredDtsField field in fields.Where(f => f.ChoiceTable != null))
+            {
+                CreateTable(dts, field.ChoiceTable, new[] { ChoiceTable.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", ChoiceTable.FLD_NAME + " TEXT COLLATE NOCASE",
+                    ChoiceTable.FLD_ALIAS + " TEXT COLLATE NOCASE", ChoiceTable.FLD_IMPORTED + " DATETIME" });
+                if (ChoiceSeeds.TryGetValue(field.ChoiceTable, out Type choices))
+                    SeedChoices(dts, field.ChoiceTable, choices);
+            }
+
             FieldCollection existing = new FieldCollection(session.DataStores, projectID);
             foreach (DeclaredDtsField field in fields.Where(f => !existing.Exists(f.ID)))
             {
                 DtsFieldDef def = new DtsFieldDef(field) { Table = project.Table, TableDSType = project.Store, CanQueryBy = true, EditableInFieldEditor = true,
                     ChoiceTable_IDField = ChoiceTable.FLD_ID, ChoiceTable_NameField = ChoiceTable.FLD_NAME };
                 if (field.DataType == DataType.Text) def.DataSize = 255;
+                if (field.ChoiceTable != null)
+                {
+                    def.ChoiceTable = field.ChoiceTable;
+                    def.ChoiceTable_DSType = VNDataStore.DataStoreType.DATASTORE_DTSDB;
+                }
                 SQLStatementBuilder insert = new SQLStatementBuilder();
                 insert.Start_Insert(FieldCollection.FIELDS_TABLE);
                 insert.AddUpdateSet(FieldCollection.FLD_PROJECT_ID, projectID);
@@ -175,6 +201,28 @@ namespace MqCenCore
                     insert.AddUpdateSet(ConfigurationItem.DtsFields.Enabled.Name, (int)YesNo.Values.Yes);
                     insert.AddUpdateSet(ConfigurationItem.DtsFields.Run_Now.Name, 0);
                 }
+                store.ExecuteScalar(insert);
+            }
+        }
+
+        /// <summary>
+        /// Adds the members of the enum that the table lacks: a number's first capitalised name
+        /// is the choice's name, its other names are its aliases.
+        /// </summary>
+        private static void SeedChoices(VNDataStore store, string table, Type choices)
+        {
+            foreach (IGrouping<int, string> names in Enum.GetNames(choices).GroupBy(n => Convert.ToInt32(Enum.Parse(choices, n))))
+            {
+                SQLStatementBuilder exists = new SQLStatementBuilder();
+                exists.Select(ChoiceTable.FLD_ID, table);
+                exists.AddEqualCondition(ChoiceTable.FLD_ID, names.Key);
+                if (store.ExecuteScalar(exists) != DBNull.Value) continue;
+                string name = names.FirstOrDefault(n => char.IsUpper(n[0])) ?? names.First();
+                SQLStatementBuilder insert = new SQLStatementBuilder();
+                insert.Start_Insert(table);
+                insert.AddUpdateSet(ChoiceTable.FLD_ID, names.Key);
+                insert.AddUpdateSet(ChoiceTable.FLD_NAME, name);
+                insert.AddUpdateSet(ChoiceTable.FLD_ALIAS, string.Join(MultiChoiceValues.DELIMITER.ToString(), names.Where(n => n != name)));
                 store.ExecuteScalar(insert);
             }
         }

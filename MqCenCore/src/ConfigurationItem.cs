@@ -46,6 +46,34 @@ namespace MqCenCore
             public static readonly DeclaredDtsField RefreshToken = new DeclaredDtsField(9, "RefreshToken");
             public static readonly DeclaredDtsField Change_the_Status_of_the_User_to = new DeclaredDtsField(10, "Change_the_Status_of_the_User_to", DataType.Number);
             public static readonly DeclaredDtsField UseLocalConnector = new DeclaredDtsField(11, "UseLocalConnector", DataType.Number);
+            /// <summary>
+            /// An import rule: what it imports, from which source, how, and the totals, result and
+            /// log of its last run.
+            /// </summary>
+            public static readonly DeclaredDtsField ImportEntityType = new DeclaredDtsField(12, "ImportEntityType", DataType.Number);
+            public static readonly DeclaredDtsField ImportSource = new DeclaredDtsField(13, "ImportSource", DataType.Number);
+            public static readonly DeclaredDtsField ImportNewItemsAndSync = new DeclaredDtsField(14, "ImportNewItemsAndSync", DataType.Number);
+            public static readonly DeclaredDtsField ImportAuthType = new DeclaredDtsField(15, "ImportAuthType", DataType.Number);
+            /// <summary>
+            /// Column names separated by ";".
+            /// </summary>
+            public static readonly DeclaredDtsField UniqueFields = new DeclaredDtsField(16, "UniqueFields");
+            /// <summary>
+            /// Field IDs separated by ";"; empty for all fields.
+            /// </summary>
+            public static readonly DeclaredDtsField OnlySyncFields = new DeclaredDtsField(17, "OnlySyncFields");
+            public static readonly DeclaredDtsField Organization = new DeclaredDtsField(18, "Organization", DataType.Number);
+            public static readonly DeclaredDtsField UpdateGroupsFromSource = new DeclaredDtsField(19, "UpdateGroupsFromSource", DataType.Number);
+            public static readonly DeclaredDtsField MaxToProcess = new DeclaredDtsField(20, "MaxToProcess", DataType.Number);
+            public static readonly DeclaredDtsField Total_Processed2 = new DeclaredDtsField(21, "Total_Processed2", DataType.Number);
+            public static readonly DeclaredDtsField Total_Added2 = new DeclaredDtsField(22, "Total_Added2", DataType.Number);
+            public static readonly DeclaredDtsField Total_Synchronized2 = new DeclaredDtsField(23, "Total_Synchronized2", DataType.Number);
+            public static readonly DeclaredDtsField Last_Result = new DeclaredDtsField(24, "Last_Result", DataType.Number);
+            public static readonly DeclaredDtsField Import_Log = new DeclaredDtsField(25, "Import_Log");
+            /// <summary>
+            /// The attachments of an import rule: the files to import.
+            /// </summary>
+            public static readonly DeclaredDtsField ImportFiles = new DeclaredDtsField(26, "ImportFiles");
         }
     }
 }

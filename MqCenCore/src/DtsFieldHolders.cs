@@ -2,7 +2,7 @@ using CyneZo;
 
 namespace MqCenCore
 {
-    public class Asset
+    public partial class Asset
     {
         public static class Defs
         {
@@ -14,6 +14,28 @@ namespace MqCenCore
             public static readonly DeclaredDtsField ID = new DeclaredDtsField(1, "nID", DataType.Number);
             public static readonly DeclaredDtsField Name = new DeclaredDtsField(2, "Name");
             public static readonly DeclaredDtsField SerialNumber = new DeclaredDtsField(3, "SerialNumber");
+            public static readonly DeclaredDtsField AssetType = new DeclaredDtsField(4, "AssetType", DataType.SingleChoice, "tblAssetTypes");
+            public static readonly DeclaredDtsField ExternalID = new DeclaredDtsField(5, "ExternalID");
+            public static readonly DeclaredDtsField ExternalID_Excel = new DeclaredDtsField(6, "ExternalID_Excel");
+            public static readonly DeclaredDtsField ExternalID_VecDiscovery = new DeclaredDtsField(7, "ExternalID_VecDiscovery");
+            /// <summary>
+            /// The import that created the asset: the rule's source, its name and its ID.
+            /// </summary>
+            public static readonly DeclaredDtsField Source_Type = new DeclaredDtsField(8, "Source_Type", DataType.Number);
+            public static readonly DeclaredDtsField Source_Name = new DeclaredDtsField(9, "Source_Name");
+            public static readonly DeclaredDtsField IntegrationSource = new DeclaredDtsField(10, "IntegrationSource", DataType.Number);
+            public static readonly DeclaredDtsField Last_Imported_Date = new DeclaredDtsField(11, "Last_Imported_Date", DataType.DateTime);
+            public static readonly DeclaredDtsField Last_Imported_Time = new DeclaredDtsField(12, "Last_Imported_Time", DataType.DateTime);
+            public static readonly DeclaredDtsField Organization = new DeclaredDtsField(13, "Organization", DataType.Number);
+            /// <summary>
+            /// The ID of the user the asset is allocated to.
+            /// </summary>
+            public static readonly DeclaredDtsField Allocated_To_Person = new DeclaredDtsField(14, "Allocated_To_Person", DataType.Number);
+            public static readonly DeclaredDtsField Location = new DeclaredDtsField(15, "Location", DataType.SingleChoice, VNLocationCollection.LOCATIONS_TABLE);
+            public static readonly DeclaredDtsField School = new DeclaredDtsField(16, "School", DataType.SingleChoice, VNLocationCollection.LOCATIONS_TABLE);
+            public static readonly DeclaredDtsField CartContainer = new DeclaredDtsField(17, "CartContainer", DataType.SingleChoice, VNLocationCollection.LOCATIONS_TABLE);
+            public static readonly DeclaredDtsField Status = new DeclaredDtsField(18, "Status", DataType.Number);
+            public static readonly DeclaredDtsField AssetTag = new DeclaredDtsField(19, "AssetTag");
             /// <summary>
             /// Field 33 of the assets is the record's revision.
             /// </summary>
@@ -21,7 +43,7 @@ namespace MqCenCore
         }
     }
 
-    public class UserAccount
+    public partial class UserAccount
     {
         public static class Defs
         {
@@ -37,6 +59,24 @@ namespace MqCenCore
             public static readonly DeclaredDtsField ExternalID = new DeclaredDtsField(5, "ExternalID");
             public static readonly DeclaredDtsField ExternalID_PowerSchool = new DeclaredDtsField(6, "ExternalID_PowerSchool");
             public static readonly DeclaredDtsField Needs_Attention_Not_Seen_Recently = new DeclaredDtsField(7, "Needs_Attention_Not_Seen_Recently", DataType.Number);
+            public static readonly DeclaredDtsField Authentication = new DeclaredDtsField(8, "Authentication", DataType.Number);
+            public static readonly DeclaredDtsField Can_Log_In = new DeclaredDtsField(9, "Can_Log_In", DataType.Number);
+            public static readonly DeclaredDtsField Category = new DeclaredDtsField(10, "Category", DataType.SingleChoice, "tblUserCategories");
+            public static readonly DeclaredDtsField Department = new DeclaredDtsField(11, "Department", DataType.SingleChoice, "tblDepartments");
+            public static readonly DeclaredDtsField JobTitle = new DeclaredDtsField(12, "JobTitle", DataType.SingleChoice, "tblJobs");
+            public static readonly DeclaredDtsField Email_1 = new DeclaredDtsField(13, "Email_1");
+            public static readonly DeclaredDtsField ExternalID_Excel = new DeclaredDtsField(14, "ExternalID_Excel");
+            public static readonly DeclaredDtsField First_Name = new DeclaredDtsField(15, "First_Name");
+            public static readonly DeclaredDtsField Last_Name = new DeclaredDtsField(16, "Last_Name");
+            /// <summary>
+            /// The names of the user's groups, separated by ";".
+            /// </summary>
+            public static readonly DeclaredDtsField Groups = new DeclaredDtsField(17, "Groups");
+            public static readonly DeclaredDtsField Last_Imported_Time = new DeclaredDtsField(18, "Last_Imported_Time", DataType.DateTime);
+            /// <summary>
+            /// The ID of the user's organization, itself an account of the users project.
+            /// </summary>
+            public static readonly DeclaredDtsField Organization = new DeclaredDtsField(19, "Organization", DataType.Number);
         }
     }
 

@@ -9,9 +9,31 @@ using System.Linq;
 namespace MqCenCore
 {
     /// <summary>
+    /// What an update is told and what it answers.
+    /// </summary>
+    public class UpdatableDtsRecord
+    {
+        public class UpdateParams
+        {
+            /// <summary>
+            /// Only the fields that are empty in the record are written.
+            /// </summary>
+            public bool OnlySaveFieldsIfEmptyInTheDB { get; set; }
+        }
+
+        public class UpdateResults
+        {
+            /// <summary>
+            /// Why the update failed; "" when it did not.
+            /// </summary>
+            public string Message { get; set; } = "";
+        }
+    }
+
+    /// <summary>
     /// One record of a project, as read from its table, with the means to change it.
     /// </summary>
-    public class DtsRecord
+    public class DtsRecord : UpdatableDtsRecord
     {
         /// <summary>
         /// Field 1 of every project is the record ID, column nID.
@@ -105,6 +127,19 @@ namespace MqCenCore
             if (!Project.Records.Update(ID, values)) return false;
             _row = Project.Records.GetRecord(ID)?._row ?? _row;
             return true;
+        }
+
+        public bool Update(FieldValueCollection values, UpdateParams updateParams, out UpdateResults results)
+        {
+            FieldValueCollection toSave = values;
+            if (updateParams != null && updateParams.OnlySaveFieldsIfEmptyInTheDB)
+            {
+                toSave = new FieldValueCollection(Project);
+                toSave.Add(values.List.Where(v => GetFieldValueS(v.ID) == "").ToList());
+            }
+            bool saved = Update(toSave);
+            results = new UpdateResults { Message = saved ? "" : "Record " + ID + " of project " + Project.Name + " could not be saved" };
+            return saved;
         }
 
         public int GetRevision() => GetValue(FLD_REVISION).IfNullL();

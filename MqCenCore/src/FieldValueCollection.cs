@@ -3,6 +3,7 @@ using MqUtilsNET;
 
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace MqCenCore
 {
@@ -30,6 +31,11 @@ namespace MqCenCore
     /// </summary>
     public class FieldValueCollection : IEnumerable<FieldValue>
     {
+        /// <summary>
+        /// The value that saves a field as empty.
+        /// </summary>
+        public const string NULL_VALUE = "<mqnull>";
+
         private readonly List<FieldValue> _values = new List<FieldValue>();
 
         public FieldValueCollection(VNProject project)
@@ -40,6 +46,8 @@ namespace MqCenCore
         public VNProject Project { get; }
 
         public int Count => _values.Count;
+
+        public List<FieldValue> List => _values;
 
         public void Add(DeclaredDtsField field, object value, string notes = "")
         {
@@ -61,6 +69,45 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The value of the project's field of that name or GID; nothing when it has none.
+        /// </summary>
+        public void Add(string fieldName, object value)
+        {
+            Field field = Project.Fields.GetField(fieldName, true);
+            if (field != null) Add(field, value);
+        }
+
+        /// <summary>
+        /// Adds the values of the fields that the collection has no value for yet: defaults and
+        /// other added values never replace the item's own.
+        /// </summary>
+        public void Add(List<FieldValue> values)
+        {
+            foreach (FieldValue value in values)
+            {
+                if (Get(value.ID) == null) _values.Add(value);
+            }
+        }
+
+        /// <summary>
+        /// The non-empty cells of the mapped columns, as values of their fields; disabled mappings
+        /// and fields that the project lacks are skipped.
+        /// </summary>
+        public void Load(VNDataRow row, List<MappedField> mappedFields)
+        {
+            foreach (MappedField mappedField in mappedFields.Where(m => !m.Disabled))
+            {
+                Field field = Project.Fields.GetField(mappedField.FieldID);
+                string value = row.Get(mappedField.ExternalFieldName);
+                if (field != null && value != "") Add(field, value);
+            }
+        }
+
+        public void Remove(DeclaredDtsField field) => _values.RemoveAll(v => v.ID == field.ID);
+
+        public void RemoveAllExcept(int[] fieldIDs) => _values.RemoveAll(v => !fieldIDs.Contains(v.ID));
+
+        /// <summary>
         /// Null when the collection holds no value for the field.
         /// </summary>
         public FieldValue Get(DeclaredDtsField field) => Get(field.ID);
@@ -68,6 +115,10 @@ namespace MqCenCore
         public FieldValue Get(int fieldID) => _values.Find(v => v.ID == fieldID);
 
         public string GetValueS(DeclaredDtsField field) => Get(field)?.ValueS ?? "";
+
+        public string GetValueS(int fieldID) => Get(fieldID)?.ValueS ?? "";
+
+        public int GetValueL(DeclaredDtsField field) => Get(field)?.ValueL ?? 0;
 
         public IEnumerator<FieldValue> GetEnumerator() => _values.GetEnumerator();
 

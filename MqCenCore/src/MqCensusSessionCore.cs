@@ -30,6 +30,14 @@ namespace MqCenCore
 
         public ConfigurationItemManager Settings { get; private set; }
 
+        private UserAccountCollection _userAccounts;
+
+        public UserAccountCollection UserAccounts => _userAccounts ?? (_userAccounts = new UserAccountCollection(this));
+
+        public VNLocationCollection Locations => new VNLocationCollection(this);
+
+        public VIZOREdition Edition { get; } = new VIZOREdition();
+
         public bool IsOpen { get; private set; }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace MqCenCore
                 sql.Start_Insert(_project.TableName);
                 foreach (FieldValue value in fieldValues)
                 {
-                    if (value.ID != DtsRecord.FLD_ID_ID) sql.AddUpdateSet(ColumnOf(value), value.Value);
+                    if (value.ID != DtsRecord.FLD_ID_ID) sql.AddUpdateSet(ColumnOf(value), StoredValue(value));
                 }
                 return Store.ExecuteScalar(sql).IfNullL();
             }
@@ -143,7 +143,7 @@ namespace MqCenCore
             sql.Start_Update(_project.TableName);
             foreach (FieldValue value in fieldValues)
             {
-                if (value.ID != DtsRecord.FLD_ID_ID) sql.AddUpdateSet(ColumnOf(value), value.Value);
+                if (value.ID != DtsRecord.FLD_ID_ID) sql.AddUpdateSet(ColumnOf(value), StoredValue(value));
             }
             sql.AddEqualCondition(FLD_ID, id);
             return Store.ExecuteNonQuery(sql) == 1;
@@ -168,6 +168,22 @@ namespace MqCenCore
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// A choice field's choice given by its name or alias is stored as its ID, an enum as its
+        /// number, and FieldValueCollection.NULL_VALUE as NULL.
+        /// </summary>
+        private object StoredValue(FieldValue value)
+        {
+            if (value.Value is Enum) return Convert.ToInt32(value.Value);
+            if (!(value.Value is string text)) return value.Value;
+            if (text == FieldValueCollection.NULL_VALUE) return null;
+            Field field = _project.Fields.GetField(value.ID);
+            if (field == null || field.DataType != DataType.SingleChoice || string.IsNullOrEmpty(field.ChoiceTable) || text == "" || MqCenUtils.IsNumeric(text)) return text;
+            int id = field.ChoiceValues.GetID(text);
+            if (id == ChoiceTable.NOT_FOUND) field.ChoiceValues.FirstNameFromAlias(text, out id);
+            return id == ChoiceTable.NOT_FOUND ? (object)text : id;
         }
 
         private string ColumnOf(FieldValue value) => value.Name ?? _project.Fields.GetField(value.ID)?.Name;

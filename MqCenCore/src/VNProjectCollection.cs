@@ -48,6 +48,11 @@ namespace MqCenCore
 
         public VNProject Get(string projectName) => _projects.FirstOrDefault(p => string.Equals(p.Name, projectName, StringComparison.OrdinalIgnoreCase));
 
+        /// <summary>
+        /// The project made from the template.
+        /// </summary>
+        public VNProject Template_Get(VNProject.ProjTemplate template) => Get(template);
+
         public VNProject GetUsersProject() => Get(VNProject.ProjTemplate.Users);
 
         /// <summary>

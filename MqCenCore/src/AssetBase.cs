@@ -1,0 +1,191 @@
+using CyneZo;
+
+using System.IO;
+
+namespace MqCenCore
+{
+    public partial class Asset
+    {
+        public enum StatusLifeCycle
+        {
+            Repair = 1,
+            Missing = 2
+        }
+    }
+
+    /// <summary>
+    /// An asset to create or to update one with: its properties are values of its data.
+    /// </summary>
+    public class AssetBase
+    {
+        public AssetBase(VNProject project)
+        {
+            AdditionalData = new FieldValueCollection(project);
+        }
+
+        public FieldValueCollection AdditionalData { get; }
+
+        public string Name { get => AdditionalData.GetValueS(Asset.DtsFields.Name); set => AdditionalData.Add(Asset.DtsFields.Name, value); }
+        public string SerialNumber { get => AdditionalData.GetValueS(Asset.DtsFields.SerialNumber); set => AdditionalData.Add(Asset.DtsFields.SerialNumber, value); }
+        public string ExternalID { get => AdditionalData.GetValueS(Asset.DtsFields.ExternalID); set => AdditionalData.Add(Asset.DtsFields.ExternalID, value); }
+        public string AssetTag { get => AdditionalData.GetValueS(Asset.DtsFields.AssetTag); set => AdditionalData.Add(Asset.DtsFields.AssetTag, value); }
+        /// <summary>
+        /// The ID of the asset's type; 0 when it has none.
+        /// </summary>
+        public int AssetType { get => AdditionalData.GetValueL(Asset.DtsFields.AssetType); set => AdditionalData.Add(Asset.DtsFields.AssetType, value); }
+        public int AllocatedToPerson { get => AdditionalData.GetValueL(Asset.DtsFields.Allocated_To_Person); set => AdditionalData.Add(Asset.DtsFields.Allocated_To_Person, value); }
+    }
+
+    /// <summary>
+    /// Adds assets to the assets project.
+    /// </summary>
+    public class AssetCreator
+    {
+        private readonly VNProject _project;
+
+        public AssetCreator(VNProject project)
+        {
+            _project = project;
+        }
+
+        /// <summary>
+        /// The new asset's ID, or 0 when it could not be saved.
+        /// </summary>
+        public int Create(int assetType, FieldValueCollection values, out UpdatableDtsRecord.UpdateResults results)
+        {
+            values.Add(Asset.DtsFields.AssetType, assetType);
+            int id = _project.Records.Create(values);
+            results = new UpdatableDtsRecord.UpdateResults { Message = id > 0 ? "" : "The asset could not be saved" };
+            return id;
+        }
+    }
+
+    /// <summary>
+    /// A choice of the assets' AssetType field.
+    /// </summary>
+    public class AssetType
+    {
+        public int ID { get; set; }
+        public string Name { get; set; }
+    }
+
+    public class AssetTypeCollection
+    {
+        private readonly VNProject _project;
+
+        public AssetTypeCollection(VNProject project)
+        {
+            _project = project;
+        }
+
+        /// <summary>
+        /// The type with that name or alias; null when there is none.
+        /// </summary>
+        public AssetType Get(string name)
+        {
+            ChoiceTable choices = _project.Fields.GetField(Asset.DtsFields.AssetType).ChoiceValues;
+            Choice choice = choices.GetChoice(name);
+            if (choice != null) return new AssetType { ID = choice.ID, Name = choice.Name };
+            string aliasOf = choices.FirstNameFromAlias(name, out int id);
+            return id == ChoiceTable.NOT_FOUND ? null : new AssetType { ID = id, Name = aliasOf };
+        }
+    }
+
+    /// <summary>
+    /// A location: a choice of the locations table, which the location fields of the projects
+    /// share.
+    /// </summary>
+    public class VNLocation
+    {
+        public int ID { get; set; }
+        public string ShortName { get; set; }
+    }
+
+    public class VNLocationCollection
+    {
+        public const string LOCATIONS_TABLE = "tblLocations";
+
+        private readonly MqCensusSessionCore _session;
+
+        public VNLocationCollection(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        private ChoiceTable Locations => new ChoiceTable(LOCATIONS_TABLE, VNDataStore.DataStoreType.DATASTORE_DTSDB, _session.DataStores);
+
+        /// <summary>
+        /// The location with that ID or name; null when there is none.
+        /// </summary>
+        public VNLocation FirstWithAnyKey(string key)
+        {
+            if (MqUtilsNET.MqCenUtils.IsNumeric(key) && Locations.GetName(MqUtilsNET.MqCenUtils.IfNullL(key)) != "")
+                return new VNLocation { ID = MqUtilsNET.MqCenUtils.IfNullL(key), ShortName = Locations.GetName(MqUtilsNET.MqCenUtils.IfNullL(key)) };
+            Choice choice = Locations.GetChoice(key);
+            return choice == null ? null : new VNLocation { ID = choice.ID, ShortName = choice.Name };
+        }
+
+        /// <summary>
+        /// The location of the field's choices that has the name among its aliases, or else, when
+        /// create is set, a new one with that name; null otherwise.
+        /// </summary>
+        public VNLocation FindMatchOrCreateInLevel(string name, object parent, Field field, bool create = true)
+        {
+            string found = field.ChoiceValues.FirstNameFromAlias(name, out int id);
+            if (id != ChoiceTable.NOT_FOUND) return new VNLocation { ID = id, ShortName = found };
+            return create ? new VNLocation { ID = field.ChoiceValues.AddChoiceToDB(name), ShortName = name } : null;
+        }
+    }
+
+    /// <summary>
+    /// The edition of the product. No licence is installed here, so it is none of the paid ones.
+    /// </summary>
+    public class VIZOREdition
+    {
+        public enum EditionEnum
+        {
+            Undefined = 0,
+            EconomyUsers = 1,
+            ED = 2
+        }
+
+        public EditionEnum Edition { get; } = EditionEnum.Undefined;
+    }
+
+    public enum AttachmentSource
+    {
+        File = 1
+    }
+
+    /// <summary>
+    /// A file of a record's attachment field.
+    /// </summary>
+    public class VNAttachment
+    {
+        private readonly VNProject _project;
+
+        public VNAttachment(VNProject project)
+        {
+            _project = project;
+        }
+
+        /// <summary>
+        /// The record that the file is attached to.
+        /// </summary>
+        public int ID { get; set; }
+        public string Name { get; set; }
+        public AttachmentSource Source { get; set; }
+
+        /// <summary>
+        /// The folder of the record's files of the field.
+        /// </summary>
+        public string BasePath(string fieldGID) => Path.Combine(BRAVOVIOInstallationPaths.InstallationFolder(), "Attachments", _project.ID.ToString(), fieldGID, ID.ToString());
+    }
+
+    public class VNAttachmentCollection : System.Collections.Generic.List<VNAttachment>
+    {
+        public VNAttachmentCollection(VNProject project)
+        {
+        }
+    }
+}

@@ -1,0 +1,306 @@
+using CyneZo;
+using MqUtilsNET;
+
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Text;
+
+namespace MqCenCore
+{
+    public enum ResultType
+    {
+        OK = 1
+    }
+
+    /// <summary>
+    /// An import rule: a configuration record of type ImportRule that says what to import from
+    /// which source, with its field mappings and default values in the mappings table.
+    /// </summary>
+    public class ImportRule
+    {
+        public enum ImportEntityType
+        {
+            User = 1,
+            USERS = User,
+            TYPE_USER = User,
+            Device = 2,
+            IdentityProvider = 3,
+            ADServerDataSource = IdentityProvider
+        }
+
+        public enum SourceSystemType
+        {
+            Excel = 1,
+            POWERSCHOOL = 2,
+            TYPE_ONEROSTER = 3,
+            Google = 4,
+            GoogleWorkspace = Google
+        }
+
+        /// <summary>
+        /// Whether an import adds new items, updates existing ones, or both.
+        /// </summary>
+        public enum ImportNewItemsAndSyncEnum
+        {
+            ImportNewAndSync = 0,
+            OnlyImportNew = 1,
+            OnlySync = 2
+        }
+
+        /// <summary>
+        /// The same setting as the user import reads it: with SyncOnly (1) existing accounts are
+        /// left as they are, with ImportOnly (2) no account is added.
+        /// </summary>
+        public enum ImportAction
+        {
+            ImportAndSync = ImportNewItemsAndSyncEnum.ImportNewAndSync,
+            SyncOnly = ImportNewItemsAndSyncEnum.OnlyImportNew,
+            ImportOnly = ImportNewItemsAndSyncEnum.OnlySync
+        }
+
+        private VNProject _configProject;
+
+        /// <summary>
+        /// A rule that is not saved: it imports with the file's own columns.
+        /// </summary>
+        public ImportRule(MqCensusSessionCore session)
+        {
+            Session = session;
+            _configProject = session.Projects.Get(VNProject.ProjTemplate.Configuration);
+        }
+
+        internal ImportRule(MqCensusSessionCore session, DtsRecord record) : this(session)
+        {
+            DtsRecord = record;
+            ID = record.ID;
+            Name = record.GetFieldValueS(ConfigurationItem.DtsFields.Name);
+            Enabled = record.GetFieldValueL(ConfigurationItem.DtsFields.Enabled) == (int)YesNo.Values.Yes;
+            ImportSource = record.GetFieldValueL(ConfigurationItem.DtsFields.ImportSource);
+            ImportNewItemsAndSync = record.GetFieldValueL(ConfigurationItem.DtsFields.ImportNewItemsAndSync);
+            ImportAuthType = (UserAccount.Authentication)record.GetFieldValueL(ConfigurationItem.DtsFields.ImportAuthType);
+            UniqueFields = Split(record.GetFieldValueS(ConfigurationItem.DtsFields.UniqueFields));
+            string onlySyncFields = record.GetFieldValueS(ConfigurationItem.DtsFields.OnlySyncFields);
+            OnlySyncFields = onlySyncFields == "" ? null : Split(onlySyncFields).Select(f => f.IfNullL()).ToArray();
+            int organizationID = record.GetFieldValueL(ConfigurationItem.DtsFields.Organization);
+            Organization = organizationID > 0 ? new OrganizationAccount(session, organizationID) : null;
+            UpdateGroupsFromSource = record.GetFieldValueL(ConfigurationItem.DtsFields.UpdateGroupsFromSource) == (int)YesNo.Values.Yes;
+            MaxToProcess = record.GetFieldValueL(ConfigurationItem.DtsFields.MaxToProcess);
+            ScheduledTask = new ScheduledTask(_configProject, (ConfigurationItem.RecordIDs)ID);
+            DataSet ds = session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB).ExecuteQuery(MappedField.Select(ID));
+            if (ds == null) return;
+            foreach (DataRow row in ds.Tables[0].Rows)
+            {
+                if (VNDataRow.Get(row, MappedField.FLD_EXTERNAL_NAME) != "")
+                    MappedFields.Add(new MappedField(session, ID, row));
+                if (VNDataRow.Get(row, MappedField.FLD_DEFAULT_VALUE) != "")
+                    DefaultValues.Add(new ImportDefaultValueField { FieldID = VNDataRow.GetL(row, MappedField.FLD_FIELD_ID), DefaultValue = VNDataRow.Get(row, MappedField.FLD_DEFAULT_VALUE) });
+            }
+        }
+
+        public int ID { get; set; }
+        public string Name { get; set; } = "";
+        public bool Enabled { get; set; }
+        /// <summary>
+        /// The SourceSystemType that the rule imports from.
+        /// </summary>
+        public int ImportSource { get; set; }
+        public MqCensusSessionCore Session { get; }
+        /// <summary>
+        /// The rule's configuration record; null for a rule that is not saved.
+        /// </summary>
+        public DtsRecord DtsRecord { get; }
+        public ScheduledTask ScheduledTask { get; }
+        public int ImportNewItemsAndSync { get; set; }
+        public UserAccount.Authentication ImportAuthType { get; set; }
+        /// <summary>
+        /// The columns whose values together identify a source row.
+        /// </summary>
+        public string[] UniqueFields { get; set; } = new string[0];
+        /// <summary>
+        /// The IDs of the only fields that an update writes; null for all.
+        /// </summary>
+        public int[] OnlySyncFields { get; set; }
+        public OrganizationAccount Organization { get; set; }
+        public bool UpdateGroupsFromSource { get; set; }
+        /// <summary>
+        /// An import stops after this many items; 0 for no limit.
+        /// </summary>
+        public int MaxToProcess { get; set; }
+        public List<MappedField> MappedFields { get; } = new List<MappedField>();
+        public List<ImportDefaultValueField> DefaultValues { get; } = new List<ImportDefaultValueField>();
+        /// <summary>
+        /// The groups of each matched account, by account ID.
+        /// </summary>
+        public Dictionary<int, List<string>> ProcessedItems { get; } = new Dictionary<int, List<string>>();
+        public ImportRuleLogger Logger { get; } = new ImportRuleLogger();
+
+        public int TotalAdded { get; set; }
+        public int TotalSynchronized { get; set; }
+        public int TotalErrors { get; set; }
+        public int TotalProcessed { get; set; }
+
+        /// <summary>
+        /// The rule's default values as values of the project's fields.
+        /// </summary>
+        public FieldValueCollection GetDefaultValues(VNProject project)
+        {
+            FieldValueCollection values = new FieldValueCollection(project);
+            foreach (ImportDefaultValueField defaultValue in DefaultValues)
+            {
+                Field field = project.Fields.GetField(defaultValue.FieldID);
+                if (field != null && defaultValue.DefaultValue != "") values.Add(field, defaultValue.DefaultValue);
+            }
+            return values;
+        }
+
+        /// <summary>
+        /// A saved rule that is enabled and due.
+        /// </summary>
+        public bool IsTimeToRun() => Enabled && ScheduledTask != null && ScheduledTask.IsTimeToRun();
+
+        /// <summary>
+        /// Starts counting and logging a run.
+        /// </summary>
+        public void InitializeImport(bool extraLogging)
+        {
+            TotalAdded = TotalSynchronized = TotalErrors = TotalProcessed = 0;
+            ProcessedItems.Clear();
+            Logger.Clear();
+            Logger.ExtraLogging = extraLogging;
+        }
+
+        /// <summary>
+        /// Saves the run's totals, its result and its log into the rule's record.
+        /// </summary>
+        public void FinalizeImport(int result = (int)ResultType.OK)
+        {
+            Logger.LogInformation("Processed: " + TotalProcessed + ", added: " + TotalAdded + ", synchronized: " + TotalSynchronized + ", errors: " + TotalErrors);
+            if (DtsRecord == null) return;
+            FieldValueCollection values = new FieldValueCollection(_configProject);
+            values.Add(ConfigurationItem.DtsFields.Total_Processed2, TotalProcessed);
+            values.Add(ConfigurationItem.DtsFields.Total_Added2, TotalAdded);
+            values.Add(ConfigurationItem.DtsFields.Total_Synchronized2, TotalSynchronized);
+            values.Add(ConfigurationItem.DtsFields.Last_Result, result);
+            values.Add(ConfigurationItem.DtsFields.Import_Log, Logger.Text);
+            DtsRecord.Update(values);
+        }
+
+        /// <summary>
+        /// Records the end of the rule's run, so that it is due again after its interval.
+        /// </summary>
+        public void SetLastRunData(int result = (int)ResultType.OK)
+        {
+            ScheduledTask?.FinishRun();
+            DtsRecord?.UpdateField(ConfigurationItem.DtsFields.Last_Result, result);
+        }
+
+        private static string[] Split(string text) => text.Split(new[] { MultiChoiceValues.DELIMITER }, StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).ToArray();
+    }
+
+    /// <summary>
+    /// The import rules of the configuration project.
+    /// </summary>
+    public static class ImportRuleCollection
+    {
+        /// <summary>
+        /// Null when there is no import rule with that ID.
+        /// </summary>
+        public static ImportRule Get(int ruleID, MqCensusSessionCore session)
+        {
+            DtsRecord record = session.Projects.Get(VNProject.ProjTemplate.Configuration).Records.GetRecord(ruleID);
+            return record != null && record.GetFieldValueL(ConfigurationItem.DtsFields.Type) == (int)ConfigurationItem.TypeOption.ImportRule ? new ImportRule(session, record) : null;
+        }
+
+        public static List<ImportRule> Load(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType source, MqCensusSessionCore session)
+        {
+            VNProject config = session.Projects.Get(VNProject.ProjTemplate.Configuration);
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(ConfigurationItem.DtsFields.Type, (int)ConfigurationItem.TypeOption.ImportRule);
+            sql.AddEqualCondition(ConfigurationItem.DtsFields.ImportEntityType, (int)entityType);
+            sql.AddEqualCondition(ConfigurationItem.DtsFields.ImportSource, (int)source);
+            return config.Records.GetIDs(sql).Select(id => new ImportRule(session, config.Records.GetRecord(id))).ToList();
+        }
+    }
+
+    /// <summary>
+    /// A column of the source that an import rule writes into a field.
+    /// </summary>
+    public class MappedField
+    {
+        public const string MAPPINGS_TABLE = "tblImportRuleFields";
+        public const string FLD_RULE_ID = "nRuleID";
+        public const string FLD_FIELD_ID = "nFieldID";
+        public const string FLD_EXTERNAL_NAME = "tExternalFieldName";
+        public const string FLD_DEFAULT_VALUE = "tDefaultValue";
+        public const string FLD_DISABLED = "nDisabled";
+        public const string FLD_CREATE_CHOICE = "nCreateChoiceValIfMissing";
+
+        public MappedField(MqCensusSessionCore session, int ruleID)
+        {
+            RuleID = ruleID;
+        }
+
+        internal MappedField(MqCensusSessionCore session, int ruleID, DataRow row) : this(session, ruleID)
+        {
+            FieldID = VNDataRow.GetL(row, FLD_FIELD_ID);
+            ExternalFieldName = VNDataRow.Get(row, FLD_EXTERNAL_NAME);
+            Disabled = VNDataRow.GetL(row, FLD_DISABLED) == 1;
+            CreateChoiceValIfMissing = VNDataRow.GetL(row, FLD_CREATE_CHOICE) == 1;
+        }
+
+        public int RuleID { get; }
+        public int FieldID { get; set; }
+        public string ExternalFieldName { get; set; } = "";
+        public bool Disabled { get; set; }
+        /// <summary>
+        /// A value that the field's choices lack is added to them.
+        /// </summary>
+        public bool CreateChoiceValIfMissing { get; set; }
+
+        /// <summary>
+        /// Whether the mapped field is a field of the project.
+        /// </summary>
+        public bool IsValidForSpecificImport(VNProject project) => project.Fields.Exists(FieldID);
+
+        internal static SQLStatementBuilder Select(int ruleID)
+        {
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.Select("*", MAPPINGS_TABLE);
+            sql.AddEqualCondition(FLD_RULE_ID, ruleID);
+            return sql;
+        }
+    }
+
+    public class ImportDefaultValueField
+    {
+        public int FieldID { get; set; }
+        public string DefaultValue { get; set; }
+    }
+
+    /// <summary>
+    /// The log of an import rule's run, kept for its record and written to the event log.
+    /// </summary>
+    public class ImportRuleLogger
+    {
+        private readonly StringBuilder _text = new StringBuilder();
+
+        public bool ExtraLogging { get; set; }
+
+        public string Text => _text.ToString();
+
+        public void LogInformation(string message) => LogInformation(message, MqEventLog.EventLogLevel.Information);
+
+        /// <summary>
+        /// Only messages of the event log's level or more important go into the rule's log.
+        /// </summary>
+        public void LogInformation(string message, MqEventLog.EventLogLevel level)
+        {
+            MqEventLog.LogInformation(message, level);
+            if (((int)level & 0xFFFF) <= MqEventLog.CurrentLogLevel && !string.IsNullOrEmpty(message)) _text.AppendLine(message);
+        }
+
+        public void Clear() => _text.Clear();
+    }
+}
