@@ -37,6 +37,26 @@ namespace RecordImporter
     }
 
     /// <summary>
+    /// How far a paged import has come.
+    /// </summary>
+    public class ProgressOfItemsProcessed
+    {
+        public int CurrentPage { get; set; }
+        public string LastItemProcessed { get; set; }
+        public int PageSize { get; set; }
+        public int TotalProcessed { get; set; }
+
+        /// <summary>
+        /// Logs the page and the total so far into the rule's log, and saves it.
+        /// </summary>
+        public void OnPageComplete(string processName, ImportRule rule)
+        {
+            rule.Logger.LogInformation(processName + ": page " + CurrentPage + " of " + PageSize + " done, " + TotalProcessed + " items so far, the last one " + LastItemProcessed);
+            rule.CommitLog(LogStatus.InProgress);
+        }
+    }
+
+    /// <summary>
     /// Turns items of a source (S) into entities (T) and saves them, page by page; U is what the
     /// source needs to find the next page.
     /// </summary>

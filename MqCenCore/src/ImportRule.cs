@@ -14,6 +14,12 @@ namespace MqCenCore
         OK = 1
     }
 
+    public enum LogStatus
+    {
+        Started = 1,
+        InProgress = 2
+    }
+
     /// <summary>
     /// An import rule: a configuration record of type ImportRule that says what to import from
     /// which source, with its field mappings and default values in the mappings table.
@@ -185,6 +191,14 @@ namespace MqCenCore
             values.Add(ConfigurationItem.DtsFields.Last_Result, result);
             values.Add(ConfigurationItem.DtsFields.Import_Log, Logger.Text);
             DtsRecord.Update(values);
+        }
+
+        /// <summary>
+        /// Saves the log so far into the rule's record, headed by the run's status.
+        /// </summary>
+        public void CommitLog(LogStatus status)
+        {
+            DtsRecord?.UpdateField(ConfigurationItem.DtsFields.Import_Log, status + " " + DateTime.Now.ToString(CenUtilsNETConstants.DATETIME_OUTPUT_FORMAT) + Environment.NewLine + Logger.Text);
         }
 
         /// <summary>
