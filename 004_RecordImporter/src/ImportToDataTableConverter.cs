@@ -120,7 +120,7 @@ namespace RecordImporter
 
     /// <summary>
     /// Turns objects into the rows of a table: a column for each property and for each mapped
-    /// external name that is a property path.
+    /// external name that is a path of properties of the objects' type.
     /// </summary>
     public class ImportToDataTableConverter
     {
@@ -142,7 +142,7 @@ namespace RecordImporter
         {
             DataTable table = new DataTable();
             List<string> paths = PropertyPaths(typeof(T), "", ConvertPropertiesInLowerLevels).ToList();
-            paths.AddRange(rule.MappedFields.Select(m => m.ExternalFieldName).Where(n => n.Contains('.') && !paths.Contains(n)).Distinct());
+            paths.AddRange(rule.MappedFields.Select(m => m.ExternalFieldName).Where(n => n.Contains('.') && !paths.Contains(n) && IsPropertyPath(typeof(T), n)).Distinct());
             foreach (string path in paths)
                 table.Columns.Add(path, typeof(string));
             if (_converter != null) _converter.ImportRule = rule;
@@ -175,6 +175,15 @@ namespace RecordImporter
             if (value is IEnumerable items && !(value is string))
                 return string.Join(MultiChoiceValues.DELIMITER.ToString(), items.Cast<object>().Select(MqCenUtils.IfNull));
             return MqCenUtils.IfNull(value);
+        }
+
+        private static bool IsPropertyPath(Type type, string path)
+        {
+            foreach (string name in path.Split('.'))
+            {
+                type = type?.GetProperty(name)?.PropertyType;
+            }
+            return type != null;
         }
 
         private static IEnumerable<string> PropertyPaths(Type type, string prefix, bool lowerLevels)

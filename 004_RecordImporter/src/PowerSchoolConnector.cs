@@ -34,7 +34,7 @@ namespace RecordImporter
                 {
                     if (rules.Count > 0)
                     {
-                        int projectID = session.Projects.GetUsersProject();
+                        VNProject projectID = session.Projects.GetUsersProject();
                         foreach (ImportRule rule in rules)
                         {
                             MqEventLog.LogInformation($"PowerSchoolConnector.GetStudentsCount. Executing # rule: {rule.ID}");
@@ -82,7 +82,7 @@ namespace RecordImporter
                     if (rules.Count > 0)
                     {
                         MqEventLog.LogInformation($"PowerSchoolConnector.TestPowerSchoolExtensions. Executing # rules: {rules.Count}");
-                        int projectID = session.Projects.GetUsersProject();
+                        VNProject projectID = session.Projects.GetUsersProject();
                         foreach (ImportRule rule in rules)
                         {
                             MqEventLog.LogInformation($"PowerSchoolConnector.TestPowerSchoolExtensions. Executing # rule: {rule.ID}");
@@ -125,7 +125,7 @@ namespace RecordImporter
                     if (rules.Count > 0)
                     {
                         MqEventLog.LogInformation($"PowerSchoolConnector.ImportUsers. Executing # rules: {rules.Count}");
-                        int projectID = session.Projects.GetUsersProject();
+                        VNProject projectID = session.Projects.GetUsersProject();
                         foreach (ImportRule rule in rules)
                         {
                             MqEventLog.LogInformation($"PowerSchoolConnector.ImportUsers. Executing # rule: {rule.ID}");

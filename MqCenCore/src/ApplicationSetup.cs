@@ -42,7 +42,8 @@ namespace MqCenCore
         /// </summary>
         private static readonly Dictionary<string, Type> ChoiceSeeds = new Dictionary<string, Type>
         {
-            { UserAccount.DtsFields.Category.ChoiceTable, typeof(UserAccount.CategoryEnum) }
+            { UserAccount.DtsFields.Category.ChoiceTable, typeof(UserAccount.CategoryEnum) },
+            { Asset.DtsFields.AssetType.ChoiceTable, typeof(Asset.AssetType) }
         };
 
         private class ProjectDefinition
@@ -151,6 +152,9 @@ namespace MqCenCore
                     ChoiceTable.FLD_ALIAS + " TEXT COLLATE NOCASE", ChoiceTable.FLD_IMPORTED + " DATETIME" });
                 if (ChoiceSeeds.TryGetValue(field.ChoiceTable, out Type choices))
                     SeedChoices(dts, field.ChoiceTable, choices);
+                if (field.ChoiceTable == VNLocationCollection.LOCATIONS_TABLE)
+                    CreateTable(dts, field.ChoiceTable, new[] { VNLocation.FLD_LEVEL + " INTEGER", VNLocation.FLD_PARENT_ID + " INTEGER", VNLocation.FLD_COUNTRY + " TEXT",
+                        VNLocation.FLD_CITY + " TEXT", VNLocation.FLD_STATUS + " INTEGER" });
             }
 
             FieldCollection existing = new FieldCollection(session.DataStores, projectID);

@@ -6,6 +6,15 @@ namespace MqCenCore
 {
     public partial class Asset
     {
+        /// <summary>
+        /// The asset types that imports give devices; the choices of the AssetType field.
+        /// </summary>
+        public enum AssetType
+        {
+            Device_Desktop = 1,
+            Device_Pad = 2
+        }
+
         public enum StatusLifeCycle
         {
             Repair = 1,
@@ -88,52 +97,6 @@ namespace MqCenCore
             if (choice != null) return new AssetType { ID = choice.ID, Name = choice.Name };
             string aliasOf = choices.FirstNameFromAlias(name, out int id);
             return id == ChoiceTable.NOT_FOUND ? null : new AssetType { ID = id, Name = aliasOf };
-        }
-    }
-
-    /// <summary>
-    /// A location: a choice of the locations table, which the location fields of the projects
-    /// share.
-    /// </summary>
-    public class VNLocation
-    {
-        public int ID { get; set; }
-        public string ShortName { get; set; }
-    }
-
-    public class VNLocationCollection
-    {
-        public const string LOCATIONS_TABLE = "tblLocations";
-
-        private readonly MqCensusSessionCore _session;
-
-        public VNLocationCollection(MqCensusSessionCore session)
-        {
-            _session = session;
-        }
-
-        private ChoiceTable Locations => new ChoiceTable(LOCATIONS_TABLE, VNDataStore.DataStoreType.DATASTORE_DTSDB, _session.DataStores);
-
-        /// <summary>
-        /// The location with that ID or name; null when there is none.
-        /// </summary>
-        public VNLocation FirstWithAnyKey(string key)
-        {
-            if (MqUtilsNET.MqCenUtils.IsNumeric(key) && Locations.GetName(MqUtilsNET.MqCenUtils.IfNullL(key)) != "")
-                return new VNLocation { ID = MqUtilsNET.MqCenUtils.IfNullL(key), ShortName = Locations.GetName(MqUtilsNET.MqCenUtils.IfNullL(key)) };
-            Choice choice = Locations.GetChoice(key);
-            return choice == null ? null : new VNLocation { ID = choice.ID, ShortName = choice.Name };
-        }
-
-        /// <summary>
-        /// The location of the field's choices that has the name among its aliases, or else, when
-        /// create is set, a new one with that name; null otherwise.
-        /// </summary>
-        public VNLocation FindMatchOrCreateInLevel(string name, object parent, Field field, bool create = true)
-        {
-            string found = field.ChoiceValues.FirstNameFromAlias(name, out int id);
-            if (id != ChoiceTable.NOT_FOUND) return new VNLocation { ID = id, ShortName = found };
-            return create ? new VNLocation { ID = field.ChoiceValues.AddChoiceToDB(name), ShortName = name } : null;
         }
     }
 

@@ -18,7 +18,13 @@ namespace MqCenCore
             DepreciationCalculator = 6,
             Users_Change_Status_To_after_Not_Seen_Recently = 7,
             frmAssetReconciliation = 8,
-            DELETESAMPLEDATA = 9
+            DELETESAMPLEDATA = 9,
+            /// <summary>
+            /// What the OneRoster and PowerSchool imports take: TypesToImport_OneRoster,
+            /// TypesToImport_PowerSchool, and the district's Organization.
+            /// </summary>
+            ClientSetup_OneRoster = 10,
+            PowerSchool = 11
         }
 
         public enum TypeOption
@@ -28,6 +34,20 @@ namespace MqCenCore
             ScheduledTask = 3,
             ImportRule = 4
         }
+
+        private readonly MqCensusSessionCore _session;
+
+        public ConfigurationItem(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        public int ID { get; set; }
+
+        /// <summary>
+        /// The item's record; null when there is none with the ID.
+        /// </summary>
+        public DtsRecord DtsRecord => _session.Projects.Get(VNProject.ProjTemplate.Configuration).Records.GetRecord(ID);
 
         public static class DtsFields
         {
@@ -74,6 +94,17 @@ namespace MqCenCore
             /// The attachments of an import rule: the files to import.
             /// </summary>
             public static readonly DeclaredDtsField ImportFiles = new DeclaredDtsField(26, "ImportFiles");
+            /// <summary>
+            /// Where and as whom an import rule reaches its source.
+            /// </summary>
+            public static readonly DeclaredDtsField ServiceURL = new DeclaredDtsField(27, "ServiceURL");
+            public static readonly DeclaredDtsField ClientID = new DeclaredDtsField(28, "ClientID");
+            public static readonly DeclaredDtsField SecretKey = new DeclaredDtsField(29, "SecretKey");
+            /// <summary>
+            /// "Students" and "Staff", separated by ";".
+            /// </summary>
+            public static readonly DeclaredDtsField TypesToImport_OneRoster = new DeclaredDtsField(30, "TypesToImport_OneRoster", DataType.MultipleChoice);
+            public static readonly DeclaredDtsField TypesToImport_PowerSchool = new DeclaredDtsField(31, "TypesToImport_PowerSchool", DataType.MultipleChoice);
         }
     }
 }

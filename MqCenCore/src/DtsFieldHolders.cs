@@ -36,6 +36,12 @@ namespace MqCenCore
             public static readonly DeclaredDtsField CartContainer = new DeclaredDtsField(17, "CartContainer", DataType.SingleChoice, VNLocationCollection.LOCATIONS_TABLE);
             public static readonly DeclaredDtsField Status = new DeclaredDtsField(18, "Status", DataType.Number);
             public static readonly DeclaredDtsField AssetTag = new DeclaredDtsField(19, "AssetTag");
+            public static readonly DeclaredDtsField Model = new DeclaredDtsField(20, "Model");
+            /// <summary>
+            /// Whether a device management service manages the asset (YesNo).
+            /// </summary>
+            public static readonly DeclaredDtsField Managed = new DeclaredDtsField(21, "Managed", DataType.Number);
+            public static readonly DeclaredDtsField Primary_User = new DeclaredDtsField(22, "Primary_User");
             /// <summary>
             /// Field 33 of the assets is the record's revision.
             /// </summary>
@@ -77,6 +83,15 @@ namespace MqCenCore
             /// The ID of the user's organization, itself an account of the users project.
             /// </summary>
             public static readonly DeclaredDtsField Organization = new DeclaredDtsField(19, "Organization", DataType.Number);
+            public static readonly DeclaredDtsField Location = new DeclaredDtsField(20, "Location", DataType.SingleChoice, VNLocationCollection.LOCATIONS_TABLE);
+            /// <summary>
+            /// The name of the student's homeroom teacher.
+            /// </summary>
+            public static readonly DeclaredDtsField Homeroom_Teacher = new DeclaredDtsField(21, "Homeroom_Teacher");
+            /// <summary>
+            /// The name of an account that is not a person's, such as an organization's.
+            /// </summary>
+            public static readonly DeclaredDtsField Name = new DeclaredDtsField(22, "Name");
         }
     }
 

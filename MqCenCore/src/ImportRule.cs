@@ -42,7 +42,8 @@ namespace MqCenCore
             POWERSCHOOL = 2,
             TYPE_ONEROSTER = 3,
             Google = 4,
-            GoogleWorkspace = Google
+            GoogleWorkspace = Google,
+            JAMF = 5
         }
 
         /// <summary>
@@ -93,6 +94,9 @@ namespace MqCenCore
             Organization = organizationID > 0 ? new OrganizationAccount(session, organizationID) : null;
             UpdateGroupsFromSource = record.GetFieldValueL(ConfigurationItem.DtsFields.UpdateGroupsFromSource) == (int)YesNo.Values.Yes;
             MaxToProcess = record.GetFieldValueL(ConfigurationItem.DtsFields.MaxToProcess);
+            ServiceURL = record.GetFieldValueS(ConfigurationItem.DtsFields.ServiceURL);
+            ClientID = record.GetFieldValueS(ConfigurationItem.DtsFields.ClientID);
+            SecretKey = record.GetFieldValueS(ConfigurationItem.DtsFields.SecretKey);
             ScheduledTask = new ScheduledTask(_configProject, (ConfigurationItem.RecordIDs)ID);
             DataSet ds = session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB).ExecuteQuery(MappedField.Select(ID));
             if (ds == null) return;
@@ -141,6 +145,12 @@ namespace MqCenCore
         /// </summary>
         public Dictionary<int, List<string>> ProcessedItems { get; } = new Dictionary<int, List<string>>();
         public ImportRuleLogger Logger { get; } = new ImportRuleLogger();
+        /// <summary>
+        /// The address of the source's service, and the client's ID and secret there.
+        /// </summary>
+        public string ServiceURL { get; set; } = "";
+        public string ClientID { get; set; } = "";
+        public string SecretKey { get; set; } = "";
 
         public int TotalAdded { get; set; }
         public int TotalSynchronized { get; set; }
@@ -159,6 +169,15 @@ namespace MqCenCore
                 if (field != null && defaultValue.DefaultValue != "") values.Add(field, defaultValue.DefaultValue);
             }
             return values;
+        }
+
+        /// <summary>
+        /// Sets the field's default value, in place of any it had.
+        /// </summary>
+        public void AddDefaultValue(DeclaredDtsField field, string value)
+        {
+            DefaultValues.RemoveAll(d => d.FieldID == field.ID);
+            DefaultValues.Add(new ImportDefaultValueField { FieldID = field.ID, DefaultValue = value });
         }
 
         /// <summary>

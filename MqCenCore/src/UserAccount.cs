@@ -37,7 +37,8 @@ namespace MqCenCore
             Teacher = 2,
             teacher = Teacher,
             Staff = 3,
-            staff = Staff
+            staff = Staff,
+            Organization = 4
         }
 
         public UserAccount(MqCensusSessionCore session, int id)
@@ -56,6 +57,18 @@ namespace MqCenCore
         public string ExternalID => DtsRecUser?.GetFieldValueS(DtsFields.ExternalID) ?? "";
         public string ExternalIDExcel => DtsRecUser?.GetFieldValueS(DtsFields.ExternalID_Excel) ?? "";
         public string ExternalIDPowerSchool => DtsRecUser?.GetFieldValueS(DtsFields.ExternalID_PowerSchool) ?? "";
+
+        /// <summary>
+        /// The account's name, or else its person's first and last name.
+        /// </summary>
+        public string Name
+        {
+            get
+            {
+                string name = DtsRecUser?.GetFieldValueS(DtsFields.Name) ?? "";
+                return name != "" ? name : (DtsRecUser?.GetFieldValueS(DtsFields.First_Name) + " " + DtsRecUser?.GetFieldValueS(DtsFields.Last_Name)).Trim();
+            }
+        }
 
         public List<string> Groups => DtsRecUser?.GetFieldValueS(DtsFields.Groups).Split(MultiChoiceValues.DELIMITER).Where(g => g != "").ToList() ?? new List<string>();
 
@@ -90,6 +103,51 @@ namespace MqCenCore
     }
 
     /// <summary>
+    /// The organizations: the accounts of category Organization, known by their names.
+    /// </summary>
+    public class OrganizationCollection
+    {
+        private readonly MqCensusSessionCore _session;
+
+        public OrganizationCollection(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        public OrganizationAccount FindWithExternalID_Powerschool(string externalID) => First(UserAccount.DtsFields.ExternalID_PowerSchool, externalID);
+
+        public bool Exists(string name) => Get(name) != null;
+
+        /// <summary>
+        /// Null when there is no organization of that name.
+        /// </summary>
+        public OrganizationAccount Get(string name) => First(UserAccount.DtsFields.Name, name);
+
+        /// <summary>
+        /// The new organization's ID, or 0 when it could not be saved.
+        /// </summary>
+        public int Create(UserAccountBase organization)
+        {
+            VNProject project = _session.Projects.GetUsersProject();
+            FieldValueCollection values = project.FieldValuesToSave();
+            values.Add(UserAccount.DtsFields.Name, organization.Name);
+            values.Add(UserAccount.DtsFields.ExternalID_PowerSchool, organization.ExternalID_PowerSchool);
+            values.Add(UserAccount.DtsFields.Category, (int)UserAccount.CategoryEnum.Organization);
+            return project.Records.Create(values);
+        }
+
+        private OrganizationAccount First(DeclaredDtsField field, string value)
+        {
+            if (string.IsNullOrEmpty(value)) return null;
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(UserAccount.DtsFields.Category, (int)UserAccount.CategoryEnum.Organization);
+            sql.AddEqualCondition(field, value);
+            int[] ids = _session.Projects.GetUsersProject().Records.GetIDs(sql);
+            return ids.Length == 0 ? null : new OrganizationAccount(_session, ids.Min());
+        }
+    }
+
+    /// <summary>
     /// The data of an account to create or to update one with.
     /// </summary>
     public class UserAccountBase
@@ -102,6 +160,7 @@ namespace MqCenCore
         public string ExternalID_PowerSchool { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
+        public string Name { get; set; }
         public string UserName { get; set; }
         public string[] Groups { get; set; } = new string[0];
     }
@@ -157,6 +216,19 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The first account whose three columns hold the three values.
+        /// </summary>
+        public UserAccount FindFirst(string column1, string value1, string column2, int value2, string column3, int value3)
+        {
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(column1, value1);
+            sql.AddEqualCondition(column2, value2);
+            sql.AddEqualCondition(column3, value3);
+            int[] ids = Project.Records.GetIDs(sql);
+            return ids.Length == 0 ? null : new UserAccount(_session, ids.Min());
+        }
+
+        /// <summary>
         /// The first account that has the value in one of the fields, tried in order; null for
         /// an empty value.
         /// </summary>
@@ -207,6 +279,7 @@ namespace MqCenCore
             if (user.AdditionalData != null) values.Add(user.AdditionalData.List);
             FieldValueCollection properties = new FieldValueCollection(project);
             properties.Add(UserAccount.DtsFields.UserName, user.UserName);
+            properties.Add(UserAccount.DtsFields.Name, user.Name);
             properties.Add(UserAccount.DtsFields.Email_1, user.Email);
             properties.Add(UserAccount.DtsFields.First_Name, user.FirstName);
             properties.Add(UserAccount.DtsFields.Last_Name, user.LastName);
@@ -273,6 +346,12 @@ namespace MqCenCore
 
     public class Role
     {
+        public enum Status
+        {
+            Active = 1,
+            active = Active
+        }
+
         public enum Type
         {
             Department = 1,

@@ -12,25 +12,8 @@ using Xunit;
 
 namespace VN.Tests
 {
-    public class RecordImporterTests
+    public class RecordImporterTests : InstallationTest
     {
-        private readonly MqCensusSessionCore _session = new MqCensusSessionCore();
-        private readonly string _folder;
-
-        public RecordImporterTests()
-        {
-            _folder = TestFolder.CreateInstallation();
-            new ApplicationSetup().ForceSetup();
-            VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            Assert.True(_session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, VNLogonInfoFile.CenSessionKey));
-        }
-
-        private VNProject Users => _session.Projects.GetUsersProject();
-
-        private VNProject Assets => _session.Projects.Get(VNProject.ProjTemplate.Assets);
-
-        private VNProject Config => _session.Projects.Get(VNProject.ProjTemplate.Configuration);
-
         /// <summary>
         /// A copy of a test file in the folder.
         /// </summary>
@@ -39,35 +22,8 @@ namespace VN.Tests
             folder = folder ?? _folder;
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, name);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", name), path);
+            File.Copy(TestFolder.Data(name), path);
             return path;
-        }
-
-        private int Create(VNProject project, params (DeclaredDtsField Field, object Value)[] values)
-        {
-            FieldValueCollection fieldValues = project.FieldValuesToSave();
-            foreach (var (field, value) in values)
-                fieldValues.Add(field, value);
-            return project.Records.Create(fieldValues);
-        }
-
-        private DtsRecord Find(VNProject project, DeclaredDtsField field, string value)
-        {
-            SQLStatementBuilder sql = new SQLStatementBuilder();
-            sql.AddEqualCondition(field, value);
-            return project.Records.GetIDs(sql).Select(id => project.Records.GetRecord(id)).Single();
-        }
-
-        private int CreateRule(ImportRule.ImportEntityType entityType)
-        {
-            return Create(Config, (ConfigurationItem.DtsFields.Type, (int)ConfigurationItem.TypeOption.ImportRule), (ConfigurationItem.DtsFields.Name, "Excel"),
-                (ConfigurationItem.DtsFields.ImportEntityType, (int)entityType), (ConfigurationItem.DtsFields.ImportSource, (int)ImportRule.SourceSystemType.Excel),
-                (ConfigurationItem.DtsFields.Enabled, 1), (ConfigurationItem.DtsFields.Interval, 60));
-        }
-
-        private void SetSetting(ConfigurationItemManager.Setting setting, string value)
-        {
-            Config.Records.GetRecord((int)setting).UpdateField(ConfigurationItem.DtsFields.Value, value);
         }
 
         [Fact]
@@ -94,11 +50,9 @@ namespace VN.Tests
         [Fact]
         public void TheServiceImportsTheFilesOfEachDueExcelUsersRuleWithItsMappingsAndFinishesItsRun()
         {
-            int ruleID = CreateRule(ImportRule.ImportEntityType.User);
             object clerk = new RolesMgr(_session).Add(Role.Type.Job, "Clerk");
-            _session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB).ExecuteNonQuery("INSERT INTO " + MappedField.MAPPINGS_TABLE
-                + " (nRuleID, nFieldID, tExternalFieldName, tDefaultValue) VALUES (" + ruleID + ", " + UserAccount.DtsFields.UserName.ID + ", 'UserName', ''), ("
-                + ruleID + ", " + UserAccount.DtsFields.JobTitle.ID + ", '', 'Clerk')");
+            int ruleID = CreateRule(ImportRule.ImportEntityType.User, ImportRule.SourceSystemType.Excel,
+                mappings: new[] { ("UserName", UserAccount.DtsFields.UserName) }, defaults: new[] { (UserAccount.DtsFields.JobTitle, "Clerk") });
             string file = DataFile("users.csv", Path.Combine(BRAVOVIOInstallationPaths.ExternalImportsFolder(), ruleID.ToString()));
 
             new ExcelImporter(_session).ImportUsers();

@@ -34,6 +34,11 @@ namespace VN.Tests
         public static string Program(string exe) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe);
 
         /// <summary>
+        /// The path of a file or folder of the tests' data.
+        /// </summary>
+        public static string Data(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", name);
+
+        /// <summary>
         /// Runs a command and returns its exit code once it ends.
         /// </summary>
         public static int Run(string fileName, string arguments)

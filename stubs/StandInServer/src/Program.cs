@@ -1,0 +1,95 @@
+// Stand-in for the outside web services the product calls (PowerSchool, OneRoster, JAMF; not
+// reachable here): the entry point. Listens on http://127.0.0.1:<port>/ and answers from the JSON
+// files of a data folder, keeping changes in memory.
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace StandInServer
+{
+    public static class Program
+    {
+        /// <summary>
+        /// Usage: StandInServer.exe &lt;port&gt; &lt;dataFolder&gt;. Serves until the process is killed.
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            if (args.Length != 2 || !int.TryParse(args[0], out int port))
+            {
+                Console.Error.WriteLine("Usage: StandInServer.exe <port> <dataFolder>");
+                return 2;
+            }
+            if (!Directory.Exists(args[1]))
+            {
+                Console.Error.WriteLine("Data folder not found: " + args[1]);
+                return 2;
+            }
+
+            Data.Load(args[1]);
+            PowerSchool.Register();
+            OneRoster.Register();
+            Jamf.Register();
+
+            string prefix = "http://127.0.0.1:" + port + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            Console.WriteLine("Listening on " + prefix);
+
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                ThreadPool.QueueUserWorkItem(_ => Serve(context));
+            }
+        }
+
+        /// <summary>
+        /// Answers one request: finds its route, runs the handler (one at a time, as the data is
+        /// shared) and writes the JSON answer.
+        /// </summary>
+        private static void Serve(HttpListenerContext context)
+        {
+            string method = context.Request.HttpMethod;
+            string path = "?";
+            Reply reply;
+            try
+            {
+                var request = Request.From(context.Request);
+                path = request.Path;
+                lock (Data.Sync)
+                {
+                    reply = Routes.Dispatch(request);
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex);
+                reply = Reply.Json(500, new JObject { ["error"] = ex.Message });
+            }
+
+            Console.WriteLine(method + " " + path + " " + reply.Status);
+            try
+            {
+                HttpListenerResponse response = context.Response;
+                response.StatusCode = reply.Status;
+                foreach (var header in reply.Headers)
+                {
+                    response.AddHeader(header.Key, header.Value);
+                }
+                byte[] bytes = Encoding.UTF8.GetBytes(reply.Body == null ? "" : reply.Body.ToString(Formatting.None));
+                response.ContentType = "application/json; charset=utf-8";
+                response.ContentLength64 = bytes.Length;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+                response.OutputStream.Close();
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+            }
+        }
+    }
+}
