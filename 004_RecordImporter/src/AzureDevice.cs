@@ -243,7 +243,7 @@ namespace RecordImporter
                         switch (property)
                         {
                             case "createdDateTime":
-                                CultureInfo enUs = new CultureInfo("En-En");
+                                CultureInfo enUs = CultureInfo.InvariantCulture;
                                 // A date the culture cannot parse throws; the catch below ends the
                                 // whole loop, so keys after it are not mapped.
                                 assetToImport.AdditionalData.Add(Asset.DtsFields.Source_Enrollment_Time, DateTime.Parse(value, enUs));
@@ -296,7 +296,7 @@ namespace RecordImporter
                             case "registrationDateTime":
                                 if (!String.IsNullOrEmpty(value))
                                 {
-                                    assetToImport.AdditionalData.Add(Asset.DtsFields.Last_Imported_Date, DateTime.Parse(value, new CultureInfo("En-En")));
+                                    assetToImport.AdditionalData.Add(Asset.DtsFields.Last_Imported_Date, DateTime.Parse(value, CultureInfo.InvariantCulture));
                                 }
                                 break;
                             case "extensionAttributes":

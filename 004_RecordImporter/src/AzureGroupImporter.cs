@@ -75,7 +75,7 @@ namespace RecordImporter
                         if (theUsers.Count <= 0)
                             break;
 
-                        var whatUsersImport = theUsers;
+                        IList<DirectoryObject> whatUsersImport = theUsers;
 
                         // If the filtered request failed, the page is synced with the plain member
                         // data only.

@@ -9,6 +9,17 @@ namespace RecordImporter
         /// </summary>
         private VNProject _projectAssets;
         protected VNProject _project;
+        protected VNProject _assetsProject;
+    }
+
+    public partial class AzureAssetImporter
+    {
+        private VNProject _assetProject;
+    }
+
+    public partial class GoogleUserImporter
+    {
+        private VNProject _usersProject;
     }
 
     public partial class UserImportRule

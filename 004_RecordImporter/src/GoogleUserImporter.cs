@@ -245,7 +245,7 @@ namespace RecordImporter
                     // even if SyncPage throws.
                     this._importRule.CommitLog(LOG_NUMBER);
                     //Import and then search for deactivation
-                    userImpRule.SyncPage(usersList);
+                    userImpRule.SyncPage(usersList, null);
                     progress.CurrentPage++;
                     progress.TotalProcessed = _importRule.TotalProcessed;
                     // Checked only after a whole page, so the limit can be overshot by up to one
@@ -282,7 +282,7 @@ namespace RecordImporter
                 IList<User> list= new List<User>();
                 list.Add(gUser);
                 // A true result means SyncPage did not throw, not that the user was changed.
-                userImpRule.SyncPage(list);
+                userImpRule.SyncPage(list, null);
                 result = true;
             }
             catch (Exception ex)

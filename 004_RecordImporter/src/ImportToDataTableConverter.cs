@@ -141,8 +141,11 @@ namespace RecordImporter
         public DataTable Convert<T>(IList<T> sourceObjects, ImportRule rule)
         {
             DataTable table = new DataTable();
-            List<string> paths = PropertyPaths(typeof(T), "", ConvertPropertiesInLowerLevels).ToList();
-            paths.AddRange(rule.MappedFields.Select(m => m.ExternalFieldName).Where(n => n.Contains('.') && !paths.Contains(n) && IsPropertyPath(typeof(T), n)).Distinct());
+            // The objects' own types give the columns, so that a list of a base type takes the
+            // properties of what it holds.
+            List<Type> types = sourceObjects.Where(o => o != null).Select(o => o.GetType()).Distinct().DefaultIfEmpty(typeof(T)).ToList();
+            List<string> paths = types.SelectMany(t => PropertyPaths(t, "", ConvertPropertiesInLowerLevels)).Distinct().ToList();
+            paths.AddRange(rule.MappedFields.Select(m => m.ExternalFieldName).Where(n => n.Contains('.') && !paths.Contains(n) && types.Any(t => IsPropertyPath(t, n))).Distinct());
             foreach (string path in paths)
                 table.Columns.Add(path, typeof(string));
             if (_converter != null) _converter.ImportRule = rule;
@@ -152,7 +155,7 @@ namespace RecordImporter
                 DataRow row = table.NewRow();
                 foreach (string path in paths)
                 {
-                    PropertyInfo property = path.Contains('.') ? null : typeof(T).GetProperty(path);
+                    PropertyInfo property = path.Contains('.') ? null : source?.GetType().GetProperty(path);
                     if (property != null && _converter != null && _converter.ConvertSourceValueToDataRowColumn(row, property, source)) continue;
                     row[path] = CellValue(ObjectPropertiesCollection.GetPropValue(path, source));
                 }

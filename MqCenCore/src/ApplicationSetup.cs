@@ -107,7 +107,22 @@ namespace MqCenCore
 
                 CreateTable(dts, MappedField.MAPPINGS_TABLE, new[] { RecordCollection.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", MappedField.FLD_RULE_ID + " INTEGER",
                     MappedField.FLD_FIELD_ID + " INTEGER", MappedField.FLD_EXTERNAL_NAME + " TEXT COLLATE NOCASE", MappedField.FLD_DEFAULT_VALUE + " TEXT",
-                    MappedField.FLD_DISABLED + " INTEGER DEFAULT 0", MappedField.FLD_CREATE_CHOICE + " INTEGER DEFAULT 0" });
+                    MappedField.FLD_DISABLED + " INTEGER DEFAULT 0", MappedField.FLD_CREATE_CHOICE + " INTEGER DEFAULT 0", MappedField.FLD_MAPPED_ENTITY + " INTEGER DEFAULT 0" });
+
+                CreateTable(dts, Query.QUERIES_TABLE, new[] { RecordCollection.FLD_ID + " INTEGER PRIMARY KEY", FieldCollection.FLD_PROJECT_ID + " INTEGER", VNProject.FLD_NAME + " TEXT" });
+                CreateTable(dts, Query.CONDITIONS_TABLE, new[] { Query.FLD_QUERY_ID + " INTEGER", Query.FLD_FIELD_ID + " INTEGER", Query.FLD_OPERATOR + " TEXT", Query.FLD_VALUE + " TEXT" });
+                SQLStatementBuilder query95 = new SQLStatementBuilder();
+                query95.Select(RecordCollection.FLD_ID, Query.QUERIES_TABLE);
+                query95.AddEqualCondition(RecordCollection.FLD_ID, Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE);
+                if (dts.ExecuteScalar(query95) == DBNull.Value)
+                {
+                    SQLStatementBuilder insert = new SQLStatementBuilder();
+                    insert.Start_Insert(Query.QUERIES_TABLE);
+                    insert.AddUpdateSet(RecordCollection.FLD_ID, Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE);
+                    insert.AddUpdateSet(FieldCollection.FLD_PROJECT_ID, (int)VNProject.ProjTemplate.Asset);
+                    insert.AddUpdateSet(VNProject.FLD_NAME, "Assets allowed to update Google");
+                    dts.ExecuteScalar(insert);
+                }
 
                 foreach (ProjectDefinition project in Projects)
                     SetupProject(session, project);

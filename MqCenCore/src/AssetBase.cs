@@ -1,5 +1,6 @@
 using CyneZo;
 
+using System.Collections.Generic;
 using System.IO;
 
 namespace MqCenCore
@@ -20,6 +21,67 @@ namespace MqCenCore
             Repair = 1,
             Missing = 2
         }
+
+        /// <summary>
+        /// The values of the Status field; a lost asset is missing.
+        /// </summary>
+        public enum AssetStatus
+        {
+            Lost = StatusLifeCycle.Missing
+        }
+
+        /// <summary>
+        /// The values of the State field.
+        /// </summary>
+        public enum State
+        {
+            Active = 1
+        }
+
+        /// <summary>
+        /// What can be done to a managed device: deprovisioning for a reason, disabling and
+        /// enabling, and remote commands.
+        /// </summary>
+        public enum Action
+        {
+            REPLACE_DIFFERENT_MODEL = 1,
+            RETIRE_DEVICE = 2,
+            REPLACE_SAME_MODEL = 3,
+            UPGRADE_TRANSFER = 4,
+            DISABLE_DEVICE = 5,
+            Disable = DISABLE_DEVICE,
+            ENABLE_DEVICE = 6,
+            CMD_START_DEVICE_POWERWASH = 7,
+            CMD_START_DEVICE_WIPE_USERS = 8,
+            CMD_REBOOT_DEVICE = 9
+        }
+
+        public Asset(DtsRecord record)
+        {
+            DtsRecAsset = record;
+        }
+
+        public Asset(VNProject project, int id) : this(project.Records.GetRecord(id))
+        {
+        }
+
+        /// <summary>
+        /// Null when the asset does not exist.
+        /// </summary>
+        public DtsRecord DtsRecAsset { get; }
+
+        private string _externalID;
+
+        /// <summary>
+        /// The record's ExternalID, unless another is given for the asset here (it is not saved).
+        /// </summary>
+        public string ExternalID
+        {
+            get => _externalID ?? DtsRecAsset?.GetFieldValueS(DtsFields.ExternalID) ?? "";
+            set => _externalID = value;
+        }
+
+        public string SerialNumber => DtsRecAsset?.GetFieldValueS(DtsFields.SerialNumber) ?? "";
     }
 
     /// <summary>
@@ -32,7 +94,29 @@ namespace MqCenCore
             AdditionalData = new FieldValueCollection(project);
         }
 
+        /// <summary>
+        /// An asset with the values of the listed fields of a record.
+        /// </summary>
+        public AssetBase(DtsRecord record, params DeclaredDtsField[] fields) : this(record.Project)
+        {
+            ID = record.ID;
+            foreach (DeclaredDtsField field in fields)
+            {
+                if (record.GetFieldValue(field) != null) AdditionalData.Add(field, record.GetFieldValue(field));
+            }
+        }
+
         public FieldValueCollection AdditionalData { get; }
+
+        /// <summary>
+        /// The asset's record ID; 0 for an asset that is not saved.
+        /// </summary>
+        public int ID { get; set; }
+
+        /// <summary>
+        /// The users seen on the device, most recent first.
+        /// </summary>
+        public List<string> RecentUsers { get; } = new List<string>();
 
         public string Name { get => AdditionalData.GetValueS(Asset.DtsFields.Name); set => AdditionalData.Add(Asset.DtsFields.Name, value); }
         public string SerialNumber { get => AdditionalData.GetValueS(Asset.DtsFields.SerialNumber); set => AdditionalData.Add(Asset.DtsFields.SerialNumber, value); }
@@ -42,6 +126,9 @@ namespace MqCenCore
         /// The ID of the asset's type; 0 when it has none.
         /// </summary>
         public int AssetType { get => AdditionalData.GetValueL(Asset.DtsFields.AssetType); set => AdditionalData.Add(Asset.DtsFields.AssetType, value); }
+        public string Notes { get => AdditionalData.GetValueS(Asset.DtsFields.Notes); set => AdditionalData.Add(Asset.DtsFields.Notes, value); }
+        public string PrimaryUser { get => AdditionalData.GetValueS(Asset.DtsFields.Primary_User); set => AdditionalData.Add(Asset.DtsFields.Primary_User, value); }
+        public string ToDoActions { get => AdditionalData.GetValueS(Asset.DtsFields.ToDoActions); set => AdditionalData.Add(Asset.DtsFields.ToDoActions, value); }
         public int AllocatedToPerson { get => AdditionalData.GetValueL(Asset.DtsFields.Allocated_To_Person); set => AdditionalData.Add(Asset.DtsFields.Allocated_To_Person, value); }
     }
 

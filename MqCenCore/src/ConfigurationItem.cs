@@ -35,6 +35,15 @@ namespace MqCenCore
             ImportRule = 4
         }
 
+        public static class SyncCustomField
+        {
+            public enum Mode
+            {
+                None = 0,
+                ISYNC = 1
+            }
+        }
+
         private readonly MqCensusSessionCore _session;
 
         public ConfigurationItem(MqCensusSessionCore session)
@@ -105,6 +114,56 @@ namespace MqCenCore
             /// </summary>
             public static readonly DeclaredDtsField TypesToImport_OneRoster = new DeclaredDtsField(30, "TypesToImport_OneRoster", DataType.MultipleChoice);
             public static readonly DeclaredDtsField TypesToImport_PowerSchool = new DeclaredDtsField(31, "TypesToImport_PowerSchool", DataType.MultipleChoice);
+            /// <summary>
+            /// A Google or Entra integration: its customer or tenant, the OUs it syncs (";"), a
+            /// further device query, the OU of lost devices, whether it imports users, the users
+            /// query, and whether asset fields are pushed (SyncCustomField.Mode).
+            /// </summary>
+            public static readonly DeclaredDtsField TenantID = new DeclaredDtsField(32, "TenantID");
+            public static readonly DeclaredDtsField Source_Filter_1 = new DeclaredDtsField(33, "Source_Filter_1", DataType.MultipleChoice);
+            public static readonly DeclaredDtsField Source_Filter_2 = new DeclaredDtsField(34, "Source_Filter_2");
+            public static readonly DeclaredDtsField LostOU = new DeclaredDtsField(35, "LostOU");
+            public static readonly DeclaredDtsField SyncUsers = new DeclaredDtsField(36, "SyncUsers", DataType.Number);
+            public static readonly DeclaredDtsField Filter = new DeclaredDtsField(37, "Filter");
+            public static readonly DeclaredDtsField SyncCustomFields = new DeclaredDtsField(38, "SyncCustomFields", DataType.Number);
+        }
+    }
+
+    /// <summary>
+    /// The configuration items of a session.
+    /// </summary>
+    public class ConfigurationItemCollection
+    {
+        private readonly MqCensusSessionCore _session;
+
+        public ConfigurationItemCollection(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        /// <summary>
+        /// The IDs of the import rules that import from Google.
+        /// </summary>
+        public int[] GetGoogleIntegrationIDs()
+        {
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(ConfigurationItem.DtsFields.Type, (int)ConfigurationItem.TypeOption.ImportRule);
+            sql.AddEqualCondition(ConfigurationItem.DtsFields.ImportSource, (int)ImportRule.SourceSystemType.Google);
+            return _session.Projects.Get(VNProject.ProjTemplate.Configuration).Records.GetIDs(sql);
+        }
+    }
+
+    public static class Util
+    {
+        public static class ChoiceValues
+        {
+            /// <summary>
+            /// The values of the assets' NeedsAttention_NotSeenRecently field.
+            /// </summary>
+            public enum NeedsAttention_NotSeenRecently
+            {
+                Not_Seen_Recently = 1
+            }
         }
     }
 }

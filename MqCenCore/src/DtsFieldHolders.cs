@@ -42,6 +42,35 @@ namespace MqCenCore
             /// </summary>
             public static readonly DeclaredDtsField Managed = new DeclaredDtsField(21, "Managed", DataType.Number);
             public static readonly DeclaredDtsField Primary_User = new DeclaredDtsField(22, "Primary_User");
+            public static readonly DeclaredDtsField ActiveTimes = new DeclaredDtsField(23, "ActiveTimes", DataType.DateTime);
+            public static readonly DeclaredDtsField ActivityLog = new DeclaredDtsField(24, "ActivityLog");
+            public static readonly DeclaredDtsField Assignee_Category = new DeclaredDtsField(25, "Assignee_Category");
+            public static readonly DeclaredDtsField Bios_Firmware_Version = new DeclaredDtsField(26, "Bios_Firmware_Version");
+            public static readonly DeclaredDtsField ComputerName = new DeclaredDtsField(27, "ComputerName");
+            public static readonly DeclaredDtsField Domain_Name = new DeclaredDtsField(28, "Domain_Name");
+            public static readonly DeclaredDtsField Is_Virtual = new DeclaredDtsField(29, "Is_Virtual", DataType.Number);
+            public static readonly DeclaredDtsField LastActiveTime = new DeclaredDtsField(30, "LastActiveTime", DataType.DateTime);
+            public static readonly DeclaredDtsField Manufacturer = new DeclaredDtsField(31, "Manufacturer");
+            public static readonly DeclaredDtsField NeedsAttention_NotSeenRecently = new DeclaredDtsField(32, "NeedsAttention_NotSeenRecently", DataType.Number);
+            public static readonly DeclaredDtsField Notes = new DeclaredDtsField(34, "Notes");
+            public static readonly DeclaredDtsField OSName = new DeclaredDtsField(35, "OSName");
+            public static readonly DeclaredDtsField OSVersion = new DeclaredDtsField(36, "OSVersion");
+            /// <summary>
+            /// The device's organizational unit in Google, one of the OUs that the sync lists.
+            /// </summary>
+            public static readonly DeclaredDtsField Organizational_Unit = new DeclaredDtsField(37, "Organizational_Unit", DataType.SingleChoice, "tblOrganizationalUnits");
+            public static readonly DeclaredDtsField Source_Enrollment_Time = new DeclaredDtsField(38, "Source_Enrollment_Time", DataType.DateTime);
+            public static readonly DeclaredDtsField Source_Timestamp = new DeclaredDtsField(39, "Source_Timestamp", DataType.DateTime);
+            public static readonly DeclaredDtsField State = new DeclaredDtsField(40, "State", DataType.Number);
+            /// <summary>
+            /// The name or number of an Asset.Action to carry out on the device.
+            /// </summary>
+            public static readonly DeclaredDtsField ToDoActions = new DeclaredDtsField(41, "ToDoActions");
+            public static readonly DeclaredDtsField Top_Console_User = new DeclaredDtsField(42, "Top_Console_User");
+            /// <summary>
+            /// When the record was last saved; the records keep it themselves.
+            /// </summary>
+            public static readonly DeclaredDtsField UpdatedDate = new DeclaredDtsField(43, RecordCollection.FLD_UPDATED_DATE, DataType.DateTime);
             /// <summary>
             /// Field 33 of the assets is the record's revision.
             /// </summary>
@@ -92,6 +121,7 @@ namespace MqCenCore
             /// The name of an account that is not a person's, such as an organization's.
             /// </summary>
             public static readonly DeclaredDtsField Name = new DeclaredDtsField(22, "Name");
+            public static readonly DeclaredDtsField Organizational_Unit = new DeclaredDtsField(23, "Organizational_Unit");
         }
     }
 

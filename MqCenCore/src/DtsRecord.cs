@@ -142,6 +142,18 @@ namespace MqCenCore
             return saved;
         }
 
+        public FieldValueCollection FieldValuesToSave() => Project.FieldValuesToSave();
+
+        /// <summary>
+        /// Whether the record meets the query's conditions.
+        /// </summary>
+        public bool InQuery(Query query)
+        {
+            ConditionExpressionCollection conditions = query.ConditionExpressions.Clone();
+            conditions.AndEquals(Project.Fields.GetField(FLD_ID_ID), ID);
+            return Project.Records.GetCount(conditions) > 0;
+        }
+
         public int GetRevision() => GetValue(FLD_REVISION).IfNullL();
 
         /// <summary>

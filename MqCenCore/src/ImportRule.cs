@@ -43,7 +43,11 @@ namespace MqCenCore
             TYPE_ONEROSTER = 3,
             Google = 4,
             GoogleWorkspace = Google,
-            JAMF = 5
+            JAMF = 5,
+            /// <summary>
+            /// Entra ID and Intune, through Microsoft Graph.
+            /// </summary>
+            Azure = 6
         }
 
         /// <summary>
@@ -97,12 +101,19 @@ namespace MqCenCore
             ServiceURL = record.GetFieldValueS(ConfigurationItem.DtsFields.ServiceURL);
             ClientID = record.GetFieldValueS(ConfigurationItem.DtsFields.ClientID);
             SecretKey = record.GetFieldValueS(ConfigurationItem.DtsFields.SecretKey);
+            TenantID = record.GetFieldValueS(ConfigurationItem.DtsFields.TenantID);
+            Source_Filter_1 = record.GetFieldValueS(ConfigurationItem.DtsFields.Source_Filter_1);
+            Source_Filter_2 = record.GetFieldValueS(ConfigurationItem.DtsFields.Source_Filter_2);
+            LostOU = record.GetFieldValueS(ConfigurationItem.DtsFields.LostOU);
+            SyncUsers = record.GetFieldValueL(ConfigurationItem.DtsFields.SyncUsers) == (int)YesNo.Values.Yes;
             ScheduledTask = new ScheduledTask(_configProject, (ConfigurationItem.RecordIDs)ID);
             DataSet ds = session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB).ExecuteQuery(MappedField.Select(ID));
             if (ds == null) return;
             foreach (DataRow row in ds.Tables[0].Rows)
             {
-                if (VNDataRow.Get(row, MappedField.FLD_EXTERNAL_NAME) != "")
+                if (VNDataRow.GetL(row, MappedField.FLD_MAPPED_ENTITY) != 0)
+                    MappedGroups.List.Add(new MappedEntity { ExternalName = VNDataRow.Get(row, MappedField.FLD_EXTERNAL_NAME), Type = (MappedEntity.EntityType)VNDataRow.GetL(row, MappedField.FLD_MAPPED_ENTITY) });
+                else if (VNDataRow.Get(row, MappedField.FLD_EXTERNAL_NAME) != "")
                     MappedFields.Add(new MappedField(session, ID, row));
                 if (VNDataRow.Get(row, MappedField.FLD_DEFAULT_VALUE) != "")
                     DefaultValues.Add(new ImportDefaultValueField { FieldID = VNDataRow.GetL(row, MappedField.FLD_FIELD_ID), DefaultValue = VNDataRow.Get(row, MappedField.FLD_DEFAULT_VALUE) });
@@ -151,6 +162,27 @@ namespace MqCenCore
         public string ServiceURL { get; set; } = "";
         public string ClientID { get; set; } = "";
         public string SecretKey { get; set; } = "";
+        /// <summary>
+        /// The Google customer or the Entra tenant.
+        /// </summary>
+        public string TenantID { get; set; } = "";
+        /// <summary>
+        /// The OUs to sync, separated by ";".
+        /// </summary>
+        public string Source_Filter_1 { get; set; } = "";
+        /// <summary>
+        /// A query that the source applies to the devices besides the rule's own.
+        /// </summary>
+        public string Source_Filter_2 { get; set; } = "";
+        /// <summary>
+        /// The OU that lost devices go to; empty to disable them instead.
+        /// </summary>
+        public string LostOU { get; set; } = "";
+        public bool SyncUsers { get; set; }
+        /// <summary>
+        /// The source's OUs and groups whose users are imported.
+        /// </summary>
+        public MappedEntityCollection MappedGroups { get; } = new MappedEntityCollection();
 
         public int TotalAdded { get; set; }
         public int TotalSynchronized { get; set; }
@@ -215,9 +247,27 @@ namespace MqCenCore
         /// <summary>
         /// Saves the log so far into the rule's record, headed by the run's status.
         /// </summary>
-        public void CommitLog(LogStatus status)
+        public void CommitLog(LogStatus status) => CommitLog(status.ToString());
+
+        /// <summary>
+        /// Saves the log so far into the rule's record, headed by the number of the log.
+        /// </summary>
+        public void CommitLog(int logNumber) => CommitLog("Log " + logNumber);
+
+        private void CommitLog(string header)
         {
-            DtsRecord?.UpdateField(ConfigurationItem.DtsFields.Import_Log, status + " " + DateTime.Now.ToString(CenUtilsNETConstants.DATETIME_OUTPUT_FORMAT) + Environment.NewLine + Logger.Text);
+            DtsRecord?.UpdateField(ConfigurationItem.DtsFields.Import_Log, header + " " + DateTime.Now.ToString(CenUtilsNETConstants.DATETIME_OUTPUT_FORMAT) + Environment.NewLine + Logger.Text);
+        }
+
+        /// <summary>
+        /// How many assets this rule has imported since the time.
+        /// </summary>
+        public int CountImportedSince_Assets(VNProject assetsProject, DateTime since)
+        {
+            ConditionExpressionCollection conditions = new ConditionExpressionCollection();
+            conditions.AndEquals(assetsProject.Fields.GetField(Asset.DtsFields.IntegrationSource), ID);
+            conditions.AndGTE(assetsProject.Fields.GetField(Asset.DtsFields.Last_Imported_Date), since);
+            return assetsProject.Records.GetCount(conditions);
         }
 
         /// <summary>
@@ -269,6 +319,10 @@ namespace MqCenCore
         public const string FLD_DEFAULT_VALUE = "tDefaultValue";
         public const string FLD_DISABLED = "nDisabled";
         public const string FLD_CREATE_CHOICE = "nCreateChoiceValIfMissing";
+        /// <summary>
+        /// Not 0 for a row that maps an OU or a group of the source (MappedEntity.EntityType).
+        /// </summary>
+        public const string FLD_MAPPED_ENTITY = "nMappedEntity";
 
         public MappedField(MqCensusSessionCore session, int ruleID)
         {
@@ -304,6 +358,30 @@ namespace MqCenCore
             sql.AddEqualCondition(FLD_RULE_ID, ruleID);
             return sql;
         }
+    }
+
+    /// <summary>
+    /// An OU or a group of the source whose users a rule imports.
+    /// </summary>
+    public class MappedEntity
+    {
+        public enum EntityType
+        {
+            OU = 1,
+            Group = 2
+        }
+
+        public string ExternalName { get; set; }
+        public EntityType Type { get; set; }
+    }
+
+    public class MappedEntityCollection
+    {
+        public List<MappedEntity> List { get; } = new List<MappedEntity>();
+
+        public IEnumerable<string> GetExternalOUs() => List.Where(e => e.Type == MappedEntity.EntityType.OU).Select(e => e.ExternalName);
+
+        public IEnumerable<string> GetExternalGroups() => List.Where(e => e.Type == MappedEntity.EntityType.Group).Select(e => e.ExternalName);
     }
 
     public class ImportDefaultValueField

@@ -127,6 +127,30 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The location with that name; null when there is none.
+        /// </summary>
+        public VNLocation GetByShortName(string name)
+        {
+            Choice choice = Locations.GetChoice(name);
+            return choice == null ? null : Get(choice.ID);
+        }
+
+        /// <summary>
+        /// The English name of the country with the ISO code; "" for an unknown code.
+        /// </summary>
+        public static string GetCountryName(string countryCode)
+        {
+            try
+            {
+                return string.IsNullOrEmpty(countryCode) ? "" : new System.Globalization.RegionInfo(countryCode).EnglishName;
+            }
+            catch (ArgumentException)
+            {
+                return "";
+            }
+        }
+
+        /// <summary>
         /// The location with that ID or name; null when there is none.
         /// </summary>
         public VNLocation FirstWithAnyKey(string key)

@@ -36,6 +36,10 @@ namespace MqCenCore
 
         public VNLocationCollection Locations => new VNLocationCollection(this);
 
+        public OrganizationCollection Organizations => new OrganizationCollection(this);
+
+        public ConfigurationItemCollection ConfigurationItems => new ConfigurationItemCollection(this);
+
         public VIZOREdition Edition { get; } = new VIZOREdition();
 
         public bool IsOpen { get; private set; }

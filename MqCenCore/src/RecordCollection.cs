@@ -9,11 +9,43 @@ using System.Linq;
 namespace MqCenCore
 {
     /// <summary>
+    /// Whether the queries of records are limited to what the session's user may see. Only
+    /// trusted sessions exist here, which see every record.
+    /// </summary>
+    public class QueryEngine
+    {
+        public bool AddAccessibilityContext { get; set; }
+    }
+
+    /// <summary>
+    /// The records of a project that meet conditions, one after the other.
+    /// </summary>
+    public class DtsRecordEnumerator : IEnumerable<DtsRecord>
+    {
+        private readonly VNProject _project;
+        private readonly ConditionExpressionCollection _conditions;
+
+        public DtsRecordEnumerator(VNProject project, ConditionExpressionCollection conditions)
+        {
+            _project = project;
+            _conditions = conditions;
+        }
+
+        public IEnumerator<DtsRecord> GetEnumerator() => _project.Records.GetIDs(_conditions, 0).Select(id => _project.Records.GetRecord(id)).Where(r => r != null).GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>
     /// The records of a project: the rows of its table, keyed by nID.
     /// </summary>
     public class RecordCollection
     {
         public const string FLD_ID = "nID";
+        /// <summary>
+        /// A project with a field of this name has it set to the time of each save.
+        /// </summary>
+        public const string FLD_UPDATED_DATE = "UpdatedDate";
 
         private readonly VNProject _project;
 
@@ -112,10 +144,7 @@ namespace MqCenCore
             {
                 SQLStatementBuilder sql = new SQLStatementBuilder();
                 sql.Start_Insert(_project.TableName);
-                foreach (FieldValue value in fieldValues)
-                {
-                    if (value.ID != DtsRecord.FLD_ID_ID) sql.AddUpdateSet(ColumnOf(value), StoredValue(value));
-                }
+                AddUpdateSets(sql, fieldValues);
                 return Store.ExecuteScalar(sql).IfNullL();
             }
             catch (Exception ex)
@@ -141,10 +170,7 @@ namespace MqCenCore
             if (fieldValues.Count == 0) return true;
             SQLStatementBuilder sql = new SQLStatementBuilder();
             sql.Start_Update(_project.TableName);
-            foreach (FieldValue value in fieldValues)
-            {
-                if (value.ID != DtsRecord.FLD_ID_ID) sql.AddUpdateSet(ColumnOf(value), StoredValue(value));
-            }
+            AddUpdateSets(sql, fieldValues);
             sql.AddEqualCondition(FLD_ID, id);
             return Store.ExecuteNonQuery(sql) == 1;
         }
@@ -169,6 +195,33 @@ namespace MqCenCore
             }
             return result;
         }
+
+        private void AddUpdateSets(SQLStatementBuilder sql, FieldValueCollection fieldValues)
+        {
+            foreach (FieldValue value in fieldValues)
+            {
+                if (value.ID != DtsRecord.FLD_ID_ID && ColumnOf(value) != FLD_UPDATED_DATE) sql.AddUpdateSet(ColumnOf(value), StoredValue(value));
+            }
+            if (_project.Fields.GetField(FLD_UPDATED_DATE, false) != null) sql.AddUpdateSet(FLD_UPDATED_DATE, DateTime.Now);
+        }
+
+        /// <summary>
+        /// The first record whose ExternalID field holds the value; null when none does.
+        /// </summary>
+        public DtsRecord GetRecordWithExternalID(string externalID)
+        {
+            Field field = _project.Fields.GetField("ExternalID", false);
+            if (field == null || string.IsNullOrEmpty(externalID)) return null;
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(field.Name, externalID);
+            int[] ids = GetIDs(sql);
+            return ids.Length == 0 ? null : GetRecord(ids.Min());
+        }
+
+        /// <summary>
+        /// What the queries of the session's user may see.
+        /// </summary>
+        public QueryEngine QueryEngine { get; } = new QueryEngine();
 
         /// <summary>
         /// A choice field's choice given by its name or alias is stored as its ID, an enum as its

@@ -100,6 +100,8 @@ namespace MqCenCore
         public OrganizationAccount(MqCensusSessionCore session, int id) : base(session, id)
         {
         }
+
+        public DtsRecord DtsRec => DtsRecUser;
     }
 
     /// <summary>
@@ -115,6 +117,24 @@ namespace MqCenCore
         }
 
         public OrganizationAccount FindWithExternalID_Powerschool(string externalID) => First(UserAccount.DtsFields.ExternalID_PowerSchool, externalID);
+
+        public OrganizationAccount FindWithExternalID(string externalID) => First(UserAccount.DtsFields.ExternalID, externalID);
+
+        /// <summary>
+        /// The organization whose e-mail address has the domain of the address; null when none
+        /// has.
+        /// </summary>
+        public OrganizationAccount FindFromMemberEmail(string email)
+        {
+            int at = (email ?? "").IndexOf('@');
+            if (at < 0) return null;
+            ConditionExpressionCollection conditions = new ConditionExpressionCollection();
+            VNProject project = _session.Projects.GetUsersProject();
+            conditions.AndEquals(project.Fields.GetField(UserAccount.DtsFields.Category), (int)UserAccount.CategoryEnum.Organization);
+            string domain = email.Substring(at);
+            return project.Records.GetRecords(conditions, 0, false).Where(r => r.GetFieldValueS(UserAccount.DtsFields.Email_1).EndsWith(domain, StringComparison.OrdinalIgnoreCase))
+                .Select(r => new OrganizationAccount(_session, r.ID)).FirstOrDefault();
+        }
 
         public bool Exists(string name) => Get(name) != null;
 
@@ -132,6 +152,9 @@ namespace MqCenCore
             FieldValueCollection values = project.FieldValuesToSave();
             values.Add(UserAccount.DtsFields.Name, organization.Name);
             values.Add(UserAccount.DtsFields.ExternalID_PowerSchool, organization.ExternalID_PowerSchool);
+            values.Add(UserAccount.DtsFields.ExternalID, organization.ExternalID);
+            values.Add(UserAccount.DtsFields.Email_1, organization.Email);
+            if (organization.LocationID > 0) values.Add(UserAccount.DtsFields.Location, organization.LocationID);
             values.Add(UserAccount.DtsFields.Category, (int)UserAccount.CategoryEnum.Organization);
             return project.Records.Create(values);
         }
@@ -162,6 +185,7 @@ namespace MqCenCore
         public string LastName { get; set; }
         public string Name { get; set; }
         public string UserName { get; set; }
+        public int LocationID { get; set; }
         public string[] Groups { get; set; } = new string[0];
     }
 
@@ -186,6 +210,8 @@ namespace MqCenCore
         /// Null when there is no account with that ID.
         /// </summary>
         public UserAccount Get(int id) => Project.Records.GetRecord(id) == null ? null : new UserAccount(_session, id);
+
+        public UserAccount FirstWithEmail(string email) => FirstWith(email, null, UserAccount.DtsFields.Email_1);
 
         public UserAccount FirstWithExternalID(string externalID) => FirstWith(externalID, null, UserAccount.DtsFields.ExternalID);
 

@@ -68,6 +68,7 @@ namespace MqCenCore
             TableDSType = (VNDataStore.DataStoreType)VNDataRow.GetL(row, FLD_TABLE_DS_TYPE);
             _features = VNDataRow.Get(row, FLD_FEATURES);
             Records = new RecordCollection(this);
+            Queries = new QueryCollection(this);
         }
 
         public MqCensusSessionCore Session { get; }
@@ -77,6 +78,7 @@ namespace MqCenCore
         public string TableName { get; }
         public VNDataStore.DataStoreType TableDSType { get; }
         public RecordCollection Records { get; }
+        public QueryCollection Queries { get; }
 
         public FieldCollection Fields => _fields ?? (_fields = new FieldCollection(VNDataStores, ID));
 

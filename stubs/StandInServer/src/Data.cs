@@ -1,12 +1,14 @@
 // Stand-in for the outside web services the product calls (not reachable here): the data folder
-// held in memory, the client credentials of clients.json, the tokens issued and the helpers the
-// services share (authentication checks, paging, dotted-path matching).
+// held in memory, the client credentials of clients.json, the tokens, codes and refresh tokens, the
+// faults the data asks for and the helpers the services share (authentication checks, paging,
+// dotted-path matching).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace StandInServer
@@ -32,9 +34,18 @@ namespace StandInServer
             foreach (string file in Directory.GetFiles(root, "*.json", SearchOption.AllDirectories))
             {
                 string key = file.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
-                files[key] = JToken.Parse(File.ReadAllText(file));
+                files[key] = Parse(File.ReadAllText(file));
             }
             clients = Get("clients.json") as JObject ?? new JObject();
+        }
+
+        /// <summary>JSON text as a token, dates kept as the text they are written in.</summary>
+        public static JToken Parse(string text)
+        {
+            using (var reader = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None })
+            {
+                return JToken.ReadFrom(reader);
+            }
         }
 
         /// <summary>A loaded file (the in-memory copy, which requests may change), or null.</summary>
@@ -46,7 +57,13 @@ namespace StandInServer
         /// <summary>A service is served when clients.json has its key and its folder exists.</summary>
         public static JObject Client(string service)
         {
-            return Directory.Exists(Path.Combine(root, service)) ? clients[service] as JObject : null;
+            return Client(service, service);
+        }
+
+        /// <summary>The same, for a service whose data folder has another name ("microsoft", "graph").</summary>
+        public static JObject Client(string service, string folder)
+        {
+            return Directory.Exists(Path.Combine(root, folder)) ? clients[service] as JObject : null;
         }
 
         /// <summary>Decodes "Authorization: Basic ..." into user and password, or null.</summary>
@@ -88,18 +105,92 @@ namespace StandInServer
                 return Reply.Unauthorized("invalid_client");
             }
 
-            byte[] random = new byte[24];
-            using (var generator = RandomNumberGenerator.Create())
-            {
-                generator.GetBytes(random);
-            }
-            string token = string.Concat(random.Select(b => b.ToString("x2")));
+            return Reply.Ok(new JObject { ["access_token"] = NewToken(service), ["token_type"] = "Bearer", ["expires_in"] = 3600 });
+        }
+
+        /// <summary>A new random token, kept as issued for the service.</summary>
+        public static string NewToken(string service)
+        {
+            string token = RandomText();
             if (!tokens.ContainsKey(service))
             {
                 tokens[service] = new HashSet<string>();
             }
             tokens[service].Add(token);
-            return Reply.Ok(new JObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 3600 });
+            return token;
+        }
+
+        /// <summary>48 random hex digits.</summary>
+        public static string RandomText()
+        {
+            byte[] random = new byte[24];
+            using (var generator = RandomNumberGenerator.Create())
+            {
+                generator.GetBytes(random);
+            }
+            return string.Concat(random.Select(b => b.ToString("x2")));
+        }
+
+        /// <summary>True when the request has "Authorization: Bearer" with a token issued for the service.</summary>
+        public static bool HasToken(string service, Request request)
+        {
+            string header = request.Headers["Authorization"] ?? "";
+            return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+                && tokens.TryGetValue(service, out HashSet<string> known) && known.Contains(header.Substring(7).Trim());
+        }
+
+        /// <summary>
+        /// An authorization code grant: true when the code is one of the client's "codes" (each
+        /// can be used once, so it is taken off the list).
+        /// </summary>
+        public static bool TakeCode(JObject client, string code)
+        {
+            JToken listed = (client["codes"] as JArray)?.FirstOrDefault(c => (string)c == code);
+            listed?.Remove();
+            return !string.IsNullOrEmpty(code) && listed != null;
+        }
+
+        /// <summary>A new refresh token, added to the client's "refresh_tokens".</summary>
+        public static string NewRefreshToken(JObject client)
+        {
+            if (!(client["refresh_tokens"] is JArray known))
+            {
+                known = new JArray();
+                client["refresh_tokens"] = known;
+            }
+            string token = RandomText();
+            known.Add(token);
+            return token;
+        }
+
+        /// <summary>True when the text is one of the client's "refresh_tokens".</summary>
+        public static bool KnownRefreshToken(JObject client, string token)
+        {
+            return !string.IsNullOrEmpty(token) && Items(client["refresh_tokens"]).Any(t => (string)t == token);
+        }
+
+        /// <summary>
+        /// The fault the data asks for on this call, or null: &lt;folder&gt;/faults.json maps an
+        /// operation name to {"status": .., "times": ..} and more; "times" (when given) counts
+        /// down in memory, so the call fails that many times and then goes through.
+        /// </summary>
+        public static JObject Fault(string folder, string operation)
+        {
+            if (!(Get(folder + "/faults.json")?[operation] is JObject fault))
+            {
+                return null;
+            }
+            if (fault["times"] == null)
+            {
+                return fault;
+            }
+            int times = (int)fault["times"];
+            if (times <= 0)
+            {
+                return null;
+            }
+            fault["times"] = times - 1;
+            return fault;
         }
 
         /// <summary>
@@ -112,10 +203,7 @@ namespace StandInServer
             {
                 return Reply.NotFound();
             }
-            string header = request.Headers["Authorization"] ?? "";
-            bool issued = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
-                && tokens.TryGetValue(service, out HashSet<string> known) && known.Contains(header.Substring(7).Trim());
-            return issued ? null : Reply.Unauthorized("invalid_token");
+            return HasToken(service, request) ? null : Reply.Unauthorized("invalid_token");
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
-// Stand-in for the outside web services the product calls (PowerSchool, OneRoster, JAMF; not
-// reachable here): the entry point. Listens on http://127.0.0.1:<port>/ and answers from the JSON
-// files of a data folder, keeping changes in memory.
+// Stand-in for the outside web services the product calls (PowerSchool, OneRoster, JAMF, Google
+// OAuth and Directory, the Microsoft identity platform and Graph; not reachable here): the entry
+// point. Listens on http://127.0.0.1:<port>/ (and https://127.0.0.1:<httpsPort>/ when given) and
+// answers from the JSON files of a data folder, keeping changes in memory.
 using System;
 using System.IO;
 using System.Net;
@@ -14,13 +15,16 @@ namespace StandInServer
     public static class Program
     {
         /// <summary>
-        /// Usage: StandInServer.exe &lt;port&gt; &lt;dataFolder&gt;. Serves until the process is killed.
+        /// Usage: StandInServer.exe &lt;port&gt; &lt;dataFolder&gt; [&lt;httpsPort&gt;]. Serves until the
+        /// process is killed. The https port needs the certificate that trust-cert.sh makes for it.
         /// </summary>
         public static int Main(string[] args)
         {
-            if (args.Length != 2 || !int.TryParse(args[0], out int port))
+            int httpsPort = 0;
+            if (args.Length < 2 || args.Length > 3 || !int.TryParse(args[0], out int port)
+                || (args.Length == 3 && !int.TryParse(args[2], out httpsPort)))
             {
-                Console.Error.WriteLine("Usage: StandInServer.exe <port> <dataFolder>");
+                Console.Error.WriteLine("Usage: StandInServer.exe <port> <dataFolder> [<httpsPort>]");
                 return 2;
             }
             if (!Directory.Exists(args[1]))
@@ -29,16 +33,30 @@ namespace StandInServer
                 return 2;
             }
 
+            // Mono's HttpListener takes the https port's certificate and key from these two files.
+            string certificate = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                ".mono", "httplistener", httpsPort + ".cer");
+            if (httpsPort != 0 && (!File.Exists(certificate) || !File.Exists(Path.ChangeExtension(certificate, ".pvk"))))
+            {
+                Console.Error.WriteLine("No certificate for port " + httpsPort + " (" + certificate + "): run trust-cert.sh " + httpsPort);
+                return 2;
+            }
+
             Data.Load(args[1]);
             PowerSchool.Register();
             OneRoster.Register();
             Jamf.Register();
+            Google.Register();
+            Microsoft.Register();
 
-            string prefix = "http://127.0.0.1:" + port + "/";
             var listener = new HttpListener();
-            listener.Prefixes.Add(prefix);
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            if (httpsPort != 0)
+            {
+                listener.Prefixes.Add("https://127.0.0.1:" + httpsPort + "/");
+            }
             listener.Start();
-            Console.WriteLine("Listening on " + prefix);
+            Console.WriteLine("Listening on " + string.Join(" ", listener.Prefixes));
 
             while (true)
             {

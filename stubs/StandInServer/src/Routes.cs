@@ -12,11 +12,12 @@ namespace StandInServer
 {
     /// <summary>
     /// One incoming request: the normalised path, query, headers, body and the values taken from
-    /// the path's {name} segments.
+    /// the path's {name} segments; BaseUrl is the scheme, host and port it came to.
     /// </summary>
     public class Request
     {
         public string Method;
+        public string BaseUrl = "";
         public string Path;
         public Dictionary<string, string> Query = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public NameValueCollection Headers = new NameValueCollection();
@@ -30,6 +31,7 @@ namespace StandInServer
         public static Request From(HttpListenerRequest raw)
         {
             var request = new Request { Method = raw.HttpMethod.ToUpperInvariant(), Headers = raw.Headers };
+            request.BaseUrl = raw.Url.GetLeftPart(UriPartial.Authority);
             string url = raw.RawUrl ?? "/";
             int question = url.IndexOf('?');
             string query = question < 0 ? "" : url.Substring(question + 1);
@@ -110,8 +112,9 @@ namespace StandInServer
     }
 
     /// <summary>
-    /// The route table. A pattern is a path whose "{name}" segments match any one segment; paths
-    /// are matched case-insensitively. The first route that matches method and path answers.
+    /// The route table. A pattern is a path whose "{name}" segments match any one segment and
+    /// whose last segment may be "{*name}", matching one or more segments (kept with their "/");
+    /// paths are matched case-insensitively. The first route that matches method and path answers.
     /// </summary>
     public static class Routes
     {
@@ -139,14 +142,18 @@ namespace StandInServer
         public static Reply Dispatch(Request request)
         {
             string[] segments = request.Path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (Route route in table.Where(r => r.Method == request.Method && r.Segments.Length == segments.Length))
+            foreach (Route route in table.Where(r => r.Method == request.Method && Fits(r.Segments, segments.Length)))
             {
                 var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 bool match = true;
-                for (int i = 0; i < segments.Length && match; i++)
+                for (int i = 0; i < route.Segments.Length && match; i++)
                 {
                     string part = route.Segments[i];
-                    if (part.StartsWith("{") && part.EndsWith("}"))
+                    if (part.StartsWith("{*") && part.EndsWith("}"))
+                    {
+                        values[part.Substring(2, part.Length - 3)] = string.Join("/", segments.Skip(i));
+                    }
+                    else if (part.StartsWith("{") && part.EndsWith("}"))
                     {
                         values[part.Substring(1, part.Length - 2)] = segments[i];
                     }
@@ -162,6 +169,13 @@ namespace StandInServer
                 }
             }
             return Reply.NotFound();
+        }
+
+        /// <summary>True when a path of that many segments can match the pattern's segments.</summary>
+        private static bool Fits(string[] pattern, int count)
+        {
+            bool rest = pattern.Length > 0 && pattern[pattern.Length - 1].StartsWith("{*");
+            return rest ? count >= pattern.Length : count == pattern.Length;
         }
     }
 }
