@@ -91,7 +91,7 @@ namespace RecordImporter
 
                         var options = new TokenCredentialOptions
                         {
-                            AuthorityHost = AzureAuthorityHosts.AzurePublicCloud
+                            AuthorityHost = new Uri(new ConfigurationItemManager(_rule.Session).GetSettingValue(ConfigurationItemManager.Setting.AzureAuthorityHost, AzureAuthorityHosts.AzurePublicCloud.ToString()))
                         };
 
                         // https://learn.microsoft.com/dotnet/api/azure.identity.clientsecretcredential
@@ -106,7 +106,7 @@ namespace RecordImporter
                             _csc = cca;
                             MqEventLog.LogInformation("client Secret Created");
 
-                            _graphSvcClient = new GraphServiceClient(cca, scopes);
+                            _graphSvcClient = new GraphServiceClient(cca, scopes, GraphURL());
 
                             // This debug call waits on Result directly, so a timeout or fault
                             // throws here and lands in the catch below.
@@ -134,7 +134,7 @@ namespace RecordImporter
                         }
                     }
                     else
-                        _graphSvcClient = new GraphServiceClient(_csc);
+                        _graphSvcClient = new GraphServiceClient(_csc, null, GraphURL());
                 }
                 catch (Exception ex)
                 {
@@ -145,6 +145,15 @@ namespace RecordImporter
 
             // Returns null if building the credential or client threw before assignment.
             return _graphSvcClient;
+        }
+
+        /// <summary>
+        /// Graph's address from the setting; null for Microsoft's own.
+        /// </summary>
+        private string GraphURL()
+        {
+            string url = new ConfigurationItemManager(_rule.Session).GetSettingValue(ConfigurationItemManager.Setting.MicrosoftGraphURL);
+            return url == "" ? null : url;
         }
 
         internal IGraphServiceGroupsCollectionPage GetGroupRequest(UserImportRule userImportRule, MappedEntity mappedUserGroup)

@@ -20,7 +20,12 @@ namespace MqCenCore
             Import_AssetUniqueFieldID = 1007,
             UserResolutionUseTidyToPullTextFromHtmlEmailBodies = 1008,
             EMailIntegrationSpecifyHttpProxySettingsTemplate = 1009,
-            EMailIntegrationDoNotSetPeekOnTheMailbox = 1010
+            EMailIntegrationDoNotSetPeekOnTheMailbox = 1010,
+            /// <summary>
+            /// Where Microsoft's sign-in and Graph are; empty for Microsoft's own addresses.
+            /// </summary>
+            AzureAuthorityHost = 1011,
+            MicrosoftGraphURL = 1012
         }
 
         public enum Property
@@ -50,6 +55,15 @@ namespace MqCenCore
         /// "" when the setting has no value.
         /// </summary>
         public string GetSettingValue(Setting setting) => ItemValue((int)setting);
+
+        /// <summary>
+        /// The default when the setting has no value.
+        /// </summary>
+        public string GetSettingValue(Setting setting, string defaultValue)
+        {
+            string value = GetSettingValue(setting);
+            return value == "" ? defaultValue : value;
+        }
 
         public int GetSettingValueL(Setting setting) => GetSettingValue(setting).IfNullL();
 

@@ -64,9 +64,19 @@ namespace MqCenCore
 
         public object GetFieldValue(DeclaredDtsField field) => GetValue(field.Name);
 
-        public string GetFieldValueS(DeclaredDtsField field) => MqCenUtils.IfNull(GetFieldValue(field));
+        /// <summary>
+        /// The value as text; for a choice field the choice's name.
+        /// </summary>
+        public string GetFieldValueS(DeclaredDtsField field) => Text(field.ID, GetFieldValue(field));
 
-        public string GetFieldValueS(int fieldID) => MqCenUtils.IfNull(GetFieldValue(fieldID));
+        public string GetFieldValueS(int fieldID) => Text(fieldID, GetFieldValue(fieldID));
+
+        private string Text(int fieldID, object value)
+        {
+            Field field = value is int id ? Project.Fields.GetField(fieldID) : null;
+            string name = field != null && field.DataType == DataType.SingleChoice && !string.IsNullOrEmpty(field.ChoiceTable) ? field.ChoiceValues.GetName((int)value) : "";
+            return name != "" ? name : MqCenUtils.IfNull(value);
+        }
 
         public int GetFieldValueL(DeclaredDtsField field) => GetFieldValue(field).IfNullL();
 

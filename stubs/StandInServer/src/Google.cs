@@ -9,6 +9,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace StandInServer
@@ -18,6 +19,9 @@ namespace StandInServer
         private const string Service = "google";
         private const string Root = "/admin/directory/v1";
         private const string Devices = Root + "/customer/{customer}/devices/chromeos";
+
+        /// <summary>The "aud" Google's documentation gives for a service account's JWT (this endpoint's own URL is taken too).</summary>
+        private const string GoogleTokenUrl = "https://oauth2.googleapis.com/token";
 
         /// <summary>The device fields a BASIC projection leaves out (the reports and lists of a FULL one).</summary>
         private static readonly string[] FullOnlyFields =
@@ -183,8 +187,8 @@ namespace StandInServer
         }
 
         /// <summary>
-        /// Checks a service account's JWT: RS256, "iss" the client_email of clients.json, "aud" this
-        /// token endpoint, a lifetime of at most an hour around now, and a signature made with the
+        /// Checks a service account's JWT: RS256, "iss" the client_email of clients.json, "aud"
+        /// Google's token URL or this endpoint's, a lifetime of at most an hour around now, and a signature made with the
         /// key of the PEM "certificate" there. Null when it holds, else Google's description.
         /// </summary>
         private static string CheckAssertion(JObject client, string assertion, string audience)
@@ -209,9 +213,10 @@ namespace StandInServer
             {
                 return "Invalid grant: account not found";
             }
-            if ((string)claims["aud"] != audience)
+            string aud = (string)claims["aud"];
+            if (aud != audience && aud != GoogleTokenUrl)
             {
-                return "Invalid JWT: Failed audience check. The expected audience is " + audience + ".";
+                return "Invalid JWT: Failed audience check. The expected audience is " + GoogleTokenUrl + ".";
             }
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             long issued = (long?)claims["iat"] ?? 0;
@@ -287,15 +292,17 @@ namespace StandInServer
 
         /// <summary>
         /// Splits a query into its terms at spaces outside quotes, so that orgUnitPath='/A B' and
-        /// user:"tom sawyer" stay whole.
+        /// user:"tom sawyer" stay whole; in quotes a backslash escapes the next character.
         /// </summary>
         private static List<string> Terms(string query)
         {
             var terms = new List<string>();
             var term = new StringBuilder();
             char quote = '\0';
-            foreach (char c in (query ?? "") + " ")
+            string text = (query ?? "") + " ";
+            for (int i = 0; i < text.Length; i++)
             {
+                char c = text[i];
                 if (quote == '\0' && char.IsWhiteSpace(c))
                 {
                     if (term.Length > 0)
@@ -303,6 +310,11 @@ namespace StandInServer
                         terms.Add(term.ToString());
                     }
                     term.Clear();
+                    continue;
+                }
+                if (quote != '\0' && c == '\\' && i + 1 < text.Length)
+                {
+                    term.Append(c).Append(text[++i]);
                     continue;
                 }
                 if (c == '\'' || c == '"')
@@ -314,11 +326,12 @@ namespace StandInServer
             return terms;
         }
 
+        /// <summary>A value without its quotes and escapes ('O\'Neil' gives O'Neil).</summary>
         private static string Unquote(string value)
         {
             value = value.Trim();
             bool quoted = value.Length >= 2 && (value[0] == '\'' || value[0] == '"') && value[value.Length - 1] == value[0];
-            return quoted ? value.Substring(1, value.Length - 2) : value;
+            return quoted ? Regex.Replace(value.Substring(1, value.Length - 2), @"\\(.)", "$1") : value;
         }
 
         /// <summary>An org unit path with one leading "/" ("a/b" and "/a/b/" give "/a/b").</summary>

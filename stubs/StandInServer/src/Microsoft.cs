@@ -102,7 +102,6 @@ namespace StandInServer
                 {
                     return TokenError(400, "invalid_grant", 70000, "The provided value for the 'code' parameter is not valid.");
                 }
-                answer["scope"] = scope ?? "";
                 answer["refresh_token"] = Data.NewRefreshToken(client);
             }
             else
@@ -112,7 +111,10 @@ namespace StandInServer
                 {
                     return TokenError(400, "invalid_grant", 70000, "The provided value for the 'refresh_token' parameter is not valid.");
                 }
-                answer["scope"] = scope ?? "";
+            }
+            if (grantType != "client_credentials" && scope != null)
+            {
+                answer["scope"] = scope;
             }
             answer["expires_in"] = 3599;
             answer["ext_expires_in"] = 3599;
@@ -212,7 +214,8 @@ namespace StandInServer
             }
             if (!Data.HasToken(Service, request))
             {
-                Reply reply = Error(401, "InvalidAuthenticationToken", "Access token validation failure. Invalid audience.");
+                bool empty = string.IsNullOrEmpty(request.Headers["Authorization"]);
+                Reply reply = Error(401, "InvalidAuthenticationToken", empty ? "Access token is empty." : "Access token validation failure.");
                 reply.Headers["WWW-Authenticate"] = "Bearer realm=\"\", authorization_uri=\"" + request.BaseUrl + "/common/oauth2/authorize\"";
                 return reply;
             }

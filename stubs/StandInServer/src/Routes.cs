@@ -39,7 +39,10 @@ namespace StandInServer
             request.Query = ParseForm(query);
             if (raw.HasEntityBody)
             {
-                using (var reader = new StreamReader(raw.InputStream, raw.ContentEncoding))
+                // Google's client library sends its bodies gzipped.
+                Stream body = string.Equals(raw.Headers["Content-Encoding"], "gzip", StringComparison.OrdinalIgnoreCase)
+                    ? new System.IO.Compression.GZipStream(raw.InputStream, System.IO.Compression.CompressionMode.Decompress) : raw.InputStream;
+                using (var reader = new StreamReader(body, raw.ContentEncoding))
                 {
                     request.Body = reader.ReadToEnd();
                 }
