@@ -107,7 +107,7 @@ namespace MqCenCore
 
                 CreateTable(dts, MappedField.MAPPINGS_TABLE, new[] { RecordCollection.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", MappedField.FLD_RULE_ID + " INTEGER",
                     MappedField.FLD_FIELD_ID + " INTEGER", MappedField.FLD_EXTERNAL_NAME + " TEXT COLLATE NOCASE", MappedField.FLD_DEFAULT_VALUE + " TEXT",
-                    MappedField.FLD_DISABLED + " INTEGER DEFAULT 0", MappedField.FLD_CREATE_CHOICE + " INTEGER DEFAULT 0", MappedField.FLD_MAPPED_ENTITY + " INTEGER DEFAULT 0" });
+                    MappedField.FLD_DISABLED + " INTEGER DEFAULT 0", MappedField.FLD_CREATE_CHOICE + " INTEGER DEFAULT 0", MappedField.FLD_MAPPED_ENTITY + " INTEGER DEFAULT 0", MappedField.FLD_PROJECT_ID + " INTEGER DEFAULT 0" });
 
                 CreateTable(dts, Query.QUERIES_TABLE, new[] { RecordCollection.FLD_ID + " INTEGER PRIMARY KEY", FieldCollection.FLD_PROJECT_ID + " INTEGER", VNProject.FLD_NAME + " TEXT" });
                 CreateTable(dts, Query.CONDITIONS_TABLE, new[] { Query.FLD_QUERY_ID + " INTEGER", Query.FLD_FIELD_ID + " INTEGER", Query.FLD_OPERATOR + " TEXT", Query.FLD_VALUE + " TEXT" });

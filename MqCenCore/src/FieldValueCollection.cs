@@ -91,11 +91,11 @@ namespace MqCenCore
 
         /// <summary>
         /// The non-empty cells of the mapped columns, as values of their fields; disabled mappings
-        /// and fields that the project lacks are skipped.
+        /// and those of other projects' fields are skipped.
         /// </summary>
         public void Load(VNDataRow row, List<MappedField> mappedFields)
         {
-            foreach (MappedField mappedField in mappedFields.Where(m => !m.Disabled))
+            foreach (MappedField mappedField in mappedFields.Where(m => !m.Disabled && m.IsValidForSpecificImport(Project)))
             {
                 Field field = Project.Fields.GetField(mappedField.FieldID);
                 string value = row.Get(mappedField.ExternalFieldName);

@@ -323,6 +323,10 @@ namespace MqCenCore
         /// Not 0 for a row that maps an OU or a group of the source (MappedEntity.EntityType).
         /// </summary>
         public const string FLD_MAPPED_ENTITY = "nMappedEntity";
+        /// <summary>
+        /// The project whose field the mapping fills; 0 for any project that has the field.
+        /// </summary>
+        public const string FLD_PROJECT_ID = "nProjectID";
 
         public MappedField(MqCensusSessionCore session, int ruleID)
         {
@@ -334,11 +338,13 @@ namespace MqCenCore
             FieldID = VNDataRow.GetL(row, FLD_FIELD_ID);
             ExternalFieldName = VNDataRow.Get(row, FLD_EXTERNAL_NAME);
             Disabled = VNDataRow.GetL(row, FLD_DISABLED) == 1;
+            ProjectID = VNDataRow.GetL(row, FLD_PROJECT_ID);
             CreateChoiceValIfMissing = VNDataRow.GetL(row, FLD_CREATE_CHOICE) == 1;
         }
 
         public int RuleID { get; }
         public int FieldID { get; set; }
+        public int ProjectID { get; set; }
         public string ExternalFieldName { get; set; } = "";
         public bool Disabled { get; set; }
         /// <summary>
@@ -347,9 +353,9 @@ namespace MqCenCore
         public bool CreateChoiceValIfMissing { get; set; }
 
         /// <summary>
-        /// Whether the mapped field is a field of the project.
+        /// Whether the mapping fills a field of the project.
         /// </summary>
-        public bool IsValidForSpecificImport(VNProject project) => project.Fields.Exists(FieldID);
+        public bool IsValidForSpecificImport(VNProject project) => (ProjectID == 0 || ProjectID == project.ID) && project.Fields.Exists(FieldID);
 
         internal static SQLStatementBuilder Select(int ruleID)
         {

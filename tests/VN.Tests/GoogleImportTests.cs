@@ -121,6 +121,32 @@ namespace VN.Tests
         }
 
         [Fact]
+        public void UnlinkedAssetsAreReconciledUnseenOnesVerifiedAndChangedOnesPushed()
+        {
+            int unlinked = Create(Assets, (MqCenCore.Asset.DtsFields.SerialNumber, "CB-2"), (MqCenCore.Asset.DtsFields.AssetType, (int)MqCenCore.Asset.AssetType.Device_Desktop));
+            GoogleConnector connector = Connector();
+
+            connector.ReconcileGoogleDevicesWithVZAssets();
+            Assert.Equal("dev-2", Assets.Records.GetRecord(unlinked).GetFieldValueS(MqCenCore.Asset.DtsFields.ExternalID));
+            Assert.Equal(5, Assets.Records.GetIDs(new SQLStatementBuilder()).Length);
+
+            Asset("CB-1").UpdateField(MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Today.AddDays(-10));
+            int gone = Create(Assets, (MqCenCore.Asset.DtsFields.SerialNumber, "CB-99"), (MqCenCore.Asset.DtsFields.IntegrationSource, _ruleID),
+                (MqCenCore.Asset.DtsFields.State, (int)MqCenCore.Asset.State.Active), (MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Today.AddDays(-10)));
+            connector.VerifyIfNotSyncedAssetsExistInGoogle();
+            Assert.True(Asset("CB-1").GetFieldValueD(MqCenCore.Asset.DtsFields.Last_Imported_Date) > DateTime.Today.AddDays(-1));
+            Assert.Equal((int)Util.ChoiceValues.NeedsAttention_NotSeenRecently.Not_Seen_Recently, Assets.Records.GetRecord(gone).GetFieldValueL(MqCenCore.Asset.DtsFields.NeedsAttention_NotSeenRecently));
+            Assert.NotEmpty(GoogleConnector.CheckAssetSyncIsHealthy(_session));
+
+            connector.CountDevices();
+            Assert.Contains("Finished counting devices", Config.Records.GetRecord(_ruleID).GetFieldValueS(ConfigurationItem.DtsFields.Import_Log));
+            SetValue(_ruleID, ConfigurationItem.DtsFields.SyncCustomFields, ((int)ConfigurationItem.SyncCustomField.Mode.ISYNC).ToString());
+            Asset("CB-5").UpdateField(MqCenCore.Asset.DtsFields.AssetTag, "TAG-5");
+            Connector().UpdateDevicesInGoogle(false, DateTime.Today);
+            Assert.Equal("TAG-5", Device("CB-5").AnnotatedAssetId);
+        }
+
+        [Fact]
         public void TheUsersOfTheMappedOUAndOfTheNestedGroupsAreImportedAndLookedUp()
         {
             _session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB).ExecuteNonQuery("INSERT INTO " + MappedField.MAPPINGS_TABLE + " (nRuleID, tExternalFieldName, nMappedEntity) VALUES ("

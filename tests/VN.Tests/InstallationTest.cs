@@ -47,8 +47,8 @@ namespace VN.Tests
         }
 
         /// <summary>
-        /// An enabled import rule, due, with the mappings (external name, field) and defaults
-        /// (field, value).
+        /// An enabled import rule, due, with the mappings (external name, field of the users, or of
+        /// the assets for devices) and defaults (field, value).
         /// </summary>
         protected int CreateRule(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType source, string serviceURL = "", string clientID = "", string secretKey = "",
             (string Name, DeclaredDtsField Field)[] mappings = null, (DeclaredDtsField Field, string Value)[] defaults = null)
@@ -58,8 +58,9 @@ namespace VN.Tests
                 (ConfigurationItem.DtsFields.Enabled, 1), (ConfigurationItem.DtsFields.Interval, 60), (ConfigurationItem.DtsFields.ServiceURL, serviceURL),
                 (ConfigurationItem.DtsFields.ClientID, clientID), (ConfigurationItem.DtsFields.SecretKey, secretKey));
             VNDataStore dts = _session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB);
+            int projectID = entityType == ImportRule.ImportEntityType.Device ? Assets.ID : Users.ID;
             foreach (var (name, field) in mappings ?? new (string, DeclaredDtsField)[0])
-                dts.ExecuteNonQuery("INSERT INTO " + MappedField.MAPPINGS_TABLE + " (nRuleID, nFieldID, tExternalFieldName) VALUES (" + ruleID + ", " + field.ID + ", '" + name + "')");
+                dts.ExecuteNonQuery("INSERT INTO " + MappedField.MAPPINGS_TABLE + " (nRuleID, nFieldID, tExternalFieldName, nProjectID) VALUES (" + ruleID + ", " + field.ID + ", '" + name + "', " + projectID + ")");
             foreach (var (field, value) in defaults ?? new (DeclaredDtsField, string)[0])
                 dts.ExecuteNonQuery("INSERT INTO " + MappedField.MAPPINGS_TABLE + " (nRuleID, nFieldID, tDefaultValue) VALUES (" + ruleID + ", " + field.ID + ", '" + value + "')");
             return ruleID;

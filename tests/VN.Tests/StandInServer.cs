@@ -13,15 +13,23 @@ namespace VN.Tests
     {
         private readonly Process _process;
 
-        public StandInServer(string dataFolder)
+        /// <summary>
+        /// With https, the server also serves https on a second port, with a certificate that
+        /// trust-cert.sh makes and has this user trust.
+        /// </summary>
+        public StandInServer(string dataFolder, bool https = false)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
             URL = "http://127.0.0.1:" + port + "/";
-            _process = Process.Start(new ProcessStartInfo("mono", "\"" + TestFolder.Program("StandInServer.exe") + "\" " + port + " \"" + TestFolder.Data(dataFolder) + "\"")
-                { UseShellExecute = false, RedirectStandardOutput = true });
+            string arguments = "\"" + TestFolder.Program("StandInServer.exe") + "\" " + port + " \"" + TestFolder.Data(dataFolder) + "\"";
+            if (https)
+            {
+                int httpsPort = FreePort();
+                TestFolder.Run("sh", "\"" + TestFolder.Program("trust-cert.sh") + "\" " + httpsPort);
+                HttpsURL = "https://127.0.0.1:" + httpsPort + "/";
+                arguments += " " + httpsPort;
+            }
+            _process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
             string line;
             while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("Listening"))
             {
@@ -34,6 +42,17 @@ namespace VN.Tests
         /// The server's address, ending in "/".
         /// </summary>
         public string URL { get; }
+
+        public string HttpsURL { get; }
+
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         public void Dispose()
         {
