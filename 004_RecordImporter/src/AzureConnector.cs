@@ -152,8 +152,7 @@ namespace RecordImporter
         /// </summary>
         private string GraphURL()
         {
-            string url = new ConfigurationItemManager(_rule.Session).GetSettingValue(ConfigurationItemManager.Setting.MicrosoftGraphURL);
-            return url == "" ? null : url;
+            return new ConfigurationItemManager(_rule.Session).GetSettingValue(ConfigurationItemManager.Setting.MicrosoftGraphURL, null);
         }
 
         internal IGraphServiceGroupsCollectionPage GetGroupRequest(UserImportRule userImportRule, MappedEntity mappedUserGroup)

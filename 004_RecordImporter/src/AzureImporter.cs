@@ -104,12 +104,9 @@ namespace RecordImporter
     {
         public const int MAX_RESULTS_PER_QUERY_PAGE = 100;
 
-        private readonly AzureConnector _connector;
-
         public AzureIntuneDevice(VNProject assetsProject, ImportRule importRule, AzureConnector connector) : base(importRule.Session, importRule)
         {
             _assetsProject = assetsProject;
-            _connector = connector;
         }
 
         public override int PageSize { get; set; } = MAX_RESULTS_PER_QUERY_PAGE;

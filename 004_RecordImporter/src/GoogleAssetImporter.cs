@@ -29,14 +29,12 @@ namespace RecordImporter
             public bool ReportDetails { get; set; }
         }
 
-        private readonly DirectoryService _directoryService;
         private readonly MqCensusSessionCore _session;
         private readonly ImportRule _importRule;
         private readonly GoogleConnector _connector;
 
         public GoogleAssetImporter(DirectoryService directoryService, MqCensusSessionCore session, ImportRule importRule)
         {
-            _directoryService = directoryService;
             _session = session;
             _importRule = importRule;
             _connector = new GoogleConnector(importRule, directoryService);

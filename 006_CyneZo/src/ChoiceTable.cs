@@ -52,6 +52,17 @@ namespace CyneZo
             return row == null ? "" : VNDataRow.Get(row, FLD_NAME);
         }
 
+        /// <summary>
+        /// The ID of the choice with that name, or else of the first with that alias; NOT_FOUND
+        /// when there is none.
+        /// </summary>
+        public int FindID(string nameOrAlias)
+        {
+            int id = GetID(nameOrAlias);
+            if (id == NOT_FOUND) FirstNameFromAlias(nameOrAlias, out id);
+            return id;
+        }
+
         public bool ValueExists(string name)
         {
             return GetChoice(name) != null;

@@ -180,10 +180,8 @@ namespace MqCenCore
         public AssetType Get(string name)
         {
             ChoiceTable choices = _project.Fields.GetField(Asset.DtsFields.AssetType).ChoiceValues;
-            Choice choice = choices.GetChoice(name);
-            if (choice != null) return new AssetType { ID = choice.ID, Name = choice.Name };
-            string aliasOf = choices.FirstNameFromAlias(name, out int id);
-            return id == ChoiceTable.NOT_FOUND ? null : new AssetType { ID = id, Name = aliasOf };
+            int id = choices.FindID(name);
+            return id == ChoiceTable.NOT_FOUND ? null : new AssetType { ID = id, Name = choices.GetName(id) };
         }
     }
 

@@ -156,8 +156,7 @@ namespace MqCenCore
         public VNLocation FirstWithAnyKey(string key)
         {
             VNLocation location = MqCenUtils.IsNumeric(key) ? Get(key.IfNullL()) : null;
-            Choice choice = location == null ? Locations.GetChoice(key) : null;
-            return location ?? (choice == null ? null : Get(choice.ID));
+            return location ?? GetByShortName(key);
         }
 
         /// <summary>
@@ -166,9 +165,7 @@ namespace MqCenCore
         /// </summary>
         public VNLocation FindMatchOrCreateInLevel(string name, object parent, Field field, bool create = false)
         {
-            Choice choice = field.ChoiceValues.GetChoice(name);
-            int id = choice?.ID ?? ChoiceTable.NOT_FOUND;
-            if (choice == null) field.ChoiceValues.FirstNameFromAlias(name, out id);
+            int id = field.ChoiceValues.FindID(name);
             if (id != ChoiceTable.NOT_FOUND) return Get(id);
             if (!create) return null;
             VNLocation location = new VNLocation(_session) { ShortName = name, Status = Role.Status.Active };

@@ -234,8 +234,7 @@ namespace MqCenCore
             if (text == FieldValueCollection.NULL_VALUE) return null;
             Field field = _project.Fields.GetField(value.ID);
             if (field == null || field.DataType != DataType.SingleChoice || string.IsNullOrEmpty(field.ChoiceTable) || text == "" || MqCenUtils.IsNumeric(text)) return text;
-            int id = field.ChoiceValues.GetID(text);
-            if (id == ChoiceTable.NOT_FOUND) field.ChoiceValues.FirstNameFromAlias(text, out id);
+            int id = field.ChoiceValues.FindID(text);
             return id == ChoiceTable.NOT_FOUND ? (object)text : id;
         }
 

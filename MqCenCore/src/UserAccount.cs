@@ -236,8 +236,8 @@ namespace MqCenCore
         /// </summary>
         public UserAccount FirstWithAnyKey(string key)
         {
-            if (MqCenUtils.IsNumeric(key) && Get(key.IfNullL()) != null) return Get(key.IfNullL());
-            return FirstWith(key, null, UserAccount.DtsFields.UserName, UserAccount.DtsFields.Email_1, UserAccount.DtsFields.ExternalID,
+            UserAccount byID = MqCenUtils.IsNumeric(key) ? Get(key.IfNullL()) : null;
+            return byID ?? FirstWith(key, null, UserAccount.DtsFields.UserName, UserAccount.DtsFields.Email_1, UserAccount.DtsFields.ExternalID,
                 UserAccount.DtsFields.ExternalID_Excel, UserAccount.DtsFields.ExternalID_PowerSchool);
         }
 
