@@ -20,7 +20,7 @@ namespace MqCenCore
     /// files, the data stores, every project with its table and fields, and the configuration
     /// records. What exists already is left as it is, so a second run changes nothing.
     /// </summary>
-    public class ApplicationSetup
+    public partial class ApplicationSetup
     {
         public const string SERVICE_USER = "VNService";
         public const string DEFAULT_PUBLIC_URL = "http://localhost/connect/";

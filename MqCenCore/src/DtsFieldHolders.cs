@@ -136,6 +136,19 @@ namespace MqCenCore
         {
             public static readonly DeclaredDtsField ID = new DeclaredDtsField(1, "nID", DataType.Number);
             public static readonly DeclaredDtsField Asset_Type = new DeclaredDtsField(2, "Asset_Type", DataType.Number);
+            /// <summary>
+            /// The software installed, and the device it is installed on: its name and the ID of
+            /// its asset.
+            /// </summary>
+            public static readonly DeclaredDtsField Name = new DeclaredDtsField(3, "Name");
+            public static readonly DeclaredDtsField Version = new DeclaredDtsField(4, "Version");
+            public static readonly DeclaredDtsField Publisher = new DeclaredDtsField(5, "Publisher");
+            public static readonly DeclaredDtsField ComputerName = new DeclaredDtsField(6, "ComputerName");
+            public static readonly DeclaredDtsField Asset = new DeclaredDtsField(7, "Asset", DataType.Number);
+            /// <summary>
+            /// The ID of the asset of type Asset_Type (a licence) allocated to the installation.
+            /// </summary>
+            public static readonly DeclaredDtsField Asset_Instance = new DeclaredDtsField(8, "Asset_Instance", DataType.Number);
         }
     }
 }
