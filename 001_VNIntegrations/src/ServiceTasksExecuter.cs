@@ -28,6 +28,7 @@ namespace VNIntegrations
             //Main loop for the service.
             //All background tasks must be called from here
 
+            MqCensusSessionCore session = null;
             try
             {
                 // Overlapping calls are skipped rather than queued.
@@ -39,7 +40,7 @@ namespace VNIntegrations
                     MqEventLog.LogInformation("Start ExecuteAll. Running Application Setup Tasks");
                     RunApplicationSetupTasks();
 
-                    MqCensusSessionCore session = new MqCensusSessionCore();
+                    session = new MqCensusSessionCore();
                     VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                     // If the trusted session fails to open, every task is skipped, but the session
                     // is still closed and the guard is reset.
@@ -129,6 +130,7 @@ namespace VNIntegrations
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                session?.CloseSession();
                 _isRunning = false;
             }
         }

@@ -9,7 +9,11 @@ namespace CyneZo
         Number = 2,
         DateTime = 3,
         SingleChoice = 4,
-        MultipleChoice = 5
+        MultipleChoice = 5,
+        /// <summary>
+        /// A number that may have a fraction, such as an amount of money.
+        /// </summary>
+        Decimal = 6
     }
 
     /// <summary>

@@ -60,7 +60,8 @@ namespace MqCenCore
             new ProjectDefinition { Template = VNProject.ProjTemplate.Configuration, Name = "Configuration", Table = "tblConfigurationItems", Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(ConfigurationItem.DtsFields) },
             new ProjectDefinition { Template = VNProject.ProjTemplate.Asset, Name = "Resources", Table = Asset.Defs.AssetsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(Asset.DtsFields) },
             new ProjectDefinition { Template = VNProject.ProjTemplate.Users, Name = "Users", Table = UserAccount.Defs.UsersTableName, Store = VNDataStore.DataStoreType.cenUsers, Fields = typeof(UserAccount.DtsFields) },
-            new ProjectDefinition { Template = VNProject.ProjTemplate.SWInstallations, Name = "SWInstallations", Table = SWInstallation.Defs.SWInstallationsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(SWInstallation.DtsFields) }
+            new ProjectDefinition { Template = VNProject.ProjTemplate.SWInstallations, Name = "SWInstallations", Table = SWInstallation.Defs.SWInstallationsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(SWInstallation.DtsFields) },
+            new ProjectDefinition { Template = VNProject.ProjTemplate.MoneyTransactions, Name = "MoneyTransactions", Table = MoneyTransaction.Defs.MoneyTransactionsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(MoneyTransaction.DtsFields) }
         };
 
         /// <summary>
@@ -126,8 +127,15 @@ namespace MqCenCore
 
                 foreach (ProjectDefinition project in Projects)
                     SetupProject(session, project);
+                SetupAssetMaintenance(dts);
                 // The session reads the projects when first asked, which is only now.
                 SetupConfigurationItems(session);
+                SetupConnectorImportRules(session);
+                VNDataStore web = session.DataStore(VNDataStore.DataStoreType.DATASTORE_WEB);
+                CreateTable(web, ViewSessionMgr.VIEW_SESSIONS_TABLE, new[] { ViewSessionMgr.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", ViewSessionMgr.FLD_PROJECT_NAME + " TEXT",
+                    ViewSessionMgr.FLD_VD_NAME + " TEXT", ViewSessionMgr.FLD_VIEW_ID + " INTEGER", ViewSessionMgr.FLD_LOGON_NAME + " TEXT", ViewSessionMgr.FLD_TOKEN + " TEXT", ViewSessionMgr.FLD_EXPIRATION + " DATETIME" });
+                CreateTable(web, WebViewGenerator.WEB_VIEWS_TABLE, new[] { WebViewGenerator.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", WebViewGenerator.FLD_PROJECT_ID + " INTEGER",
+                    WebViewGenerator.FLD_NAME + " TEXT", WebViewGenerator.FLD_FIELDS + " TEXT", WebViewGenerator.FLD_PENDING + " INTEGER DEFAULT 0", WebViewGenerator.FLD_GENERATED + " DATETIME" });
                 session.CloseSession();
             }
             catch (Exception ex)
@@ -216,7 +224,8 @@ namespace MqCenCore
                 insert.AddUpdateSet(ConfigurationItem.DtsFields.Name.Name, item.ToString());
                 if (type == ConfigurationItem.TypeOption.ScheduledTask)
                 {
-                    insert.AddUpdateSet(ConfigurationItem.DtsFields.Interval.Name, DEFAULT_INTERVAL_MINUTES);
+                    // A connector runs once it is configured with an interval.
+                    insert.AddUpdateSet(ConfigurationItem.DtsFields.Interval.Name, item.ToString().StartsWith("Connector") ? 0 : DEFAULT_INTERVAL_MINUTES);
                     insert.AddUpdateSet(ConfigurationItem.DtsFields.Enabled.Name, (int)YesNo.Values.Yes);
                     insert.AddUpdateSet(ConfigurationItem.DtsFields.Run_Now.Name, 0);
                 }
@@ -277,6 +286,8 @@ namespace MqCenCore
                     return "INTEGER";
                 case DataType.DateTime:
                     return "DATETIME";
+                case DataType.Decimal:
+                    return "DOUBLE";
                 default:
                     return "TEXT COLLATE NOCASE";
             }

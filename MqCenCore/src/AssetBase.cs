@@ -19,7 +19,8 @@ namespace MqCenCore
         public enum StatusLifeCycle
         {
             Repair = 1,
-            Missing = 2
+            Missing = 2,
+            InStock = 3
         }
 
         /// <summary>
@@ -198,6 +199,17 @@ namespace MqCenCore
         }
 
         public EditionEnum Edition { get; } = EditionEnum.Undefined;
+
+        /// <summary>
+        /// The plug-ins of the licence: none.
+        /// </summary>
+        public System.Collections.ObjectModel.ReadOnlyCollection<VNPlugin> Options { get; } = new List<VNPlugin>().AsReadOnly();
+    }
+
+    public enum VNPlugin
+    {
+        HardwareAssets = 1,
+        SoftwareAssets = 2
     }
 
     public enum AttachmentSource

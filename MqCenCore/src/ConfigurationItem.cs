@@ -126,6 +126,14 @@ namespace MqCenCore
             public static readonly DeclaredDtsField SyncUsers = new DeclaredDtsField(36, "SyncUsers", DataType.Number);
             public static readonly DeclaredDtsField Filter = new DeclaredDtsField(37, "Filter");
             public static readonly DeclaredDtsField SyncCustomFields = new DeclaredDtsField(38, "SyncCustomFields", DataType.Number);
+            /// <summary>
+            /// The OAuth2 sign-in of a mail integration: its access token, when that expires, the
+            /// application's ID and secret (the tenant is TenantID, the refresh token RefreshToken).
+            /// </summary>
+            public static readonly DeclaredDtsField AccessToken = new DeclaredDtsField(39, "AccessToken");
+            public static readonly DeclaredDtsField ExpirationDate = new DeclaredDtsField(40, "ExpirationDate", DataType.DateTime);
+            public static readonly DeclaredDtsField MailClientID = new DeclaredDtsField(41, "MailClientID");
+            public static readonly DeclaredDtsField MailSecret = new DeclaredDtsField(42, "MailSecret");
         }
     }
 

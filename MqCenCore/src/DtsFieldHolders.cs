@@ -75,6 +75,24 @@ namespace MqCenCore
             /// Field 33 of the assets is the record's revision.
             /// </summary>
             public static readonly DeclaredDtsField Revision = new DeclaredDtsField(33, DtsRecord.FLD_REVISION, DataType.Number);
+            /// <summary>
+            /// Whether the asset is sample data, which can be removed (YesNo).
+            /// </summary>
+            public static readonly DeclaredDtsField Sample_Data = new DeclaredDtsField(70, "Sample_Data", DataType.Number);
+            /// <summary>
+            /// What the asset cost, when it was bought, its warranty and its depreciation: an
+            /// asset without its own cost gets its type's.
+            /// </summary>
+            public static readonly DeclaredDtsField Cost = new DeclaredDtsField(44, "Cost", DataType.Decimal);
+            public static readonly DeclaredDtsField Purchase_Date = new DeclaredDtsField(45, "Purchase_Date", DataType.DateTime);
+            public static readonly DeclaredDtsField Warranty_Months = new DeclaredDtsField(46, "Warranty_Months", DataType.Number);
+            public static readonly DeclaredDtsField Warranty_Expiration = new DeclaredDtsField(47, "Warranty_Expiration", DataType.DateTime);
+            public static readonly DeclaredDtsField Useful_Life_Years = new DeclaredDtsField(48, "Useful_Life_Years", DataType.Number);
+            public static readonly DeclaredDtsField Current_Value = new DeclaredDtsField(49, "Current_Value", DataType.Decimal);
+            /// <summary>
+            /// The ID of the money transaction of the asset's cost.
+            /// </summary>
+            public static readonly DeclaredDtsField Related_Money_Transaction = new DeclaredDtsField(50, "Related_Money_Transaction", DataType.Number);
         }
     }
 
@@ -122,6 +140,15 @@ namespace MqCenCore
             /// </summary>
             public static readonly DeclaredDtsField Name = new DeclaredDtsField(22, "Name");
             public static readonly DeclaredDtsField Organizational_Unit = new DeclaredDtsField(23, "Organizational_Unit");
+            /// <summary>
+            /// An organization's figures: its members and its assets.
+            /// </summary>
+            public static readonly DeclaredDtsField KPI_Users = new DeclaredDtsField(24, "KPI_Users", DataType.Number);
+            public static readonly DeclaredDtsField KPI_Assets = new DeclaredDtsField(25, "KPI_Assets", DataType.Number);
+            /// <summary>
+            /// Whether the account is sample data, which can be removed (YesNo).
+            /// </summary>
+            public static readonly DeclaredDtsField Sample_Data = new DeclaredDtsField(26, "Sample_Data", DataType.Number);
         }
     }
 

@@ -33,7 +33,11 @@ namespace MqCenCore
             TYPE_USER = User,
             Device = 2,
             IdentityProvider = 3,
-            ADServerDataSource = IdentityProvider
+            ADServerDataSource = IdentityProvider,
+            /// <summary>
+            /// Software installations, of the SWInstallations project.
+            /// </summary>
+            SWInstallation = 4
         }
 
         public enum SourceSystemType
@@ -47,7 +51,11 @@ namespace MqCenCore
             /// <summary>
             /// Entra ID and Intune, through Microsoft Graph.
             /// </summary>
-            Azure = 6
+            Azure = 6,
+            /// <summary>
+            /// The files that an external connector's exporter writes (ImportManagerTool).
+            /// </summary>
+            ExternalConnector = 7
         }
 
         /// <summary>
@@ -212,6 +220,8 @@ namespace MqCenCore
             DefaultValues.Add(new ImportDefaultValueField { FieldID = field.ID, DefaultValue = value });
         }
 
+        public ScheduledTask GetScheduledTask() => ScheduledTask;
+
         /// <summary>
         /// A saved rule that is enabled and due.
         /// </summary>
@@ -294,6 +304,14 @@ namespace MqCenCore
         {
             DtsRecord record = session.Projects.Get(VNProject.ProjTemplate.Configuration).Records.GetRecord(ruleID);
             return record != null && record.GetFieldValueL(ConfigurationItem.DtsFields.Type) == (int)ConfigurationItem.TypeOption.ImportRule ? new ImportRule(session, record) : null;
+        }
+
+        /// <summary>
+        /// The rule of that kind with the lowest ID; null when there is none.
+        /// </summary>
+        public static ImportRule GetFirst(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType source, MqCensusSessionCore session)
+        {
+            return Load(entityType, source, session).OrderBy(r => r.ID).FirstOrDefault();
         }
 
         public static List<ImportRule> Load(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType source, MqCensusSessionCore session)

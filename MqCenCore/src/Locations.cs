@@ -4,6 +4,7 @@ using MqUtilsNET;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 
 namespace MqCenCore
@@ -157,6 +158,56 @@ namespace MqCenCore
         {
             VNLocation location = MqCenUtils.IsNumeric(key) ? Get(key.IfNullL()) : null;
             return location ?? GetByShortName(key);
+        }
+
+        public const string IMPORT_FILE = "Locations.csv";
+
+        /// <summary>
+        /// Imports the file Locations.csv of the external imports folder, when there is one:
+        /// each row's Country, City and Location (a school) are added to the tree where they
+        /// are missing. The file is then kept as Locations_&lt;time&gt;.bak.
+        /// </summary>
+        public void Import()
+        {
+            string path = Path.Combine(BRAVOVIOInstallationPaths.ExternalImportsFolder(), IMPORT_FILE);
+            if (!File.Exists(path)) return;
+            try
+            {
+                DataTable table = CSV.CSVFileToDataSet(path, true, true);
+                foreach (DataRow row in table?.Rows.Cast<DataRow>() ?? Enumerable.Empty<DataRow>())
+                {
+                    string country = VNDataRow.Get(row, "Country"), city = VNDataRow.Get(row, "City");
+                    VNLocation parent = Child(null, country, VNLocation.LevelEnum.Country, country, "");
+                    parent = Child(parent, city, VNLocation.LevelEnum.City, country, "");
+                    Child(parent, VNDataRow.Get(row, "Location"), VNLocation.LevelEnum.School, country, city);
+                }
+                File.Move(path, Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak"));
+                MqEventLog.LogInformation("VNLocationCollection.Import: imported " + table?.Rows.Count + " locations");
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+        }
+
+        /// <summary>
+        /// The location of that name and level under the parent, added when missing; the parent
+        /// when there is no name.
+        /// </summary>
+        private VNLocation Child(VNLocation parent, string name, VNLocation.LevelEnum level, string country, string city)
+        {
+            if (name == "") return parent;
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.Select(ChoiceTable.FLD_ID, LOCATIONS_TABLE);
+            sql.AddEqualCondition(ChoiceTable.FLD_NAME, name);
+            sql.AddEqualCondition(VNLocation.FLD_LEVEL, (int)level);
+            sql.AddEqualCondition(VNLocation.FLD_PARENT_ID, parent?.ID ?? 0);
+            int id = _session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB).ExecuteScalar(sql).IfNullL();
+            if (id > 0) return Get(id);
+            VNLocation location = new VNLocation(_session) { ShortName = name, Level = level, Country = country, City = city, Status = Role.Status.Active };
+            if (parent != null) location.SetParentID(parent.ID);
+            location.Add();
+            return location;
         }
 
         /// <summary>

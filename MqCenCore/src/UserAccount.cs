@@ -3,6 +3,7 @@ using MqUtilsNET;
 
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 
 namespace MqCenCore
@@ -39,6 +40,15 @@ namespace MqCenCore
             Staff = 3,
             staff = Staff,
             Organization = 4
+        }
+
+        /// <summary>
+        /// The values of the State field.
+        /// </summary>
+        public enum State
+        {
+            Active = 1,
+            Inactive = 2
         }
 
         public UserAccount(MqCensusSessionCore session, int id)
@@ -157,6 +167,28 @@ namespace MqCenCore
             if (organization.LocationID > 0) values.Add(UserAccount.DtsFields.Location, organization.LocationID);
             values.Add(UserAccount.DtsFields.Category, (int)UserAccount.CategoryEnum.Organization);
             return project.Records.Create(values);
+        }
+
+        /// <summary>
+        /// Counts each organization's members and assets into its KPI fields.
+        /// </summary>
+        public void UpdateKPIs()
+        {
+            VNProject users = _session.Projects.GetUsersProject();
+            VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+            SQLStatementBuilder organizations = new SQLStatementBuilder();
+            organizations.AddEqualCondition(UserAccount.DtsFields.Category, (int)UserAccount.CategoryEnum.Organization);
+            foreach (int id in users.Records.GetIDs(organizations))
+            {
+                SQLStatementBuilder members = new SQLStatementBuilder();
+                members.AddEqualCondition(UserAccount.DtsFields.Organization, id);
+                SQLStatementBuilder owned = new SQLStatementBuilder();
+                owned.AddEqualCondition(Asset.DtsFields.Organization, id);
+                FieldValueCollection values = new FieldValueCollection(users);
+                values.Add(UserAccount.DtsFields.KPI_Users, users.Records.GetIDs(members).Length);
+                values.Add(UserAccount.DtsFields.KPI_Assets, assets.Records.GetIDs(owned).Length);
+                users.Records.Update(new[] { id }, values);
+            }
         }
 
         private OrganizationAccount First(DeclaredDtsField field, string value)
@@ -423,5 +455,24 @@ namespace MqCenCore
         /// No user.
         /// </summary>
         public static readonly CyneZo.Choice None = new CyneZo.Choice(0, "None");
+    }
+
+    public static class UsersSetupData
+    {
+        /// <summary>
+        /// When the user of the row was last imported more than that many days ago, changes
+        /// its state to the given one and marks it as not seen recently. The row holds the
+        /// ID, Last_Imported_Date, Needs_Attention_Not_Seen_Recently and State columns.
+        /// </summary>
+        public static void SetUserNotSeenRecently(VNProject projUsers, DataRow row, int days, UserAccount.State statusTo)
+        {
+            if (!DateTime.TryParse(VNDataRow.Get(row, UserAccount.DtsFields.Last_Imported_Date.Name), out DateTime lastImported) || lastImported >= DateTime.Now.AddDays(-days)) return;
+            if (VNDataRow.GetL(row, UserAccount.DtsFields.State.Name) == (int)statusTo
+                && VNDataRow.GetL(row, UserAccount.DtsFields.Needs_Attention_Not_Seen_Recently.Name) == (int)Util.ChoiceValues.NeedsAttention_NotSeenRecently.Not_Seen_Recently) return;
+            FieldValueCollection values = new FieldValueCollection(projUsers);
+            values.Add(UserAccount.DtsFields.State, (int)statusTo);
+            values.Add(UserAccount.DtsFields.Needs_Attention_Not_Seen_Recently, (int)Util.ChoiceValues.NeedsAttention_NotSeenRecently.Not_Seen_Recently);
+            projUsers.Records.Update(new[] { VNDataRow.GetL(row, UserAccount.DtsFields.ID.Name) }, values);
+        }
     }
 }

@@ -30,7 +30,8 @@ namespace MqCenCore
             CenGSuite = Asset,
             Users = 3,
             AL = Users,
-            SWInstallations = 4
+            SWInstallations = 4,
+            MoneyTransactions = 5
         }
 
         public enum DefaultProjectTemplate

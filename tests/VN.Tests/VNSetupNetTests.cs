@@ -56,23 +56,26 @@ namespace VN.Tests
         }
 
         [Fact]
-        public void StopsvcAndStartsvcStopAndStartAServiceUnderMonoService()
+        public void TheIntegrationServiceRunsPassesUnderMonoServiceAndStopsvcAndStartsvcStopAndStartIt()
         {
             string installation = TestFolder.CreateInstallation();
-            string services = WindowsService.ServicesFolder();
-            Directory.CreateDirectory(services);
-            string lockFile = Path.Combine(services, "VNIntegrationsService.lock");
-            string journal = Path.Combine(installation, "TestService.journal");
-            TestFolder.Run("mono-service", "-l:" + lockFile + " " + TestFolder.Program("VN.TestService.exe"));
+            Assert.Equal(0, TestFolder.Run("mono", TestFolder.Program("VNSetupNet.exe")));
+            string lockFile = Path.Combine(WindowsService.ServicesFolder(), "VNIntegrationsService.lock");
+            string log = Path.Combine(installation, "logs", "VNIntegrations.log");
+            Func<string, int> logged = text => File.Exists(log) ? File.ReadAllLines(log).Count(l => l.EndsWith(text)) : 0;
+            TestFolder.Run("mono-service", "-l:" + lockFile + " " + TestFolder.Program("VNIntegrations.exe"));
             try
             {
-                Assert.True(WaitFor(() => File.Exists(journal) && File.ReadAllText(journal) == "start\n"));
+                Assert.True(WaitFor(() => logged("End VNIntegrations.ExecuteAll") == 1));
+                foreach (string step in new[] { "Removing Expired Logon Tokens", "Running the SCCM Imports", "Running the Asset Maintenance Tasks", "Refreshing Oauth2 Tokens",
+                    "Running the Azure Sync", "Importing Locations", "Auto Generating Web Views", "Running the User Maintenance Tasks" })
+                    Assert.Equal(1, logged(step));
 
                 Assert.Equal(0, TestFolder.Run("mono", TestFolder.Program("VNSetupNet.exe") + " stopsvc"));
-                Assert.True(WaitFor(() => File.ReadAllText(journal) == "start\nstop\n"));
+                Assert.True(WaitFor(() => logged("VNIntegrationsService stopping") == 1 && !File.Exists(lockFile)));
 
                 Assert.Equal(0, TestFolder.Run("mono", TestFolder.Program("VNSetupNet.exe") + " startsvc"));
-                Assert.True(WaitFor(() => File.ReadAllText(journal) == "start\nstop\nstart\n"));
+                Assert.True(WaitFor(() => logged("End VNIntegrations.ExecuteAll") == 2));
                 Assert.True(Directory.Exists("/proc/" + File.ReadAllText(lockFile).Trim()));
             }
             finally
