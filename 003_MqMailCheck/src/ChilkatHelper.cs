@@ -131,6 +131,7 @@ namespace MqMailCheck
             {
                 _chilkatMailManager = new Chilkat.MailMan();
                 _chilkatMailManager.UnlockComponent(MqRulesNET.MqChilkat.UNLOCK_CODE);
+                new MqPop.MqMessageReader().ConfigureMailManager(ref _chilkatMailManager, _mailIntegration, _mailIntegration.Project, _mailIntegration.Project.Session);
             }
             catch (Exception ex)
             {

@@ -213,10 +213,8 @@ namespace MqMailCheck
         private MailMan CreateMailManager(SMTPSettings settings)
         {
             Global global = new Global();
-            // The bundle is unlocked only when the status is not 2. The unlock result becomes the
-            // initial value of _keepSending.
-            if(global.UnlockStatus!=2)
-                _keepSending=global.UnlockBundle(MqChilkat.UNLOCK_CODE);
+            // The bundle is unlocked when it is not already; sending goes on only once it is.
+            _keepSending = global.UnlockStatus == 2 || global.UnlockBundle(MqChilkat.UNLOCK_CODE);
             MailMan mailman = new MailMan();
             try
             {
@@ -468,16 +466,16 @@ namespace MqMailCheck
         }
         
         /// <summary>
-        /// Sending continues only while a mailman exists, the last SMTP result was "Success", and
-        /// the mail host is not localhost. After that it follows _keepSending. Any exception counts
-        /// as a reason to stop.
+        /// Sending continues only while a mailman exists, no send has failed yet (the last SMTP
+        /// result is "Success", or empty before the first send), and the mail host is not
+        /// localhost. After that it follows _keepSending. Any exception counts as a reason to stop.
         /// </summary>
         private bool KeepSending()
         {
             bool res = true;
             try
             {
-                if (_mailman == null || _mailman.SmtpFailReason != SUCCESS || _mailman.MailHost ==LOCALHOST)
+                if (_mailman == null || (_mailman.SmtpFailReason != SUCCESS && _mailman.SmtpFailReason != "") || _mailman.MailHost ==LOCALHOST)
                 {
                     res = false;
                 }

@@ -53,6 +53,7 @@ namespace MqCenCore
             public string Table;
             public VNDataStore.DataStoreType Store;
             public Type Fields;
+            public string Features = "";
         }
 
         private static readonly ProjectDefinition[] Projects =
@@ -61,7 +62,9 @@ namespace MqCenCore
             new ProjectDefinition { Template = VNProject.ProjTemplate.Asset, Name = "Resources", Table = Asset.Defs.AssetsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(Asset.DtsFields) },
             new ProjectDefinition { Template = VNProject.ProjTemplate.Users, Name = "Users", Table = UserAccount.Defs.UsersTableName, Store = VNDataStore.DataStoreType.cenUsers, Fields = typeof(UserAccount.DtsFields) },
             new ProjectDefinition { Template = VNProject.ProjTemplate.SWInstallations, Name = "SWInstallations", Table = SWInstallation.Defs.SWInstallationsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(SWInstallation.DtsFields) },
-            new ProjectDefinition { Template = VNProject.ProjTemplate.MoneyTransactions, Name = "MoneyTransactions", Table = MoneyTransaction.Defs.MoneyTransactionsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(MoneyTransaction.DtsFields) }
+            new ProjectDefinition { Template = VNProject.ProjTemplate.MoneyTransactions, Name = "MoneyTransactions", Table = MoneyTransaction.Defs.MoneyTransactionsTableName, Store = VNDataStore.DataStoreType.DATASTORE_DTSDB, Fields = typeof(MoneyTransaction.DtsFields) },
+            new ProjectDefinition { Template = VNProject.ProjTemplate.EMails, Name = "EMails", Table = EMailMessage.Defs.EMailsTableName, Store = VNDataStore.DataStoreType.Mail, Fields = typeof(EMailMessage.DtsFields),
+                Features = VNProject.ProjectFeature.ECDM + ";" + VNProject.ProjectFeature.Notifications }
         };
 
         /// <summary>
@@ -131,6 +134,7 @@ namespace MqCenCore
                 // The session reads the projects when first asked, which is only now.
                 SetupConfigurationItems(session);
                 SetupConnectorImportRules(session);
+                SetupMailIntegrations(session);
                 VNDataStore web = session.DataStore(VNDataStore.DataStoreType.DATASTORE_WEB);
                 CreateTable(web, ViewSessionMgr.VIEW_SESSIONS_TABLE, new[] { ViewSessionMgr.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", ViewSessionMgr.FLD_PROJECT_NAME + " TEXT",
                     ViewSessionMgr.FLD_VD_NAME + " TEXT", ViewSessionMgr.FLD_VIEW_ID + " INTEGER", ViewSessionMgr.FLD_LOGON_NAME + " TEXT", ViewSessionMgr.FLD_TOKEN + " TEXT", ViewSessionMgr.FLD_EXPIRATION + " DATETIME" });
@@ -160,7 +164,7 @@ namespace MqCenCore
                 insert.AddUpdateSet(VNProject.FLD_TEMPLATE_ID, projectID);
                 insert.AddUpdateSet(VNProject.FLD_TABLE_NAME, project.Table);
                 insert.AddUpdateSet(VNProject.FLD_TABLE_DS_TYPE, (int)project.Store);
-                insert.AddUpdateSet(VNProject.FLD_FEATURES, "");
+                insert.AddUpdateSet(VNProject.FLD_FEATURES, project.Features);
                 dts.ExecuteScalar(insert);
             }
 

@@ -134,6 +134,16 @@ namespace MqCenCore
             public static readonly DeclaredDtsField ExpirationDate = new DeclaredDtsField(40, "ExpirationDate", DataType.DateTime);
             public static readonly DeclaredDtsField MailClientID = new DeclaredDtsField(41, "MailClientID");
             public static readonly DeclaredDtsField MailSecret = new DeclaredDtsField(42, "MailSecret");
+            /// <summary>
+            /// An HTTP proxy: its authentication method, domain, host, port, user and encrypted
+            /// password.
+            /// </summary>
+            public static readonly DeclaredDtsField Method = new DeclaredDtsField(43, "Method");
+            public static readonly DeclaredDtsField Domain = new DeclaredDtsField(44, "Domain");
+            public static readonly DeclaredDtsField HostName = new DeclaredDtsField(45, "HostName");
+            public static readonly DeclaredDtsField Port = new DeclaredDtsField(46, "Port", DataType.Number);
+            public static readonly DeclaredDtsField Username = new DeclaredDtsField(47, "Username");
+            public static readonly DeclaredDtsField Password = new DeclaredDtsField(48, "Password");
         }
     }
 

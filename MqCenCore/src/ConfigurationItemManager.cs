@@ -25,7 +25,28 @@ namespace MqCenCore
             /// Where Microsoft's sign-in and Graph are; empty for Microsoft's own addresses.
             /// </summary>
             AzureAuthorityHost = 1011,
-            MicrosoftGraphURL = 1012
+            MicrosoftGraphURL = 1012,
+            /// <summary>
+            /// The SMTP server of the outgoing mail: its host, port, whether it starts TLS (1) or
+            /// speaks TLS from the start (1), the account, its password, and the configuration
+            /// record whose OAuth2 access token signs in instead of the password.
+            /// </summary>
+            SMTP_Host = 1013,
+            SMTP_Port = 1014,
+            SMTP_EnableTLS = 1015,
+            SMTP_EnableSSL = 1016,
+            SMTP_Username = 1017,
+            SMTP_Password = 1018,
+            SMTP_OAuth2ConfigurationItem = 1019
+        }
+
+        /// <summary>
+        /// The types of configuration records that are neither settings nor tasks; a record of
+        /// such a type holds its values in its own fields.
+        /// </summary>
+        public enum ConfigurationItemType
+        {
+            HttpProxySettings = 5
         }
 
         public enum Property
@@ -42,6 +63,14 @@ namespace MqCenCore
         public ConfigurationItemManager(MqCensusSessionCore session)
         {
             _session = session;
+        }
+
+        /// <summary>
+        /// Without a session, only what is read through a project (GetPropertyValue) can be
+        /// asked.
+        /// </summary>
+        public ConfigurationItemManager()
+        {
         }
 
         private VNProject ConfigProject => _session.Projects.Get(VNProject.ProjTemplate.Configuration);
@@ -73,6 +102,20 @@ namespace MqCenCore
         }
 
         public string GetPropertyValue(Property property) => ItemValue((int)property);
+
+        /// <summary>
+        /// The property's value for the project; a property holds one value for all projects.
+        /// </summary>
+        public string GetPropertyValue(Property property, VNProject project) => project.Session.Settings.GetPropertyValue(property);
+
+        /// <summary>
+        /// The record with that ID when it is of that type; null otherwise.
+        /// </summary>
+        public DtsRecord GetRecord(ConfigurationItemType type, int recordID)
+        {
+            DtsRecord record = ConfigProject?.Records.GetRecord(recordID);
+            return record != null && record.GetFieldValueL(ConfigurationItem.DtsFields.Type) == (int)type ? record : null;
+        }
 
         private string ItemValue(int recordID)
         {

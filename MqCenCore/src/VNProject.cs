@@ -31,7 +31,8 @@ namespace MqCenCore
             Users = 3,
             AL = Users,
             SWInstallations = 4,
-            MoneyTransactions = 5
+            MoneyTransactions = 5,
+            EMails = 6
         }
 
         public enum DefaultProjectTemplate

@@ -56,11 +56,11 @@ namespace MqCenCore
         public VNProject GetUsersProject() => Get(VNProject.ProjTemplate.Users);
 
         /// <summary>
-        /// The projects that have the feature, e.g. "Notifications".
+        /// The IDs of the projects that have the feature, e.g. "Notifications".
         /// </summary>
-        public List<VNProject> GetProjectsToService(string feature)
+        public List<int> GetProjectsToService(string feature)
         {
-            return _projects.Where(p => Enum.TryParse(feature, out VNProject.ProjectFeature f) && p.SupportsFeature(f)).ToList();
+            return _projects.Where(p => Enum.TryParse(feature, out VNProject.ProjectFeature f) && p.SupportsFeature(f)).Select(p => p.ID).ToList();
         }
 
         public IEnumerator<VNProject> GetEnumerator() => _projects.GetEnumerator();

@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -12,22 +14,29 @@ namespace VN.Tests
     public sealed class StandInServer : IDisposable
     {
         private readonly Process _process;
+        private readonly string _dataFolder;
 
         /// <summary>
         /// With https, the server also serves https on a second port, with a certificate that
-        /// trust-cert.sh makes and has this user trust.
+        /// trust-cert.sh makes and has this user trust. With smtp, it also receives SMTP on SmtpPort.
         /// </summary>
-        public StandInServer(string dataFolder, bool https = false)
+        public StandInServer(string dataFolder, bool https = false, bool smtp = false)
         {
             int port = FreePort();
+            _dataFolder = TestFolder.Data(dataFolder);
             URL = "http://127.0.0.1:" + port + "/";
-            string arguments = "\"" + TestFolder.Program("StandInServer.exe") + "\" " + port + " \"" + TestFolder.Data(dataFolder) + "\"";
+            string arguments = "\"" + TestFolder.Program("StandInServer.exe") + "\" " + port + " \"" + _dataFolder + "\"";
             if (https)
             {
                 int httpsPort = FreePort();
                 TestFolder.Run("sh", "\"" + TestFolder.Program("trust-cert.sh") + "\" " + httpsPort);
                 HttpsURL = "https://127.0.0.1:" + httpsPort + "/";
                 arguments += " " + httpsPort;
+            }
+            if (smtp)
+            {
+                SmtpPort = FreePort();
+                arguments += " --smtp " + SmtpPort;
             }
             _process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
             string line;
@@ -45,7 +54,19 @@ namespace VN.Tests
 
         public string HttpsURL { get; }
 
-        private static int FreePort()
+        public int SmtpPort { get; }
+
+        /// <summary>
+        /// The messages received over SMTP since the start, in order, as kept in the data folder's
+        /// smtp/&lt;n&gt;.eml: "X-Envelope-To:" and "X-Envelope-From:" lines, then the message.
+        /// </summary>
+        public string[] SmtpMessages()
+        {
+            return Directory.GetFiles(Path.Combine(_dataFolder, "smtp"), "*.eml")
+                .OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f))).Select(File.ReadAllText).ToArray();
+        }
+
+        internal static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

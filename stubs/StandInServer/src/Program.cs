@@ -1,8 +1,10 @@
 // Stand-in for the outside web services the product calls (PowerSchool, OneRoster, JAMF, Google
-// OAuth and Directory, the Microsoft identity platform and Graph; not reachable here): the entry
-// point. Listens on http://127.0.0.1:<port>/ (and https://127.0.0.1:<httpsPort>/ when given) and
-// answers from the JSON files of a data folder, keeping changes in memory.
+// OAuth and Directory, the Microsoft identity platform and Graph, an SMTP server; not reachable
+// here): the entry point. Listens on http://127.0.0.1:<port>/ (and https://127.0.0.1:<httpsPort>/
+// and SMTP on 127.0.0.1:<smtpPort> when given) and answers from the JSON files of a data folder,
+// keeping changes in memory.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -15,16 +17,26 @@ namespace StandInServer
     public static class Program
     {
         /// <summary>
-        /// Usage: StandInServer.exe &lt;port&gt; &lt;dataFolder&gt; [&lt;httpsPort&gt;]. Serves until the
-        /// process is killed. The https port needs the certificate that trust-cert.sh makes for it.
+        /// Usage: StandInServer.exe &lt;port&gt; &lt;dataFolder&gt; [&lt;httpsPort&gt;] [--smtp &lt;smtpPort&gt;].
+        /// Serves until the process is killed. The https port needs the certificate that
+        /// trust-cert.sh makes for it; the SMTP port receives mail into &lt;dataFolder&gt;/smtp.
         /// </summary>
         public static int Main(string[] args)
         {
             int httpsPort = 0;
+            int smtpPort = 0;
+            int smtp = Array.IndexOf(args, "--smtp");
+            if (smtp >= 0)
+            {
+                bool valid = smtp + 1 < args.Length && int.TryParse(args[smtp + 1], out smtpPort);
+                var rest = new List<string>(args);
+                rest.RemoveRange(smtp, valid ? 2 : rest.Count - smtp);
+                args = valid ? rest.ToArray() : new string[0];
+            }
             if (args.Length < 2 || args.Length > 3 || !int.TryParse(args[0], out int port)
                 || (args.Length == 3 && !int.TryParse(args[2], out httpsPort)))
             {
-                Console.Error.WriteLine("Usage: StandInServer.exe <port> <dataFolder> [<httpsPort>]");
+                Console.Error.WriteLine("Usage: StandInServer.exe <port> <dataFolder> [<httpsPort>] [--smtp <smtpPort>]");
                 return 2;
             }
             if (!Directory.Exists(args[1]))
@@ -56,7 +68,11 @@ namespace StandInServer
                 listener.Prefixes.Add("https://127.0.0.1:" + httpsPort + "/");
             }
             listener.Start();
-            Console.WriteLine("Listening on " + string.Join(" ", listener.Prefixes));
+            if (smtpPort != 0)
+            {
+                Smtp.Start(args[1], smtpPort);
+            }
+            Console.WriteLine("Listening on " + string.Join(" ", listener.Prefixes) + (smtpPort != 0 ? " smtp://127.0.0.1:" + smtpPort + "/" : ""));
 
             while (true)
             {
