@@ -144,6 +144,12 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Port = new DeclaredDtsField(46, "Port", DataType.Number);
             public static readonly DeclaredDtsField Username = new DeclaredDtsField(47, "Username");
             public static readonly DeclaredDtsField Password = new DeclaredDtsField(48, "Password");
+            /// <summary>
+            /// An integration's access token for Microsoft Graph (or Google's stored token), and the
+            /// scopes a mail sign-in asks for.
+            /// </summary>
+            public static readonly DeclaredDtsField Configuration = new DeclaredDtsField(49, "Configuration");
+            public static readonly DeclaredDtsField Scope = new DeclaredDtsField(50, "Scope");
         }
     }
 

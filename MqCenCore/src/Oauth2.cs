@@ -37,6 +37,16 @@ namespace MqCenCore
         public string GetToken() => _token;
 
         /// <summary>
+        /// The tenant's OAuth2 endpoints, ending in "/": under the setting AzureAuthorityHost, or
+        /// Microsoft's when it is empty.
+        /// </summary>
+        public static string AuthorityURL(MqCensusSessionCore session, string tenant)
+        {
+            string host = session.Settings.GetSettingValue(ConfigurationItemManager.Setting.AzureAuthorityHost, MICROSOFT_LOGIN);
+            return host.TrimEnd('/') + "/" + tenant + "/oauth2/v2.0/";
+        }
+
+        /// <summary>
         /// Asks for a new access token with the record's refresh token, unless the one it has
         /// is still valid and no refresh is forced, and saves it in the record. False when the
         /// token endpoint refuses or cannot be reached.
@@ -50,8 +60,7 @@ namespace MqCenCore
             if (refreshToken == "") return false;
             try
             {
-                string host = _session.Settings.GetSettingValue(ConfigurationItemManager.Setting.AzureAuthorityHost, "");
-                string uri = (host == "" ? MICROSOFT_LOGIN : host.TrimEnd('/') + "/") + record.GetFieldValueS(ConfigurationItem.DtsFields.TenantID) + "/oauth2/v2.0/token";
+                string uri = AuthorityURL(_session, record.GetFieldValueS(ConfigurationItem.DtsFields.TenantID)) + "token";
                 NameValueCollection form = new NameValueCollection
                 {
                     { "client_id", record.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID) },

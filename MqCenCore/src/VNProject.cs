@@ -104,5 +104,14 @@ namespace MqCenCore
         public string DataFilesTempLocation => Path.Combine(BRAVOVIOInstallationPaths.TempFolder(), ID.ToString());
 
         public FieldValueCollection FieldValuesToSave() => new FieldValueCollection(this);
+
+        /// <summary>
+        /// Reads the project's fields; the project has nothing else to open or to close.
+        /// </summary>
+        public void Open() => _fields = Fields;
+
+        public void Close()
+        {
+        }
     }
 }

@@ -96,7 +96,8 @@ namespace MqUtilsNET
             {
                 string folder = Environment.GetEnvironmentVariable(CenUtilsNETConstants.INSTALLATION_FOLDER_VARIABLE);
                 if (string.IsNullOrEmpty(folder)) folder = CenUtilsNETConstants.DEFAULT_INSTALLATION_FOLDER;
-                string program = Assembly.GetEntryAssembly()?.GetName().Name ?? AppDomain.CurrentDomain.FriendlyName;
+                // A web app has no entry assembly: its site folder names it.
+                string program = Assembly.GetEntryAssembly()?.GetName().Name ?? new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Name;
                 return Path.Combine(folder, "logs", Path.GetFileNameWithoutExtension(program) + ".log");
             }
         }

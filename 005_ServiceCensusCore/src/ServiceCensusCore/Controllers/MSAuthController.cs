@@ -23,7 +23,6 @@ namespace ServiceCensusCore.Controllers
 
         public const string USER_NAME_PARAMETER = "UserName";
 
-        private const string MICROSOFT_LOGIN = "https://login.microsoftonline.com/{0}/oauth2/v2.0/";
 
         private static bool ExchangeCodeForToken(string uri, string body, JsonObject jsonToken)
         {
@@ -105,7 +104,7 @@ namespace ServiceCensusCore.Controllers
         public async System.Threading.Tasks.Task<ActionResult> SyncAll()
         {
             StandardResponse so = await Sync();
-            return Json(so);
+            return Json(so, JsonRequestBehavior.AllowGet);
 
         }
 
@@ -238,7 +237,7 @@ namespace ServiceCensusCore.Controllers
                             " https://outlook.office.com/SMTP.Send");
                         string state = id.ToString();
                         req.AddParam("state", state);
-                        string auth_url = string.Format(MICROSOFT_LOGIN, fvc.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "/authorize?" + req.GetUrlEncodedParams();
+                        string auth_url = Oauth2.AuthorityURL(sethi, fvc.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "/authorize?" + req.GetUrlEncodedParams();
                         MqEventLog.LogInformation("using auth_url:" + auth_url, MqEventLog.EventLogLevel.High);
 
                         actionResult = Redirect(auth_url);
@@ -318,7 +317,7 @@ namespace ServiceCensusCore.Controllers
                                 WebUtility.UrlEncode(fvc.GetValueS(ConfigurationItem.DtsFields.MailSecret)),
                                     WebUtility.UrlEncode(code),
                                     WebUtility.UrlEncode(redirect_uri));
-                            string uri = string.Format(MICROSOFT_LOGIN, fvc.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "token";
+                            string uri = Oauth2.AuthorityURL(sethi, fvc.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "token";
                             MqEventLog.LogInformation("mail_step2: Now sending to step3 uri:" + uri, MqEventLog.EventLogLevel.Information);
                             if (ExchangeCodeForToken(uri, formurlEncodedBody, jsonToken))
                             {
@@ -483,7 +482,7 @@ namespace ServiceCensusCore.Controllers
             {
                 var options = new Azure.Identity.TokenCredentialOptions
                 {
-                    AuthorityHost = Azure.Identity.AzureAuthorityHosts.AzurePublicCloud
+                    AuthorityHost = new Uri(configItemOaut.Project.Session.Settings.GetSettingValue(ConfigurationItemManager.Setting.AzureAuthorityHost, Azure.Identity.AzureAuthorityHosts.AzurePublicCloud.ToString()))
                 };
 
                 MqEventLog.LogInformation("Starting the " + "Users,Devices Intune get token", MqEventLog.EventLogLevel.Information);
