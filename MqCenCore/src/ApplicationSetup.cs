@@ -139,7 +139,9 @@ namespace MqCenCore
                 CreateTable(web, ViewSessionMgr.VIEW_SESSIONS_TABLE, new[] { ViewSessionMgr.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", ViewSessionMgr.FLD_PROJECT_NAME + " TEXT",
                     ViewSessionMgr.FLD_VD_NAME + " TEXT", ViewSessionMgr.FLD_VIEW_ID + " INTEGER", ViewSessionMgr.FLD_LOGON_NAME + " TEXT", ViewSessionMgr.FLD_TOKEN + " TEXT", ViewSessionMgr.FLD_EXPIRATION + " DATETIME" });
                 CreateTable(web, WebViewGenerator.WEB_VIEWS_TABLE, new[] { WebViewGenerator.FLD_ID + " INTEGER PRIMARY KEY AUTOINCREMENT", WebViewGenerator.FLD_PROJECT_ID + " INTEGER",
-                    WebViewGenerator.FLD_NAME + " TEXT", WebViewGenerator.FLD_FIELDS + " TEXT", WebViewGenerator.FLD_PENDING + " INTEGER DEFAULT 0", WebViewGenerator.FLD_GENERATED + " DATETIME" });
+                    WebViewGenerator.FLD_NAME + " TEXT", WebViewGenerator.FLD_FIELDS + " TEXT", WebViewGenerator.FLD_PENDING + " INTEGER DEFAULT 0", WebViewGenerator.FLD_GENERATED + " DATETIME",
+                    WebViewAttributeCollection.FLD_TRIGGER_VALUE + " TEXT" });
+                CreateTable(dts, ListLayout.LIST_LAYOUTS_TABLE, new[] { RecordCollection.FLD_ID + " INTEGER PRIMARY KEY", FieldCollection.FLD_PROJECT_ID + " INTEGER", VNProject.FLD_NAME + " TEXT", ListLayout.FLD_FIELDS + " TEXT" });
                 CreateTable(web, DisplayPic.ICONS_TABLE, new[] { "nID INTEGER PRIMARY KEY AUTOINCREMENT", "nProjectID INTEGER", "nViewID INTEGER", "nRecordID INTEGER DEFAULT 0",
                     "nTypeID INTEGER DEFAULT 0", "tPath TEXT", "nPathType INTEGER DEFAULT 0" });
                 session.CloseSession();

@@ -13,14 +13,60 @@ namespace MqCenCore
         public enum AssetType
         {
             Device_Desktop = 1,
-            Device_Pad = 2
+            Device_Pad = 2,
+            Container = 3
+        }
+
+        /// <summary>
+        /// The asset types the product itself creates assets of.
+        /// </summary>
+        public enum ConstantAssetID
+        {
+            ContainerResource = AssetType.Container
+        }
+
+        public enum TrackAs
+        {
+            Container = 1
         }
 
         public enum StatusLifeCycle
         {
             Repair = 1,
             Missing = 2,
-            InStock = 3
+            InStock = 3,
+            Checked_In = InStock,
+            Checked_Out = 4
+        }
+
+        /// <summary>
+        /// Whether an asset of the current status may take the new one: an asset in stock (or
+        /// new) is checked out or sent for repair; one checked out, missing or in repair is
+        /// checked in; one not in repair is sent for repair.
+        /// </summary>
+        public static bool IsValidNewStatus(int newStatus, StatusLifeCycle current)
+        {
+            switch ((StatusLifeCycle)newStatus)
+            {
+                case StatusLifeCycle.Checked_In:
+                    return current == StatusLifeCycle.Checked_Out || current == StatusLifeCycle.Missing || current == StatusLifeCycle.Repair;
+                case StatusLifeCycle.Checked_Out:
+                    return current == StatusLifeCycle.InStock || current == 0;
+                case StatusLifeCycle.Repair:
+                    return current != StatusLifeCycle.Repair;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// The status that an asset's allocation gives it: sent for repair, checked out to a
+        /// person, or in stock.
+        /// </summary>
+        internal static void SetStatusFromAllocation(FieldValueCollection values)
+        {
+            values.Add(DtsFields.Status, (int)(values.GetValueL(DtsFields.Send_For_Repair) == 1 ? StatusLifeCycle.Repair
+                : values.GetValueL(DtsFields.Allocated_To_Person) > 0 ? StatusLifeCycle.Checked_Out : StatusLifeCycle.InStock));
         }
 
         /// <summary>
@@ -151,6 +197,8 @@ namespace MqCenCore
         public int Create(int assetType, FieldValueCollection values, out UpdatableDtsRecord.UpdateResults results)
         {
             values.Add(Asset.DtsFields.AssetType, assetType);
+            // A new asset is in stock unless it is given another status.
+            if (values.Get(Asset.DtsFields.Status) == null) values.Add(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.InStock);
             int id = _project.Records.Create(values);
             results = new UpdatableDtsRecord.UpdateResults { Message = id > 0 ? "" : "The asset could not be saved" };
             return id;

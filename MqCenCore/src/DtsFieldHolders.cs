@@ -80,6 +80,22 @@ namespace MqCenCore
             /// </summary>
             public static readonly DeclaredDtsField Sample_Data = new DeclaredDtsField(70, "Sample_Data", DataType.Number);
             /// <summary>
+            /// The web app's asset fields: when the asset was last seen and confirmed by its user,
+            /// the full asset type, the token of the link that accepts it, whether an assignment
+            /// limit may be passed, whether it is sent for repair, where it was last reported, what
+            /// it is tracked as, and the assets it requires (IDs separated by ";").
+            /// </summary>
+            public static readonly DeclaredDtsField LastAudit = new DeclaredDtsField(53, "LastAudit", DataType.DateTime);
+            public static readonly DeclaredDtsField AssetTypeFull = new DeclaredDtsField(54, "AssetTypeFull", DataType.SingleChoice, "tblAssetTypes");
+            public static readonly DeclaredDtsField UIDAcceptAsset = new DeclaredDtsField(55, "UIDAcceptAsset");
+            public static readonly DeclaredDtsField User_Confirmation = new DeclaredDtsField(56, "User_Confirmation", DataType.DateTime);
+            public static readonly DeclaredDtsField ActionOnAssignmentLimit = new DeclaredDtsField(57, "ActionOnAssignmentLimit", DataType.Number);
+            public static readonly DeclaredDtsField Send_For_Repair = new DeclaredDtsField(58, "Send_For_Repair", DataType.Number);
+            public static readonly DeclaredDtsField Location_Latitude = new DeclaredDtsField(59, "Location_Latitude", DataType.Decimal);
+            public static readonly DeclaredDtsField Location_Longitude = new DeclaredDtsField(60, "Location_Longitude", DataType.Decimal);
+            public static readonly DeclaredDtsField Track_As = new DeclaredDtsField(61, "Track_As", DataType.Number);
+            public static readonly DeclaredDtsField Required_Assets = new DeclaredDtsField(62, "Required_Assets");
+            /// <summary>
             /// What the asset cost, when it was bought, its warranty and its depreciation: an
             /// asset without its own cost gets its type's.
             /// </summary>
@@ -149,6 +165,15 @@ namespace MqCenCore
             /// Whether the account is sample data, which can be removed (YesNo).
             /// </summary>
             public static readonly DeclaredDtsField Sample_Data = new DeclaredDtsField(26, "Sample_Data", DataType.Number);
+            /// <summary>
+            /// The keys the web app finds a user by, and what it shows of one.
+            /// </summary>
+            public static readonly DeclaredDtsField Lunch_ID = new DeclaredDtsField(27, "Lunch_ID");
+            public static readonly DeclaredDtsField EmployeeID = new DeclaredDtsField(28, "EmployeeID");
+            public static readonly DeclaredDtsField Full_Name = new DeclaredDtsField(29, "Full_Name");
+            public static readonly DeclaredDtsField Grade_Level = new DeclaredDtsField(30, "Grade_Level");
+            public static readonly DeclaredDtsField DisplayPic = new DeclaredDtsField(31, "DisplayPic");
+            public static readonly DeclaredDtsField NumberOfRepairs = new DeclaredDtsField(32, "NumberOfRepairs", DataType.Number);
         }
     }
 

@@ -19,6 +19,12 @@ namespace MqCenCore
             /// Only the fields that are empty in the record are written.
             /// </summary>
             public bool OnlySaveFieldsIfEmptyInTheDB { get; set; }
+
+            /// <summary>
+            /// Only the fields whose values differ from the record's are written; when none
+            /// differs, nothing is saved and the results say so.
+            /// </summary>
+            public bool CheckFieldsChangedBeforeSaving { get; set; }
         }
 
         public class UpdateResults
@@ -102,15 +108,43 @@ namespace MqCenCore
             return values;
         }
 
-        public FieldValueCollection GetFieldValues(int[] fieldIDs)
+        /// <summary>
+        /// A choice field's value is its choice's name, or its ID with GetChoiceFieldValueAsID.
+        /// </summary>
+        public FieldValueCollection GetFieldValues(params int[] fieldIDs)
         {
             FieldValueCollection values = new FieldValueCollection(Project);
             foreach (int fieldID in fieldIDs)
             {
                 Field field = Project.Fields.GetField(fieldID);
-                if (field != null) values.Add(field, GetFieldValue(fieldID));
+                if (field != null) values.Add(field, GetChoiceFieldValueAsID || string.IsNullOrEmpty(field.ChoiceTable) ? GetFieldValue(fieldID) : GetFieldValueS(fieldID));
             }
             return values;
+        }
+
+        public bool GetChoiceFieldValueAsID { get; set; } = true;
+
+        /// <summary>
+        /// 0 for an empty field.
+        /// </summary>
+        public decimal GetFieldValueC(DeclaredDtsField field) => Convert.ToDecimal(GetFieldValue(field) ?? 0m, System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// Whether the session's user may see the record: a user with an account in an
+        /// organization sees only the records of that organization and those of none.
+        /// </summary>
+        public bool IsAccessibleToMe
+        {
+            get
+            {
+                DeclaredDtsField organizationField = Project.TemplateID == VNProject.ProjTemplate.Users ? UserAccount.DtsFields.Organization : Asset.DtsFields.Organization;
+                int recordOrganization = Project.Fields.Exists(organizationField.ID) ? GetFieldValueL(organizationField) : 0;
+                SQLStatementBuilder me = new SQLStatementBuilder();
+                me.AddEqualCondition(UserAccount.DtsFields.UserName, Project.Session.User ?? "");
+                VNProject users = Project.Session.Projects.GetUsersProject();
+                int myOrganization = users.Records.GetIDs(me).Select(id => users.Records.GetRecord(id).GetFieldValueL(UserAccount.DtsFields.Organization)).FirstOrDefault();
+                return recordOrganization == 0 || myOrganization == 0 || recordOrganization == myOrganization;
+            }
         }
 
         public bool UpdateField(DeclaredDtsField field, object value)
@@ -147,6 +181,18 @@ namespace MqCenCore
                 toSave = new FieldValueCollection(Project);
                 toSave.Add(values.List.Where(v => GetFieldValueS(v.ID) == "").ToList());
             }
+            if (updateParams != null && updateParams.CheckFieldsChangedBeforeSaving)
+            {
+                toSave = new FieldValueCollection(Project);
+                toSave.Add(values.List.Where(v => MqCenUtils.IfNull(GetFieldValue(v.ID)) != v.ValueS && GetFieldValueS(v.ID) != v.ValueS).ToList());
+                if (toSave.Count == 0)
+                {
+                    results = new UpdateResults { Message = "No field of record " + ID + " was changed" };
+                    return false;
+                }
+            }
+            if (Project.TemplateID == VNProject.ProjTemplate.Asset && toSave.Get(Asset.DtsFields.Send_For_Repair) != null)
+                Asset.SetStatusFromAllocation(toSave);
             bool saved = Update(toSave);
             results = new UpdateResults { Message = saved ? "" : "Record " + ID + " of project " + Project.Name + " could not be saved" };
             return saved;

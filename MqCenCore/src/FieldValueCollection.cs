@@ -120,6 +120,29 @@ namespace MqCenCore
 
         public int GetValueL(DeclaredDtsField field) => Get(field)?.ValueL ?? 0;
 
+        /// <summary>
+        /// "ID=value;..." for the log; with names, "ID Name=value".
+        /// </summary>
+        public string ToStringIDs() => ToStringIDs(false);
+
+        public string ToStringIDs(bool withNames) => string.Join(";", _values.Select(v => v.ID + (withNames ? " " + v.Name : "") + "=" + v.ValueS));
+
+        /// <summary>
+        /// The values as a JSON object, each named by its field's ID, GID, caption or name.
+        /// </summary>
+        public string ToJSON(DtsFieldDef.JSONPropertyMapping mapping)
+        {
+            Dictionary<string, object> json = new Dictionary<string, object>();
+            foreach (FieldValue value in _values)
+            {
+                Field field = Project.Fields.GetField(value.ID);
+                string name = mapping == DtsFieldDef.JSONPropertyMapping.ID ? value.ID.ToString() : mapping == DtsFieldDef.JSONPropertyMapping.GID ? field?.GID
+                    : mapping == DtsFieldDef.JSONPropertyMapping.Caption ? field?.Caption : field?.Name;
+                json[name ?? value.Name ?? value.ID.ToString()] = value.Value;
+            }
+            return VNString.JSON_Serialize(json);
+        }
+
         public IEnumerator<FieldValue> GetEnumerator() => _values.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => _values.GetEnumerator();

@@ -66,6 +66,8 @@ namespace MqCenCore
             _project = project;
         }
 
+        public bool Exists(int queryID) => Get(queryID) != null;
+
         /// <summary>
         /// Null when the project has no query with that ID.
         /// </summary>

@@ -98,6 +98,55 @@ namespace MqCenCore
             return ids.Length > 0 ? ids[0] : 0;
         }
 
+        /// <summary>
+        /// The records whose field holds the key, field by field in the given order, each once;
+        /// a choice field is matched by its choice's name or alias. Views add no condition.
+        /// </summary>
+        public int[] GetIDs(int viewID, int[] fieldIDs, string key) => (fieldIDs ?? new int[0]).SelectMany(f => IDsWithKey(f, key, null)).Distinct().ToArray();
+
+        /// <summary>
+        /// The first record whose field holds the key and that meets the extra where text; 0 when
+        /// there is none.
+        /// </summary>
+        public int GetID(int viewID, int[] fieldIDs, string key, string additionalWhere) => (fieldIDs ?? new int[0]).SelectMany(f => IDsWithKey(f, key, additionalWhere)).FirstOrDefault();
+
+        /// <summary>
+        /// The first record that holds the key in the first field that any record holds it in;
+        /// null when none does.
+        /// </summary>
+        public DtsRecord GetRecordWithAnyKey(string key, int[] fieldIDs)
+        {
+            int id = GetID(0, fieldIDs, key, null);
+            return id > 0 ? GetRecord(id) : null;
+        }
+
+        private IEnumerable<int> IDsWithKey(int fieldID, string key, string additionalWhere)
+        {
+            Field field = fieldID == DtsRecord.FLD_ID_ID ? null : _project.Fields.GetField(fieldID);
+            if (string.IsNullOrEmpty(key) || (field == null && (fieldID != DtsRecord.FLD_ID_ID || !MqCenUtils.IsNumeric(key)))) return new int[0];
+            object value = field != null && !string.IsNullOrEmpty(field.ChoiceTable) ? field.ChoiceValues.FindID(key) : (object)key;
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.AddEqualCondition(field?.Name ?? FLD_ID, value);
+            if (string.IsNullOrWhiteSpace(additionalWhere)) return GetIDs(sql, 0);
+            DataTable table = Get(sql.WhereCondition + " AND (" + additionalWhere + ")", new[] { FLD_ID });
+            return table == null ? new int[0] : table.Rows.Cast<DataRow>().Select(r => VNDataRow.GetL(r, FLD_ID)).ToArray();
+        }
+
+        /// <summary>
+        /// The records of the list's query, at most TopN, in the list's sort, as a JSON list of
+        /// objects with the layout's fields, named as the list's template says.
+        /// </summary>
+        public string GetJSON(DataListInfo list)
+        {
+            Query query = _project.Queries.Get(list.QueryID);
+            List<DtsRecord> records = GetRecords(query?.ConditionExpressions ?? new ConditionExpressionCollection(), 0, false);
+            Field sortField = list.SortID > 0 ? _project.Fields.GetField(list.SortID) : null;
+            if (sortField != null) records = records.OrderBy(r => r.GetFieldValueS(sortField.ID)).ToList();
+            if (list.TopN > 0) records = records.Take(list.TopN).ToList();
+            int[] fieldIDs = _project.ListLayouts.Get(list.LayoutID)?.GetFieldIDs() ?? new[] { DtsRecord.FLD_ID_ID };
+            return "[" + string.Join(",", records.Select(r => r.GetFieldValues(fieldIDs).ToJSON((DtsFieldDef.JSONPropertyMapping)list.FieldColumnsTemplate))) + "]";
+        }
+
         public int GetCount(ConditionExpressionCollection conditions)
         {
             SQLStatementBuilder sql = new SQLStatementBuilder();

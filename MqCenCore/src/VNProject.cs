@@ -65,7 +65,7 @@ namespace MqCenCore
             Session = session;
             ID = VNDataRow.GetL(row, FLD_ID);
             Name = VNDataRow.Get(row, FLD_NAME);
-            TemplateID = VNDataRow.GetL(row, FLD_TEMPLATE_ID);
+            TemplateID = (ProjTemplate)VNDataRow.GetL(row, FLD_TEMPLATE_ID);
             TableName = VNDataRow.Get(row, FLD_TABLE_NAME);
             TableDSType = (VNDataStore.DataStoreType)VNDataRow.GetL(row, FLD_TABLE_DS_TYPE);
             _features = VNDataRow.Get(row, FLD_FEATURES);
@@ -76,11 +76,12 @@ namespace MqCenCore
         public MqCensusSessionCore Session { get; }
         public int ID { get; }
         public string Name { get; }
-        public int TemplateID { get; }
+        public ProjTemplate TemplateID { get; }
         public string TableName { get; }
         public VNDataStore.DataStoreType TableDSType { get; }
         public RecordCollection Records { get; }
         public QueryCollection Queries { get; }
+        public ListLayoutCollection ListLayouts => new ListLayoutCollection(this);
 
         public FieldCollection Fields => _fields ?? (_fields = new FieldCollection(VNDataStores, ID));
 

@@ -42,7 +42,7 @@ namespace MqCenCore
         /// </summary>
         public VNProject Get(int projectID) => _projects.FirstOrDefault(p => p.ID == projectID);
 
-        public VNProject Get(VNProject.ProjTemplate template) => _projects.FirstOrDefault(p => p.TemplateID == (int)template);
+        public VNProject Get(VNProject.ProjTemplate template) => _projects.FirstOrDefault(p => p.TemplateID == template);
 
         public VNProject Get(VNProject.DefaultProjectTemplate template) => Get((VNProject.ProjTemplate)template);
 

@@ -227,6 +227,19 @@ namespace MqCenCore
         public int ID { get; }
         public VNProject Project { get; }
 
+        public WebViewAttributeCollection Attributes => new WebViewAttributeCollection(this);
+
+        /// <summary>
+        /// The view's row of the web views table; null when there is none.
+        /// </summary>
+        internal DataRow Row()
+        {
+            SQLStatementBuilder sql = new SQLStatementBuilder();
+            sql.Select("*", WebViewGenerator.WEB_VIEWS_TABLE);
+            sql.AddEqualCondition(WebViewGenerator.FLD_ID, ID);
+            return Project.Session.DataStore(VNDataStore.DataStoreType.DATASTORE_WEB).ExecuteQuery(sql)?.Tables[0].Rows.Cast<DataRow>().FirstOrDefault();
+        }
+
         internal static WebView Find(MqCensusSessionCore session, string name)
         {
             SQLStatementBuilder sql = new SQLStatementBuilder();

@@ -20,7 +20,7 @@ namespace VN.Tests
         /// Signs ann in through the sign-in stand-in and MSAuth/GetIdentity; the product's logon
         /// token comes back in the address of the logon page.
         /// </summary>
-        private static string SignIn(WebApp web)
+        internal static string SignIn(WebApp web)
         {
             var landing = web.Send("GET", "MSAuth/GetIdentity", user: "ann");
             Assert.Equal(HttpStatusCode.Redirect, landing.Status);

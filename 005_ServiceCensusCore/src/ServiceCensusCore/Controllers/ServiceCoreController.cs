@@ -458,6 +458,7 @@ namespace ServiceCensusCore.Controllers
                             statementBuilder.Start_Update(Asset.Defs.AssetsTableName);
                             statementBuilder.AddUpdateSet(Asset.DtsFields.User_Confirmation.Name, DateTime.Now);
                             statementBuilder.AddUpdateSetToNull(Asset.DtsFields.UIDAcceptAsset.Name);
+                            statementBuilder.AddEqualCondition(Asset.DtsFields.ID, ID);
                            rowFound = proj.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB).ExecuteNonQuery(statementBuilder);
                         }
                     }
@@ -535,7 +536,7 @@ namespace ServiceCensusCore.Controllers
             return FindFirst(project, request);
         }
 
-        [HttpGet]
+        [HttpPost]
         public ActionResult Get(string project, string id, FindDtsRecordRequest request)
         {
             request.MatchKey = id;
@@ -632,7 +633,7 @@ namespace ServiceCensusCore.Controllers
             {
                 MqEventLog.LogError(ex);
             }
-            return Json(res);
+            return Json(res, JsonRequestBehavior.AllowGet);
 
         }
 

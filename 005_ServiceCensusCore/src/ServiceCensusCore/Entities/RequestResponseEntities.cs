@@ -1,5 +1,7 @@
 using MqUtilsNET;
 
+using System.Collections.Generic;
+
 namespace ServiceCensusCore.RequestResponseEntities
 {
     /// <summary>
@@ -15,3 +17,28 @@ namespace ServiceCensusCore.RequestResponseEntities
         public override string ToString() => VNString.JSON_Serialize(this);
     }
 }
+
+namespace ServiceCensusCore.RequestResponseEntities.ResponseEntities
+{
+    public class AddAssetsResponse
+    {
+        public List<AddAssetResult> Errors { get; set; }
+
+        public class AddAssetResult
+        {
+            public string ErrorMsg { get; set; }
+            public string FailedVals { get; set; }
+        }
+    }
+
+    /// <summary>
+    /// The record found, its view's template filled with its values, and how many were found.
+    /// </summary>
+    public class RecData
+    {
+        public int id { get; set; }
+        public string xml { get; set; }
+        public int numRecsFound { get; set; }
+    }
+}
+
