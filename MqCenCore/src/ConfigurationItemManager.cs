@@ -37,7 +37,13 @@ namespace MqCenCore
             SMTP_EnableSSL = 1016,
             SMTP_Username = 1017,
             SMTP_Password = 1018,
-            SMTP_OAuth2ConfigurationItem = 1019
+            SMTP_OAuth2ConfigurationItem = 1019,
+            /// <summary>
+            /// The customer-record server that the logon activity report goes to (the address of
+            /// its web app) and the web logon token to present there.
+            /// </summary>
+            CustomerRecordServerURL = 1020,
+            CustomerRecordServerToken = 1021
         }
 
         /// <summary>

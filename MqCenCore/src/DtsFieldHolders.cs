@@ -109,6 +109,12 @@ namespace MqCenCore
             /// The ID of the money transaction of the asset's cost.
             /// </summary>
             public static readonly DeclaredDtsField Related_Money_Transaction = new DeclaredDtsField(50, "Related_Money_Transaction", DataType.Number);
+            /// <summary>
+            /// On a customer record: the version of the customer's installation and the report of
+            /// its logons.
+            /// </summary>
+            public static readonly DeclaredDtsField Version = new DeclaredDtsField(51, "Version");
+            public static readonly DeclaredDtsField LogonsInformation = new DeclaredDtsField(52, "LogonsInformation");
         }
     }
 

@@ -273,8 +273,9 @@ namespace MqCenCore
         public QueryEngine QueryEngine { get; } = new QueryEngine();
 
         /// <summary>
-        /// A choice field's choice given by its name or alias is stored as its ID, an enum as its
-        /// number, and FieldValueCollection.NULL_VALUE as NULL.
+        /// A choice field's choice given by its name or alias is stored as its ID, a date field's
+        /// date given as text as a date, an enum as its number, and FieldValueCollection.NULL_VALUE
+        /// as NULL.
         /// </summary>
         private object StoredValue(FieldValue value)
         {
@@ -282,6 +283,7 @@ namespace MqCenCore
             if (!(value.Value is string text)) return value.Value;
             if (text == FieldValueCollection.NULL_VALUE) return null;
             Field field = _project.Fields.GetField(value.ID);
+            if (field != null && field.DataType == DataType.DateTime && DateTime.TryParse(text, out DateTime date)) return date;
             if (field == null || field.DataType != DataType.SingleChoice || string.IsNullOrEmpty(field.ChoiceTable) || text == "" || MqCenUtils.IsNumeric(text)) return text;
             int id = field.ChoiceValues.FindID(text);
             return id == ChoiceTable.NOT_FOUND ? (object)text : id;

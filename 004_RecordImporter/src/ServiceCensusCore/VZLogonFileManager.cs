@@ -11,7 +11,7 @@ namespace ServiceCensusCore
     public class VZLogonFileManager
     {
         private readonly MqCensusSessionCore session;
-        string MQFolderPath = BRAVOVIOInstallationPaths.CommonFilesMQFolder() + @"\";
+        string MQFolderPath = BRAVOVIOInstallationPaths.CommonFilesMQFolder();
         string mostRecentLogonUser;
         string mostRecentLogonDate;
         string logonsInfoByMonths;
