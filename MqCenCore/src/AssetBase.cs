@@ -5,7 +5,7 @@ using System.IO;
 
 namespace MqCenCore
 {
-    public partial class Asset
+    public partial class Asset : AssetBase
     {
         /// <summary>
         /// The asset types that imports give devices; the choices of the AssetType field.
@@ -103,9 +103,10 @@ namespace MqCenCore
             CMD_REBOOT_DEVICE = 9
         }
 
-        public Asset(DtsRecord record)
+        public Asset(DtsRecord record) : base(record?.Project)
         {
             DtsRecAsset = record;
+            ID = record?.ID ?? 0;
         }
 
         public Asset(VNProject project, int id) : this(project.Records.GetRecord(id))
@@ -122,13 +123,13 @@ namespace MqCenCore
         /// <summary>
         /// The record's ExternalID, unless another is given for the asset here (it is not saved).
         /// </summary>
-        public string ExternalID
+        public new string ExternalID
         {
             get => _externalID ?? DtsRecAsset?.GetFieldValueS(DtsFields.ExternalID) ?? "";
             set => _externalID = value;
         }
 
-        public string SerialNumber => DtsRecAsset?.GetFieldValueS(DtsFields.SerialNumber) ?? "";
+        public new string SerialNumber => DtsRecAsset?.GetFieldValueS(DtsFields.SerialNumber) ?? "";
     }
 
     /// <summary>

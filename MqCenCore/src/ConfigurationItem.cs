@@ -81,6 +81,7 @@ namespace MqCenCore
             /// </summary>
             public static readonly DeclaredDtsField ImportEntityType = new DeclaredDtsField(12, "ImportEntityType", DataType.Number);
             public static readonly DeclaredDtsField ImportSource = new DeclaredDtsField(13, "ImportSource", DataType.Number);
+            public static DeclaredDtsField SourceType => ImportSource;
             public static readonly DeclaredDtsField ImportNewItemsAndSync = new DeclaredDtsField(14, "ImportNewItemsAndSync", DataType.Number);
             public static readonly DeclaredDtsField ImportAuthType = new DeclaredDtsField(15, "ImportAuthType", DataType.Number);
             /// <summary>

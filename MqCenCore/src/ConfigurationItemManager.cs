@@ -43,7 +43,15 @@ namespace MqCenCore
             /// its web app) and the web logon token to present there.
             /// </summary>
             CustomerRecordServerURL = 1020,
-            CustomerRecordServerToken = 1021
+            CustomerRecordServerToken = 1021,
+            /// <summary>
+            /// Where Google's OAuth consent and token endpoints, its Directory API and Drive API
+            /// are; empty for Google's own addresses.
+            /// </summary>
+            GoogleAuthorizationURL = 1022,
+            GoogleTokenURL = 1023,
+            GoogleDirectoryURL = 1024,
+            GoogleDriveURL = 1025
         }
 
         /// <summary>

@@ -314,6 +314,11 @@ namespace MqCenCore
             return Load(entityType, source, session).OrderBy(r => r.ID).FirstOrDefault();
         }
 
+        public static List<ImportRule> LoadEnabled(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType source, MqCensusSessionCore session)
+        {
+            return Load(entityType, source, session).Where(r => r.Enabled).ToList();
+        }
+
         public static List<ImportRule> Load(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType source, MqCensusSessionCore session)
         {
             VNProject config = session.Projects.Get(VNProject.ProjTemplate.Configuration);

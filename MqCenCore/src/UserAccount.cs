@@ -217,6 +217,7 @@ namespace MqCenCore
         public string LastName { get; set; }
         public string Name { get; set; }
         public string UserName { get; set; }
+        public string PictureURL { get; set; }
         public int LocationID { get; set; }
         public string[] Groups { get; set; } = new string[0];
     }
@@ -370,6 +371,7 @@ namespace MqCenCore
             public static readonly UserGroup Users = new UserGroup("Users");
             public static readonly UserGroup Students = new UserGroup("Students");
             public static readonly UserGroup Teachers = new UserGroup("Teachers");
+            public static readonly UserGroup Employees = new UserGroup("Employees");
         }
 
         /// <summary>

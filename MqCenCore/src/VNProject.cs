@@ -41,6 +41,14 @@ namespace MqCenCore
             Asset = (int)ProjTemplate.Asset
         }
 
+        /// <summary>
+        /// Integration records the code names; none is fixed here.
+        /// </summary>
+        public enum IntegrationRecordId
+        {
+            ObdaniaGsuite = 0
+        }
+
         public enum ProjectFeature
         {
             ECDM = 1,

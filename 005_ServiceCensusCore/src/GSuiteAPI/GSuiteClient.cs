@@ -305,6 +305,7 @@ namespace GSuiteAPI
                     {
                         HttpClientInitializer = _directoryService.HttpClientInitializer,
                         ApplicationName = _directoryService.ApplicationName,
+                        BaseUri = _session.Settings.GetSettingValue(ConfigurationItemManager.Setting.GoogleDriveURL, "https://www.googleapis.com/drive/v3/"),
                     });
 
                     File body = new File();

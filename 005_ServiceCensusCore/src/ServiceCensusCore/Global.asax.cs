@@ -20,7 +20,7 @@ namespace ServiceCensusCore
 
         /// <summary>
         /// The settings the controllers read from the global variables: AzureAuthentication
-        /// (1 when on) and DefaultLocale.
+        /// (1 when on), DefaultLocale, and the Google sign-in's.
         /// </summary>
         private static void LoadSettings()
         {
@@ -34,6 +34,7 @@ namespace ServiceCensusCore
                         (int)session.Settings.GetSettingValueYN(ConfigurationItemManager.Setting.AzureAuthentication));
                     GlobalVariables.Set(ConfigurationItemManager.Setting.DefaultLocale.ToString(),
                         session.Settings.GetSettingValue(ConfigurationItemManager.Setting.DefaultLocale));
+                    new GSuiteAPI.GSuiteClient(session).ConfigureAuthentication();
                 }
                 else
                 {

@@ -39,6 +39,12 @@ namespace StandInServer
             clients = Get("clients.json") as JObject ?? new JObject();
         }
 
+        /// <summary>The full path of a file or folder of the data folder ("google/drive").</summary>
+        public static string PathOf(string relativePath)
+        {
+            return Path.Combine(root, relativePath.Replace('/', Path.DirectorySeparatorChar));
+        }
+
         /// <summary>JSON text as a token, dates kept as the text they are written in.</summary>
         public static JToken Parse(string text)
         {
@@ -148,6 +154,19 @@ namespace StandInServer
             JToken listed = (client["codes"] as JArray)?.FirstOrDefault(c => (string)c == code);
             listed?.Remove();
             return !string.IsNullOrEmpty(code) && listed != null;
+        }
+
+        /// <summary>A new authorization code, added to the client's "codes" (for TakeCode).</summary>
+        public static string NewCode(JObject client)
+        {
+            if (!(client["codes"] is JArray codes))
+            {
+                codes = new JArray();
+                client["codes"] = codes;
+            }
+            string code = RandomText();
+            codes.Add(code);
+            return code;
         }
 
         /// <summary>A new refresh token, added to the client's "refresh_tokens".</summary>

@@ -1,7 +1,8 @@
-// Stand-in for Google's OAuth 2.0 token endpoint and the Admin SDK Directory API v1 (not reachable
-// here): service-account, refresh-token and authorization-code grants, and the ChromeOS device,
-// org unit, user, group, member, customer and domain calls the product makes, served from
-// <data>/google/*.json with the service account and OAuth client of clients.json "google".
+// Stand-in for Google's OAuth 2.0 consent and token endpoints and the Admin SDK Directory API v1
+// (not reachable here): an automatic consent that hands out a code, service-account, refresh-token
+// and authorization-code grants, and the ChromeOS device, org unit, user, group, member, customer
+// and domain calls the product makes, served from <data>/google/*.json with the service account
+// and OAuth client of clients.json "google". Drive is in GoogleDrive.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,7 +15,7 @@ using Newtonsoft.Json.Linq;
 
 namespace StandInServer
 {
-    public static class Google
+    public static partial class Google
     {
         private const string Service = "google";
         private const string Root = "/admin/directory/v1";
@@ -35,6 +36,7 @@ namespace StandInServer
 
         public static void Register()
         {
+            Routes.Add("GET", "/o/oauth2/v2/auth", Consent);
             Routes.Add("POST", "/token", Token);
             Routes.Add("GET", Devices, r => Guarded(r, "devices.list", ListDevices));
             Routes.Add("POST", Devices + "/moveDevicesToOu", r => Guarded(r, "devices.moveDevicesToOu", MoveDevices));
@@ -53,6 +55,7 @@ namespace StandInServer
             Routes.Add("GET", Root + "/groups/{groupKey}/members", r => Guarded(r, "members.list", ListMembers));
             Routes.Add("GET", Root + "/customers/{customerKey}", r => Guarded(r, "customers.get", GetCustomer));
             Routes.Add("GET", Root + "/customer/{customer}/domains", r => Guarded(r, "domains.list", ListDomains));
+            RegisterDrive();
         }
 
         private static JToken File(string name)
@@ -62,9 +65,9 @@ namespace StandInServer
 
         /// <summary>
         /// Runs a Directory call: 404 when Google is not served, 401 without a token from /token,
-        /// the fault of faults.json when one is due, else the handler.
+        /// the fault of faults.json when one is due (its default message naming the API), else the handler.
         /// </summary>
-        private static Reply Guarded(Request request, string operation, Func<Request, Reply> handler)
+        private static Reply Guarded(Request request, string operation, Func<Request, Reply> handler, string api = "admin.googleapis.com")
         {
             if (Data.Client(Service) == null)
             {
@@ -80,7 +83,7 @@ namespace StandInServer
             if (fault != null)
             {
                 Reply reply = Error((int?)fault["status"] ?? 403,
-                    (string)fault["message"] ?? "Quota exceeded for quota metric 'Queries' and limit 'Queries per minute per user' of service 'admin.googleapis.com'.",
+                    (string)fault["message"] ?? "Quota exceeded for quota metric 'Queries' and limit 'Queries per minute per user' of service '" + api + "'.",
                     (string)fault["reason"] ?? "quotaExceeded");
                 if (fault["retry_after"] != null)
                 {
@@ -122,7 +125,60 @@ namespace StandInServer
             return Error(404, "Resource Not Found: " + what, "notFound");
         }
 
-        // ---- OAuth 2.0 token endpoint ----
+        // ---- OAuth 2.0 consent and token endpoints ----
+
+        /// <summary>
+        /// GET /o/oauth2/v2/auth?client_id=&amp;redirect_uri=&amp;response_type=code&amp;scope=&amp;state=
+        /// (access_type, prompt and the rest are taken as given): the consent is given at once, so
+        /// the OAuth client of clients.json gets 302 to redirect_uri?code=&lt;new code&gt;&amp;state=&lt;state&gt;&amp;scope=&lt;scope&gt;,
+        /// the code added to its "codes" for one authorization_code grant at /token. Another
+        /// client, or a request without what Google requires, gets 400 and Google's error.
+        /// </summary>
+        private static Reply Consent(Request request)
+        {
+            JObject client = Data.Client(Service);
+            if (client == null)
+            {
+                return Reply.NotFound();
+            }
+            request.Query.TryGetValue("client_id", out string clientId);
+            request.Query.TryGetValue("redirect_uri", out string redirectUri);
+            request.Query.TryGetValue("response_type", out string responseType);
+            request.Query.TryGetValue("scope", out string scope);
+            if (string.IsNullOrEmpty(clientId) || clientId != (string)client["client_id"])
+            {
+                return TokenError(400, "invalid_client", "The OAuth client was not found.");
+            }
+            if (!Uri.TryCreate(redirectUri ?? "", UriKind.Absolute, out Uri redirect)
+                || (redirect.Scheme != Uri.UriSchemeHttp && redirect.Scheme != Uri.UriSchemeHttps))
+            {
+                return TokenError(400, "invalid_request", string.IsNullOrEmpty(redirectUri)
+                    ? "Missing required parameter: redirect_uri" : "Invalid parameter value for redirect_uri: " + redirectUri);
+            }
+            if (string.IsNullOrEmpty(responseType))
+            {
+                return TokenError(400, "invalid_request", "Required parameter is missing: response_type");
+            }
+            if (responseType != "code")
+            {
+                return TokenError(400, "unsupported_response_type", "Invalid response_type: " + responseType);
+            }
+            if (string.IsNullOrWhiteSpace(scope))
+            {
+                return TokenError(400, "invalid_request", "Missing required parameter: scope");
+            }
+
+            string location = redirectUri.Split('#')[0];
+            location += (location.Contains("?") ? "&" : "?") + "code=" + Uri.EscapeDataString(Data.NewCode(client));
+            if (request.Query.TryGetValue("state", out string state))
+            {
+                location += "&state=" + Uri.EscapeDataString(state);
+            }
+            location += "&scope=" + Uri.EscapeDataString(scope);
+            var reply = new Reply { Status = 302 };
+            reply.Headers["Location"] = location;
+            return reply;
+        }
 
         /// <summary>
         /// POST /token (form): a service account's signed JWT (grant_type jwt-bearer), or the OAuth

@@ -1,5 +1,5 @@
 // Stand-in for the outside web services the product calls (PowerSchool, OneRoster, JAMF, Google
-// OAuth and Directory, the Microsoft identity platform and Graph, an SMTP server; not reachable
+// OAuth, Directory and Drive, the Microsoft identity platform and Graph, an SMTP server; not reachable
 // here): the entry point. Listens on http://127.0.0.1:<port>/ (and https://127.0.0.1:<httpsPort>/
 // and SMTP on 127.0.0.1:<smtpPort> when given) and answers from the JSON files of a data folder,
 // keeping changes in memory.

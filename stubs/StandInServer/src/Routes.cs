@@ -22,6 +22,10 @@ namespace StandInServer
         public Dictionary<string, string> Query = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public NameValueCollection Headers = new NameValueCollection();
         public string Body = "";
+
+        /// <summary>The body's bytes as sent (after gzip), for uploads; Body is their text.</summary>
+        public byte[] Content = new byte[0];
+
         public Dictionary<string, string> Values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
@@ -42,7 +46,12 @@ namespace StandInServer
                 // Google's client library sends its bodies gzipped.
                 Stream body = string.Equals(raw.Headers["Content-Encoding"], "gzip", StringComparison.OrdinalIgnoreCase)
                     ? new System.IO.Compression.GZipStream(raw.InputStream, System.IO.Compression.CompressionMode.Decompress) : raw.InputStream;
-                using (var reader = new StreamReader(body, raw.ContentEncoding))
+                using (var bytes = new MemoryStream())
+                {
+                    body.CopyTo(bytes);
+                    request.Content = bytes.ToArray();
+                }
+                using (var reader = new StreamReader(new MemoryStream(request.Content), raw.ContentEncoding))
                 {
                     request.Body = reader.ReadToEnd();
                 }

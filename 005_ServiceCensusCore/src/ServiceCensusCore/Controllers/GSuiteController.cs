@@ -282,7 +282,7 @@ namespace ServiceCensusCore.Controllers
         {
             StandardResponse ret;
             ret = await Sync(0, null, ImportRule.ImportEntityType.Device, ImportRule.ImportEntityType.User);
-            return Json(ret);
+            return Json(ret, JsonRequestBehavior.AllowGet);
         }
 
 
@@ -383,6 +383,7 @@ namespace ServiceCensusCore.Controllers
                         var googleConnector = gClient.GetGoogleConnector_OpenSession(repoID);
                         googleConnector.ActionExecuter.ExecutePendingActions();
                     }
+                    ret = new StandardResponse { Result = true, Redirect = "", Message = "Pending actions executed." };
                 }
                 session.CloseSession();
             }catch(Exception ex)

@@ -122,4 +122,33 @@ namespace ServiceCensusCore.RequestEntities
     {
         public string ExcelFile { get; set; }
     }
+
+    /// <summary>
+    /// Assets to move to a Google organizational unit.
+    /// </summary>
+    public class RequestSetDevicesOU
+    {
+        public int[] AssetIDs { get; set; }
+        public string OU { get; set; }
+    }
+
+    /// <summary>
+    /// A file of the server (Source) to copy into a Drive folder (Target) with an integration's
+    /// credentials (TargetSystem, its ID).
+    /// </summary>
+    public class FileOperation
+    {
+        public int TargetSystem { get; set; }
+        public string Source { get; set; }
+        public string Target { get; set; }
+    }
+}
+
+namespace MqCenCore.WebRequestEntity
+{
+    public class AssetRequest
+    {
+        public int ID { get; set; }
+        public string ExternalID { get; set; }
+    }
 }
