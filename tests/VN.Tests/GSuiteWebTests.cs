@@ -29,6 +29,7 @@ namespace VN.Tests
                 SetValue(rule, ConfigurationItem.DtsFields.TenantID, "my_customer");
                 SetValue(rule, ConfigurationItem.DtsFields.Source_Filter_1, "/Students;/Staff");
                 SetValue(rule, ConfigurationItem.DtsFields.SyncUsers, "1");
+                SetValue(rule, ConfigurationItem.DtsFields.LostOU, "/Staff");
                 _session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB).ExecuteNonQuery("INSERT INTO " + MappedField.MAPPINGS_TABLE + " (nRuleID, tExternalFieldName, nMappedEntity) VALUES ("
                     + rule + ", '/Students', " + (int)MappedEntity.EntityType.OU + ")");
                 using (WebApp web = new WebApp())
@@ -56,11 +57,22 @@ namespace VN.Tests
                     Assert.Equal("", moved.GetFieldValueS(Asset.DtsFields.ToDoActions));
                     Assert.NotEmpty(Users.Records.GetIDs(new SQLStatementBuilder()));
 
+                    Assert.Contains("\"Result\":true", web.Get("GSuite/SyncOUs/" + rule));
+                    Assert.Contains("\"Result\":true", web.Get("GSuite/CountDevices/" + rule));
+                    Assert.Contains("\"Result\":true", web.PostJson("GSuite/UpdateDevice", new { ID = device }));
+                    Assert.Contains("\"Result\":true", web.PostJson("GSuite/OnLostDevices", new { AssetIDs = new[] { device } }));
+                    Assert.EndsWith("/GSuite/SyncInProgress", web.Send("GET", "GSuite/SyncDevice/" + device).Location);
+                    Assert.EndsWith("/GSuite/SyncInProgress", web.Send("GET", "GSuite/ChomeOSDevicesToXML").Location);
+                    Assert.EndsWith("/GSuite/IndexAsync", web.Send("GET", "GSuite/SyncUsersInfo?onlyIntegrationRecID=" + rule).Location);
+
                     string file = Path.Combine(_folder, "report.csv");
                     File.WriteAllText(file, "a,b\n");
                     web.PostJson("GSuite/UploadFile", new { TargetSystem = rule, Source = file, Target = "folder-1" });
                     Assert.True(System.Threading.SpinWait.SpinUntil(() => Directory.Exists(TestFolder.Data("standin/google/drive"))
                         && Directory.GetFiles(TestFolder.Data("standin/google/drive"), "*report.csv").Any(), 20000));
+
+                    Assert.Contains("\"Result\":true", web.Get("GSuite/Reset?integrationRecID=" + rule));
+                    Assert.Equal("", Config.Records.GetRecord(rule).GetFieldValueS(ConfigurationItem.DtsFields.Configuration));
                 }
             }
         }
