@@ -57,18 +57,18 @@ namespace MqMailCheck
 
         private static void SendQueuedMail()
         {
-            MqCensusSessionCore session = new MqCensusSessionCore();
+            MqCensusSessionCore session = null;
             try
             {
-                VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey))
+                session = MqCensusSessionCore.OpenServiceSession();
+                if (session != null)
                     new SendMail(session).SendAllProjects();
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
             }
-            session.CloseSession();
+            session?.CloseSession();
         }
 
         public static void Main()

@@ -91,7 +91,7 @@ namespace RecordImporter
 
                         var options = new TokenCredentialOptions
                         {
-                            AuthorityHost = new Uri(new ConfigurationItemManager(_rule.Session).GetSettingValue(ConfigurationItemManager.Setting.AzureAuthorityHost, AzureAuthorityHosts.AzurePublicCloud.ToString()))
+                            AuthorityHost = new Uri(Oauth2.AuthorityHost(_rule.Session))
                         };
 
                         // https://learn.microsoft.com/dotnet/api/azure.identity.clientsecretcredential

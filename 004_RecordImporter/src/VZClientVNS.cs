@@ -58,14 +58,13 @@ namespace RecordImporter
         {
             string url = "";
             string token = "";
-            MqCensusSessionCore session = new MqCensusSessionCore();
-            VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey))
+            MqCensusSessionCore session = MqCensusSessionCore.OpenServiceSession();
+            if (session != null)
             {
                 url = session.Settings.GetSettingValue(ConfigurationItemManager.Setting.CustomerRecordServerURL);
                 token = session.Settings.GetSettingValue(ConfigurationItemManager.Setting.CustomerRecordServerToken);
+                session.CloseSession();
             }
-            session.CloseSession();
 
             using (WebClient client = new WebClient())
             {

@@ -10,7 +10,7 @@ namespace MqCenCore
         /// <summary>
         /// The asset types that imports give devices; the choices of the AssetType field.
         /// </summary>
-        public enum AssetType
+        public new enum AssetType
         {
             Device_Desktop = 1,
             Device_Pad = 2,

@@ -53,11 +53,11 @@ namespace MqCenCore
         /// </summary>
         public void Import(ImportRuleID ruleID)
         {
-            MqCensusSessionCore session = new MqCensusSessionCore();
+            MqCensusSessionCore session = null;
             try
             {
-                VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey))
+                session = MqCensusSessionCore.OpenServiceSession();
+                if (session != null)
                 {
                     ImportRule rule = ImportRuleCollection.Get(RULE_ID_BASE + (int)ruleID, session);
                     if (rule == null)
@@ -70,7 +70,7 @@ namespace MqCenCore
             {
                 MqEventLog.LogError(ex);
             }
-            session.CloseSession();
+            session?.CloseSession();
         }
 
         private static void Import(MqCensusSessionCore session, ImportRule rule)

@@ -83,6 +83,17 @@ namespace MqCenCore
             return IsOpen;
         }
 
+        /// <summary>
+        /// A trusted session as the service user of the installation's logon info file; null when
+        /// it does not open.
+        /// </summary>
+        public static MqCensusSessionCore OpenServiceSession()
+        {
+            MqCensusSessionCore session = new MqCensusSessionCore();
+            VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            return session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey) ? session : null;
+        }
+
         public void CloseSession()
         {
             IsOpen = false;

@@ -37,14 +37,15 @@ namespace MqCenCore
         public string GetToken() => _token;
 
         /// <summary>
-        /// The tenant's OAuth2 endpoints, ending in "/": under the setting AzureAuthorityHost, or
-        /// Microsoft's when it is empty.
+        /// Where Microsoft's sign-in is: the setting AzureAuthorityHost, or Microsoft's own when it
+        /// is empty.
         /// </summary>
-        public static string AuthorityURL(MqCensusSessionCore session, string tenant)
-        {
-            string host = session.Settings.GetSettingValue(ConfigurationItemManager.Setting.AzureAuthorityHost, MICROSOFT_LOGIN);
-            return host.TrimEnd('/') + "/" + tenant + "/oauth2/v2.0/";
-        }
+        public static string AuthorityHost(MqCensusSessionCore session) => session.Settings.GetSettingValue(ConfigurationItemManager.Setting.AzureAuthorityHost, MICROSOFT_LOGIN);
+
+        /// <summary>
+        /// The tenant's OAuth2 endpoints under the authority host, ending in "/".
+        /// </summary>
+        public static string AuthorityURL(MqCensusSessionCore session, string tenant) => AuthorityHost(session).TrimEnd('/') + "/" + tenant + "/oauth2/v2.0/";
 
         /// <summary>
         /// Asks for a new access token with the record's refresh token, unless the one it has

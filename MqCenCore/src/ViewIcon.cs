@@ -108,7 +108,7 @@ namespace MqCenCore
 
         public void PreloadAllIcons()
         {
-            MqCensusSessionCore session = WebSessionProxy.OpenServiceSession();
+            MqCensusSessionCore session = MqCensusSessionCore.OpenServiceSession();
             List<ViewDisplayPic> icons = ViewDisplayPic.Load(session, 0, -1);
             session.CloseSession();
             lock (_defaults)
@@ -125,7 +125,7 @@ namespace MqCenCore
         /// </summary>
         public void Update(int projectID, int recordID)
         {
-            MqCensusSessionCore session = WebSessionProxy.OpenServiceSession();
+            MqCensusSessionCore session = MqCensusSessionCore.OpenServiceSession();
             List<ViewDisplayPic> icons = ViewDisplayPic.Load(session, projectID, recordID);
             session.CloseSession();
             lock (_defaults)

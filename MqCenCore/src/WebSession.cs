@@ -60,7 +60,7 @@ namespace MqCenCore
             extraPath = "";
             string logonName = new[] { info.UserName, info.UserAccount.UserName, info.UserAccount.Email }.FirstOrDefault(n => !string.IsNullOrEmpty(n));
             if (logonName == null) return false;
-            MqCensusSessionCore session = WebSessionProxy.OpenServiceSession();
+            MqCensusSessionCore session = MqCensusSessionCore.OpenServiceSession();
             if (session == null) return false;
             ViewSession logon = new ViewSessionMgr(session).Add(new ViewSession { VDName = DEFAULT_VD }, logonName, Guid.NewGuid().ToString("N"), DateTime.Now.AddHours(LOGON_HOURS));
             session.CloseSession();
@@ -78,13 +78,6 @@ namespace MqCenCore
     {
         private const string ITEM_SESSION = "VNSession";
 
-        internal static MqCensusSessionCore OpenServiceSession()
-        {
-            MqCensusSessionCore session = new MqCensusSessionCore();
-            VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            return session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey) ? session : null;
-        }
-
         /// <summary>
         /// Null when the request has no live logon.
         /// </summary>
@@ -92,7 +85,7 @@ namespace MqCenCore
         {
             if (request.RequestContext.HttpContext.Items[ITEM_SESSION] is MqCensusSessionCore open) return open;
             string token = SecurityToken.Get(request);
-            MqCensusSessionCore session = token == "" ? null : OpenServiceSession();
+            MqCensusSessionCore session = token == "" ? null : MqCensusSessionCore.OpenServiceSession();
             ViewSession logon = session == null ? null : new ViewSessionMgr(session).Find(token).FirstOrDefault();
             if (logon == null)
             {

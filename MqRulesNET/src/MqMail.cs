@@ -157,11 +157,11 @@ namespace MqRulesNET
         /// </summary>
         public void UpdateEMail(int messageID)
         {
-            MqCensusSessionCore session = new MqCensusSessionCore();
+            MqCensusSessionCore session = null;
             try
             {
-                VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey))
+                session = MqCensusSessionCore.OpenServiceSession();
+                if (session != null)
                 {
                     SQLStatementBuilder sql = new SQLStatementBuilder();
                     sql.Select("nProjectID, nEMailID", MailTables.QUEUE);
@@ -176,7 +176,7 @@ namespace MqRulesNET
             {
                 MqEventLog.LogError(ex);
             }
-            session.CloseSession();
+            session?.CloseSession();
         }
     }
 

@@ -129,19 +129,15 @@ namespace GSuiteAPI
             {
                 AppFlowMetadata flow = GetFlowData(integrationID);
                 if (flow != null) return flow;
-                MqCensusSessionCore session = new MqCensusSessionCore();
-                VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey))
+                MqCensusSessionCore session = MqCensusSessionCore.OpenServiceSession();
+                ImportRule rule = session == null ? null : ImportRuleCollection.Get(integrationID, session);
+                if (rule != null)
                 {
-                    ImportRule rule = ImportRuleCollection.Get(integrationID, session);
-                    if (rule != null)
-                    {
-                        flow = new AppFlowMetadata(session, integrationID, clientID == "" ? rule.ClientID : clientID, clientSecret == "" ? rule.SecretKey : clientSecret,
-                            scope == "" ? rule.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Scope) : scope);
-                        GoogleAppFlowMetadataList[integrationID] = flow;
-                    }
+                    flow = new AppFlowMetadata(session, integrationID, clientID == "" ? rule.ClientID : clientID, clientSecret == "" ? rule.SecretKey : clientSecret,
+                        scope == "" ? rule.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Scope) : scope);
+                    GoogleAppFlowMetadataList[integrationID] = flow;
                 }
-                session.CloseSession();
+                session?.CloseSession();
                 return flow;
             }
         }

@@ -26,21 +26,20 @@ namespace ServiceCensusCore
         {
             try
             {
-                MqCensusSessionCore session = new MqCensusSessionCore();
-                VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey))
+                MqCensusSessionCore session = MqCensusSessionCore.OpenServiceSession();
+                if (session != null)
                 {
                     GlobalVariables.Set(ConfigurationItemManager.Setting.AzureAuthentication.ToString(),
                         (int)session.Settings.GetSettingValueYN(ConfigurationItemManager.Setting.AzureAuthentication));
                     GlobalVariables.Set(ConfigurationItemManager.Setting.DefaultLocale.ToString(),
                         session.Settings.GetSettingValue(ConfigurationItemManager.Setting.DefaultLocale));
                     new GSuiteAPI.GSuiteClient(session).ConfigureAuthentication();
+                    session.CloseSession();
                 }
                 else
                 {
                     MqEventLog.LogWarning("MvcApplication.LoadSettings: the trusted session did not open");
                 }
-                session.CloseSession();
             }
             catch (Exception ex)
             {

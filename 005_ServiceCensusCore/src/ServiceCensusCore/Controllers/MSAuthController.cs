@@ -482,7 +482,7 @@ namespace ServiceCensusCore.Controllers
             {
                 var options = new Azure.Identity.TokenCredentialOptions
                 {
-                    AuthorityHost = new Uri(configItemOaut.Project.Session.Settings.GetSettingValue(ConfigurationItemManager.Setting.AzureAuthorityHost, Azure.Identity.AzureAuthorityHosts.AzurePublicCloud.ToString()))
+                    AuthorityHost = new Uri(Oauth2.AuthorityHost(configItemOaut.Project.Session))
                 };
 
                 MqEventLog.LogInformation("Starting the " + "Users,Devices Intune get token", MqEventLog.EventLogLevel.Information);
