@@ -28,6 +28,22 @@ namespace MqCenCore
         public int AssignBasedOnAllocationRule(int assetType, int personID, bool checkLimit, out string failureMessage)
         {
             failureMessage = "";
+            if (checkLimit && LimitReached(assetType, personID, 0, out failureMessage)) return 0;
+            FieldValueCollection values = _project.FieldValuesToSave();
+            values.Add(Asset.DtsFields.Allocated_To_Person, personID);
+            values.Add(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.Checked_Out);
+            int id = new AssetCreator(_project).Create(assetType, values, out UpdatableDtsRecord.UpdateResults results);
+            failureMessage = results.Message;
+            return id;
+        }
+
+        /// <summary>
+        /// Whether the type's rule allows the person no other asset of the type than the record
+        /// exceptID, with the reason when it does not.
+        /// </summary>
+        public bool LimitReached(int assetType, int personID, int exceptID, out string failureMessage)
+        {
+            failureMessage = "";
             ChoiceTable types = _project.Fields.GetField(Asset.DtsFields.AssetType).ChoiceValues;
             SQLStatementBuilder limit = new SQLStatementBuilder();
             limit.Select(FLD_ALLOCATION_LIMIT, types.TableName);
@@ -36,18 +52,10 @@ namespace MqCenCore
             SQLStatementBuilder held = new SQLStatementBuilder();
             held.AddEqualCondition(Asset.DtsFields.AssetType, assetType);
             held.AddEqualCondition(Asset.DtsFields.Allocated_To_Person, personID);
-            if (checkLimit && allowed > 0 && _project.Records.GetIDs(held).Length >= allowed)
-            {
-                failureMessage = "The person already has " + allowed + " assets of type " + types.GetName(assetType);
-                MqEventLog.LogWarning("AssetAllocator: " + failureMessage);
-                return 0;
-            }
-            FieldValueCollection values = _project.FieldValuesToSave();
-            values.Add(Asset.DtsFields.Allocated_To_Person, personID);
-            values.Add(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.Checked_Out);
-            int id = new AssetCreator(_project).Create(assetType, values, out UpdatableDtsRecord.UpdateResults results);
-            failureMessage = results.Message;
-            return id;
+            if (allowed <= 0 || _project.Records.GetIDs(held).Count(id => id != exceptID) < allowed) return false;
+            failureMessage = "The person already has " + allowed + " assets of type " + types.GetName(assetType);
+            MqEventLog.LogWarning("AssetAllocator: " + failureMessage);
+            return true;
         }
     }
 

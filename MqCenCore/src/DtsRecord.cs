@@ -191,6 +191,14 @@ namespace MqCenCore
                     return false;
                 }
             }
+            // An asset given a person keeps to its type's allocation limit unless the save carries ActionOnAssignmentLimit 1
+            int person = toSave.GetValueL(Asset.DtsFields.Allocated_To_Person);
+            if (Project.TemplateID == VNProject.ProjTemplate.Asset && person > 0 && values.GetValueL(Asset.DtsFields.ActionOnAssignmentLimit) != 1
+                && new AssetAllocator(Project).LimitReached(toSave.Get(Asset.DtsFields.AssetType) != null ? toSave.GetValueL(Asset.DtsFields.AssetType) : GetFieldValueL(Asset.DtsFields.AssetType), person, ID, out string limitMessage))
+            {
+                results = new UpdateResults { Message = limitMessage };
+                return false;
+            }
             if (Project.TemplateID == VNProject.ProjTemplate.Asset && toSave.Get(Asset.DtsFields.Send_For_Repair) != null)
                 Asset.SetStatusFromAllocation(toSave);
             bool saved = Update(toSave);

@@ -118,7 +118,10 @@ namespace MqCenCore
 
         public string GetValueS(int fieldID) => Get(fieldID)?.ValueS ?? "";
 
-        public int GetValueL(DeclaredDtsField field) => Get(field)?.ValueL ?? 0;
+        /// <summary>
+        /// A choice field's choice given by its name or alias reads as the ID that the save stores.
+        /// </summary>
+        public int GetValueL(DeclaredDtsField field) => Get(field) == null ? 0 : Project == null ? Get(field).ValueL : Project.Records.StoredValue(Get(field)).IfNullL();
 
         /// <summary>
         /// "ID=value;..." for the log; with names, "ID Name=value".

@@ -277,7 +277,7 @@ namespace MqCenCore
         /// date given as text as a date, an enum as its number, and FieldValueCollection.NULL_VALUE
         /// as NULL.
         /// </summary>
-        private object StoredValue(FieldValue value)
+        internal object StoredValue(FieldValue value)
         {
             if (value.Value is Enum) return Convert.ToInt32(value.Value);
             if (!(value.Value is string text)) return value.Value;

@@ -29,6 +29,12 @@ namespace VN.Tests
 
         private static object Value(DeclaredDtsField field, object value) => new { field.ID, Value = value };
 
+        /// <summary>
+        /// A person may have one asset of the type.
+        /// </summary>
+        private void LimitAssetType(Asset.AssetType type) => _session.DataStore(VNDataStore.DataStoreType.DATASTORE_DTSDB).ExecuteNonQuery(
+            "UPDATE " + Asset.DtsFields.AssetType.ChoiceTable + " SET " + AssetAllocator.FLD_ALLOCATION_LIMIT + " = 1 WHERE nID = " + (int)type);
+
         [Fact]
         public void RecordsAreUpdatedWithAndWithoutAChangeCheckAddedFromLinesDeletedAndConfirmed()
         {
@@ -44,6 +50,8 @@ namespace VN.Tests
                 int allocated = int.Parse(web.PostJson("ServiceCore/Add" + t + "&project=Resources", new { FieldValues = new[] { Value(Asset.DtsFields.AssetType, 2), Value(Asset.DtsFields.Allocated_To_Person, _ann), Value(Asset.DtsFields.Name, "Pad") } }));
                 Assert.Equal(_ann, Assets.Records.GetRecord(allocated).GetFieldValueL(Asset.DtsFields.Allocated_To_Person));
                 Assert.Equal("0", web.PostJson("ServiceCore/Add" + t + "&project=Resources", new { FieldValues = new[] { Value(Asset.DtsFields.Name, "No type") } }));
+                LimitAssetType(Asset.AssetType.Device_Pad);
+                Assert.Equal("0", web.PostJson("ServiceCore/Add" + t + "&project=Resources", new { FieldValues = new[] { Value(Asset.DtsFields.AssetType, "Device_Pad"), Value(Asset.DtsFields.Allocated_To_Person, _ann) } }));
 
                 string added = web.PostJson("ServiceCore/AddMultiple" + t + "&project=Resources", new { CommonFieldVals = new[] { Value(Asset.DtsFields.Model, "M2") },
                     UniqueFields = new[] { Asset.DtsFields.SerialNumber.ID, Asset.DtsFields.AssetTypeFull.ID }, UniqueFieldVals = "SN-3,Device_Pad\nSN-4,Toaster\n" });
@@ -54,6 +62,7 @@ namespace VN.Tests
                 Assert.NotEqual(DateTime.MinValue, Assets.Records.GetRecord(_laptop).GetFieldValueD(Asset.DtsFields.User_Confirmation));
                 Assert.Contains("\"Result\":true", web.PostJson("ServiceCore/DeleteBatch" + t, new { Project = "Resources", UserID = "ann", RecordIDs = new[] { allocated } }));
                 Assert.Null(Assets.Records.GetRecord(allocated));
+                Assert.Equal(2, web.PostJson("ServiceCore/DeleteBatch" + t, new { Project = "Resources", UserID = "ann", RecordIDs = new[] { 998, 999 } }).Split(new[] { "could not be deleted" }, StringSplitOptions.None).Length - 1);
             }
         }
 
@@ -84,8 +93,13 @@ namespace VN.Tests
             using (WebApp web = new WebApp())
             {
                 string t = "?VNToken=" + WebControllerTests.SignIn(web);
+                int allowAssign = 0;
                 Func<int, string, string> check = (option, serial) => web.PostJson("ServiceCore/CIOMultiple" + t,
-                    new { CheckOption = option, Project = "Resources", UserID = "ann", Values = new[] { serial }, DoApply = 1, AllocatedTo = _ann });
+                    new { CheckOption = option, Project = "Resources", UserID = "ann", Values = new[] { serial }, DoApply = 1, AllocatedTo = _ann, AllowAssign = allowAssign });
+                Create(Assets, (Asset.DtsFields.SerialNumber, "SN-5"), (Asset.DtsFields.AssetType, (int)Asset.AssetType.Device_Desktop), (Asset.DtsFields.Allocated_To_Person, _ann));
+                LimitAssetType(Asset.AssetType.Device_Desktop);
+                Assert.Contains("ERR:The person already has 1 assets of type Device_Desktop", check((int)Asset.StatusLifeCycle.Checked_Out, "SN-1"));
+                allowAssign = 1;
 
                 Assert.Contains("CIO_CHECKED:SN-1", check((int)Asset.StatusLifeCycle.Checked_Out, "SN-1"));
                 Assert.Equal((int)Asset.StatusLifeCycle.Checked_Out, Assets.Records.GetRecord(_laptop).GetFieldValueL(Asset.DtsFields.Status));

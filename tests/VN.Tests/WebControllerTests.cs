@@ -88,6 +88,7 @@ namespace VN.Tests
                 Assert.Contains("\"Result\":true", web.Get("ViewIcon/Preload"));
                 Assert.Equal("5", web.Get("ViewIcon/GetIconRecs?project=2"));
                 Assert.Equal(4, web.Get("ViewIcon/GetStaticImage?project=2&View=7").Length);
+                Assert.Equal("/connect/theme/images/images/sliconrec.png", web.Send("GET", "ViewIcon/GetStaticImage?project=3&View=8").Location);
                 Assert.Equal("http://icons.example/5.png", web.Send("GET", "ViewIcon/GetImage/5?project=2&View=7").Location);
                 Assert.Equal("/connect/theme/images/images/sliconrec.png", web.Send("GET", "ViewIcon/GetImageNoCache/6?project=2&View=9&VNToken=" + token).Location);
                 Assert.Contains("\"Result\":true", web.Get("ViewIcon/Update/5?project=2"));

@@ -202,7 +202,7 @@ namespace ServiceCensusCore.Controllers
                                 {
                                     AssetAllocator assetAllocator = new AssetAllocator(proj);
                                     string failureMsg;
-                                    newID = assetAllocator.AssignBasedOnAllocationRule(fieldValueAssetType.ValueL, fieldValueAssignedTo.ValueL, true, out failureMsg);
+                                    newID = assetAllocator.AssignBasedOnAllocationRule(fieldValues.GetValueL(Asset.DtsFields.AssetType), fieldValueAssignedTo.ValueL, true, out failureMsg);
                                     if (newID > 0)
                                     {
                                         DtsRecord record = proj.Records.GetRecord(newID);
@@ -373,10 +373,7 @@ namespace ServiceCensusCore.Controllers
                 if (!proj.Records.Delete(request.RecordIDs, ref deleteErrors))
                 {
                     result.Result = false;
-                    foreach (string deleteError in deleteErrors)
-                    {
-                        result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.RequestHandlerSystemException, deleteError);
-                    }
+                    result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.RequestHandlerSystemException, deleteErrors);
                 }
                 WebSessionProxy.OnEndRequest(this.Request);
             }
@@ -950,7 +947,7 @@ namespace ServiceCensusCore.Controllers
                 List<String> errList = new List<string>();
                 List<ErrorCode> retErrList = new List<ErrorCode>();
                 int recId = 0;
-                string cName = string.Format("Container {0}", DateTime.Now.ToString("yyyy-MM-dd HH:ss"));
+                string cName = string.Format("Container {0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 AssetCreator assetCrt = new AssetCreator(proj);
                 var fieldVal = proj.FieldValuesToSave();
                 fieldVal.Add(Asset.DtsFields.Track_As, (int)Asset.TrackAs.Container);
