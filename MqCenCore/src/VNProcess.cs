@@ -68,7 +68,11 @@ namespace MqCenCore
             {
                 ProcessStartInfo info = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, CreateNoWindow = hidden };
                 if (fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && Type.GetType("Mono.Runtime") != null)
+                {
+                    // mono itself starts whether the program is there or not
+                    if (!File.Exists(fileName)) throw new FileNotFoundException("The program is not there", fileName);
                     info = new ProcessStartInfo("mono", "\"" + fileName + "\" " + arguments) { UseShellExecute = false, CreateNoWindow = hidden };
+                }
                 Process process = Process.Start(info);
                 if (priority != ProcessPriorityClass.Normal && !process.HasExited) process.PriorityClass = priority;
                 if (waitForExit)

@@ -9,7 +9,7 @@ namespace MqHRITActionExec
 {
     /// <summary>
     /// The IT actions that follow from people's changes: the assets allocated to a user who is
-    /// no longer active go back to stock.
+    /// no longer active (State Inactive) go back to stock.
     /// </summary>
     public class MqHRITActionExec
     {
@@ -25,7 +25,7 @@ namespace MqHRITActionExec
                 {
                     int userID = asset.GetFieldValueL(Asset.DtsFields.Allocated_To_Person);
                     DtsRecord user = userID > 0 ? users.Records.GetRecord(userID) : null;
-                    if (user == null || user.GetFieldValueL(UserAccount.DtsFields.State) == (int)UserAccount.State.Active) continue;
+                    if (user == null || user.GetFieldValueL(UserAccount.DtsFields.State) != (int)UserAccount.State.Inactive) continue;
 
                     FieldValueCollection values = new FieldValueCollection(assets);
                     values.Add(Asset.DtsFields.Allocated_To_Person, null);

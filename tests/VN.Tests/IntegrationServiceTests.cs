@@ -80,15 +80,15 @@ namespace VN.Tests
         public void TheAssetsOfAUserWhoIsNoLongerActiveGoBackToStock()
         {
             int left = Create(Users, (UserAccount.DtsFields.UserName, "left"), (UserAccount.DtsFields.State, (int)UserAccount.State.Inactive));
-            int active = Create(Users, (UserAccount.DtsFields.UserName, "active"), (UserAccount.DtsFields.State, (int)UserAccount.State.Active));
+            int imported = Create(Users, (UserAccount.DtsFields.UserName, "imported"));
             int returned = Create(Assets, (Asset.DtsFields.Name, "A"), (Asset.DtsFields.Allocated_To_Person, left));
-            int kept = Create(Assets, (Asset.DtsFields.Name, "B"), (Asset.DtsFields.Allocated_To_Person, active));
+            int kept = Create(Assets, (Asset.DtsFields.Name, "B"), (Asset.DtsFields.Allocated_To_Person, imported));
 
             Pass();
 
             Assert.Equal(0, Assets.Records.GetRecord(returned).GetFieldValueL(Asset.DtsFields.Allocated_To_Person));
             Assert.Equal((int)Asset.StatusLifeCycle.InStock, Assets.Records.GetRecord(returned).GetFieldValueL(Asset.DtsFields.Status));
-            Assert.Equal(active, Assets.Records.GetRecord(kept).GetFieldValueL(Asset.DtsFields.Allocated_To_Person));
+            Assert.Equal(imported, Assets.Records.GetRecord(kept).GetFieldValueL(Asset.DtsFields.Allocated_To_Person));
         }
 
         [Fact]
@@ -118,6 +118,7 @@ namespace VN.Tests
             Assert.True(SpinWait.SpinUntil(() => File.Exists(runs), 10000));
             Thread.Sleep(1000);
             Assert.Single(File.ReadAllLines(runs));
+            Assert.False(new VNProcess().RunCommand(TestFolder.Program("Missing.exe"), "", false, true));
         }
 
         [Fact]
