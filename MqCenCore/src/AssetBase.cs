@@ -198,8 +198,8 @@ namespace MqCenCore
         public int Create(int assetType, FieldValueCollection values, out UpdatableDtsRecord.UpdateResults results)
         {
             values.Add(Asset.DtsFields.AssetType, assetType);
-            // A new asset is in stock unless it is given another status.
-            if (values.Get(Asset.DtsFields.Status) == null) values.Add(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.InStock);
+            // A new asset given no status takes the one its allocation gives it.
+            if (values.Get(Asset.DtsFields.Status) == null) Asset.SetStatusFromAllocation(values);
             int id = _project.Records.Create(values);
             results = new UpdatableDtsRecord.UpdateResults { Message = id > 0 ? "" : "The asset could not be saved" };
             return id;

@@ -105,7 +105,7 @@ namespace VN.Tests
         }
 
         [Fact]
-        public void AFileOfAssetsUpdatesTheAssetWithTheSerialNumberAndAddsTheOthers()
+        public void AFileOfAssetsUpdatesTheAssetWithTheSerialNumberAndAddsTheOthersCheckedOutWhenGivenAPerson()
         {
             int existing = SetUpAssets();
             string file = DataFile("assets.xlsx");
@@ -119,7 +119,9 @@ namespace VN.Tests
             DtsRecord added = Find(Assets, Asset.DtsFields.SerialNumber, "4711");
             Assert.Equal("Laptop two", added.GetFieldValueS(Asset.DtsFields.Name));
             Assert.Equal(updated.GetFieldValueL(Asset.DtsFields.AssetType), added.GetFieldValueL(Asset.DtsFields.AssetType));
-            Assert.Equal(2, Assets.Records.GetIDs(new SQLStatementBuilder()).Length);
+            Assert.Equal((int)Asset.StatusLifeCycle.InStock, added.GetFieldValueL(Asset.DtsFields.Status));
+            Assert.Equal((int)Asset.StatusLifeCycle.Checked_Out, Find(Assets, Asset.DtsFields.SerialNumber, "SN-100").GetFieldValueL(Asset.DtsFields.Status));
+            Assert.Equal(3, Assets.Records.GetIDs(new SQLStatementBuilder()).Length);
             Assert.False(File.Exists(file));
         }
 
