@@ -31,7 +31,6 @@ namespace MqCenCore
             if (checkLimit && LimitReached(assetType, personID, 0, out failureMessage)) return 0;
             FieldValueCollection values = _project.FieldValuesToSave();
             values.Add(Asset.DtsFields.Allocated_To_Person, personID);
-            values.Add(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.Checked_Out);
             int id = new AssetCreator(_project).Create(assetType, values, out UpdatableDtsRecord.UpdateResults results);
             failureMessage = results.Message;
             return id;
