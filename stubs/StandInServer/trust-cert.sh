@@ -2,8 +2,8 @@
 # Stand-in for the public certificates of the outside services (not to be had here): makes a local
 # CA and a server certificate for 127.0.0.1 (once, in $STANDIN_CERT_DIR, default
 # ~/.config/.mono/standin), gives the certificate and key to Mono's HttpListener for the stand-in
-# server's https port (~/.config/.mono/httplistener/<port>.cer and .pvk) and trusts the CA for this
-# user in Mono's certificate store (cert-sync --user), so that Mono clients accept
+# server's https port (~/.config/.mono/httplistener/<port>.pfx, which StandInServer reads) and trusts
+# the CA for this user in Mono's certificate store (cert-sync --user), so that Mono clients accept
 # https://127.0.0.1:<port>/ with every check in force.
 # Usage: trust-cert.sh <httpsPort>
 set -e
@@ -27,7 +27,8 @@ if [ ! -f "$dir/server.crt" ]; then
         -extfile "$dir/server.ext" -out "$dir/server.crt" 2>/dev/null
 fi
 
-openssl x509 -in "$dir/server.crt" -outform DER -out "$listener/$port.cer"
-openssl rsa -in "$dir/server.key" -outform PVK -pvk-none -out "$listener/$port.pvk" 2>/dev/null
+# PKCS#12 with an empty password and the SHA1/3DES ciphers that Mono's TLS reads.
+openssl pkcs12 -export -in "$dir/server.crt" -inkey "$dir/server.key" -passout pass: \
+    -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -out "$listener/$port.pfx"
 cert-sync --quiet --user "$dir/ca.crt"
 echo "https://127.0.0.1:$port/ uses $dir/server.crt; CA $dir/ca.crt trusted for $(id -un) by Mono"

@@ -7,8 +7,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using Mono.Security.Interface;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -45,10 +47,11 @@ namespace StandInServer
                 return 2;
             }
 
-            // Mono's HttpListener takes the https port's certificate and key from these two files.
+            // The https port's certificate and key, which trust-cert.sh writes; read from PKCS#12, as
+            // Mono's own .cer/.pvk pairing drops a key with a number that starts with a zero byte.
             string certificate = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                ".mono", "httplistener", httpsPort + ".cer");
-            if (httpsPort != 0 && (!File.Exists(certificate) || !File.Exists(Path.ChangeExtension(certificate, ".pvk"))))
+                ".mono", "httplistener", httpsPort + ".pfx");
+            if (httpsPort != 0 && !File.Exists(certificate))
             {
                 Console.Error.WriteLine("No certificate for port " + httpsPort + " (" + certificate + "): run trust-cert.sh " + httpsPort);
                 return 2;
@@ -61,7 +64,8 @@ namespace StandInServer
             Google.Register();
             Microsoft.Register();
 
-            var listener = new HttpListener();
+            HttpListener listener = httpsPort == 0 ? new HttpListener()
+                : MonoTlsProviderFactory.CreateHttpListener(new X509Certificate2(certificate, ""), null, null);
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             if (httpsPort != 0)
             {
