@@ -27,7 +27,6 @@ namespace MqCenCore
         /// </summary>
         public int AssignBasedOnAllocationRule(int assetType, int personID, bool checkLimit, out string failureMessage)
         {
-            failureMessage = "";
             if (checkLimit && LimitReached(assetType, personID, 0, out failureMessage)) return 0;
             FieldValueCollection values = _project.FieldValuesToSave();
             values.Add(Asset.DtsFields.Allocated_To_Person, personID);
