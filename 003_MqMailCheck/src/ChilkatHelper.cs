@@ -61,8 +61,7 @@ namespace MqMailCheck
         }
 
         /// <summary>
-        /// Returns null when the fetch fails; a message that fails to load is still returned, so
-        /// callers receive it even after it is marked as failed.
+        /// Returns null when the fetch fails or the message fails to load.
         /// </summary>
         private MqEMail GetEmail(string messageUID, Chilkat.Imap imap, MqCenCore.MailIntegrationParameters integrParams)
         {
@@ -84,6 +83,7 @@ namespace MqMailCheck
                         {
                             _mailIntegration.MarkRecentlySeenEmailAsFailed(messageUID);
                         }
+                        email = null;
                     }
                 }
             }

@@ -48,18 +48,17 @@ namespace MqMailCheck
                 {
                     mailboxProcessor.ProcessEmails(emails, false, true);
                 }
-
-                // Disconnect is skipped if an exception is thrown above; only the catch below
-                // runs.
-                if (_imap != null)
-                {
-                    _imap.Disconnect();
-                }
-
             }
             catch(Exception ex)
             {
                 MqEventLog.LogError(ex);
+            }
+            finally
+            {
+                if (_imap != null)
+                {
+                    _imap.Disconnect();
+                }
             }
         }
 
@@ -104,7 +103,7 @@ namespace MqMailCheck
                         success = _imap.Login(_integration.Mailbox, templateRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
                     }
 
-                    MqEventLog.LogInformation("Trying to log in to :" + _imap.ConnectedToHost + "  " + _imap.SessionLog);
+                    MqEventLog.LogInformation("Trying to log in to :" + _imap.ConnectedToHost);
                     
                     if (!success)
                     {
@@ -374,6 +373,10 @@ namespace MqMailCheck
                                 uint messageUID = messageSet.GetId(i);
 
                                 Chilkat.Email emailMessage = imap.FetchSingleHeader(messageUID, true);
+                                // A header that cannot be fetched is passed over; the next message
+                                // may still be the first one at or after the timestamp.
+                                if (emailMessage == null)
+                                    continue;
                                 messageTimestamp = emailMessage.EmailDate;
                                 Chilkat.CkDateTime ckDateTime = emailMessage.GetDt();
                                 // Falls back to EmailDate when GetDt fails. The result is then

@@ -58,10 +58,11 @@ namespace MqMailCheck
         /// </summary>
         private void ProcessMailForAllProjects()
         {
+            MqCensusSessionCore session = null;
             try
             {
                 MqEventLog.LogInformation("IncomingMailMonitor.ProcessMailForAllProjects, Process all projects ");
-                MqCensusSessionCore session = new MqCensusSessionCore();
+                session = new MqCensusSessionCore();
                 VNLogonInfoFile debugLogin = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
                 // Everything inside depends on this trusted session; if it fails to open, the
@@ -73,7 +74,7 @@ namespace MqMailCheck
                     foreach (VNProject project in session.Projects)
                     {
                         // Checked before each project so a stopping service thread ends the loop
-                        // early. Tasks already started keep running.
+                        // early. The project already started runs to its end.
                         if (ParentThread != null && !ParentThread.Running)
                             break;
 
@@ -81,35 +82,40 @@ namespace MqMailCheck
 
                         if (project.SupportsFeature(VNProject.ProjectFeature.ECDM))
                         {
-                            // Each project runs on its own task and is not awaited. They all share
-                            // this session, which is closed and disposed below, possibly while
-                            // tasks still use it.
+                            // Each project runs on its own task, awaited before the next: they all
+                            // share this session, which is closed and disposed below, and the
+                            // project's temp attachment directory is deleted once its task ends.
                             var proj = new System.Threading.Tasks.Task(() =>
                             {
                                 ProcessIntegrationsForProject(project, session, integrParams);
                             });
                             proj.Start();
-                            // Runs right after the task starts, so the temp attachment directory
-                            // can be deleted while that project's task is still writing to it.
+                            proj.Wait();
                             DeleteTempAttachDir(project);
                         }
                     }
                 }
-                session.CloseSession();
-                if (session is IDisposable)
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+            finally
+            {
+                if (session != null)
                 {
-                    ((IDisposable)session).Dispose();
-                    session = null;
+                    session.CloseSession();
+                    if (session is IDisposable)
+                    {
+                        ((IDisposable)session).Dispose();
+                        session = null;
+                    }
                 }
                 // A full collect, then finalizers, then another collect, so objects freed by
                 // finalizers are reclaimed before the memory reading in Start.
                 System.GC.Collect();
                 System.GC.WaitForPendingFinalizers();
                 System.GC.Collect();
-            }
-            catch (Exception ex)
-            {
-                MqEventLog.LogError(ex);
             }
         }
 
