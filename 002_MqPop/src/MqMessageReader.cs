@@ -643,7 +643,7 @@ namespace MqPop
 						}
 
 						chilkatBundle = chilkatMailManager.GetHeaders(0, count, count);
-						chilkatMessage = chilkatBundle.GetEmail(0);
+						chilkatMessage = chilkatBundle == null ? null : chilkatBundle.GetEmail(0);
 						if (chilkatMessage != null)
 						{
 							strLog += "Checking e-mail '" + count.ToString() + "' with UID '" + chilkatMessage.Uidl + "'" + Environment.NewLine;
