@@ -89,7 +89,13 @@ namespace MqCenCore
         /// <summary>
         /// The view's default icon; one with no path when there is none.
         /// </summary>
-        public ViewDisplayPic DefaultPath() => _defaults.FirstOrDefault(p => p.ViewID == _viewID) ?? new ViewDisplayPic { ViewID = _viewID };
+        public ViewDisplayPic DefaultPath()
+        {
+            lock (_defaults)
+            {
+                return _defaults.FirstOrDefault(p => p.ViewID == _viewID) ?? new ViewDisplayPic { ViewID = _viewID };
+            }
+        }
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ namespace VN.Tests
         }
 
         [Fact]
-        public void AGoogleSignInIsRefusedWhenItsTokenCannotBeCheckedAndTheVersionIsShown()
+        public void AGoogleSignInIsRefusedWhenItsTokenCannotBeCheckedFailuresAreReportedAndTheVersionIsShown()
         {
             using (WebApp web = new WebApp())
             {
@@ -86,6 +86,11 @@ namespace VN.Tests
                 Assert.Equal(new Uri(web.URL).GetLeftPart(UriPartial.Authority) + "/connect/logon.asp", answer.Location);
                 Assert.StartsWith("Current Log Level:", web.Get("GSuite/GetVersion"));
                 Assert.Contains("Google Workspace", web.Get("GSuite/IndexAsync"));
+
+                // A sync of an integration that is not there fails; a refused consent's error is shown as text.
+                Assert.Equal("/connect/GSuite/NotEnabled.htm", web.Send("GET", "GSuite/SyncDevices/999").Location);
+                Assert.Equal("Error: access_denied, Drive & Admin scopes were denied,".Replace("&", "&amp;"),
+                    web.Get("AuthCallback/IndexAsync?error=access_denied&error_description=" + Uri.EscapeDataString("Drive & Admin scopes were denied")));
             }
         }
 

@@ -44,15 +44,16 @@ namespace VN.Tests
 
         /// <summary>
         /// The answer to a request for the path under URL; user signs in through the stand-in's
-        /// cookie. Redirects are not followed.
+        /// cookie, cookie is sent as it is. Redirects are not followed.
         /// </summary>
-        public (HttpStatusCode Status, string Body, string Location) Send(string method, string path, string body = null, string contentType = null, string user = null)
+        public (HttpStatusCode Status, string Body, string Location) Send(string method, string path, string body = null, string contentType = null, string user = null, string cookie = null)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URL + path);
             request.Method = method;
             request.AllowAutoRedirect = false;
             request.Timeout = 60000;
             if (user != null) request.Headers.Add(HttpRequestHeader.Cookie, SIGN_IN_COOKIE + "=" + Uri.EscapeDataString(user));
+            if (cookie != null) request.Headers.Add(HttpRequestHeader.Cookie, cookie);
             if (body != null)
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(body);

@@ -81,7 +81,8 @@ namespace VN.Tests
         {
             string file = Path.Combine(_folder, "laptop.png");
             File.WriteAllBytes(file, new byte[] { 137, 80, 78, 71 });
-            Web.ExecuteNonQuery("INSERT INTO " + DisplayPic.ICONS_TABLE + " (nProjectID, nViewID, nRecordID, tPath, nPathType) VALUES (2, 7, 0, '" + file + "', 1), (2, 7, 5, 'http://icons.example/5.png', 0)");
+            Web.ExecuteNonQuery("INSERT INTO " + DisplayPic.ICONS_TABLE + " (nProjectID, nViewID, nRecordID, tPath, nPathType) VALUES (2, 7, 0, '" + file + "', 1), (2, 7, 5, 'http://icons.example/5.png', 0), (2, 10, 0, '"
+                + Path.Combine(_folder, "gone.png") + "', 1)");
             using (WebApp web = new WebApp())
             {
                 string token = SignIn(web);
@@ -89,6 +90,7 @@ namespace VN.Tests
                 Assert.Equal("5", web.Get("ViewIcon/GetIconRecs?project=2"));
                 Assert.Equal(4, web.Get("ViewIcon/GetStaticImage?project=2&View=7").Length);
                 Assert.Equal("/connect/theme/images/images/sliconrec.png", web.Send("GET", "ViewIcon/GetStaticImage?project=3&View=8").Location);
+                Assert.Equal("/connect/theme/images/images/sliconrec.png", web.Send("GET", "ViewIcon/GetStaticImage?project=2&View=10").Location);
                 Assert.Equal("http://icons.example/5.png", web.Send("GET", "ViewIcon/GetImage/5?project=2&View=7").Location);
                 Assert.Equal("/connect/theme/images/images/sliconrec.png", web.Send("GET", "ViewIcon/GetImageNoCache/6?project=2&View=9&VNToken=" + token).Location);
                 Assert.Contains("\"Result\":true", web.Get("ViewIcon/Update/5?project=2"));
@@ -118,17 +120,22 @@ namespace VN.Tests
             using (StandInServer server = new StandInServer(TestFolder.Data("standin"), https: true))
             using (WebApp web = new WebApp())
             {
-                Assert.Contains("\"Result\":true", web.Get("MSAuth/SyncAll"));
-                Assert.Contains("\"Message\":\"Sync Done\"", web.Get("MSAuth/Sync"));
+                Assert.Equal(HttpStatusCode.Unauthorized, web.Send("GET", "MSAuth/SyncAll").Status);
+                Assert.Contains("\"Result\":true", web.Get("MSAuth/SyncAll", "ann"));
+                Assert.Contains("\"Message\":\"Sync Done\"", web.Get("MSAuth/Sync", "ann"));
                 SetSetting(ConfigurationItemManager.Setting.AzureAuthorityHost, server.HttpsURL);
                 int mail = CreateRule(ImportRule.ImportEntityType.IdentityProvider, ImportRule.SourceSystemType.Azure, "", "ms-id", "ms-secret");
                 SetValue(mail, ConfigurationItem.DtsFields.TenantID, "contoso-tenant");
                 SetValue(mail, ConfigurationItem.DtsFields.MailClientID, "ms-id");
                 SetValue(mail, ConfigurationItem.DtsFields.MailSecret, "ms-secret");
 
-                Assert.StartsWith(server.HttpsURL + "contoso-tenant/oauth2/v2.0//authorize?client_id=ms-id&", web.Send("GET", "MSAuth/Mail/" + mail).Location);
-                Assert.Equal("/connect/AzureAD/NotEnabled.htm", web.Send("GET", "MSAuth/Mail_step2?code=wrong&state=" + mail).Location);
-                Assert.Equal("/connect/Success.html", web.Send("GET", "MSAuth/Mail_step2?code=ms-code-1&state=" + mail).Location);
+                string consent = web.Send("GET", "MSAuth/Mail/" + mail).Location;
+                Assert.StartsWith(server.HttpsURL + "contoso-tenant/oauth2/v2.0//authorize?client_id=ms-id&", consent);
+                string state = HttpUtility.ParseQueryString(new Uri(consent).Query)["state"], browser = "MSAuthState=" + state;
+                Assert.Equal("/connect/AzureAD/NotEnabled.htm", web.Send("GET", "MSAuth/Mail_step2?code=wrong&state=" + state, cookie: browser).Location);
+                // A state that the browser was not given is refused.
+                Assert.Equal("/connect/AzureAD/NotEnabled.htm", web.Send("GET", "MSAuth/Mail_step2?code=ms-code-1&state=" + mail).Location);
+                Assert.Equal("/connect/Success.html", web.Send("GET", "MSAuth/Mail_step2?code=ms-code-1&state=" + state, cookie: browser).Location);
                 DtsRecord record = Config.Records.GetRecord(mail);
                 Assert.NotEqual("", record.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
                 Assert.NotEqual("", record.GetFieldValueS(ConfigurationItem.DtsFields.RefreshToken));

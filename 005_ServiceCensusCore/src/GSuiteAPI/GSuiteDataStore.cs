@@ -22,9 +22,10 @@ namespace GSuiteAPI
         public GSuiteDataStore(int integrationRecID, string token)
         {
             MqEventLog.LogInformation("GSuiteDataStore.GSuiteDataStore being created.");
-            // Constructing a store replaces the shared list, dropping cached entries for every
-            // integration, not just this one. The token argument is not used.
-            SessionGsuite.Credentials = new List<Item>();
+            // The first store makes the shared list; later ones keep its entries. The token
+            // argument is not used.
+            if (SessionGsuite.Credentials == null)
+                SessionGsuite.Credentials = new List<Item>();
             _integrationRecID = integrationRecID;
         }
 
@@ -62,6 +63,11 @@ namespace GSuiteAPI
             {
                 var cred = SessionGsuite.Credentials.Where(y => y.Key == key).FirstOrDefault();
                 SessionGsuite.Credentials.Remove(cred);
+                // The persisted token is what GetAsync reads for such a key.
+                if (!key.Contains("oauth_"))
+                {
+                    SaveTokenToDB("");
+                }
             });
         }
 

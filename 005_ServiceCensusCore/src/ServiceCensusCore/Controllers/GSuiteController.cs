@@ -337,6 +337,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                ret = new StandardResponse { Result = false, Redirect = "/connect/GSuite/NotEnabled.htm", Message = "Problems synchronizing. See event log for more information." };
             }
             return ret;
         }
@@ -573,7 +574,7 @@ namespace ServiceCensusCore.Controllers
             {
                 var error = errorResponse.Error + ", " + errorResponse.ErrorDescription + "," + errorResponse.ErrorUri;
                 MqEventLog.LogError(error);
-                return Content("Error: " + error);
+                return Content("Error: " + Server.HtmlEncode(error));
             }
             catch (Exception ex)
             {

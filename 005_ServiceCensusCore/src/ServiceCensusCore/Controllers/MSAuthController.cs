@@ -23,6 +23,8 @@ namespace ServiceCensusCore.Controllers
 
         public const string USER_NAME_PARAMETER = "UserName";
 
+        private const string STATE_COOKIE = "MSAuthState";
+
 
         private static bool ExchangeCodeForToken(string uri, string body, JsonObject jsonToken)
         {
@@ -63,7 +65,6 @@ namespace ServiceCensusCore.Controllers
 
 
         }
-        [AllowAnonymous]
         [HttpGet]
         public async System.Threading.Tasks.Task<StandardResponse> Sync()
         {
@@ -89,17 +90,22 @@ namespace ServiceCensusCore.Controllers
                         so.Message = "error on SyncAll";
                     }
                 }
+                else
+                {
+                    so.Result = false;
+                    so.Message = "error on SyncAll";
+                }
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex, MqEventLog.EventLogLevel.Information);
-
+                so.Result = false;
+                so.Message = "error on SyncAll";
             }
             return so;
 
         }
 
-        [AllowAnonymous]
         [HttpGet]
         public async System.Threading.Tasks.Task<ActionResult> SyncAll()
         {
@@ -235,7 +241,10 @@ namespace ServiceCensusCore.Controllers
                         req.AddParam("response_type", "code");
                         req.AddParam("scope", "openid profile offline_access https://outlook.office.com/IMAP.AccessAsUser.All " +
                             " https://outlook.office.com/SMTP.Send");
-                        string state = id.ToString();
+                        // The state names the record and carries a nonce kept in this browser's
+                        // cookie, which Mail_step2 checks.
+                        string state = id + "_" + Guid.NewGuid().ToString("N");
+                        Response.Cookies.Add(new HttpCookie(STATE_COOKIE, state) { HttpOnly = true });
                         req.AddParam("state", state);
                         string auth_url = Oauth2.AuthorityURL(sethi, fvc.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "/authorize?" + req.GetUrlEncodedParams();
                         MqEventLog.LogInformation("using auth_url:" + auth_url, MqEventLog.EventLogLevel.High);
@@ -273,10 +282,10 @@ namespace ServiceCensusCore.Controllers
             {
                 Int32 id = 0;
                 string state = "";
-                if (!string.IsNullOrEmpty(Request["state"]))
+                if (!string.IsNullOrEmpty(Request["state"]) && Request["state"] == Request.Cookies[STATE_COOKIE]?.Value)
                 {
                     state = Request["state"];
-                    Int32.TryParse(state, out id);
+                    Int32.TryParse(state.Split('_')[0], out id);
                     MqEventLog.LogInformation("State:" + state + " id:" + id, MqEventLog.EventLogLevel.High);
                 }
 

@@ -21,6 +21,7 @@ namespace ServiceCensusCore.Controllers
             string redirURL = "";
 
             string qsString = "";
+            MqCensusSessionCore sess = null;
 
             try
             {
@@ -32,7 +33,7 @@ namespace ServiceCensusCore.Controllers
 
                 if (wvURL.ViewName != "")
                 {
-                    MqCensusSessionCore sess = new MqCensusSessionCore();
+                    sess = new MqCensusSessionCore();
 
                     VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
@@ -90,8 +91,6 @@ namespace ServiceCensusCore.Controllers
                         {
                             MqEventLog.LogWarning("No token was found", MqEventLog.EventLogLevel.Verbose);
                         }
-
-                        sess.CloseSession();
                     }
                     else
                     {
@@ -106,6 +105,13 @@ namespace ServiceCensusCore.Controllers
             catch (Exception e)
             {
                 MqEventLog.LogError(e);
+            }
+            finally
+            {
+                if (sess != null)
+                {
+                    sess.CloseSession();
+                }
             }
 
             if (redirURL == "")
@@ -146,6 +152,7 @@ namespace ServiceCensusCore.Controllers
 
                         retVal = vd.GetNextAvailable(viewSess, null);
                     }
+                    sess.CloseSession();
                 }
 
             }

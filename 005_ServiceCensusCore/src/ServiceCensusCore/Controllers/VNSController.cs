@@ -41,6 +41,7 @@ namespace ServiceCensusCore.Controllers
                 currentIter++;
 
             }
+            MqCenCore.WebSessionProxy.OnEndRequest(Request);
 
             MqEventLog.LogInformation("CustomerDTSRecordID" + customerDTSRecordID);
             return customerDTSRecordID;

@@ -80,11 +80,11 @@ namespace ServiceCensusCore.Controllers
                 MqCenCore.ViewDisplayPic viewDisplayPic;
 
                 // Check in the global preloaded icons
-                if (_defaultViewIcons.Exists(x => x.ViewID == viewID) && typeID == 0)
+                lock (_defaultViewIcons)
                 {
-                    viewDisplayPic = _defaultViewIcons.Find(x => x.ViewID == viewID);
+                    viewDisplayPic = typeID == 0 ? _defaultViewIcons.Find(x => x.ViewID == viewID) : null;
                 }
-                else
+                if (viewDisplayPic == null)
                 {
                     MqEventLog.LogInformation("Getting view icon for " + viewID + " from DB", MqEventLog.EventLogLevel.Verbose);
 
@@ -130,11 +130,11 @@ namespace ServiceCensusCore.Controllers
                 }
 
                 // Check in the global preloaded icons for that record first
-                if (_uploadedIcons.Exists(x => (x.ProjectID == project) && (x.RecordID == id)))
+                lock (_defaultViewIcons)
                 {
                     viewDisplayPic = _uploadedIcons.Find(x => (x.ProjectID == project) && (x.RecordID == id));
                 }
-                else
+                if (viewDisplayPic == null)
                 {
                     viewDisplayPic = GetDisplayPic(project, id);
                 }
@@ -204,7 +204,11 @@ namespace ServiceCensusCore.Controllers
                 if (_uploadedIcons.Count > 0)
                 {
                     // There may be multiple entries of the same record if the icon is applied to various types, but we only need one for setting the value.
-                    var iconsForProject = _uploadedIcons.FindAll(x => x.ProjectID == project);
+                    System.Collections.Generic.List<ViewDisplayPic> iconsForProject;
+                    lock (_defaultViewIcons)
+                    {
+                        iconsForProject = _uploadedIcons.FindAll(x => x.ProjectID == project);
+                    }
                     if (iconsForProject != null)
                     {
                         System.Collections.Generic.List<int> recIDs = new System.Collections.Generic.List<int>();
@@ -270,6 +274,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception e)
             {
                 MqEventLog.LogError(e);
+                actionResult = Redirect(defaultIconPath);
             }
 
             return actionResult;
