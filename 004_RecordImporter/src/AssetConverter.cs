@@ -49,8 +49,10 @@ namespace RecordImporter
         {
             List<int> uniqueFieldIDs = new List<int>();
             uniqueFieldIDs.Add(Asset.DtsFields.SerialNumber.ID);
-            // The setting value is read but not added, so the list holds only SerialNumber.
-            _session.Settings.GetSettingValueL(ConfigurationItemManager.Setting.Import_AssetUniqueFieldID);
+            // The setting names one more field whose value an existing asset must share.
+            int additionalFieldID = _session.Settings.GetSettingValueL(ConfigurationItemManager.Setting.Import_AssetUniqueFieldID);
+            if (additionalFieldID > 0 && additionalFieldID != Asset.DtsFields.SerialNumber.ID)
+                uniqueFieldIDs.Add(additionalFieldID);
             return uniqueFieldIDs;
         }
 
@@ -260,8 +262,8 @@ namespace RecordImporter
                     // the record counts as an error.
                     if (assetToImport.AssetType > 0)
                     {
-                        // A null result, including one from a lookup exception, leads to creating
-                        // a new asset.
+                        // A null result leads to creating a new asset; a lookup exception skips
+                        // the asset.
                         DtsRecord existingAsset = FindAsset(assetToImport, importProcess);
                         if (existingAsset != null)
                         {
@@ -299,14 +301,15 @@ namespace RecordImporter
                 // type is not a match.
                 condition.AddEqualCondition(Asset.DtsFields.AssetType, assetType);
                 importProcess._profiler.Start("FindExistingMatchingEntity");
-                // Lookup uses the external ID together with the unique fields, which are only
-                // SerialNumber.
+                // Lookup uses the external ID together with the unique fields: SerialNumber and
+                // the one the setting names.
                 foundAsset = importProcess.FindExistingMatchingEntity(externalId, assetToImport.AdditionalData, _uniqueFieldIDs.ToArray(), condition);
                 importProcess._profiler.Stop();
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
             return foundAsset;
         }

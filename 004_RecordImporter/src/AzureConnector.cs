@@ -235,23 +235,24 @@ namespace RecordImporter
                                         userCount = usrs.CurrentPage.Count;
                                         if (usrs.CurrentPage.Count == 100)
                                         {
-                                            // If a next page request times out or faults, usrs
-                                            // keeps its old value and the same request is sent
-                                            // again, so this loop only ends once a page arrives
-                                            // without a next link.
+                                            // Each page that arrives is added to the count; a
+                                            // next page request that times out or faults ends the
+                                            // count.
                                             while (usrs.NextPageRequest != null)
                                             {
-                                                userCount += usrs.CurrentPage.Count;
                                                 Task<IGroupMembersCollectionWithReferencesPage> nextusrPage = usrs.NextPageRequest.GetAsync();
                                                 Connector.WaitForTask(nextusrPage);
                                                 usrStat = nextusrPage.Status;
                                                 if (usrStat == TaskStatus.RanToCompletion)
                                                 {
                                                     usrs = nextusrPage.Result;
+                                                    userCount += usrs.CurrentPage.Count;
+                                                }
+                                                else
+                                                {
+                                                    break;
                                                 }
                                             }
-
-                                            userCount += usrs.CurrentPage.Count;
                                         }
 
                                         rule.Logger.LogInformation("'" + group.DisplayName + "'" + " has: " + userCount + " users to import from group: '", MqEventLog.EventLogLevel.Critical);
@@ -271,11 +272,14 @@ namespace RecordImporter
                             Task<IGraphServiceGroupsCollectionPage> nextPage = groups.NextPageRequest.GetAsync();
                             Connector.WaitForTask(nextPage);
                             status = nextPage.Status;
-                            // On timeout or fault groups is not replaced and the same next page is
-                            // requested again on the next pass.
+                            // On timeout or fault the listing of groups ends.
                             if (status == TaskStatus.RanToCompletion)
                             {
                                 groups = nextPage.Result;
+                            }
+                            else
+                            {
+                                break;
                             }
                         }
                     }

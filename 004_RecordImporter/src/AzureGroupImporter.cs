@@ -79,7 +79,7 @@ namespace RecordImporter
 
                         // If the filtered request failed, the page is synced with the plain member
                         // data only.
-                        if (usersTaskFilter.Status == TaskStatus.RanToCompletion)
+                        if (usersTaskFilter.Status == TaskStatus.RanToCompletion && usersTaskFilter.Result != null)
                         {
                             whatUsersImport = MergeInformation(whatUsersImport, usersTaskFilter.Result);
                         }
@@ -95,7 +95,7 @@ namespace RecordImporter
                         _importUserRule.SyncPage(whatUsersImport, new string[] { addToInternalGroup });
 
                         // The loop continues only when a next page was fetched successfully; a
-                        // failed next-page fetch silently ends the import with earlier pages
+                        // failed next-page fetch is logged and ends the import with earlier pages
                         // already synced.
                         bool thereAreUsers;
 
@@ -105,6 +105,11 @@ namespace RecordImporter
 
                             var usersNextTask = theUsers.NextPageRequest.GetAsync();
                             Connector.WaitForTask(usersNextTask);
+                            // The selected-fields list moves on to its next page too, so each page
+                            // is merged with its own.
+                            usersTaskFilter = usersTaskFilter.Status == TaskStatus.RanToCompletion && usersTaskFilter.Result?.NextPageRequest != null
+                                ? usersTaskFilter.Result.NextPageRequest.GetAsync() : Task.FromResult<IGroupMembersCollectionWithReferencesPage>(null);
+                            Connector.WaitForTask(usersTaskFilter);
 
                             if (usersNextTask.Status == TaskStatus.RanToCompletion)
                             {
@@ -113,6 +118,7 @@ namespace RecordImporter
                             }
                             else
                             {
+                                MqEventLog.LogError("ImportUsers. The next page of the members of " + group.DisplayName + " did not run to completion.");
                                 thereAreUsers = false;
                             }
                         }

@@ -78,11 +78,11 @@ namespace RecordImporter
                 if (sourceCollectionObjects != null)
                 {
                     recordset = ObjectsToRecordset(sourceCollectionObjects, conversionParams.AdditionalFields, this.AdditionalFieldValues);
-                    MqEventLog.LogInformation("recordset.RecordCount: " + recordset.RecordCount, MqEventLog.EventLogLevel.Info);
+                    MqEventLog.LogInformation("recordset.RecordCount: " + (recordset == null ? 0 : recordset.RecordCount), MqEventLog.EventLogLevel.Info);
 
-                    // An empty recordset writes no file, so an input whose objects ValidateAdd
-                    // rejected leaves no output behind.
-                    if (recordset.RecordCount != 0)
+                    // No or an empty recordset writes no file, so an empty input, or one whose
+                    // objects ValidateAdd rejected, leaves no output behind.
+                    if (recordset != null && recordset.RecordCount != 0)
                     {
                         XML.RecordsetToADOXML(recordset, outrsFilePath);
                     }

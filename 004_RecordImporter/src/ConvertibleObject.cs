@@ -206,6 +206,10 @@ namespace RecordImporter
                 {
                     returnedValue = firstValueObj.ToString();
                 }
+                else
+                {
+                    returnedValue = String.Empty;
+                }
             }
 
             return returnedValue;

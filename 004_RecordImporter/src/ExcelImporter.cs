@@ -284,7 +284,7 @@ namespace RecordImporter
             DataTable retVal = null;
             try
             {
-                FileStream stream = File.OpenRead(filePath);
+                using (FileStream stream = File.OpenRead(filePath))
                 if (stream != null)
                 {
                     // CreateReader detects the workbook format from the stream contents, not from
@@ -466,9 +466,9 @@ namespace RecordImporter
                     foreach (string extension in extensions)
                     {
                         // The "*.xls" pattern can also match ".xlsx" files because of how Windows
-                        // matches 3-character extensions, so a workbook may be listed twice.
+                        // matches 3-character extensions; those are listed under their own.
                         string[] files = Directory.GetFiles(importFolder, @"*" + extension);
-                        foreach (string file in files)
+                        foreach (string file in files.Where(f => f.EndsWith(extension, StringComparison.OrdinalIgnoreCase)))
                         {
                             VNAttachment attach = new VNAttachment(project) { Name = file, Source = AttachmentSource.File };
                             EventLog.LogInformation(@"Found " + file, EventLog.EventLogLevel.Always);

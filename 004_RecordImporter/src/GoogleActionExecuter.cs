@@ -21,8 +21,8 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// Runs at most 10 rounds, each taking up to 20 assets, so one call handles at most 200
-        /// actions. The return value reflects only the last asset handled.
+        /// Runs at most 10 rounds, each taking up to 20 assets not yet handled in this call, so one
+        /// call handles at most 200 actions. The return value reflects only the last asset handled.
         /// </summary>
         public bool ExecutePendingActions()
         {
@@ -30,9 +30,10 @@ namespace RecordImporter
             try
             {
                 VNProject assetsProj = this._session.Projects.Get(VNProject.ProjTemplate.Assets);
+                List<int> handledIDs = new List<int>();
                 for (int n = 0; n < 10; n++)
                 {
-                    List<AssetBase> assetsWithPendingActions = GetAssetsWithPendingAction(assetsProj, this._gc.ImportRule.ID);
+                    List<AssetBase> assetsWithPendingActions = GetAssetsWithPendingAction(assetsProj, this._gc.ImportRule.ID, handledIDs);
                     if (assetsWithPendingActions == null || assetsWithPendingActions.Count <= 0)
                     {
                         break; //we are done with all the pending actions. No more assets with actions.
@@ -45,6 +46,7 @@ namespace RecordImporter
                         // carry over to the next.
                         FieldValueCollection fieldsToUpdateAfterExecute = assetsProj.FieldValuesToSave();
                         retVal = Execute(assetToActUpon, assetToActUpon.ToDoActions, fieldsToUpdateAfterExecute);
+                        handledIDs.Add(assetToActUpon.ID);
                         cntr++;
                         // Logs the first asset and then every 100th one. With batches of 20 only
                         // the first one is logged.
@@ -74,13 +76,15 @@ namespace RecordImporter
             return retVal;
         }
 
-        private static List<AssetBase> GetAssetsWithPendingAction(VNProject assetsProj, int integrationRecID)
+        private static List<AssetBase> GetAssetsWithPendingAction(VNProject assetsProj, int integrationRecID, List<int> handledIDs)
         {
             const int BATCH_SIZE = 20;
             List<AssetBase> assetsWithPendingActions = null;
             SQLStatementBuilder cmdToGetDevicesWithActionsPending = new SQLStatementBuilder();
             cmdToGetDevicesWithActionsPending.AddCondition_IsNotNull(Asset.DtsFields.ToDoActions);
             cmdToGetDevicesWithActionsPending.AddEqualCondition(Asset.DtsFields.IntegrationSource, integrationRecID);
+            foreach (int handledID in handledIDs)
+                cmdToGetDevicesWithActionsPending.AddNotEqualCondition(Asset.DtsFields.ID.Name, handledID);
             System.Data.DataTable assetsActionPending = assetsProj.Records.Get(cmdToGetDevicesWithActionsPending, BATCH_SIZE, new string[] { Asset.DtsFields.ID.Name, Asset.DtsFields.ExternalID.Name, Asset.DtsFields.ToDoActions.Name });
             if (assetsActionPending != null && assetsActionPending.Rows.Count > 0)
             {
@@ -158,9 +162,9 @@ namespace RecordImporter
             }
             catch (Exception e)
             {
-                // "> 0" misses a match at index 0. This is not an else-if, so the quota check
-                // below still runs and its else branch overwrites this message.
-                if (e.Message.IndexOf("Illegal device state transition", StringComparison.CurrentCultureIgnoreCase) > 0)
+                // This is not an else-if, so the quota check below still runs and its else branch
+                // overwrites this message.
+                if (e.Message.IndexOf("Illegal device state transition", StringComparison.CurrentCultureIgnoreCase) >= 0)
                 {
                     string note_msg = @"Device with VZ ID: " + asset.ID + @", SN:" + asset.SerialNumber + @", Google ID:" + asset.ExternalID + @" seems to be already in the requested state [" + action + @"] in Google. ";
                     message = note_msg + "\n" + e.Message;
@@ -169,7 +173,7 @@ namespace RecordImporter
                     success = true; //we can set this to true, coz we want the VZ action field to be in the same state as it is in Google. 
                                     //Hence we will indicate SUCCESS edgee case, we want the state to be in sync.
                 }
-                if (e.Message.IndexOf("quota exceeded", StringComparison.CurrentCultureIgnoreCase) > 0)
+                if (e.Message.IndexOf("quota exceeded", StringComparison.CurrentCultureIgnoreCase) >= 0)
                 {
                     string err_msg = @"QUOTA EXCEEDED: Failed to execute the action [" + action + @"] on device with VZ ID: " + asset.ID + @", SN:" + asset.SerialNumber + @", Google ID:" + asset.ExternalID;
                     // The Google message is cut to its first 100 characters. Example: a

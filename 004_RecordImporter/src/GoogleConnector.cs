@@ -230,6 +230,7 @@ namespace RecordImporter
                     _importRule.Logger.LogInformation("Counting the number of devices per Org Unit for tenant:" + _importRule.TenantID
                         + ". Number of OUs: " + orgUnitsToExportAssets.Values.Count, MqEventLog.EventLogLevel.VeryImportant);
                     _importRule.CommitLog(LogStatus.InProgress);
+                    _importRule.TotalProcessed = 0;
                     foreach (var orgUnit in orgUnitsToExportAssets.Values)
                     {
                         CountDevicesInOU(_importRule, orgUnit, _directoryService);
@@ -279,6 +280,7 @@ namespace RecordImporter
                             cDevices = null;
                         }
                     }
+                    importRule.TotalProcessed += processProgress.TotalProcessed;
                     var log = "The number of devices in Org Unit :" + orgUnit + " is: " + processProgress.TotalProcessed;
                     importRule.Logger.LogInformation(log, MqEventLog.EventLogLevel.VeryImportant);
                     importRule.CommitLog(LogStatus.InProgress);
@@ -425,7 +427,7 @@ namespace RecordImporter
                             }
                         }
                     }
-                    else
+                    else if (impRule != null)
                     {
                         log += "\nThe integration ID: " + googleImportID + " is not enabled and was last run on:" + impRule.ScheduledTask.LastRun;
                     }
@@ -450,6 +452,7 @@ namespace RecordImporter
                     var userToUpload = new User();
                     userToUpload.Suspended = true;
                     _directoryService.Users.Update(userToUpload, user.ExternalID).Execute();
+                    updated = true;
                     MqEventLog.LogInformation("Google user with ID=" + user.ExternalID + " was suspended, VZ user: " + user.ID);
                 }
             }
@@ -582,7 +585,7 @@ namespace RecordImporter
                 ouName = ouName.Trim(new char[] { '/' });
                 var ou = _directoryService.Orgunits.Get(_importRule.TenantID, ouName).Execute();
                 _importRule.Logger.LogInformation("OrgUnit details:" + VNString.JSON_Serialize(ou), MqEventLog.EventLogLevel.VeryImportant);
-                var id = ou.OrgUnitId;
+                return ou.OrgUnitId;
             }
             catch(Exception ex)
             {
@@ -642,7 +645,9 @@ namespace RecordImporter
                     log += "Google returned: " + count + " devices ";
                     if (count > 0)
                     {
-                        device = clientDevices.Chromeosdevices[0];
+                        // The search matches a part of the serial number; only the device with the
+                        // whole serial number is the one asked for.
+                        device = clientDevices.Chromeosdevices.FirstOrDefault(d => string.Equals(d.SerialNumber, sn, StringComparison.OrdinalIgnoreCase));
                     }
                 }
             }
@@ -939,7 +944,7 @@ namespace RecordImporter
                 var conddAllowUpdateOU = assetProject.Queries.Get(95).ConditionExpressions.Clone();
                 cond.AppendWithParentheses(conddAllowUpdateOU);
                 var ids = assetProject.Records.GetIDs(cond, 0);
-                OnLostDevices(ids);
+                processed = OnLostDevices(ids);
             }
             catch (Exception ex)
             {
@@ -1319,6 +1324,7 @@ namespace RecordImporter
                             break;
                         }
                     }
+                    var verifiedIDs = assetIDs;
                     assetIDs = GetNotSyncedRecentlyAssets(100);
                     var countAssetsFetched = 0;
                     if(assetIDs != null)
@@ -1326,7 +1332,10 @@ namespace RecordImporter
                         countAssetsFetched = assetIDs.Count();
                     }
                     MqEventLog.LogInformation(log, MqEventLog.EventLogLevel.VeryImportant);
-                    if (doNotTryAgain || cycles > 100000 || (countAssetsFetched < 100 && countAssetsFetched == countAssets))
+                    // Assets missing in Google keep their date, so a fetch of only assets verified in
+                    // this cycle ends the verification.
+                    if (doNotTryAgain || cycles > 100000 || (countAssetsFetched < 100 && countAssetsFetched == countAssets)
+                        || (assetIDs != null && !assetIDs.Except(verifiedIDs).Any()))
                     {
                         break;
                     }

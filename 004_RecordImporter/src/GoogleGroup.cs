@@ -20,6 +20,9 @@ namespace RecordImporter
         private string _groupName;
         private const string MEMBER_TYPE_GROUP = "GROUP";
         private const string MEMBER_TYPE_USER = "MEMBER";
+        // The groups already expanded, shared with the nested groups, so a group that contains
+        // itself is expanded once.
+        private HashSet<string> _expandedGroupIDs = new HashSet<string>();
 
         /// <summary>
         /// 
@@ -64,13 +67,13 @@ namespace RecordImporter
                     {
                         foreach(Member m in ms)
                         {
-                            // A nested group is expanded with a new GoogleGroup, so recursion has
-                            // no depth limit and no guard against cycles. A group that contains
-                            // itself, directly or indirectly, never terminates.
+                            // A nested group is expanded with a new GoogleGroup that shares the
+                            // groups already expanded, so a group that contains itself, directly or
+                            // indirectly, is expanded once.
                             if (m.Type == MEMBER_TYPE_GROUP )
                             {
                                 _importRule.Logger.LogInformation("\nOne member is a group: " + m.Id + ", so we'll get the members inside...", MqEventLog.EventLogLevel.Info);
-                                GoogleGroup childGroup = new GoogleGroup(m.Id, _gdirectorySvc, _importRule);
+                                GoogleGroup childGroup = new GoogleGroup(m.Id, _gdirectorySvc, _importRule) { _expandedGroupIDs = _expandedGroupIDs };
                                 var childUsers = childGroup.GetAllMemberUsers();
                                 // Child users are flattened into this page's list, so the same
                                 // email can appear several times. Duplicates are left for the
@@ -162,6 +165,10 @@ namespace RecordImporter
                 {
                     groupID = this._groupName;
                 }
+                if (!_expandedGroupIDs.Add(groupID))
+                {
+                    return emails;
+                }
 
                 MembersResource.ListRequest request = _gdirectorySvc.Members.List(groupID);
                 // 100 members per page; nested group members are added on top, so a page's list
@@ -218,8 +225,7 @@ namespace RecordImporter
                     {
                         AllGroups += gr.Name + "; Email: " + gr.Email + "; ID: " + gr.Id + "\n";
                     }
-                    // PageToken is never set from grs.NextPageToken, so this branch never fetches
-                    // more and only the first page is listed.
+                    request.PageToken = grs.NextPageToken;
                     if (!String.IsNullOrEmpty(request.PageToken))
                     {
                         grs = GoogleConnector.ExecuteRequest(request, importRule, out error);

@@ -112,7 +112,7 @@ namespace RecordImporter
 
                 var client = new HttpClient
                 {
-                    BaseAddress = new Uri($"{strURL}/API/token")
+                    BaseAddress = new Uri($"{strURL}/API/token/")
                 };
                 // Added without validation so the header value is sent exactly as built.
                 client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", string.Format("Basic {0}", authKey));

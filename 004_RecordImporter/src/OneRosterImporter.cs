@@ -66,9 +66,12 @@ namespace RecordImporter
                         string schoolsString = await response.Content.ReadAsStringAsync();
                         MqEventLog.LogInformation("schoolsString=" + schoolsString, MqEventLog.EventLogLevel.on, "Import");
                         OneRosterSchoolContainer jsonContainer = JsonConvert.DeserializeObject<OneRosterSchoolContainer>(schoolsString);
-                        // A null container leaves boolMoreRecords true, so the offset advances and
-                        // the next page is requested.
-                        if (jsonContainer != null)
+                        // A null container, such as an empty body, ends the paging.
+                        if (jsonContainer == null)
+                        {
+                            boolMoreRecords = false;
+                        }
+                        else
                         {
                             if (jsonContainer.orgs.school == null)
                             {
@@ -259,7 +262,11 @@ namespace RecordImporter
                         string studentsString = await response.Content.ReadAsStringAsync();
                         MqEventLog.LogInformation("studentString=" + studentsString, MqEventLog.EventLogLevel.on, "ImportStudents");
                         OneRosterStudentContainer jsonContainer = JsonConvert.DeserializeObject<OneRosterStudentContainer>(studentsString);
-                        if (jsonContainer != null)
+                        if (jsonContainer == null)
+                        {
+                            boolMoreRecords = false;
+                        }
+                        else
                         {
                             var data = jsonContainer.users.student;
                             if (data == null)
@@ -352,7 +359,11 @@ namespace RecordImporter
                         string staffsString = await response.Content.ReadAsStringAsync();
                         MqEventLog.LogInformation("staffString=" + staffsString, MqEventLog.EventLogLevel.on, "ImportStaff");
                         OneRosterStaffContainer jsonContainer = JsonConvert.DeserializeObject<OneRosterStaffContainer>(staffsString);
-                        if (jsonContainer != null)
+                        if (jsonContainer == null)
+                        {
+                            boolMoreRecords = false;
+                        }
+                        else
                         {
                             var data = jsonContainer.users.staff;
                             if (data == null)
@@ -372,9 +383,9 @@ namespace RecordImporter
                                 _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.staff).ToString());
 
                                 OneRosterDataConverter myConverter = new OneRosterDataConverter();
-                                // No location is passed, so the converter skips its location and
-                                // homeroom teacher adjustments for staff rows.
-                                myConverter.ConvertAll(table, _session, _importRule.ImpRuleDefinition, null);
+                                // Staff get the school's location, as students do, so that the
+                                // students' homeroom teacher lookups find them at that school.
+                                myConverter.ConvertAll(table, _session, _importRule.ImpRuleDefinition, schoolLocation);
 
                                 // Import staff into: BuiltinGroups.Teachers
                                 _importRule.Import(table, new string[] { UserGroup.BuiltinGroups.Teachers.Name });

@@ -26,7 +26,7 @@ namespace RecordImporter
                 if (rule != null)
                 {
                     // The category comes from the rule's default values. A non-numeric default
-                    // makes int.Parse throw, and the whole conversion is then only logged.
+                    // makes int.Parse throw, and the conversion fails to its caller.
                     var defaultCategory = rule.DefaultValues.Find(x => x.FieldID == UserAccount.DtsFields.Category.ID);
                     if (defaultCategory != null)
                     {
@@ -152,6 +152,7 @@ namespace RecordImporter
             catch (Exception e)
             {
                 MqEventLog.LogError(e);
+                throw;
             }
         }
 

@@ -153,10 +153,11 @@ namespace RecordImporter
    
         
         // Each inner list is one configured comparison group. The groups are tried in order and
-        // the first that yields an ID above zero wins. addToQuery is never cleared between groups,
-        // so a later group's conditions are ANDed onto the earlier ones.
+        // the first that yields an ID above zero wins; each group's query holds only its own
+        // conditions.
         foreach (List<Field> fldsToCompare in _fieldIDsTocompare)
         {
+          addToQuery.Clear();
           Boolean lastlookForEmail=false;
           string valueSearched = "";
           foreach (Field fld in fldsToCompare)
@@ -206,10 +207,10 @@ namespace RecordImporter
             }
           }
         }
-        // resultID stays 0 when no group matched or the lookup threw.
+        // resultID stays 0 when no group matched; a lookup that throws is passed on.
         MqEventLog.LogInformation("Match for user account with query: " + addToQuery.ToString() + "? user id:" + resultID);
       }
-      catch (Exception ex) { MqEventLog.LogError(ex); }
+      catch (Exception ex) { MqEventLog.LogError(ex); throw; }
       return resultID;
     }
 
@@ -461,7 +462,7 @@ namespace RecordImporter
           }
         }
       }
-      catch (Exception ex) { MqEventLog.LogError(ex); }
+      catch (Exception ex) { MqEventLog.LogError(ex); throw; }
       return existingAccountMatched;
     }
 

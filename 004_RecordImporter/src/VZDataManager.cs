@@ -109,7 +109,8 @@ namespace RecordImporter
                 // The most recent row will be the last one in the sorted result
                 DataRow latestRow = filteredRows[filteredRows.Length - 1];
                 string user = latestRow["User"].ToString();
-                string date = latestRow["Date"].ToString();
+                // A form that the customer-record server reads whatever either culture is.
+                string date = ((DateTime)latestRow["Date"]).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
                 return (user, date);
             }
@@ -118,8 +119,8 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// Counts logons per user per month and year, then groups again by month name alone, so the
-        /// same month from two years ends up in one section.
+        /// Counts logons per user per month and year, then groups again by month and year, one
+        /// section each.
         /// </summary>
         public string GetLogonsUserByMonths()
         {
@@ -140,10 +141,10 @@ namespace RecordImporter
                         year = grp.Key.year,
                         timesLogOn = grp.Count() // Count the number of "[Log On]" entries
                     })
-                    .GroupBy(q => q.month) // Group by month
+                    .GroupBy(q => new { q.month, q.year }) // Group by month and year
                     .Select(g => new
                     {
-                        monthName = g.Key, // Extract month from grouping
+                        monthName = g.Key.month, // Extract month from grouping
                         logons = g.Select(userLogon => new
                         {
                             user = userLogon.user,
@@ -166,8 +167,7 @@ namespace RecordImporter
 
             foreach (var item in logonData)
             {
-                // The section year comes from the busiest user in that group, so mixed years show
-                // only one of them.
+                // Every user of a section has its year.
                 string year = item.logons.FirstOrDefault()?.year;
                 stringBuilder.AppendLine();
                 stringBuilder.AppendLine($"Date: {item.monthName} {year}");

@@ -20,9 +20,8 @@ namespace RecordImporter
 
         public string GenerateLogonFileName(DateTime date)
         {
-            // MMM follows the current culture, so a non-English culture gives names that
-            // ParseDateFromFileName cannot map back.
-            string monthAbbreviation = date.ToString("MMM"); // Generate abbreviated month name
+            // English month names whatever the current culture, as ParseDateFromFileName reads them.
+            string monthAbbreviation = date.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture); // Generate abbreviated month name
             int year = date.Year; // Directly get the year
 
             return $"MqLogons{monthAbbreviation}{year:D4}.csv";
@@ -35,8 +34,9 @@ namespace RecordImporter
         /// <param name="toDate"> The ending date of the range, inclusive. </param>
         public void GenerateFilesListNameByDateRange(DateTime fromDate, DateTime toDate)
         {
-            // Start from the first date
-            DateTime currentDate = fromDate;
+            // Start from the first day of the first date's month, so the last month is reached
+            // whatever its day
+            DateTime currentDate = new DateTime(fromDate.Year, fromDate.Month, 1);
 
             // Loop to generate file names until the toDate is reached
             while (currentDate <= toDate.Date)

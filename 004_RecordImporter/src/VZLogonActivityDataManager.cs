@@ -132,10 +132,10 @@ namespace RecordImporter
                         year = grp.Key.year,
                         timesLogOn = grp.Count() // Count the number of "[Log On]" entries
                     })
-                    .GroupBy(q => q.month) // Group by month
+                    .GroupBy(q => new { q.month, q.year }) // Group by month and year
                     .Select(g => new
                     {
-                        monthName = g.Key, // Extract month from grouping
+                        monthName = g.Key.month, // Extract month from grouping
                         logons = g.Select(userLogon => new
                         {
                             user = userLogon.user,
@@ -158,8 +158,7 @@ namespace RecordImporter
 
             foreach (var item in logonData)
             {
-                // The heading year is taken from the first user in the group, the one with the
-                // most logons.
+                // Every user of a group has the heading's year.
                 string year = item.logons.FirstOrDefault()?.year;
                 stringBuilder.AppendLine();
                 stringBuilder.AppendLine($"Date: {item.monthName} {year}");

@@ -80,6 +80,8 @@ namespace CyneZo
 
         public void AddLTCondition(string column, object value) => AddCondition(column, "<", value);
 
+        public void AddNotEqualCondition(string column, object value) => AddCondition(column, "<>", value);
+
         public void AddCondition_IsNull(DeclaredDtsField field) => AddCondition_IsNull(field.Name);
 
         public void AddCondition_IsNull(string column)

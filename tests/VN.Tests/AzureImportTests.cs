@@ -49,6 +49,9 @@ namespace VN.Tests
             Assert.Equal("ben@contoso.com", ben.GetFieldValueS(UserAccount.DtsFields.Email_1));
             Assert.Equal("Staff", ben.GetFieldValueS(UserAccount.DtsFields.Groups));
             Assert.Equal(3, Users.Records.GetIDs(new SQLStatementBuilder()).Length);
+            // The six devices and the group's three members, each of the two pages of members once.
+            Assert.Equal(9, ImportRuleCollection.Load(ImportRule.ImportEntityType.IdentityProvider, ImportRule.SourceSystemType.Azure, _session)[0]
+                .DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Processed2));
         }
 
         [Fact]

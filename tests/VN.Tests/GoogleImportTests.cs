@@ -77,6 +77,9 @@ namespace VN.Tests
         [Fact]
         public void PendingActionsAreCarriedOutInGoogleAndCleared()
         {
+            // A full batch of actions that fail comes first; the others are still carried out.
+            for (int i = 0; i < 20; i++)
+                Create(Assets, (MqCenCore.Asset.DtsFields.SerialNumber, "X-" + i), (MqCenCore.Asset.DtsFields.IntegrationSource, _ruleID), (MqCenCore.Asset.DtsFields.ToDoActions, "FLY_TO_THE_MOON"));
             GoogleConnector connector = Connector();
             connector.SyncDevices(new ImportProcessParameters());
             Asset("CB-1").UpdateField(MqCenCore.Asset.DtsFields.ToDoActions, "RETIRE_DEVICE");
@@ -105,6 +108,8 @@ namespace VN.Tests
 
             Assert.True(connector.UpdateOUOfDeviceInGoogle("dev-2", "/Staff"));
             Assert.Equal("/Staff", Device("CB-2").OrgUnitPath);
+            Assert.Equal("id:ou-staff", connector.GetOUID("/Staff"));
+            Assert.Null(Device("B-2"));
             Asset("CB-3").UpdateField(MqCenCore.Asset.DtsFields.Organizational_Unit, "/Staff");
             connector.UpdateOUOfDevicesInGoogle();
             Assert.Equal("/Staff", Device("CB-3").OrgUnitPath);
@@ -112,7 +117,8 @@ namespace VN.Tests
             Assert.True(connector.UpdateDeviceInGoogle(Asset("CB-4"), false, true));
             Assert.Equal("TAG-4", Device("CB-4").AnnotatedAssetId);
 
-            connector.OnLostDevices(new[] { Asset("CB-5").ID });
+            Asset("CB-5").UpdateField(MqCenCore.Asset.DtsFields.Status, (int)MqCenCore.Asset.AssetStatus.Lost);
+            Assert.True(connector.OnLostAllDevices(DateTime.Today));
             Assert.Equal("DISABLED", Device("CB-5").Status);
             SetValue(_ruleID, ConfigurationItem.DtsFields.LostOU, "/Lost");
             Connector().OnLostDevices(new[] { Asset("CB-1").ID });
@@ -133,12 +139,16 @@ namespace VN.Tests
             Asset("CB-1").UpdateField(MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Today.AddDays(-10));
             int gone = Create(Assets, (MqCenCore.Asset.DtsFields.SerialNumber, "CB-99"), (MqCenCore.Asset.DtsFields.IntegrationSource, _ruleID),
                 (MqCenCore.Asset.DtsFields.State, (int)MqCenCore.Asset.State.Active), (MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Today.AddDays(-10)));
-            connector.VerifyIfNotSyncedAssetsExistInGoogle();
+            // A hundred assets missing in Google keep coming back; the verification still ends.
+            for (int i = 0; i < 99; i++)
+                Create(Assets, (MqCenCore.Asset.DtsFields.SerialNumber, "GONE-" + i), (MqCenCore.Asset.DtsFields.IntegrationSource, _ruleID),
+                    (MqCenCore.Asset.DtsFields.State, (int)MqCenCore.Asset.State.Active), (MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Today.AddDays(-10)));
+            Assert.True(System.Threading.Tasks.Task.Run(() => connector.VerifyIfNotSyncedAssetsExistInGoogle()).Wait(60000));
             Assert.True(Asset("CB-1").GetFieldValueD(MqCenCore.Asset.DtsFields.Last_Imported_Date) > DateTime.Today.AddDays(-1));
             Assert.Equal((int)Util.ChoiceValues.NeedsAttention_NotSeenRecently.Not_Seen_Recently, Assets.Records.GetRecord(gone).GetFieldValueL(MqCenCore.Asset.DtsFields.NeedsAttention_NotSeenRecently));
             Assert.NotEmpty(GoogleConnector.CheckAssetSyncIsHealthy(_session));
 
-            connector.CountDevices();
+            Assert.Equal(5, connector.CountDevices());
             Assert.Contains("Finished counting devices", Config.Records.GetRecord(_ruleID).GetFieldValueS(ConfigurationItem.DtsFields.Import_Log));
             SetValue(_ruleID, ConfigurationItem.DtsFields.SyncCustomFields, ((int)ConfigurationItem.SyncCustomField.Mode.ISYNC).ToString());
             Asset("CB-5").UpdateField(MqCenCore.Asset.DtsFields.AssetTag, "TAG-5");
@@ -166,7 +176,7 @@ namespace VN.Tests
             Assert.Contains("cy@springfield.edu", connector.GetUsersInOUandChildOUs("/Staff", false));
             connector.ReconcileUsersFromOUsAndChildren();
             Assert.Equal("gu-2", Find(Users, UserAccount.DtsFields.Email_1, "bob@springfield.edu").GetFieldValueS(UserAccount.DtsFields.ExternalID));
-            connector.SuspendUser(new UserAccount(_session, Find(Users, UserAccount.DtsFields.Email_1, "ann@springfield.edu").ID));
+            Assert.True(connector.SuspendUser(new UserAccount(_session, Find(Users, UserAccount.DtsFields.Email_1, "ann@springfield.edu").ID)));
             Assert.Contains("\"suspended\": true", connector.GetUserDetailsFromGoogle("ann@springfield.edu"));
             connector.LoadOrganization();
             Assert.Equal("Springfield Schools", connector.ImportRule.Organization.Name);

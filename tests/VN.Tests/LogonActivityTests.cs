@@ -3,8 +3,10 @@ using MqUtilsNET;
 using ServiceCensusCore;
 
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace VN.Tests
@@ -34,6 +36,7 @@ namespace VN.Tests
                 Environment.SetEnvironmentVariable(CenUtilsNETConstants.INSTALLATION_FOLDER_VARIABLE, _folder);
                 try
                 {
+                    WriteLogons("Feb2024", "2024-02-05 10:00:00,cat");
                     WriteLogons("Jan2025", "2025-01-10 09:00:00,ann", "2025-01-11 09:00:00,ann", "2025-01-12 09:00:00,bob");
                     WriteLogons("Feb2025", "2025-02-03 10:00:00,bob", "2025-02-04 10:00:00,bob");
                     WriteLogons("Mar2025", "2025-03-14 08:30:00,ann", "2025-03-02 08:00:00,bob");
@@ -45,16 +48,30 @@ namespace VN.Tests
                         .Select(l => l.StartsWith(MqCensusSessionCore.KEY_PUBLIC_URL + "=") ? MqCensusSessionCore.KEY_PUBLIC_URL + "=http://other.example/connect/" : l));
                     MqCensusSessionCore other = new MqCensusSessionCore();
                     Assert.True(other.OpenTrustedSession(ApplicationSetup.SERVICE_USER, otherSessionFile, VNLogonInfoFile.CenSessionKey));
-                    new VZLogonFileManager(other).SendActivity(90);
+                    new VZLogonFileManager(other).SendActivity(400);
                     Assert.Equal("", resources.Records.GetRecord(customer).GetFieldValueS(Asset.DtsFields.LogonsInformation));
 
-                    new VZLogonFileManager(_session).SendActivity(90);
+                    // Under another culture the files keep their English names.
+                    CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    try
+                    {
+                        new VZLogonFileManager(_session).SendActivity(400);
+                    }
+                    finally
+                    {
+                        Thread.CurrentThread.CurrentCulture = culture;
+                    }
+                    Assert.Equal("ann", resources.Records.GetRecord(customer).GetFieldValueS(Asset.DtsFields.Top_Console_User));
+
+                    new VZLogonFileManager(_session).SendActivity(400);
                     DtsRecord record = resources.Records.GetRecord(customer);
                     Assert.Equal("2025-03-14 08:30:00", record.GetFieldValueS(Asset.DtsFields.LastActiveTime));
                     Assert.Equal("ann", record.GetFieldValueS(Asset.DtsFields.Top_Console_User));
                     string logons = record.GetFieldValueS(Asset.DtsFields.LogonsInformation);
                     Assert.Contains("Last activity user logon", logons);
                     Assert.Contains("Date: February 2025" + Environment.NewLine + "User: bob, Number of logons: 2", logons);
+                    Assert.Contains("Date: February 2024" + Environment.NewLine + "User: cat, Number of logons: 1", logons);
                 }
                 finally
                 {

@@ -123,6 +123,15 @@ namespace VN.Tests
             Assert.Equal((int)Asset.StatusLifeCycle.Checked_Out, Find(Assets, Asset.DtsFields.SerialNumber, "SN-100").GetFieldValueL(Asset.DtsFields.Status));
             Assert.Equal(3, Assets.Records.GetIDs(new SQLStatementBuilder()).Length);
             Assert.False(File.Exists(file));
+
+            // The field the setting names matches an asset that the file gives no serial number.
+            SetSetting(ConfigurationItemManager.Setting.Import_AssetUniqueFieldID, Asset.DtsFields.AssetTag.ID.ToString());
+            int tagged = Create(Assets, (Asset.DtsFields.AssetTag, "T-9"), (Asset.DtsFields.AssetType, "Laptop"), (Asset.DtsFields.Name, "Old"));
+            file = Path.Combine(_folder, "tagged.csv");
+            File.WriteAllText(file, "AssetTag,AssetType,Name\nT-9,Laptop,Laptop nine\n");
+            Assert.True(new ExcelImporter(_session).ImportAssetsFromFile(file, new AssetsImportRule(_session)));
+            Assert.Equal("Laptop nine", Assets.Records.GetRecord(tagged).GetFieldValueS(Asset.DtsFields.Name));
+            Assert.Equal(4, Assets.Records.GetIDs(new SQLStatementBuilder()).Length);
         }
 
         /// <summary>

@@ -36,7 +36,8 @@ namespace VN.Tests
         [Fact]
         public void PowerSchoolStaffAndActiveStudentsWithAnEmailAreImportedIntoTheirSchoolsAndDistrict()
         {
-            SetSetting(ConfigurationItemManager.Setting.CompareUserFields_Import, "[Email_1]");
+            // Lisa's account has no user name: the second group, her e-mail, finds it.
+            SetSetting(ConfigurationItemManager.Setting.CompareUserFields_Import, "[UserName];[Email_1]");
             int lisa = Create(Users, (UserAccount.DtsFields.Email_1, "lisa@springfield.edu"), (UserAccount.DtsFields.First_Name, "L."));
             int ruleID = PowerSchoolRule();
 
@@ -124,6 +125,7 @@ namespace VN.Tests
             DtsRecord jo = Find(Users, UserAccount.DtsFields.ExternalID, "or-u1");
             Assert.Equal("Teachers", jo.GetFieldValueS(UserAccount.DtsFields.Groups));
             Assert.Equal((int)UserAccount.CategoryEnum.Teacher, jo.GetFieldValueL(UserAccount.DtsFields.Category));
+            Assert.Equal(amy.GetFieldValueL(UserAccount.DtsFields.Location), jo.GetFieldValueL(UserAccount.DtsFields.Location));
 
             List<string> errors = new List<string>();
             Users.Records.Delete(new[] { amy.ID }, ref errors);

@@ -13,7 +13,7 @@ namespace StandInServer
 
         public static void Register()
         {
-            Routes.Add("POST", "/API/oauth/access_token", r => Data.IssueToken(Service, r));
+            Routes.Add("POST", "/API/token/oauth/access_token", r => Data.IssueToken(Service, r));
             Routes.Add("GET", "/ims/oneroster/v1p1/schools", r => Guarded(r, Schools));
             Routes.Add("GET", "/ims/oneroster/v1p1/schools/{id}/students", r => Guarded(r, q => Users(q, "student", "student")));
             Routes.Add("GET", "/ims/oneroster/v1p1/schools/{id}/teachers", r => Guarded(r, q => Users(q, "teacher", "staff")));
