@@ -258,9 +258,10 @@ namespace CyneZo
             ContainerType = copyFromField.ContainerType;
             DataViewID = copyFromField.DataViewID;
             DataSize = copyFromField.DataSize;
-            // This comes after DataSize, so a SingleChoice type forces the size back to 3 whatever
-            // the source had.
+            // Setting a SingleChoice type forces the size to 3, so the source's size is set again
+            // after it.
             DataType = copyFromField.DataType;
+            DataSize = copyFromField.DataSize;
             EditableInFieldEditor = copyFromField.EditableInFieldEditor;
             Enabled = copyFromField.Enabled;
             GID = copyFromField.GID;
@@ -293,9 +294,9 @@ namespace CyneZo
             {
                 Random r = new Random();
                 string sub = r.Next(1000, 9999).ToString();
-                // IndexOf > 0 ignores a match at position 0. On any exception, including a null
-                // name, the method returns the input unchanged.
-                while (name.IndexOf(sub) > 0)
+                // On any exception, including a null name, the method returns the input
+                // unchanged.
+                while (name.IndexOf(sub) >= 0)
                 {
                     sub = r.Next(1000, 9999).ToString();
                 }

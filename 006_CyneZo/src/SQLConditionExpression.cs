@@ -28,8 +28,7 @@ namespace CyneZo
         public string ModifiedValue { get; set; }
 
         /// <summary>
-        /// This is a shallow copy. FieldType, ValueType and OperatorType are not copied, so they
-        /// read 0 on the clone.
+        /// This is a shallow copy of every property.
         /// </summary>
         public SQLConditionExpression Clone()
 		{
@@ -49,6 +48,9 @@ namespace CyneZo
 			newSQLCondExpr.Row = Row;
 			newSQLCondExpr.Value = Value;
 			newSQLCondExpr.ValuesSource = ValuesSource;
+			newSQLCondExpr.FieldType = FieldType;
+			newSQLCondExpr.ValueType = ValueType;
+			newSQLCondExpr.OperatorType = OperatorType;
 			return newSQLCondExpr;
 		}
 
