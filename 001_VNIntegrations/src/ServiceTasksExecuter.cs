@@ -206,20 +206,30 @@ namespace VNIntegrations
         {
             try
             {
-                // Exceptions inside the task are not observed by this catch; only a failure to
-                // start the task reaches it.
+                // Exceptions inside the task are logged and its session closed there; only a
+                // failure to start the task reaches this catch.
                 Task task = Task.Run(()=>
                 {
 
                     // for implementing we are using Task asynchronously
                     MqCensusSessionCore session = new MqCensusSessionCore();
-                    VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                    if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey)) // open connection
+                    try
                     {
-                        ExcelImporter excImporter = new ExcelImporter(session);
-                        excImporter.ImportUsers();
+                        VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                        if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey)) // open connection
+                        {
+                            ExcelImporter excImporter = new ExcelImporter(session);
+                            excImporter.ImportUsers();
+                        }
                     }
-                    session.CloseSession();
+                    catch (Exception ex)
+                    {
+                        MqEventLog.LogError(ex);
+                    }
+                    finally
+                    {
+                        session.CloseSession();
+                    }
 
                 });
             }
@@ -237,13 +247,23 @@ namespace VNIntegrations
 
                     // for implementing we are using Task asynchronously
                     MqCensusSessionCore session = new MqCensusSessionCore();
-                    VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                    if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey)) // open connection
+                    try
                     {
-                        ExcelImporter excImporter = new ExcelImporter(session);
-                        excImporter.ImportAssets();
+                        VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                        if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, VNLogonInfoFile.CenSessionKey)) // open connection
+                        {
+                            ExcelImporter excImporter = new ExcelImporter(session);
+                            excImporter.ImportAssets();
+                        }
                     }
-                    session.CloseSession();
+                    catch (Exception ex)
+                    {
+                        MqEventLog.LogError(ex);
+                    }
+                    finally
+                    {
+                        session.CloseSession();
+                    }
                 });
 
             }
