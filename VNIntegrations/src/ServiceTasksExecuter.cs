@@ -146,8 +146,8 @@ namespace VNIntegrations
                 foreach (int id in ids)
                 {
                     // Each configuration record with a non-null RefreshToken is refreshed by
-                    // constructing Oauth2. The instance itself is not used afterwards.
-                    Oauth2 oAuth = new Oauth2(id, session);// gets refreshed in the constructor
+                    // constructing Oauth2.
+                    new Oauth2(id, session);// gets refreshed in the constructor
                 }
             }
         }
@@ -208,7 +208,7 @@ namespace VNIntegrations
             {
                 // Exceptions inside the task are logged and its session closed there; only a
                 // failure to start the task reaches this catch.
-                Task task = Task.Run(()=>
+                Task.Run(()=>
                 {
 
                     // for implementing we are using Task asynchronously
@@ -243,7 +243,7 @@ namespace VNIntegrations
         {
             try
             {
-                Task task = Task.Run(()=> {
+                Task.Run(()=> {
 
                     // for implementing we are using Task asynchronously
                     MqCensusSessionCore session = new MqCensusSessionCore();
@@ -307,7 +307,7 @@ namespace VNIntegrations
 
                         // Pending Google Workspace actions are replayed on a separate session in
                         // an un-awaited task, after the export sync has finished.
-                        Task task = Task.Run(()=>
+                        Task.Run(()=>
                         {
 
                             // for implementing we are using Task asynchronously
@@ -484,10 +484,10 @@ namespace VNIntegrations
                     session.OpenProject(VNProject.ProjTemplate.SWInstallations);
 
                     // Only installations with an asset type are reconciled.
-                    string tmpStr = " [" + MqCenCore.SWInstallation.DtsFields.Asset_Type.Name + "] IS NOT NULL ";
+                    string hasAssetType = " [" + MqCenCore.SWInstallation.DtsFields.Asset_Type.Name + "] IS NOT NULL ";
                     SWInstallationsCollection installColl = new SWInstallationsCollection(session, false);
 
-                    installColl.ReconcileWithAssetInstances(tmpStr);
+                    installColl.ReconcileWithAssetInstances(hasAssetType);
 
                     MqEventLog.LogInformation(
                         "ReconcileInstallations, Finished reconciling installations vs software asset instance allocations.",
@@ -552,7 +552,7 @@ namespace VNIntegrations
         {
             try
             {
-                ViewSessionMgr _viewSessionMgr = new ViewSessionMgr(session);
+                ViewSessionMgr viewSessionMgr = new ViewSessionMgr(session);
 
                 SQLStatementBuilder sql = new SQLStatementBuilder();
                 // Selects sessions whose expiration is earlier than now. Sessions with a null
@@ -561,7 +561,7 @@ namespace VNIntegrations
                 sql.AddCondition_IsNotNull("dExpiration");
 
                 //Delete expired web sessions
-               var sessions = _viewSessionMgr.Load(sql.WhereCondition);
+               var sessions = viewSessionMgr.Load(sql.WhereCondition);
 
                 foreach (ViewSession vSession in sessions)
                 {
