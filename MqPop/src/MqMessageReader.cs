@@ -64,7 +64,6 @@ namespace MqPop
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				var p_Ex = ex;
 				mailManager.ConnectTimeout = Convert.ToInt32(basConstants.POP_CONNECTION_TIMEOUT_DEFAULT);
 				ProjectData.ClearProjectError();
 			}
@@ -76,7 +75,6 @@ namespace MqPop
 			catch (Exception ex2)
 			{
 				ProjectData.SetProjectError(ex2);
-				var p_Ex = ex2;
 				mailManager.ReadTimeout = Convert.ToInt32(basConstants.POP_READ_TIMEOUT_DEFAULT);
 				ProjectData.ClearProjectError();
 			}
@@ -100,7 +98,6 @@ namespace MqPop
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception p_Ex = ex;
                 string strMessage = "Error connecting to server for integration: " + integration.Name + Environment.NewLine + Environment.NewLine + "Additional Information: " + Environment.NewLine + Environment.NewLine + mailManager.LastErrorText;
                 throw MqEventLog.LogError(MqException.Wrap(new Exception(strMessage)));
             }
@@ -158,7 +155,6 @@ namespace MqPop
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception p_Ex = ex;
 				string strMessage = "Error connecting to server for integration: " + integration.Name + Environment.NewLine + Environment.NewLine + "Additional Information: " + Environment.NewLine + Environment.NewLine + chilkatMailManager.LastErrorText;
 				throw MqEventLog.LogError(MqException.Wrap(new Exception(strMessage)));
 			}
@@ -192,7 +188,6 @@ namespace MqPop
 					catch (Exception ex2)
 					{
 						ProjectData.SetProjectError(ex2);
-						Exception bundleSizeConversionException = ex2;
 						bundleSize = basConstants.POP_BUNDLE_SIZE_DEFAULT;
 						ProjectData.ClearProjectError();
 					}
@@ -344,7 +339,7 @@ namespace MqPop
 
 					// The loop reuses index, so after it finishes index is one past the processed
 					// range.
-					for (index = index; index <= indexEnd; index++)
+					for (; index <= indexEnd; index++)
 					{
                         bool blnRecordMessageId = false;
                         chilkatMessage = chilkatMailManager.GetHeaders(0, index, index).GetEmail(0);
@@ -704,8 +699,7 @@ namespace MqPop
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception p_Ex = ex;
-				MqUtilsNET.MqEventLog.LogError(p_Ex);
+				MqUtilsNET.MqEventLog.LogError(ex);
 				// The partial search log is written as a warning so the probes made before the
 				// failure are kept.
 				MqUtilsNET.MqEventLog.LogWarning(strLog);
