@@ -11,7 +11,7 @@ using System.Threading;
 namespace VN.Tests
 {
     /// <summary>
-    /// The web app of this repository (005_ServiceCensusCore, as built) served for the current
+    /// The web app of this repository (ServiceCensusCore, as built) served for the current
     /// installation on free ports of 127.0.0.1, started as the README says and stopped as the
     /// service W3SVC.
     /// </summary>
@@ -25,7 +25,7 @@ namespace VN.Tests
         public WebApp()
         {
             // The tests run from tests/VN.Tests/bin/Debug; the site is the project's folder.
-            string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../005_ServiceCensusCore/web.sh"));
+            string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../ServiceCensusCore/web.sh"));
             int port = StandInServer.FreePort();
             URL = "http://127.0.0.1:" + port + "/connect/";
             Process process = Process.Start(new ProcessStartInfo(script, port + " " + StandInServer.FreePort())

@@ -1,6 +1,6 @@
 #!/bin/bash
 # The web host, the service W3SVC:
-#   005_ServiceCensusCore/web.sh <port> [<fastcgi port>]
+#   ServiceCensusCore/web.sh <port> [<fastcgi port>]
 # nginx listens on 127.0.0.1:<port> and passes /connect/ over FastCGI to fastcgi-mono-server4 on
 # 127.0.0.1:<fastcgi port> (default <port> + 1), which serves this folder as the application
 # /connect. Both run in the foreground of this script. The installation is $VN_HOME (default
