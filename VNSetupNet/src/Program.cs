@@ -28,16 +28,16 @@ namespace VNSetupNet
                     // check is "> 0", so a switch has to come after the start of the string. The
                     // executable path is expected to come first. When both switches are present,
                     // "stopsvc" takes precedence.
-                    string dp = VNProcess.GetRunningProcessCommandLine(Process.GetCurrentProcess().Id).ToLower();
+                    string commandLine = VNProcess.GetRunningProcessCommandLine(Process.GetCurrentProcess().Id).ToLower();
                     //stop services and close MS Access to remove the lock
-                    if (dp.IndexOf("stopsvc") > 0)
+                    if (commandLine.IndexOf("stopsvc") > 0)
                     {
                         // Services are stopped before the programs are killed, so that they cannot
                         // reopen the database once the locking programs are gone.
                         StopStartServices(false);
                         KillProcesses();
                     }
-                    else if (dp.IndexOf("startsvc") > 0)
+                    else if (commandLine.IndexOf("startsvc") > 0)
                     {
                         StopStartServices(true);
                     }
