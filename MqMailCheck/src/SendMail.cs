@@ -347,8 +347,8 @@ namespace MqMailCheck
                     {
                         string displayName = string.Empty;
                         string email = string.Empty;
-                        MqUtilsNET.Email.Parse(address, out email, out displayName);
-                        newEmail.AddBcc(email, displayName);
+                        MqUtilsNET.Email.Parse(address, out displayName, out email);
+                        newEmail.AddBcc(displayName, email);
                     }
                 }
             }
@@ -384,19 +384,19 @@ namespace MqMailCheck
             }
         }
 
-        private void SetCC(Email NewEmail, MqBaseMail cc)
+        private void SetCC(Email newEmail, MqBaseMail mail)
         {
             try
             {
-                if (!String.IsNullOrEmpty(cc.CC))
+                if (!String.IsNullOrEmpty(mail.CC))
                 {
-                    string[] addresses = cc.CC.Split(';');
+                    string[] addresses = mail.CC.Split(';');
                     foreach (string address in addresses)
                     {
                         string displayName = string.Empty;
                         string email = string.Empty;
-                        MqUtilsNET.Email.Parse(address, out email, out displayName);
-                        NewEmail.AddCC(email, displayName);
+                        MqUtilsNET.Email.Parse(address, out displayName, out email);
+                        newEmail.AddCC(displayName, email);
                     }
                 }
             }
