@@ -68,8 +68,7 @@ namespace MqMailCheck
             MqEMail email = null;
             try
             {
-                Chilkat.Email emailMessage = null;
-                emailMessage = FetchAEmail(imap, messageUID);                
+                Chilkat.Email emailMessage = FetchAEmail(imap, messageUID);
                 if (emailMessage != null)
                 {
                     email = new MqEMail();

@@ -463,9 +463,7 @@ namespace MqMailCheck
                             for (int i = 0; i < count; i++)
                             {
                                 uint uId = msgSet.GetId(i);
-                                Chilkat.Email emailMessage = null;
-
-                                emailMessage = _imap.FetchSingle(uId, true);
+                                Chilkat.Email emailMessage = _imap.FetchSingle(uId, true);
                                 if (_imap.LastMethodSuccess != true)
                                     MqEventLog.LogError(_imap.LastErrorText);
 

@@ -63,11 +63,11 @@ namespace MqMailCheck
             {
                 MqEventLog.LogInformation("IncomingMailMonitor.ProcessMailForAllProjects, Process all projects ");
                 session = new MqCensusSessionCore();
-                VNLogonInfoFile debugLogin = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                VNLogonInfoFile liFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
                 // Everything inside depends on this trusted session; if it fails to open, the
                 // session is still closed below.
-                if (session.OpenTrustedSession(debugLogin.User, debugLogin.CenSessionFile, "<TRUSTED_SESSION_PASSWORD>"))
+                if (session.OpenTrustedSession(liFile.User, liFile.CenSessionFile, "<TRUSTED_SESSION_PASSWORD>"))
                 {
                     MailIntegrationParameters integrParams = GetGlobalMailIntegParams(session);
 
@@ -85,12 +85,12 @@ namespace MqMailCheck
                             // Each project runs on its own task, awaited before the next: they all
                             // share this session, which is closed and disposed below, and the
                             // project's temp attachment directory is deleted once its task ends.
-                            var proj = new System.Threading.Tasks.Task(() =>
+                            var projectTask = new System.Threading.Tasks.Task(() =>
                             {
                                 ProcessIntegrationsForProject(project, session, integrParams);
                             });
-                            proj.Start();
-                            proj.Wait();
+                            projectTask.Start();
+                            projectTask.Wait();
                             DeleteTempAttachDir(project);
                         }
                     }
@@ -136,7 +136,7 @@ namespace MqMailCheck
                 mailSettings = (MqMailIntegrationCollection)new MqMailIntegrationManager(session, project).GetMailIntegrations();
                 MqMailIntegration mailSetting;
 
-                Array mailSettingKeys = (Array)mailSettings.Keys;
+                Array mailSettingKeys = mailSettings.Keys;
                 MqEventLog.LogInformation("now at:integration starting:" + mailSettingKeys);
 
                 for (int i = 0; i < mailSettingKeys.Length; i++)
@@ -152,7 +152,7 @@ namespace MqMailCheck
                             // An empty OnlyProcessMailbox means every enabled mailbox is
                             // processed; otherwise only the one exact address match is.
                             if (String.IsNullOrEmpty(integrParams.OnlyProcessMailbox) ||
-                                 integrParams.OnlyProcessMailbox == (string)mailSetting.EMailAddress
+                                 integrParams.OnlyProcessMailbox == mailSetting.EMailAddress
                                  )
                             {
                                 //Instantiate a new mailbox processor for the specified mailbox
