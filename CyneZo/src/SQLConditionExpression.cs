@@ -59,20 +59,17 @@ namespace CyneZo
         /// </summary>
         public bool Copy(SQLConditionExpression sourceCondExpression)
         {
-            bool funcRes = false;
-            return funcRes;
+            return false;
         }
 
         public bool Fill(object condExprDefinition)
         {
-            bool funcRes = false;
-            return funcRes;
+            return false;
         }
 
         public bool Load(object condExprDefinition)
         {
-            bool funcRes = false;
-            return funcRes;
+            return false;
         }
 
     } // end of SQLConditionexpression class
