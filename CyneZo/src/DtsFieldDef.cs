@@ -292,25 +292,25 @@ namespace CyneZo
         {
             try
             {
-                Random r = new Random();
-                string sub = r.Next(1000, 9999).ToString();
+                Random random = new Random();
+                string placeholder = random.Next(1000, 9999).ToString();
                 // On any exception, including a null name, the method returns the input
                 // unchanged.
-                while (name.IndexOf(sub) >= 0)
+                while (name.IndexOf(placeholder) >= 0)
                 {
-                    sub = r.Next(1000, 9999).ToString();
+                    placeholder = random.Next(1000, 9999).ToString();
                 }
 
-                string tmp = name;
+                string escaped = name;
                 char c = ' ';
 
-                while (!VNString.IsAlphaNum(tmp, ref c))
+                while (!VNString.IsAlphaNum(escaped, ref c))
                 {
-                    tmp = tmp.Replace(c.ToString(), sub);
+                    escaped = escaped.Replace(c.ToString(), placeholder);
                 }
                 // Example: "a b" becomes "a4821b" in the loop, then "a_b" here.
-                tmp = tmp.Replace(sub, "_");
-                return tmp;
+                escaped = escaped.Replace(placeholder, "_");
+                return escaped;
             }
             catch (Exception ex)
             {
