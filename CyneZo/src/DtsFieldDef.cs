@@ -466,23 +466,23 @@ namespace CyneZo
         /// </summary>
         public SQLTableJoin GetJoinWithMainTable(string mainTable)
         {
-            SQLTableJoin sqlTable = new SQLTableJoin();
+            SQLTableJoin join = new SQLTableJoin();
 
             if (RelationshipType != TableRelationshipType.RelationshipTypeMainTable)
             {
                 // A null AliasSourceTable throws at this point.
                 string[] joinFields = AliasSourceTable.Split(JOIN_FIELDS_DELIMITER);
                 // Table 1 will be the main table
-                sqlTable.Field1 = joinFields[(int)SQLTableJoin.IndFields.IndJoinField1];
-                if (string.IsNullOrEmpty(sqlTable.Field1)) sqlTable.Field1 = "nID";
-                sqlTable.Table1 = mainTable;
+                join.Field1 = joinFields[(int)SQLTableJoin.IndFields.IndJoinField1];
+                if (string.IsNullOrEmpty(join.Field1)) join.Field1 = "nID";
+                join.Table1 = mainTable;
                 // Table 2 will be the joining table
-                if (joinFields.Count() > 1) sqlTable.Field2 = joinFields[(int)SQLTableJoin.IndFields.IndJoinField2];
-                if (string.IsNullOrEmpty(sqlTable.Field2)) sqlTable.Field2 = "nID";
-                sqlTable.Table2 = Table;
+                if (joinFields.Count() > 1) join.Field2 = joinFields[(int)SQLTableJoin.IndFields.IndJoinField2];
+                if (string.IsNullOrEmpty(join.Field2)) join.Field2 = "nID";
+                join.Table2 = Table;
             }
 
-            return sqlTable;
+            return join;
         }
 
         public void SetChoiceTable(ChoiceTableDef tableDef)
