@@ -330,7 +330,7 @@ namespace ServiceCensusCore.Controllers
                 int iAssetType = assetsProject.Fields.ConvertToChoiceID(Asset.DtsFields.AssetTypeFull, assetType);
                 MqEventLog.LogInformation("iAssetType=" + iAssetType, MqEventLog.EventLogLevel.Debug, "CreateAsset");
 
-                if (iAssetType == -5555 && MqCenUtils.IsNumeric(assetType))
+                if (iAssetType == ChoiceTable.NOT_FOUND && MqCenUtils.IsNumeric(assetType))
                 {
                     iAssetType = MqCenUtils.IfNullL(assetType);
                 }
@@ -658,22 +658,22 @@ namespace ServiceCensusCore.Controllers
             else if (settingValue.Contains("edu"))
             {
                 fieldsToScan = new int[]{
-                    (int)UserAccount.DtsFields.Lunch_ID.ID,
-                    (int)UserAccount.DtsFields.EmployeeID.ID,
-                    (int)UserAccount.DtsFields.Email_1.ID,
-                    (int)UserAccount.DtsFields.Full_Name.ID,
-                    (int)UserAccount.DtsFields.UserName.ID,
-                    (int)UserAccount.DtsFields.ID.ID
+                    UserAccount.DtsFields.Lunch_ID.ID,
+                    UserAccount.DtsFields.EmployeeID.ID,
+                    UserAccount.DtsFields.Email_1.ID,
+                    UserAccount.DtsFields.Full_Name.ID,
+                    UserAccount.DtsFields.UserName.ID,
+                    UserAccount.DtsFields.ID.ID
                 };
             }
             else
             {
                 fieldsToScan = new int[]{
-                    (int)UserAccount.DtsFields.EmployeeID.ID,
-                    (int)UserAccount.DtsFields.Email_1.ID,
-                    (int)UserAccount.DtsFields.Full_Name.ID,
-                    (int)UserAccount.DtsFields.UserName.ID,
-                    (int)UserAccount.DtsFields.ID.ID
+                    UserAccount.DtsFields.EmployeeID.ID,
+                    UserAccount.DtsFields.Email_1.ID,
+                    UserAccount.DtsFields.Full_Name.ID,
+                    UserAccount.DtsFields.UserName.ID,
+                    UserAccount.DtsFields.ID.ID
                 };
             }
             DtsRecord matchRecord = proj.Records.GetRecordWithAnyKey(request.MatchKey, fieldsToScan);
@@ -685,19 +685,19 @@ namespace ServiceCensusCore.Controllers
                     matchRecord.GetChoiceFieldValueAsID = request.GetChoiceFieldValueAsID;
 
                     int[] defaultFieldIDs = new int[]{
-        (int)UserAccount.DtsFields.ID.ID,
-        (int)UserAccount.DtsFields.Full_Name.ID,
-        (int)UserAccount.DtsFields.UserName.ID,
-        (int)UserAccount.DtsFields.Email_1.ID,
-        (int)UserAccount.DtsFields.EmployeeID.ID,
-        (int)UserAccount.DtsFields.First_Name.ID,
-        (int)UserAccount.DtsFields.Last_Name.ID,
-        (int)UserAccount.DtsFields.Grade_Level.ID,
-        (int)UserAccount.DtsFields.Homeroom_Teacher.ID,
-        (int)UserAccount.DtsFields.Location.ID,
-        (int)UserAccount.DtsFields.Category.ID,      
-        (int)UserAccount.DtsFields.DisplayPic.ID,      
-        (int)UserAccount.DtsFields.NumberOfRepairs.ID      
+        UserAccount.DtsFields.ID.ID,
+        UserAccount.DtsFields.Full_Name.ID,
+        UserAccount.DtsFields.UserName.ID,
+        UserAccount.DtsFields.Email_1.ID,
+        UserAccount.DtsFields.EmployeeID.ID,
+        UserAccount.DtsFields.First_Name.ID,
+        UserAccount.DtsFields.Last_Name.ID,
+        UserAccount.DtsFields.Grade_Level.ID,
+        UserAccount.DtsFields.Homeroom_Teacher.ID,
+        UserAccount.DtsFields.Location.ID,
+        UserAccount.DtsFields.Category.ID,      
+        UserAccount.DtsFields.DisplayPic.ID,      
+        UserAccount.DtsFields.NumberOfRepairs.ID      
     };
                     int[] fieldIDsForLayout = GetLayoutFields(proj, request, defaultFieldIDs);
 
@@ -981,7 +981,7 @@ namespace ServiceCensusCore.Controllers
                                     errList.Add(deviceOption);
                                 }
                             }
-                            record.UpdateField(33, revCiO + 1);
+                            record.UpdateField(Asset.DtsFields.Revision.ID, revCiO + 1);
                         }
                     }
                     else
