@@ -291,9 +291,8 @@ namespace ServiceCensusCore.Controllers
                     FieldValueCollection fieldVals = multiDtsRecord.GetFieldValues(uniqueFieldValueSet);
 
                     MqEventLog.LogInformation("Call create asset with " + fieldVals.ToStringIDs(false), MqEventLog.EventLogLevel.Debug, "AddAssets");
-                    int newID;
                     string failureMsg;
-                    newID = CreateAsset(fieldVals, assetsProject, out failureMsg);
+                    CreateAsset(fieldVals, assetsProject, out failureMsg);
 
                     if (failureMsg != "")
                     {
@@ -430,7 +429,6 @@ namespace ServiceCensusCore.Controllers
                 Redirect = "/connect/Error.html",
                 Message = "Sorry Something went wrong."
             };
-            ActionResult ret = Redirect(response.Redirect);
             try
             {
 
@@ -478,8 +476,7 @@ namespace ServiceCensusCore.Controllers
             {
                 MqEventLog.LogError(ex, MqEventLog.EventLogLevel.Debug);
             }
-            ret = Redirect(response.Redirect);
-            return ret;
+            return Redirect(response.Redirect);
             
         }
         #endregion
@@ -552,7 +549,6 @@ namespace ServiceCensusCore.Controllers
             {
                 MqCensusSessionCore sess = WebSessionProxy.Get(this.Request);
                 VNProject proj = sess.OpenProject(project);
-                FieldValueCollection fieldValues = new FieldValueCollection(proj);
                 request.RecordID = MqCenUtils.IfNullL(id);
                 DtsRecord record = proj.Records.GetRecord(request.RecordID, true);
                 string fieldValuesJSON = record.GetJSON(request.FieldsToGet.ToArray());
@@ -576,13 +572,12 @@ namespace ServiceCensusCore.Controllers
         [HttpPost]
         public ActionResult GetFromRequest(string project, FindDtsRecordRequest request)
         {
-            ActionResult actionResult = null;
             if (request != null)
             {
                 request.SearchInFields = new int[] { 1 };
                 return FindFirst(project, request);
             }
-            return actionResult;
+            return null;
         }
 
         /// <summary>
