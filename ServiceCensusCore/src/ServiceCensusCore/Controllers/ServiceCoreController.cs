@@ -47,9 +47,9 @@ namespace ServiceCensusCore.Controllers
                         fieldValues.Add(Asset.DtsFields.LastAudit, DateTime.Now);
                         VNIssueFinder vnIssueFinder = new VNIssueFinder(sess, proj);
                         result = vnIssueFinder.FindRecordByLocation(request);
-                        foreach (var idObject in result.Data.IdCollection)
+                        foreach (var id in result.Data.IdCollection)
                         {
-                            DtsRecord record = proj.Records.GetRecord(MqCenUtils.IfNullL(idObject), false);
+                            DtsRecord record = proj.Records.GetRecord(MqCenUtils.IfNullL(id), false);
                             record.Update(fieldValues);
                         }
                     }
@@ -87,9 +87,9 @@ namespace ServiceCensusCore.Controllers
                 var sess = WebSessionProxy.Get(this.Request);
                 var proj = sess.OpenProject(project);
 
-                int count = proj.Records.GetID(request.ViewID, request.SearchInFields, request.MatchKey, request.AdditionalWhere);
+                int recordID = proj.Records.GetID(request.ViewID, request.SearchInFields, request.MatchKey, request.AdditionalWhere);
                 res.Result = true;
-                res.Data = count;
+                res.Data = recordID;
 
                 WebSessionProxy.OnEndRequest(this.Request);
             }
@@ -881,11 +881,11 @@ namespace ServiceCensusCore.Controllers
                     MqEventLog.EventLogLevel.Important, "DeviceMonitor");
                 #endregion
 
-                VNLogonInfoFile lf = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                MqCensusSessionCore mc = new MqCensusSessionCore();
-                if (mc.OpenTrustedSession(lf.User, lf.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                MqCensusSessionCore session = new MqCensusSessionCore();
+                if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
-                    VNProject proj = mc.OpenProject(VNProject.ProjTemplate.all_Resources);
+                    VNProject proj = session.OpenProject(VNProject.ProjTemplate.all_Resources);
                     int[] fieldsToScan = new int[] {
                              Asset.DtsFields.SerialNumber.ID, Asset.DtsFields.AssetTag.ID
                         };
@@ -911,7 +911,7 @@ namespace ServiceCensusCore.Controllers
                         result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.RequestHandlerSystemException, $"Device with ID: {request.Device} does not exist.");
                     }
                 }
-                mc.CloseSession();
+                session.CloseSession();
             }
             catch (Exception ex)
             {
@@ -943,14 +943,14 @@ namespace ServiceCensusCore.Controllers
                 List<ErrorCode> retErrList = new List<ErrorCode>();
                 int recId = 0;
                 string cName = string.Format("Container {0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                AssetCreator assetCrt = new AssetCreator(proj);
+                AssetCreator assetCreator = new AssetCreator(proj);
                 var fieldVal = proj.FieldValuesToSave();
                 fieldVal.Add(Asset.DtsFields.Track_As, (int)Asset.TrackAs.Container);
                 fieldVal.Add(Asset.DtsFields.SerialNumber, cName);
                 fieldVal.Add(Asset.DtsFields.AssetTag, cName);
 
-                UpdatableDtsRecord.UpdateResults results_out;
-                recId = assetCrt.Create((int)Asset.ConstantAssetID.ContainerResource, fieldVal, out results_out);
+                UpdatableDtsRecord.UpdateResults updateResults;
+                recId = assetCreator.Create((int)Asset.ConstantAssetID.ContainerResource, fieldVal, out updateResults);
                 if (recId > 0)
                 {
                     DtsRecord record = proj.Records.GetRecord(recId);
@@ -960,8 +960,8 @@ namespace ServiceCensusCore.Controllers
                     {
                         int[] fieldsToScan = new int[] {
                         Asset.DtsFields.SerialNumber.ID, Asset.DtsFields.AssetTag.ID };
-                        int revCiO = record.GetRevision();
-                        if (revCiO != 0)
+                        int revision = record.GetRevision();
+                        if (revision != 0)
                         {
 
                             foreach (var deviceOption in request.Values)
@@ -976,7 +976,7 @@ namespace ServiceCensusCore.Controllers
                                     errList.Add(deviceOption);
                                 }
                             }
-                            record.UpdateField(Asset.DtsFields.Revision.ID, revCiO + 1);
+                            record.UpdateField(Asset.DtsFields.Revision.ID, revision + 1);
                         }
                     }
                     else
@@ -1060,18 +1060,18 @@ namespace ServiceCensusCore.Controllers
             string xml = "";
             try
             {
-                WebView dts = new WebView(proj, viewID);
-                string sql = GetDataSQL(dsWeb, dts, ID);
+                WebView view = new WebView(proj, viewID);
+                string sql = GetDataSQL(dsWeb, view, ID);
                 if (sql != "")
                 {
-                    string tv = dts.Attributes.GetValue(WebViewAttributeCollection.Attribute.TriggerValue);
-                    if (tv != "")
+                    string triggerValue = view.Attributes.GetValue(WebViewAttributeCollection.Attribute.TriggerValue);
+                    if (triggerValue != "")
                     {
                         DataSet recordSet = proj.ExecuteQuery(sql);
 
                         if (recordSet.Tables[0] != null && recordSet.Tables[0].Rows[0] != null)
                         {
-                            xml = tv;
+                            xml = triggerValue;
                             foreach (DataColumn dc in recordSet.Tables[0].Columns)
                             {
                                 string columnName = dc.ColumnName;
