@@ -121,7 +121,6 @@ namespace ServiceCensusCore.Controllers
             try
             {
                 MqEventLog.LogInformation("Context", MqEventLog.EventLogLevel.High);
-                var context = HttpContext.GetOwinContext();
                 MqEventLog.LogInformation("ExternalLogon", MqEventLog.EventLogLevel.High);
 
                 redirectTo = ExternalLogon.GetDefaultLogonURL(HttpContext.Request);
@@ -180,9 +179,6 @@ namespace ServiceCensusCore.Controllers
 
         public void LogOut()
         {
-            var owin = Request.GetOwinContext();
-            var reqCookies = owin.Request.Cookies;
-
             Request.GetOwinContext().Authentication.SignOut(HttpContext.GetOwinContext().Authentication.GetAuthenticationTypes().Select(o => o.AuthenticationType).ToArray());
 
 
