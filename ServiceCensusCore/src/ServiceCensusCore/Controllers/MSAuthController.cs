@@ -68,7 +68,7 @@ namespace ServiceCensusCore.Controllers
         [HttpGet]
         public async System.Threading.Tasks.Task<StandardResponse> Sync()
         {
-            StandardResponse so = new StandardResponse
+            StandardResponse response = new StandardResponse
             {
                 Result = true,
                 Redirect = "/",
@@ -77,40 +77,40 @@ namespace ServiceCensusCore.Controllers
             try
             {
                 MqEventLog.LogInformation("Synchronizing devices or users for Azure.", MqEventLog.EventLogLevel.High);
-                MqCensusSessionCore sethi = new MqCensusSessionCore();
+                MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (sethi.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                if (session.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
 
-                    AzureImporter ass = new AzureImporter(sethi);
+                    AzureImporter azureImporter = new AzureImporter(session);
 
-                    if (ass.SyncAll())
+                    if (azureImporter.SyncAll())
                     {
-                        so.Result = false;
-                        so.Message = "error on SyncAll";
+                        response.Result = false;
+                        response.Message = "error on SyncAll";
                     }
                 }
                 else
                 {
-                    so.Result = false;
-                    so.Message = "error on SyncAll";
+                    response.Result = false;
+                    response.Message = "error on SyncAll";
                 }
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex, MqEventLog.EventLogLevel.Information);
-                so.Result = false;
-                so.Message = "error on SyncAll";
+                response.Result = false;
+                response.Message = "error on SyncAll";
             }
-            return so;
+            return response;
 
         }
 
         [HttpGet]
         public async System.Threading.Tasks.Task<ActionResult> SyncAll()
         {
-            StandardResponse so = await Sync();
-            return Json(so, JsonRequestBehavior.AllowGet);
+            StandardResponse response = await Sync();
+            return Json(response, JsonRequestBehavior.AllowGet);
 
         }
 
@@ -137,9 +137,9 @@ namespace ServiceCensusCore.Controllers
                 MqEventLog.LogInformation("MSAuthController.GetIdentity, User Name found in identity claim:" + ViewBag.Name + ", :" + ViewBag.UserName, MqEventLog.EventLogLevel.High);
                 ViewBag.Subject = claimsIdentity?.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
 
-                ExternalLogon eil = new ExternalLogon(Request);
+                ExternalLogon externalLogon = new ExternalLogon(Request);
                 string additionLoginProviderPath;
-                if (eil.SignIn(loginInfo, out additionLoginProviderPath))
+                if (externalLogon.SignIn(loginInfo, out additionLoginProviderPath))
                 {
                     redirectTo += additionLoginProviderPath;
                 }
@@ -201,11 +201,11 @@ namespace ServiceCensusCore.Controllers
 
             try
             {
-                MqCensusSessionCore sethi = new MqCensusSessionCore();
+                MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (sethi.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                if (session.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
-                    string productPath = sethi.PublicURL();
+                    string productPath = session.PublicURL();
                     if (!productPath.Contains("connect"))
                     {
                         if (!productPath.EndsWith("/"))
@@ -215,8 +215,8 @@ namespace ServiceCensusCore.Controllers
                         productPath += "connect/";
                     }
 
-                    VNProject configItemOauth = sethi.Projects.Get(VNProject.ProjTemplate.Configuration);
-                    DtsRecord configItem = configItemOauth.Records.GetRecord(id, false);
+                    VNProject configProject = session.Projects.Get(VNProject.ProjTemplate.Configuration);
+                    DtsRecord configItem = configProject.Records.GetRecord(id, false);
                     MqEventLog.LogInformation("I got the ConfigurationItem:" + configItem.ID, MqEventLog.EventLogLevel.High);
                     FieldValueCollection fvc = configItem.GetFieldValues(
                         ConfigurationItem.DtsFields.MailClientID,
@@ -242,7 +242,7 @@ namespace ServiceCensusCore.Controllers
                         string state = id + "_" + Guid.NewGuid().ToString("N");
                         Response.Cookies.Add(new HttpCookie(STATE_COOKIE, state) { HttpOnly = true });
                         req.AddParam("state", state);
-                        string auth_url = Oauth2.AuthorityURL(sethi, fvc.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "/authorize?" + req.GetUrlEncodedParams();
+                        string auth_url = Oauth2.AuthorityURL(session, fvc.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "/authorize?" + req.GetUrlEncodedParams();
                         MqEventLog.LogInformation("using auth_url:" + auth_url, MqEventLog.EventLogLevel.High);
 
                         actionResult = Redirect(auth_url);
@@ -287,11 +287,11 @@ namespace ServiceCensusCore.Controllers
 
                 if (id > 0)
                 {
-                    MqCensusSessionCore sethi = new MqCensusSessionCore();
+                    MqCensusSessionCore session = new MqCensusSessionCore();
                     VNLogonInfoFile logInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                    if (sethi.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                    if (session.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                     {
-                        string productPath = sethi.PublicURL();
+                        string productPath = session.PublicURL();
                         if (!productPath.Contains("connect"))
                         {
                             if (!productPath.EndsWith("/"))
@@ -301,8 +301,8 @@ namespace ServiceCensusCore.Controllers
                             productPath += "connect/";
                         }
 
-                        VNProject configItemOauth = sethi.Projects.Get(VNProject.ProjTemplate.Configuration);
-                        DtsRecord configItem = configItemOauth.Records.GetRecord(id, false);
+                        VNProject configProject = session.Projects.Get(VNProject.ProjTemplate.Configuration);
+                        DtsRecord configItem = configProject.Records.GetRecord(id, false);
                         MqEventLog.LogInformation("I got the ConfigurationItem:" + configItem.ID, MqEventLog.EventLogLevel.High);
                         FieldValueCollection fvc = configItem.GetFieldValues(
                             ConfigurationItem.DtsFields.MailClientID,
@@ -322,14 +322,14 @@ namespace ServiceCensusCore.Controllers
                                 WebUtility.UrlEncode(fvc.GetValueS(ConfigurationItem.DtsFields.MailSecret)),
                                     WebUtility.UrlEncode(code),
                                     WebUtility.UrlEncode(redirect_uri));
-                            string uri = Oauth2.AuthorityURL(sethi, fvc.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "token";
+                            string uri = Oauth2.AuthorityURL(session, fvc.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "token";
                             MqEventLog.LogInformation("mail_step2: Now sending to step3 uri:" + uri, MqEventLog.EventLogLevel.Information);
                             if (ExchangeCodeForToken(uri, formurlEncodedBody, jsonToken))
                             {
                                 MqEventLog.LogInformation("Step3 ok, now starting to save, sendingid:" + id, MqEventLog.EventLogLevel.Information);
-                                actionResult = SaveToken(id, jsonToken, configItemOauth, contentResult);
+                                actionResult = SaveToken(id, jsonToken, configProject, contentResult);
                             }
-                            Oauth2 oauth = new Oauth2(configItem.ID, sethi);
+                            Oauth2 oauth = new Oauth2(configItem.ID, session);
                             oauth.RefreshToken(configItem, true);
                             MqEventLog.LogInformation("mail_step2 new token received:" + !string.IsNullOrEmpty(oauth.GetToken()), MqEventLog.EventLogLevel.Information);
                         }
@@ -366,11 +366,11 @@ namespace ServiceCensusCore.Controllers
             ActionResult actionResult = Redirect(contentResult.Redirect);
             try
             {
-                MqCensusSessionCore sethi = new MqCensusSessionCore();
+                MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (sethi.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                if (session.OpenTrustedSession(logInfo.User, logInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
-                    VNProject project = sethi.Projects.Get(VNProject.ProjTemplate.Configuration);
+                    VNProject project = session.Projects.Get(VNProject.ProjTemplate.Configuration);
                     DtsRecord dtr = project.Records.GetRecord(id, false);
 
                     FieldValueCollection fvc = dtr.GetFieldValues(ConfigurationItem.DtsFields.MailClientID, ConfigurationItem.DtsFields.ClientID);
@@ -442,17 +442,17 @@ namespace ServiceCensusCore.Controllers
         }
 
 
-        private ActionResult SaveToken(Int32 id, Azure.Core.AccessToken token, VNProject project, StandardResponse contentResult, DeclaredDtsField WhereTosave)
+        private ActionResult SaveToken(Int32 id, Azure.Core.AccessToken token, VNProject project, StandardResponse contentResult, DeclaredDtsField whereToSave)
         {
 
             ActionResult retval = null;
             try
             {
                 ImportRule rule = ImportRuleCollection.Get(id, project.Session);
-                MqEventLog.LogInformation("Saving to " + WhereTosave.Name, MqEventLog.EventLogLevel.Information);
+                MqEventLog.LogInformation("Saving to " + whereToSave.Name, MqEventLog.EventLogLevel.Information);
 
                 FieldValueCollection fvc = new FieldValueCollection(project);
-                fvc.Add(WhereTosave, token.Token);
+                fvc.Add(whereToSave, token.Token);
                 fvc.Add(ConfigurationItem.DtsFields.ExpirationDate, token.ExpiresOn.DateTime);
                 if (rule.DtsRecord.Update(fvc))
                 {
@@ -479,7 +479,7 @@ namespace ServiceCensusCore.Controllers
 
 
 
-        private bool GetUDIToken(DtsRecord configItemOaut, out Azure.Core.AccessToken token)
+        private bool GetUDIToken(DtsRecord configItem, out Azure.Core.AccessToken token)
         {
             bool retval = false;
             token = new Azure.Core.AccessToken();
@@ -487,18 +487,18 @@ namespace ServiceCensusCore.Controllers
             {
                 var options = new Azure.Identity.TokenCredentialOptions
                 {
-                    AuthorityHost = new Uri(Oauth2.AuthorityHost(configItemOaut.Project.Session))
+                    AuthorityHost = new Uri(Oauth2.AuthorityHost(configItem.Project.Session))
                 };
 
                 MqEventLog.LogInformation("Starting the " + "Users,Devices Intune get token", MqEventLog.EventLogLevel.Information);
                 var scopes = new string[] { "https://graph.microsoft.com/.default" };
                 MqEventLog.LogInformation("We are  using  scopes for :" + scopes[0] +
-                     "\ntennant:" + configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID) +
-                     "\nClient:" + configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.ClientID.ID), MqEventLog.EventLogLevel.High);
-                Azure.Identity.ClientSecretCredential credential = new Azure.Identity.ClientSecretCredential(configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID),
+                     "\ntennant:" + configItem.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID) +
+                     "\nClient:" + configItem.GetFieldValueS(ConfigurationItem.DtsFields.ClientID.ID), MqEventLog.EventLogLevel.High);
+                Azure.Identity.ClientSecretCredential credential = new Azure.Identity.ClientSecretCredential(configItem.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID),
 
-                    configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.ClientID.ID),
-                    configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.SecretKey.ID), options);
+                    configItem.GetFieldValueS(ConfigurationItem.DtsFields.ClientID.ID),
+                    configItem.GetFieldValueS(ConfigurationItem.DtsFields.SecretKey.ID), options);
                 Azure.Core.TokenRequestContext requestContext = new Azure.Core.TokenRequestContext(scopes, null, null, null);
 
                 token = credential.GetToken(requestContext, new CancellationToken());
@@ -513,7 +513,7 @@ namespace ServiceCensusCore.Controllers
 
         }
 
-        private bool GetMailToken(DtsRecord configItemOaut, out Azure.Core.AccessToken token)
+        private bool GetMailToken(DtsRecord configItem, out Azure.Core.AccessToken token)
         {
             bool retval = false;
             token = new Azure.Core.AccessToken();
@@ -521,17 +521,17 @@ namespace ServiceCensusCore.Controllers
             {
                 var options = new Azure.Identity.DeviceCodeCredentialOptions
                 {
-                    ClientId = configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID),
-                    TenantId = configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.TenantID),
+                    ClientId = configItem.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID),
+                    TenantId = configItem.GetFieldValueS(ConfigurationItem.DtsFields.TenantID),
                 };
                 MqEventLog.LogInformation("TokenCredentials ok", MqEventLog.EventLogLevel.High);
                 var scopes = new string[] { "https://outlook.office.com/IMAP.AccessAsUser.All", "https://outlook.office.com/SMTP.Send" };
-                MqEventLog.LogInformation("We want scopes for mail:" + scopes.Length + " from:" + configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.Scope.ID), MqEventLog.EventLogLevel.High);
+                MqEventLog.LogInformation("We want scopes for mail:" + scopes.Length + " from:" + configItem.GetFieldValueS(ConfigurationItem.DtsFields.Scope.ID), MqEventLog.EventLogLevel.High);
 
                 var credential = new Azure.Identity.ClientSecretCredential(
-                configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID),
-                configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID.ID),
-                configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.MailSecret.ID)
+                configItem.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID),
+                configItem.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID.ID),
+                configItem.GetFieldValueS(ConfigurationItem.DtsFields.MailSecret.ID)
                 );
 
 
