@@ -84,8 +84,7 @@ namespace ServiceCensusCore.Controllers
 
         [HttpGet]
         public async Task<ActionResult> ChomeOSDevicesToXML(){
-            var ret = await SyncDevices(0);
-            return ret;
+            return await SyncDevices(0);
         }
 
         public RedirectResult LogOn()
@@ -295,16 +294,16 @@ namespace ServiceCensusCore.Controllers
                 var loginfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 if (session.OpenTrustedSession(loginfo.User, loginfo.CenSessionFile, "TRUSTED_SESSION_KEY"))
                 {
-                    int[] intgrationIDs;
+                    int[] integrationIDs;
                     if (onlyIntegrationRecID == 0)
                     {
-                        intgrationIDs = GSuiteClient.GetIntegrationIDs(session);
+                        integrationIDs = GSuiteClient.GetIntegrationIDs(session);
                     }
                     else
                     {
-                        intgrationIDs = new int[1] { onlyIntegrationRecID };
+                        integrationIDs = new int[1] { onlyIntegrationRecID };
                     }
-                    foreach (var integrationID in intgrationIDs)
+                    foreach (var integrationID in integrationIDs)
                     {
                         foreach (var syncEntity in syncEntities)
                         {
@@ -377,8 +376,8 @@ namespace ServiceCensusCore.Controllers
                 if (session.OpenTrustedSession(loginfo.User, loginfo.CenSessionFile, "TRUSTED_SESSION_KEY"))
                 {
                     VNProject project = session.Projects.Get(VNProject.ProjTemplate.CenGSuite);
-                    var intgrationIDs = GSuiteClient.GetIntegrationIDs(session);
-                    foreach(int repoID in intgrationIDs)
+                    var integrationIDs = GSuiteClient.GetIntegrationIDs(session);
+                    foreach(int repoID in integrationIDs)
                     { 
                         var gClient = new GSuiteClient(session);
                         var googleConnector = gClient.GetGoogleConnector_OpenSession(repoID);
@@ -468,16 +467,16 @@ namespace ServiceCensusCore.Controllers
                 var loginfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 if (session.OpenTrustedSession(loginfo.User, loginfo.CenSessionFile, "TRUSTED_SESSION_KEY"))
                 {
-                    int[] intgrationIDs;
+                    int[] integrationIDs;
                     if (id == 0)
                     {
-                        intgrationIDs = GSuiteClient.GetIntegrationIDs(session);
+                        integrationIDs = GSuiteClient.GetIntegrationIDs(session);
                     }
                     else
                     {
-                        intgrationIDs = new int[1] { id };
+                        integrationIDs = new int[1] { id };
                     }
-                    foreach (var integrationID in intgrationIDs)
+                    foreach (var integrationID in integrationIDs)
                     {
 
                         var gClient = new GSuiteClient(session);
@@ -507,16 +506,16 @@ namespace ServiceCensusCore.Controllers
                 var loginfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 if (session.OpenTrustedSession(loginfo.User, loginfo.CenSessionFile, "TRUSTED_SESSION_KEY"))
                 {
-                    int[] intgrationIDs;
+                    int[] integrationIDs;
                     if (id == 0)
                     {
-                        intgrationIDs = GSuiteClient.GetIntegrationIDs(session);
+                        integrationIDs = GSuiteClient.GetIntegrationIDs(session);
                     }
                     else
                     {
-                        intgrationIDs = new int[1] { id };
+                        integrationIDs = new int[1] { id };
                     }
-                    foreach (var integrationID in intgrationIDs)
+                    foreach (var integrationID in integrationIDs)
                     {
                         var gClient = new GSuiteClient(session);
                         var importRule = ImportRuleCollection.Get(integrationID, session);
@@ -547,8 +546,8 @@ namespace ServiceCensusCore.Controllers
             {
                 WebSessionHelper.OnRequestLogVerbose(HttpContext.Request);
                 ret = "Current Log Level:" + MqUtilsNET.MqEventLog.CurrentLogLevel + Environment.NewLine;
-                var ass = System.Reflection.Assembly.GetExecutingAssembly();
-                System.Diagnostics.FileVersionInfo fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(ass.Location);
+                var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+                System.Diagnostics.FileVersionInfo fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location);
                 ret += fvi.FileVersion;
                 ret = ret.Replace(Environment.NewLine, "<br>");
             }catch (Exception ex)
