@@ -180,10 +180,10 @@ namespace GSuiteAPI
 
                 if (configAuthentication == YesNo.Values.Yes)
                 {
-                    List<ImportRule> Rules = ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.IdentityProvider, ImportRule.SourceSystemType.Google, _session);
-                    if (Rules != null)
+                    List<ImportRule> rules = ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.IdentityProvider, ImportRule.SourceSystemType.Google, _session);
+                    if (rules != null)
                     {
-                        foreach (MqCenCore.ImportRule importRule in Rules)
+                        foreach (MqCenCore.ImportRule importRule in rules)
                         {
                             if (importRule.SyncUsers)
                             {
@@ -195,7 +195,7 @@ namespace GSuiteAPI
                                 GlobalVariables.Set(GLOBAL_GOOGLE_CLIENTID, importRule.ClientID);
                             }
                         } //foreach
-                    } //if (Rules != null)
+                    } //if (rules != null)
                 } //if (configAuthentication == MqUtilsNET.YesNo.Values.Yes)
             }
             catch (System.Exception ex)
@@ -266,10 +266,10 @@ namespace GSuiteAPI
         /// The random suffix between 100000 and 999999 keeps repeated exports of the same range
         /// apart, but a new Random per call can repeat the suffix for calls close together.
         /// </summary>
-        private string GetFileName(int startRange, int EndRange)
+        private string GetFileName(int startRange, int endRange)
         {
             Random generator = new Random();
-            return "ChromeOSDevices.xml_" + startRange + "-" + EndRange + "_" + generator.Next(100000, 999999) + ".xml";
+            return "ChromeOSDevices.xml_" + startRange + "-" + endRange + "_" + generator.Next(100000, 999999) + ".xml";
         }
 
         /// <summary>
@@ -297,14 +297,14 @@ namespace GSuiteAPI
             {
                 if (System.IO.File.Exists(sourceFilePath))
                 {
-                    DirectoryService _directoryService = this.SessionDispatcher.Get(importRule.ID);
+                    DirectoryService directoryService = this.SessionDispatcher.Get(importRule.ID);
 
                     // Reuses the directory service's authorized HTTP initializer, so Drive calls
                     // run under the same Google credential and scopes.
-                    DriveService _driveService = new DriveService(new BaseClientService.Initializer()
+                    DriveService driveService = new DriveService(new BaseClientService.Initializer()
                     {
-                        HttpClientInitializer = _directoryService.HttpClientInitializer,
-                        ApplicationName = _directoryService.ApplicationName,
+                        HttpClientInitializer = directoryService.HttpClientInitializer,
+                        ApplicationName = directoryService.ApplicationName,
                         BaseUri = _session.Settings.GetSettingValue(ConfigurationItemManager.Setting.GoogleDriveURL, "https://www.googleapis.com/drive/v3/"),
                     });
 
@@ -319,7 +319,7 @@ namespace GSuiteAPI
                     FilesResource.CreateMediaUpload request;
                     using (var fsSource = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read))
                     {
-                        request = _driveService.Files.Create(
+                        request = driveService.Files.Create(
                                 body, fsSource, "application/mac-binhex40");
                         request.Fields = "*";
                         var results = await request.UploadAsync(System.Threading.CancellationToken.None);
@@ -347,15 +347,15 @@ namespace GSuiteAPI
         /// </summary>
         public void DownloadFiles(ImportRule importRule)
         {
-            DirectoryService _directoryService = this.SessionDispatcher.Get(importRule.ID);
+            DirectoryService directoryService = this.SessionDispatcher.Get(importRule.ID);
 
-            DriveService _driveService = new DriveService(new BaseClientService.Initializer()
+            DriveService driveService = new DriveService(new BaseClientService.Initializer()
             {
-                HttpClientInitializer = _directoryService.HttpClientInitializer,
-                ApplicationName = _directoryService.ApplicationName,
+                HttpClientInitializer = directoryService.HttpClientInitializer,
+                ApplicationName = directoryService.ApplicationName,
             });
 
-            FilesResource.ListRequest request = _driveService.Files.List();
+            FilesResource.ListRequest request = driveService.Files.List();
             request.PageSize = 10;
             request.Fields = "nextPageToken, files(id, name)";
 
