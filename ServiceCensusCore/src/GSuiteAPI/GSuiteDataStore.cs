@@ -77,7 +77,7 @@ namespace GSuiteAPI
         /// </summary>
         public Task<T> GetAsync<T>(string key)
         {
-            T task = default(T);
+            T value = default(T);
 
             try
             {
@@ -94,7 +94,7 @@ namespace GSuiteAPI
                     MqEventLog.LogInformation("GSuiteDataStore.GetAsync, value found for key: " + key);
                     // The cached value is JSON, so T must match what StoreAsync serialized for
                     // this key.
-                    task = (cred != null) ? JsonConvert.DeserializeObject<T>(cred.Value) : default(T);
+                    value = (cred != null) ? JsonConvert.DeserializeObject<T>(cred.Value) : default(T);
                 }
                 else
                 {
@@ -112,7 +112,7 @@ namespace GSuiteAPI
                         // default(T), which the flow treats as no stored token.
                         if (!string.IsNullOrEmpty(token))
                         {
-                            task = JsonConvert.DeserializeObject<T>(token);
+                            value = JsonConvert.DeserializeObject<T>(token);
                         }
                     }
                 }
@@ -123,7 +123,7 @@ namespace GSuiteAPI
                 throw;
             }
 
-            return Task.FromResult(task);
+            return Task.FromResult(value);
         }
 
         /// <summary>
