@@ -90,14 +90,14 @@ namespace ServiceCensusCore.Controllers
 
                     MqCensusSessionCore sess = MqCenCore.WebSessionProxy.Get(Request);
 
-                    VNProject project1 = sess.Projects.Get(project);
-                    project1.Open();
+                    VNProject proj = sess.Projects.Get(project);
+                    proj.Open();
 
-                    DisplayPic dp = new DisplayPic(project1, 0, viewID, typeID, _defaultViewIcons);
-                    viewDisplayPic = dp.AltPath();
+                    DisplayPic displayPic = new DisplayPic(proj, 0, viewID, typeID, _defaultViewIcons);
+                    viewDisplayPic = displayPic.AltPath();
                     if (viewDisplayPic.Path == "")
                     {
-                        viewDisplayPic = dp.DefaultPath();
+                        viewDisplayPic = displayPic.DefaultPath();
                     }
 
                     MqCenCore.WebSessionProxy.OnEndRequest(Request);
@@ -174,14 +174,14 @@ namespace ServiceCensusCore.Controllers
         {
             MqCensusSessionCore sess = MqCenCore.WebSessionProxy.Get(Request);
 
-            VNProject project1 = sess.Projects.Get(project);
-            project1.Open();
+            VNProject proj = sess.Projects.Get(project);
+            proj.Open();
 
             int viewID = GetViewID();
             int typeID = GetTypeID();
 
-            MqCenCore.DisplayPic dp = new DisplayPic(project1, id, viewID, typeID, _defaultViewIcons);
-            MqCenCore.ViewDisplayPic viewDisplayPic = dp.Get();
+            MqCenCore.DisplayPic displayPic = new DisplayPic(proj, id, viewID, typeID, _defaultViewIcons);
+            MqCenCore.ViewDisplayPic viewDisplayPic = displayPic.Get();
 
             MqCenCore.WebSessionProxy.OnEndRequest(Request);
 
