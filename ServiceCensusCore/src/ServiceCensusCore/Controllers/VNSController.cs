@@ -14,7 +14,6 @@ namespace ServiceCensusCore.Controllers
             int iterCounts = 6;
             int currentIter = 0;
             int customerDTSRecordID = 0;
-            var initialStr = request.value;
             while (currentIter < iterCounts && customerDTSRecordID == 0)
             {
                 try
@@ -23,11 +22,11 @@ namespace ServiceCensusCore.Controllers
 
                     MqCensusSessionCore sess = MqCenCore.WebSessionProxy.Get(Request);
 
-                    VNProject DTSProject = sess.OpenProject("Resources",true);
+                    VNProject dtsProject = sess.OpenProject("Resources",true);
 
-                    CyneZo.Field fld = DTSProject.Fields.GetField(request.fieldGID, true);
+                    CyneZo.Field field = dtsProject.Fields.GetField(request.fieldGID, true);
 
-                    customerDTSRecordID = DTSProject.Records.GetIDFromURL(valueEntered, fld);
+                    customerDTSRecordID = dtsProject.Records.GetIDFromURL(valueEntered, field);
 
                     if (customerDTSRecordID != 0)
                     {
