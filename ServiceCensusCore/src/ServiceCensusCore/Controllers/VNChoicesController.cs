@@ -113,7 +113,7 @@ namespace ServiceCensusCore.Controllers
 
         public string GetValues()
         {
-            string sql = "";
+            string json = "";
 
             try
             {
@@ -124,9 +124,9 @@ namespace ServiceCensusCore.Controllers
 
                     if (ResolveProjectFromURL(Request, ref projID))
                     {
-                        ChoiceListUtils clu = new ChoiceListUtils(census, projID, MqCenUtils.IfNullL(Request.QueryString.Get(QS_FLD_ID)));
+                        ChoiceListUtils choiceListUtils = new ChoiceListUtils(census, projID, MqCenUtils.IfNullL(Request.QueryString.Get(QS_FLD_ID)));
 
-                        sql = clu.GetJsonForChoiceTable(Request.QueryString);
+                        json = choiceListUtils.GetJsonForChoiceTable(Request.QueryString);
                     }
 
                     MqCenCore.WebSessionProxy.OnEndRequest(Request);
@@ -142,12 +142,12 @@ namespace ServiceCensusCore.Controllers
                 MqCenCore.WebSessionProxy.Close(Request);
             }
 
-            return sql;
+            return json;
         }
 
         public string GetValues_Simple()
         {
-            string sql = "";
+            string json = "";
 
             try
             {
@@ -169,7 +169,7 @@ namespace ServiceCensusCore.Controllers
                             {
                                 string sqlQuery = sqlStatement.GetSQL();
                                 DataSet ds = choiceTable.ChoicesDataStore.ExecuteQuery(sqlQuery);
-                                sql = JsonConvert.SerializeObject(ds);
+                                json = JsonConvert.SerializeObject(ds);
                             }
                         }
                         proj.Close();
@@ -185,7 +185,7 @@ namespace ServiceCensusCore.Controllers
                 MqCenCore.WebSessionProxy.Close(Request);
             }
 
-            return sql;
+            return json;
         }
 
         static bool ResolveProjectFromURL(HttpRequestBase request, ref int projectID)
