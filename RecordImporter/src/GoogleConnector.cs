@@ -764,7 +764,7 @@ namespace RecordImporter
         public bool UpdateOUOfDeviceInGoogleIfAllowed(Asset asset, string newOU)
         {
             bool updated = false;
-            var assetQuery = asset.DtsRecAsset.Project.Queries.Get(95);
+            var assetQuery = asset.DtsRecAsset.Project.Queries.Get(Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE);
             if (asset.DtsRecAsset.InQuery(assetQuery))
             {
                 var deviceID = asset.ExternalID;
@@ -809,7 +809,7 @@ namespace RecordImporter
                 var cond = new ConditionExpressionCollection();
                 cond.AndEquals(assetProject.Fields.GetField(Asset.DtsFields.IntegrationSource), _importRule.ID);
                 cond.AndGTE(assetProject.Fields.GetField(Asset.DtsFields.UpdatedDate), modifiedSinceTS);
-                var condAllowUpdateOU = assetProject.Queries.Get(95).ConditionExpressions.Clone();
+                var condAllowUpdateOU = assetProject.Queries.Get(Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE).ConditionExpressions.Clone();
                 cond.AppendWithParentheses(condAllowUpdateOU);
                 int recsModified = 0;
                 var recsToModify = assetProject.Records.GetRecords(cond, 0, false);
@@ -941,7 +941,7 @@ namespace RecordImporter
                 var cond = new ConditionExpressionCollection();
                 cond.AndEquals(assetProject.Fields.GetField(Asset.DtsFields.Status), (int)Asset.AssetStatus.Lost);
                 cond.AndGTE(assetProject.Fields.GetField(Asset.DtsFields.UpdatedDate), onlyIfModifiedSince);
-                var conddAllowUpdateOU = assetProject.Queries.Get(95).ConditionExpressions.Clone();
+                var conddAllowUpdateOU = assetProject.Queries.Get(Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE).ConditionExpressions.Clone();
                 cond.AppendWithParentheses(conddAllowUpdateOU);
                 var ids = assetProject.Records.GetIDs(cond, 0);
                 processed = OnLostDevices(ids);
@@ -1013,7 +1013,7 @@ namespace RecordImporter
                     var okToUpdate = true;
                     if (checkAssetIsInAllowedQuery)
                     {
-                        var assetQueryAllowUpdates = assetRec.Project.Queries.Get(95);
+                        var assetQueryAllowUpdates = assetRec.Project.Queries.Get(Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE);
                         okToUpdate = assetRec.InQuery(assetQueryAllowUpdates);
                     }
                     if (okToUpdate)
@@ -1062,7 +1062,7 @@ namespace RecordImporter
                 var assetProject = _session.Projects.Get(VNProject.ProjTemplate.AdvancedAssetsManagement);
                 if (MqCenUtils.IfNullL(_importRule.DtsRecord.GetFieldValue(ConfigurationItem.DtsFields.SyncCustomFields.ID)) == (int)ConfigurationItem.SyncCustomField.Mode.ISYNC)
                 {
-                    var cond = assetProject.Queries.Get(95).ConditionExpressions.Clone();
+                    var cond = assetProject.Queries.Get(Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE).ConditionExpressions.Clone();
                     cond.AndEquals(assetProject.Fields.GetField(Asset.DtsFields.IntegrationSource), _importRule.ID);
                     cond.AndGTE(assetProject.Fields.GetField(Asset.DtsFields.UpdatedDate), onlyIfUpdateSince);
                     var de = new DtsRecordEnumerator(assetProject, cond);
