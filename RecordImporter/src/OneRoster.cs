@@ -70,7 +70,7 @@ namespace RecordImporter
                                     MqEventLog.LogInformation("Finished getting Users");
 
                                     // Save run.
-                                    rule.SetLastRunData(1 /*Rule run sucessfully.*/);
+                                    rule.SetLastRunData((int)ResultType.OK);
                                 }
                                 else
                                 {

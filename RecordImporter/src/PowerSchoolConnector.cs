@@ -149,7 +149,7 @@ namespace RecordImporter
                                     // The run is recorded only when the import finishes inside the
                                     // timeout. On a timeout the rule is not marked as run, and
                                     // only a warning is logged.
-                                    rule.SetLastRunData(1);
+                                    rule.SetLastRunData((int)ResultType.OK);
                                 }
                                 else
                                     MqEventLog.LogWarning($"PowerSchoolConnector.GetUsers: Timeout exceeded getting Users");

@@ -348,7 +348,7 @@ namespace RecordImporter
           else
             throw new Exception(response.StatusCode.ToString());
         }
-        _importRule.ImpRuleDefinition.FinalizeImport(1);
+        _importRule.ImpRuleDefinition.FinalizeImport((int)ResultType.OK);
         MqEventLog.LogInformation("PowerSchool Importer - Total students found=" + _totalStudents + " and staff=" + _totalStaff, 128);
       }
       catch (Exception ex)
