@@ -42,7 +42,7 @@ namespace RecordImporter
       _importRule.ImpRuleDefinition.InitializeImport(false);
 
       string strQuery = @"ws/v1/district?";
-      MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery, 128);
+      MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery, MqEventLog.EventLogLevel.Details);
       HttpResponseMessage response = await client.GetAsync(strQuery).ConfigureAwait(false);
       RecordImporter.Entities.PowerSchool.PowerSchoolDistrictDetail details = null;
       if (response.IsSuccessStatusCode)
@@ -78,7 +78,7 @@ namespace RecordImporter
                   if (response.IsSuccessStatusCode)
                   {
                     responseString = await response.Content.ReadAsStringAsync();
-                    MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + responseString, 128);
+                    MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + responseString, MqEventLog.EventLogLevel.Details);
                     var studentcontainer = JsonConvert.DeserializeObject<RecordImporter.Entities.PowerSchool.PowerSchoolStudentContainer>(responseString);
                     if (studentcontainer != null)
                     {
@@ -130,22 +130,22 @@ namespace RecordImporter
       var client = GetHttpClient();
 
       string strQuery = @"ws/v1/district?";
-      MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery, 128);
+      MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery, MqEventLog.EventLogLevel.Details);
       HttpResponseMessage response = await client.GetAsync(strQuery).ConfigureAwait(false);
       if (response.IsSuccessStatusCode)
       {
         string responseString = await response.Content.ReadAsStringAsync();
-        MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict districtString=" + responseString, 128);
+        MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict districtString=" + responseString, MqEventLog.EventLogLevel.Details);
         var container = JsonConvert.DeserializeObject<RecordImporter.Entities.PowerSchool.PowerSchoolDistrictContainer>(responseString);
         if (container != null)
         {
           strQuery = "ws/v1/district/school?pagesize=100&page=1";
-          MqEventLog.LogInformation("PowerSchoolImporter.Import strQuery=" + strQuery, 128);
+          MqEventLog.LogInformation("PowerSchoolImporter.Import strQuery=" + strQuery, MqEventLog.EventLogLevel.Details);
           response = await client.GetAsync(strQuery).ConfigureAwait(false);
           if (response.IsSuccessStatusCode)
           {
             responseString = await response.Content.ReadAsStringAsync();
-            MqEventLog.LogInformation("PowerSchoolImporter.Import schoolsString=" + responseString, 128);
+            MqEventLog.LogInformation("PowerSchoolImporter.Import schoolsString=" + responseString, MqEventLog.EventLogLevel.Details);
             var schools = JsonConvert.DeserializeObject<RecordImporter.Entities.PowerSchool.PowerSchoolSchoolContainer>(responseString);
             if (schools != null)
             {
@@ -179,12 +179,12 @@ namespace RecordImporter
                       strQuery = strQuery + "&q=" + conditionsQuery;
                     }
 
-                    MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents strQuery=" + strQuery, 128);
+                    MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents strQuery=" + strQuery, MqEventLog.EventLogLevel.Details);
                     response = await client.GetAsync(strQuery).ConfigureAwait(false);
                     if (response.IsSuccessStatusCode)
                     {
                       responseString = await response.Content.ReadAsStringAsync();
-                      MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + responseString, 128);
+                      MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + responseString, MqEventLog.EventLogLevel.Details);
                       var studentContainer = JsonConvert.DeserializeObject<RecordImporter.Entities.PowerSchool.PowerSchoolStudentContainer>(responseString);
                       if (studentContainer != null)
                       {
@@ -255,20 +255,20 @@ namespace RecordImporter
     {
       try
       {
-        MqEventLog.LogInformation("PowerSchoolImporter.Import: Getting schools, students and staff", 128);
+        MqEventLog.LogInformation("PowerSchoolImporter.Import: Getting schools, students and staff", MqEventLog.EventLogLevel.Details);
         var client = GetHttpClient();
 
         _importRule.ImpRuleDefinition.InitializeImport(false);
 
         PowerSchoolDistrictDetail district = null;
         string strQuery = @"ws/v1/district?";
-        MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery, 128);
+        MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery, MqEventLog.EventLogLevel.Details);
         HttpResponseMessage response = await client.GetAsync(strQuery).ConfigureAwait(false);
         RecordImporter.Entities.PowerSchool.PowerSchoolDistrictContainer districtContainer = null;
         if (response.IsSuccessStatusCode)
         {
           string responseString = await response.Content.ReadAsStringAsync();
-          MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict districtString=" + responseString, 128);
+          MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict districtString=" + responseString, MqEventLog.EventLogLevel.Details);
           districtContainer = JsonConvert.DeserializeObject<RecordImporter.Entities.PowerSchool.PowerSchoolDistrictContainer>(responseString);
           if (districtContainer != null)
           {
@@ -290,7 +290,7 @@ namespace RecordImporter
           await ImportStaff(null, _importRule.ImpRuleDefinition, districtID, null);
         }
         else
-          MqEventLog.LogWarning("Not importing district staff because the setting for what to import says not to", 128);
+          MqEventLog.LogWarning("Not importing district staff because the setting for what to import says not to", MqEventLog.EventLogLevel.Details);
 
         int intCurrentPage = 0;
         bool boolMoreRecords = true;
@@ -302,12 +302,12 @@ namespace RecordImporter
           // full page.
           intCurrentPage++;
           string strQuery2 = $@"ws/v1/district/school?pagesize=100&page=" + intCurrentPage;
-          MqEventLog.LogInformation("PowerSchoolImporter.Import strQuery=" + strQuery2, 128);
+          MqEventLog.LogInformation("PowerSchoolImporter.Import strQuery=" + strQuery2, MqEventLog.EventLogLevel.Details);
           response = await client.GetAsync(strQuery2).ConfigureAwait(false);
           if (response.IsSuccessStatusCode)
           {
             string responseString = await response.Content.ReadAsStringAsync();
-            MqEventLog.LogInformation("PowerSchoolImporter.Import schoolsString=" + responseString, 128);
+            MqEventLog.LogInformation("PowerSchoolImporter.Import schoolsString=" + responseString, MqEventLog.EventLogLevel.Details);
             var schools = JsonConvert.DeserializeObject<RecordImporter.Entities.PowerSchool.PowerSchoolSchoolContainer>(responseString);
             if (schools != null)
             {
@@ -319,7 +319,7 @@ namespace RecordImporter
               }
               else
               {
-                MqEventLog.LogInformation("PowerSchoolImporter.Import got" + schools.schools.school.Count + "schools", 128);
+                MqEventLog.LogInformation("PowerSchoolImporter.Import got" + schools.schools.school.Count + "schools", MqEventLog.EventLogLevel.Details);
 
                 foreach (RecordImporter.Entities.PowerSchool.PowerSchoolSchoolDetail school in schools.schools.school)
                 {
@@ -332,7 +332,7 @@ namespace RecordImporter
                     await ImportStaff(school, _importRule.ImpRuleDefinition, districtID, schoolLocation);
                   }
                   else
-                    MqEventLog.LogWarning("Not importing staff from " + school.name + " because the setting for what to import says not to", 128);
+                    MqEventLog.LogWarning("Not importing staff from " + school.name + " because the setting for what to import says not to", MqEventLog.EventLogLevel.Details);
 
                   // import students
                   if (ShouldImport(UserAccount.CategoryEnum.Students))
@@ -340,7 +340,7 @@ namespace RecordImporter
                     await ImportStudents(school, _importRule.ImpRuleDefinition, districtID, schoolLocation);
                   }
                   else
-                    MqEventLog.LogWarning("Not importing students from " + school.name + " because the setting for what to import says not to", 128);
+                    MqEventLog.LogWarning("Not importing students from " + school.name + " because the setting for what to import says not to", MqEventLog.EventLogLevel.Details);
                 }
               }
             }
@@ -349,7 +349,7 @@ namespace RecordImporter
             throw new Exception(response.StatusCode.ToString());
         }
         _importRule.ImpRuleDefinition.FinalizeImport((int)ResultType.OK);
-        MqEventLog.LogInformation("PowerSchool Importer - Total students found=" + _totalStudents + " and staff=" + _totalStaff, 128);
+        MqEventLog.LogInformation("PowerSchool Importer - Total students found=" + _totalStudents + " and staff=" + _totalStaff, MqEventLog.EventLogLevel.Details);
       }
       catch (Exception ex)
       {
@@ -421,13 +421,13 @@ namespace RecordImporter
       {
         // look for the location
         Field locField = _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Location);
-        MqEventLog.LogInformation("looking for location " + school.name, 128);
+        MqEventLog.LogInformation("looking for location " + school.name, MqEventLog.EventLogLevel.Details);
         // This looks up the school's location by name only. When the name is not found, a new
         // Country, City, School chain is built below.
         VNLocation parentSearchLocation = _session.Locations.FindMatchOrCreateInLevel(school.name, null, locField, false);
         if (parentSearchLocation == null)
         {
-          MqEventLog.LogInformation("location not found, so create one", 128);
+          MqEventLog.LogInformation("location not found, so create one", MqEventLog.EventLogLevel.Details);
           // No location is created when the school has no physical address. In that case null is
           // returned, and rows get no school location.
           if (school.addresses != null)
@@ -472,7 +472,7 @@ namespace RecordImporter
         }
         else
         {
-          MqEventLog.LogInformation("Found location " + parentSearchLocation.ID, 128);
+          MqEventLog.LogInformation("Found location " + parentSearchLocation.ID, MqEventLog.EventLogLevel.Details);
           schoolLocation = parentSearchLocation;
         }
       }
@@ -493,7 +493,7 @@ namespace RecordImporter
     {
       try
       {
-        MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents: Getting Students", 128);
+        MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents: Getting Students", MqEventLog.EventLogLevel.Details);
         // Reset runs before every school and category because the default values added below stay
         // on the shared rule definition. Without it, one school's Location or Organization could
         // carry over to the next.
@@ -504,18 +504,18 @@ namespace RecordImporter
         int intCurrentPage = 0;
         bool boolMoreRecords = true;
 
-        MqEventLog.LogInformation("Getting Students for " + school.name, 128);
+        MqEventLog.LogInformation("Getting Students for " + school.name, MqEventLog.EventLogLevel.Details);
         while (boolMoreRecords)
         {
           intCurrentPage++;
           string strQuery = $@"ws/v1/school/" + school.id + @"/student?q=school_enrollment.enroll_status==A&pagesize=100&page=" + intCurrentPage + @"&expansions=demographics,addresses,phones,school_enrollment,contact,contact_info,initial_enrollment,schedule_setup,fees,lunch";
 
-          MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents strQuery=" + strQuery, 128);
+          MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents strQuery=" + strQuery, MqEventLog.EventLogLevel.Details);
           HttpResponseMessage response = await client.GetAsync(strQuery).ConfigureAwait(false);
           if (response.IsSuccessStatusCode)
           {
             string responseString = await response.Content.ReadAsStringAsync();
-            MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + responseString, 128);
+            MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + responseString, MqEventLog.EventLogLevel.Details);
             var container = JsonConvert.DeserializeObject<RecordImporter.Entities.PowerSchool.PowerSchoolStudentContainer>(responseString);
             if (container != null)
             {
@@ -526,7 +526,7 @@ namespace RecordImporter
               }
               else
               {
-                MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents got" + students.Count + "students", 128);
+                MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents got" + students.Count + "students", MqEventLog.EventLogLevel.Details);
                 // This holds the count of the current page only, not a running total. Each page is
                 // imported as its own batch.
                 _importRule.ImpRuleDefinition.TotalProcessed = students.Count;
@@ -561,7 +561,7 @@ namespace RecordImporter
         importRule.SetLastRunData((int)ResultType.OK);
         _totalStudents += studentCount;
 
-        MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents found " + studentCount + " students at " + school.name, 128);
+        MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents found " + studentCount + " students at " + school.name, MqEventLog.EventLogLevel.Details);
       }
       catch (Exception ex)
       {
@@ -573,7 +573,7 @@ namespace RecordImporter
     {
       try
       {
-        MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff: Getting Staff", 128);
+        MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff: Getting Staff", MqEventLog.EventLogLevel.Details);
         _importRule.Reset();
         var client = GetHttpClient();
         int staffCount = 0;
@@ -590,18 +590,18 @@ namespace RecordImporter
           schoolName = school.name;
         }
 
-        MqEventLog.LogInformation("Getting Staff for " + schoolName, 128);
+        MqEventLog.LogInformation("Getting Staff for " + schoolName, MqEventLog.EventLogLevel.Details);
         while (boolMoreRecords)
         {
           intCurrentPage++;
           string strQuery = $"ws/v1/school/" + schoolID + "/staff?pagesize=100&page=" + intCurrentPage + "&expansions=addresses,emails,phones,school_affiliations";
 
-          MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff strQuery=" + strQuery, 128);
+          MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff strQuery=" + strQuery, MqEventLog.EventLogLevel.Details);
           HttpResponseMessage response = await client.GetAsync(strQuery).ConfigureAwait(false);
           if (response.IsSuccessStatusCode)
           {
             string responseString = await response.Content.ReadAsStringAsync();
-            MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff staffString=" + responseString, 128);
+            MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff staffString=" + responseString, MqEventLog.EventLogLevel.Details);
             var container = JsonConvert.DeserializeObject<RecordImporter.Entities.PowerSchool.PowerSchoolStaffContainer>(responseString);
             if (container != null)
             {
@@ -612,7 +612,7 @@ namespace RecordImporter
               }
               else
               {
-                MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff got" + staffList.Count + "staffs", 128);
+                MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff got" + staffList.Count + "staffs", MqEventLog.EventLogLevel.Details);
                 _importRule.ImpRuleDefinition.TotalProcessed = staffList.Count;
                 ImportToDataTableConverter conv = new ImportToDataTableConverter(null);
                 conv.ConvertPropertiesInLowerLevels = true;
@@ -641,7 +641,7 @@ namespace RecordImporter
         importRule.SetLastRunData((int)ResultType.OK);
         _totalStaff += staffCount;
 
-        MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff found " + staffCount + " staff at " + schoolName, 128);
+        MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff found " + staffCount + " staff at " + schoolName, MqEventLog.EventLogLevel.Details);
       }
       catch (Exception ex)
       {
@@ -658,7 +658,7 @@ namespace RecordImporter
         if (type == UserAccount.CategoryEnum.Students)
         {
           extensions = GetExtensionsFromMappings();
-          MqEventLog.LogInformation("AddExtensionData extensions=" + extensions, 128);
+          MqEventLog.LogInformation("AddExtensionData extensions=" + extensions, MqEventLog.EventLogLevel.Details);
           if (!string.IsNullOrEmpty(extensions))
           {
             AddExtensionMappingColumnsToTable(dataTable);
@@ -717,7 +717,7 @@ namespace RecordImporter
                 {
                   if (!exts.Exists(x => x == extName))
                   {
-                    MqEventLog.LogInformation("Adding extension " + extName, 128);
+                    MqEventLog.LogInformation("Adding extension " + extName, MqEventLog.EventLogLevel.Details);
                     exts.Add(extName);
                   }
                 }
@@ -734,7 +734,7 @@ namespace RecordImporter
           _extensions = extensions;
           _extensionsRetreived = true;
         }
-        MqEventLog.LogInformation("GetExtensionsFromMappings returning " + _extensions, 128);
+        MqEventLog.LogInformation("GetExtensionsFromMappings returning " + _extensions, MqEventLog.EventLogLevel.Details);
       }
       catch (Exception ex)
       {
@@ -754,7 +754,7 @@ namespace RecordImporter
             // only add it if it isn't already there
             if (!dataTable.Columns.Contains(mapping.ExternalFieldName))
             {
-              MqEventLog.LogInformation("Adding extension column " + mapping.ExternalFieldName, 128);
+              MqEventLog.LogInformation("Adding extension column " + mapping.ExternalFieldName, MqEventLog.EventLogLevel.Details);
               var col = new DataColumn(mapping.ExternalFieldName);
               col.DataType = typeof(string);
               dataTable.Columns.Add(col);
@@ -775,12 +775,12 @@ namespace RecordImporter
         var client = GetHttpClient();
 
         string strQuery = $"ws/v1/student/" + studentID + "?extensions=" + extensions;
-        MqEventLog.LogInformation("PowerSchoolImporter.GetStudentExtensions strQuery=" + strQuery, 128);
+        MqEventLog.LogInformation("PowerSchoolImporter.GetStudentExtensions strQuery=" + strQuery, MqEventLog.EventLogLevel.Details);
         HttpResponseMessage response = await client.GetAsync(strQuery).ConfigureAwait(false);
         if (response.IsSuccessStatusCode)
         {
           string responseString = await response.Content.ReadAsStringAsync();
-          MqEventLog.LogInformation("studentStringWithExtensions=" + responseString, 128);
+          MqEventLog.LogInformation("studentStringWithExtensions=" + responseString, MqEventLog.EventLogLevel.Details);
           var container = JsonConvert.DeserializeObject<RecordImporter.Entities.PowerSchool.PowerSchoolStudentExt>(responseString);
           if (container != null)
           {
@@ -808,7 +808,7 @@ namespace RecordImporter
                             if (name.Length >= 3 && string.Compare(name[2], ext.name) == 0)
                             {
                               row[mapping.ExternalFieldName] = ext.value;
-                              MqEventLog.LogInformation("Setting field " + mapping.ExternalFieldName + " to " + ext.value + " for student " + studentID, 128);
+                              MqEventLog.LogInformation("Setting field " + mapping.ExternalFieldName + " to " + ext.value + " for student " + studentID, MqEventLog.EventLogLevel.Details);
                             }
                           }
                         }
