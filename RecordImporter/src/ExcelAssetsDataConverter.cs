@@ -271,9 +271,10 @@ namespace RecordImporter
                         targetObject.AssetType = MqCenUtils.IfNullL(newValue);
                     }
                 }
-                // A type of 0 or -5555 after resolution is treated as missing, and a failure line
-                // is written to the import log. The asset itself is not rejected here.
-                if (targetObject.AssetType == 0 || targetObject.AssetType == -5555)
+                // A type of 0 or ChoiceTable.NOT_FOUND after resolution is treated as missing, and
+                // a failure line is written to the import log. The asset itself is not rejected
+                // here.
+                if (targetObject.AssetType == 0 || targetObject.AssetType == ChoiceTable.NOT_FOUND)
                 {
                     string message = " => Failed to add asset [" + targetObject.AdditionalData.GetValueS(Asset.DtsFields.Name) + "] with external ID: "
                                         + targetObject.AdditionalData.GetValueS(GetExternalIDField()) + " because there was no valid Asset Type specified: " + newValue;

@@ -313,7 +313,7 @@ namespace RecordImporter
             if (retVal)
             {
                 message_to_save = @"The action " + action + @" was executed successfully on " + DateTime.Now.ToString(CenUtilsNETConstants.DATETIME_OUTPUT_FORMAT);
-                fieldsToUpdateAfterExecute.Add(Asset.DtsFields.ToDoActions, @"<mqnull>", message_to_save);
+                fieldsToUpdateAfterExecute.Add(Asset.DtsFields.ToDoActions, FieldValueCollection.NULL_VALUE, message_to_save);
             }
             else
             {

@@ -204,9 +204,10 @@ namespace RecordImporter
                                     int index;
                                     realName = f.ChoiceValues.FirstNameFromAlias(recordValue, out index);
                                     
-                                    // An index of 0 or -5555 keeps the source text as it is; any
-                                    // other index swaps in the real choice name.
-                                    if (index != 0 && index != -5555)
+                                    // An index of 0 or ChoiceTable.NOT_FOUND keeps the source
+                                    // text as it is; any other index swaps in the real choice
+                                    // name.
+                                    if (index != 0 && index != ChoiceTable.NOT_FOUND)
                                     {
                                         recordValue = realName;
                                     }
