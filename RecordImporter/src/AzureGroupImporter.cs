@@ -75,24 +75,24 @@ namespace RecordImporter
                         if (theUsers.Count <= 0)
                             break;
 
-                        IList<DirectoryObject> whatUsersImport = theUsers;
+                        IList<DirectoryObject> usersToImport = theUsers;
 
                         // If the filtered request failed, the page is synced with the plain member
                         // data only.
                         if (usersTaskFilter.Status == TaskStatus.RanToCompletion && usersTaskFilter.Result != null)
                         {
-                            whatUsersImport = MergeInformation(whatUsersImport, usersTaskFilter.Result);
+                            usersToImport = MergeInformation(usersToImport, usersTaskFilter.Result);
                         }
 
-                        StringBuilder sbg = new StringBuilder();
-                        foreach (var u in whatUsersImport)
+                        StringBuilder groupData = new StringBuilder();
+                        foreach (var u in usersToImport)
                         {
-                            sbg.AppendLine(AzureImporter.PrintGraphData(u));
+                            groupData.AppendLine(AzureImporter.PrintGraphData(u));
                         }
-                        _importUserRule.ImpRuleDefinition.Logger.LogInformation("group data[" + group.Id + "]:" + sbg.ToString());
+                        _importUserRule.ImpRuleDefinition.Logger.LogInformation("group data[" + group.Id + "]:" + groupData.ToString());
 
                         // import these users!
-                        _importUserRule.SyncPage(whatUsersImport, new string[] { addToInternalGroup });
+                        _importUserRule.SyncPage(usersToImport, new string[] { addToInternalGroup });
 
                         // The loop continues only when a next page was fetched successfully; a
                         // failed next-page fetch is logged and ends the import with earlier pages
@@ -129,9 +129,9 @@ namespace RecordImporter
 
                         // AfterPageImport always returns true, so today only thereAreUsers decides
                         // whether to go on.
-                        var readyToBreak = AfterPageImport();
+                        var goOn = AfterPageImport();
 
-                        if (!(thereAreUsers && readyToBreak))
+                        if (!(thereAreUsers && goOn))
                             break;
                     }
                 }
@@ -152,7 +152,6 @@ namespace RecordImporter
         /// </summary>
         private IList<DirectoryObject> MergeInformation(IList<DirectoryObject> FinalUsers, IGroupMembersCollectionWithReferencesPage UsersToMergeFrom)
         {
-            var pepe = FinalUsers;
             try
             {
                 MqEventLog.LogInformationDebug("UsersList: " + FinalUsers.Count + " and UsersToSync: " + UsersToMergeFrom.Count);
@@ -182,22 +181,18 @@ namespace RecordImporter
                         FinalUsers.Add(otherUser);
                     }
                 }
-
-                pepe = FinalUsers;
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
             }
 
-            return pepe;
+            return FinalUsers;
         }
 
         private bool AfterPageImport()
         {
-            var readyToBreak = true;
-
-            return readyToBreak;
+            return true;
         }
     }
 }
