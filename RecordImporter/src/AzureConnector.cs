@@ -87,7 +87,7 @@ namespace RecordImporter
                     {
                         MqEventLog.LogInformation("Starting with the Tennant:" + _rule.TenantID + " clientID:" + _rule.ClientID);
 
-                        ClientSecretCredential cca = null;
+                        ClientSecretCredential credential = null;
 
                         var options = new TokenCredentialOptions
                         {
@@ -95,18 +95,18 @@ namespace RecordImporter
                         };
 
                         // https://learn.microsoft.com/dotnet/api/azure.identity.clientsecretcredential
-                        cca = new ClientSecretCredential(_rule.TenantID, _rule.ClientID, _rule.SecretKey, options);
+                        credential = new ClientSecretCredential(_rule.TenantID, _rule.ClientID, _rule.SecretKey, options);
 
                         MqEventLog.LogInformation("Client Secret Created token credentials, public Cloud", MqEventLog.EventLogLevel.Information);
-                        if (cca != null)
+                        if (credential != null)
                         {
                             // The ".default" scope asks for whatever application permissions the
                             // app registration was granted in the tenant.
                             var scopes = new[] { "https://graph.microsoft.com/.default" };
-                            _csc = cca;
+                            _csc = credential;
                             MqEventLog.LogInformation("client Secret Created");
 
-                            _graphSvcClient = new GraphServiceClient(cca, scopes, GraphURL());
+                            _graphSvcClient = new GraphServiceClient(credential, scopes, GraphURL());
 
                             // This debug call waits on Result directly, so a timeout or fault
                             // throws here and lands in the catch below.
@@ -114,7 +114,6 @@ namespace RecordImporter
                             {
                                 var me = _graphSvcClient.Me.Oauth2PermissionGrants.Request().GetAsync();
                                 Connector.WaitForTask(me);
-                                var myresults = me.Result;
                                 MqEventLog.LogWarning(me.Result.ToString());
                             }
 
@@ -223,7 +222,6 @@ namespace RecordImporter
                                 foreach (var group in groups)
                                 {
                                     rule.Logger.LogInformation("Starting getting Users from group " + group.DisplayName + " at: " + DateTime.Now.ToString());
-                                    reqOnUsers = null;
                                     reqOnUsers = graphClient.Groups[group.Id].Members.Request().GetAsync();
                                     Connector.WaitForTask(reqOnUsers);
                                     if (reqOnUsers.Status == TaskStatus.RanToCompletion)

@@ -49,8 +49,8 @@ namespace RecordImporter
                 {
                     MqEventLog.LogInformation("Converting: " + assetSrc.DeviceId);
 
-                    string powerBI_Data = AzureImporter.PrintGraphData(assetSrc);
-                    _importRule.Logger.LogInformation("assetSrc data:" + powerBI_Data);
+                    string deviceData = AzureImporter.PrintGraphData(assetSrc);
+                    _importRule.Logger.LogInformation("assetSrc data:" + deviceData);
 
                     // DeviceId fills ExternalID, ComputerName and AssetTag alike; GetCommonID uses
                     // the same value for matching.
@@ -62,7 +62,7 @@ namespace RecordImporter
 
                     if (assetSrc.AdditionalData != null)
                     {
-                        SetAddtionalData(assetSrc, targetObject);
+                        SetAdditionalData(assetSrc, targetObject);
                     }
 
                     if (assetSrc.ApproximateLastSignInDateTime.HasValue)
@@ -227,7 +227,7 @@ namespace RecordImporter
             }
         }
 
-        private void SetAddtionalData(Device assetSrc, AssetBase assetToImport)
+        private void SetAdditionalData(Device assetSrc, AssetBase assetToImport)
         {
             try
             {
@@ -243,15 +243,14 @@ namespace RecordImporter
                         switch (property)
                         {
                             case "createdDateTime":
-                                CultureInfo enUs = CultureInfo.InvariantCulture;
                                 // A date the culture cannot parse throws; the catch below ends the
                                 // whole loop, so keys after it are not mapped.
-                                assetToImport.AdditionalData.Add(Asset.DtsFields.Source_Enrollment_Time, DateTime.Parse(value, enUs));
+                                assetToImport.AdditionalData.Add(Asset.DtsFields.Source_Enrollment_Time, DateTime.Parse(value, CultureInfo.InvariantCulture));
                                 break;
                             case "deviceCategory":
                                 if (!String.IsNullOrEmpty(value))
                                 {
-                                    switch (value.ToString())
+                                    switch (value)
                                     {
                                         // Only exact, case-sensitive category names match; any
                                         // other non-empty category marks the asset as desktop and
