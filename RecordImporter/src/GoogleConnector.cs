@@ -296,8 +296,8 @@ namespace RecordImporter
         private static bool ShouldRetryOnException(Exception e)
         {
             bool retry = false;
-            var ex = e.Message.ToLower();
-            if (ex.Contains("internalservererror") || ex.Contains("userratelimitexceeded") || ex.Contains("ratelimitexceeded") || ex.Contains("request rate higher") || ex.Contains("quotaexceeded"))
+            var message = e.Message.ToLower();
+            if (message.Contains("internalservererror") || message.Contains("userratelimitexceeded") || message.Contains("ratelimitexceeded") || message.Contains("request rate higher") || message.Contains("quotaexceeded"))
             {
                 retry = true;
             }
@@ -634,15 +634,12 @@ namespace RecordImporter
                     request.Projection = ProjectionEnum.FULL;
                     request.SortOrder = SortOrderEnum.ASCENDING;
                     request.Query = "id:" + sn; //'2' matches 12345678 and 12345679  https://support.google.com/chrome/a/answer/1698333#DeviceDirectorySearch
-                    var log = "\n" + DateTime.Now + ": Querying the devices from Google: " + sn;
-                    
                     ChromeOsDevices clientDevices = ExecuteRequest(request, _importRule, out doNotTryAgain);
                     int count = 0;
                     if (clientDevices != null && clientDevices.Chromeosdevices != null && !doNotTryAgain)
                     {
                         count = clientDevices.Chromeosdevices.Count;
                     }
-                    log += "Google returned: " + count + " devices ";
                     if (count > 0)
                     {
                         // The search matches a part of the serial number; only the device with the
@@ -717,7 +714,6 @@ namespace RecordImporter
                 foreach (ChromeOsDevice device in chromeDevicesPage)
                 {
                     var deviceUniqueID = device.SerialNumber;
-                    var deviceOU = device.OrgUnitPath;
                     var assetRec = assetProject.Records.GetRecordWithExternalID(device.DeviceId);
                     
                     UpdateOUDeviceInGoogle(device, assetRec);
@@ -821,12 +817,12 @@ namespace RecordImporter
                     + recsModified, MqEventLog.EventLogLevel.VeryImportant);
                 if (recsModified > 0)
                 {
-                    foreach (var ass in recsToModify)
+                    foreach (var assetRec in recsToModify)
                     {
-                        var device = GetDeviceDetailsFromGoogle(ass.GetFieldValueS(Asset.DtsFields.SerialNumber), out bool doNotTryAgain);
+                        var device = GetDeviceDetailsFromGoogle(assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber), out bool doNotTryAgain);
                         if (device != null)
                         {
-                            UpdateOUDeviceInGoogle(device, ass);
+                            UpdateOUDeviceInGoogle(device, assetRec);
                         }
                         if (doNotTryAgain)
                         {
@@ -869,7 +865,7 @@ namespace RecordImporter
                             }
                             else
                             {
-                                processed = assetRec.UpdateField(Asset.DtsFields.Organizational_Unit, ou);
+                                assetRec.UpdateField(Asset.DtsFields.Organizational_Unit, ou);
                                 processed = true;
                             }
                         }
@@ -941,8 +937,8 @@ namespace RecordImporter
                 var cond = new ConditionExpressionCollection();
                 cond.AndEquals(assetProject.Fields.GetField(Asset.DtsFields.Status), (int)Asset.AssetStatus.Lost);
                 cond.AndGTE(assetProject.Fields.GetField(Asset.DtsFields.UpdatedDate), onlyIfModifiedSince);
-                var conddAllowUpdateOU = assetProject.Queries.Get(Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE).ConditionExpressions.Clone();
-                cond.AppendWithParentheses(conddAllowUpdateOU);
+                var condAllowUpdateOU = assetProject.Queries.Get(Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE).ConditionExpressions.Clone();
+                cond.AppendWithParentheses(condAllowUpdateOU);
                 var ids = assetProject.Records.GetIDs(cond, 0);
                 processed = OnLostDevices(ids);
             }
@@ -966,14 +962,14 @@ namespace RecordImporter
                 foreach (OrgUnit ou in ous)
                 {
                     var ouPath = ou.OrgUnitPath;
-                    var choise = ouChoices.GetChoice(ouPath);
-                    if (choise == null)
+                    var choice = ouChoices.GetChoice(ouPath);
+                    if (choice == null)
                     {
                         ouChoices.AddChoiceToDB(ouPath);
                     }
                     else
                     {
-                        choise.SetImportedTS(ouChoices);
+                        choice.SetImportedTS(ouChoices);
                     }
                 }
             }
@@ -988,11 +984,11 @@ namespace RecordImporter
             try
             {
                 var reconciler = new GoogleAssetImporter(_directoryService, _session, _importRule);
-                var par = new GoogleAssetImporter.ReconciliationParams();
-                par.ReconcileExistingAssets = true;
-                par.LinkAssetWithGoogle = true;
-                par.ReportDetails = false;
-                reconciler.ReconcileAndAddIfMissing(par);
+                var reconciliationParams = new GoogleAssetImporter.ReconciliationParams();
+                reconciliationParams.ReconcileExistingAssets = true;
+                reconciliationParams.LinkAssetWithGoogle = true;
+                reconciliationParams.ReportDetails = false;
+                reconciler.ReconcileAndAddIfMissing(reconciliationParams);
             }
             catch (Exception ex)
             {
@@ -1156,7 +1152,7 @@ namespace RecordImporter
                 if (full)
                 {
                     projection = UsersResource.ListRequest.ProjectionEnum.Full;
-                } ;
+                }
                 var request = GetUsersRequest(ou, parameters, projection);
                 bool hasErr = false;
                 var gUsers = ExecuteRequest(request, _importRule, out hasErr);
@@ -1224,7 +1220,7 @@ namespace RecordImporter
                 else
                 {
                     log += "...user does not exist and will add it to VZ.";
-                    var     userImp = new GoogleUserImporter(_directoryService, _session, _importRule);
+                    var userImp = new GoogleUserImporter(_directoryService, _session, _importRule);
                     userImp.SyncOneUser(gUser);
                 }
                 _importRule.Logger.LogInformation(log);
