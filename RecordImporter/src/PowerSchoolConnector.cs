@@ -34,26 +34,26 @@ namespace RecordImporter
                 {
                     if (rules.Count > 0)
                     {
-                        VNProject projectID = session.Projects.GetUsersProject();
+                        session.Projects.GetUsersProject();
                         foreach (ImportRule rule in rules)
                         {
                             MqEventLog.LogInformation($"PowerSchoolConnector.GetStudentsCount. Executing # rule: {rule.ID}");
-                            UserImportRule up = new UserImportRule(session, rule) { };
+                            UserImportRule userImportRule = new UserImportRule(session, rule);
                             string authToken = "";
-                            var task2 = this.GetAuthenticationToken(rule);
+                            var tokenTask = this.GetAuthenticationToken(rule);
                             // This blocks the calling thread for up to 12 hours. If the token task
                             // does not finish in time, the rule is skipped and nothing is logged.
-                            if (task2.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
+                            if (tokenTask.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
                             {
-                                authToken = task2.Result;
+                                authToken = tokenTask.Result;
                                 // The token is never written to the log. A blank value here means
                                 // GetAuthenticationToken returned an empty string, and "***" means
                                 // a token came back.
                                 MqEventLog.LogInformation($"PowerSchoolConnector.GetStudentsCount authToken={(string.IsNullOrEmpty(authToken) ? "" : "***")}");
-                                var task3 = new PowerSchoolImporter(up, session, authToken).GetStudentCount(conditionsQuery);
+                                var countTask = new PowerSchoolImporter(userImportRule, session, authToken).GetStudentCount(conditionsQuery);
                                 // Rules run one after another, and the next rule's token is
                                 // requested only after this count has finished.
-                                await task3;
+                                await countTask;
 
                             }
                         }
@@ -82,19 +82,19 @@ namespace RecordImporter
                     if (rules.Count > 0)
                     {
                         MqEventLog.LogInformation($"PowerSchoolConnector.TestPowerSchoolExtensions. Executing # rules: {rules.Count}");
-                        VNProject projectID = session.Projects.GetUsersProject();
+                        session.Projects.GetUsersProject();
                         foreach (ImportRule rule in rules)
                         {
                             MqEventLog.LogInformation($"PowerSchoolConnector.TestPowerSchoolExtensions. Executing # rule: {rule.ID}");
-                            UserImportRule up = new UserImportRule(session, rule) { };
+                            UserImportRule userImportRule = new UserImportRule(session, rule);
                             string authToken = "";
-                            var task2 = this.GetAuthenticationToken(rule);
-                            if (task2.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
+                            var tokenTask = this.GetAuthenticationToken(rule);
+                            if (tokenTask.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
                             {
-                                authToken = task2.Result;
+                                authToken = tokenTask.Result;
                                 MqEventLog.LogInformation($"PowerSchoolConnector.TestPowerSchoolExtensions authToken={(string.IsNullOrEmpty(authToken) ? "" : "***")}");
-                                var task3 = new PowerSchoolImporter(up, session, authToken).TestPowerSchoolExtensions();
-                                await task3;
+                                var extensionsTask = new PowerSchoolImporter(userImportRule, session, authToken).TestPowerSchoolExtensions();
+                                await extensionsTask;
 
                             }
                         }
@@ -125,25 +125,25 @@ namespace RecordImporter
                     if (rules.Count > 0)
                     {
                         MqEventLog.LogInformation($"PowerSchoolConnector.ImportUsers. Executing # rules: {rules.Count}");
-                        VNProject projectID = session.Projects.GetUsersProject();
+                        session.Projects.GetUsersProject();
                         foreach (ImportRule rule in rules)
                         {
                             MqEventLog.LogInformation($"PowerSchoolConnector.ImportUsers. Executing # rule: {rule.ID}");
-                            UserImportRule up = new UserImportRule(session, rule) { };
+                            UserImportRule userImportRule = new UserImportRule(session, rule);
                             string authToken = "";
-                            var task2 = this.GetAuthenticationToken(rule);
-                            if (task2.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
+                            var tokenTask = this.GetAuthenticationToken(rule);
+                            if (tokenTask.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
                             {
-                                authToken = task2.Result;
+                                authToken = tokenTask.Result;
                                 MqEventLog.LogInformation($"PowerSchoolConnector.ImportUsers authToken={(string.IsNullOrEmpty(authToken) ? "" : "***")}");
                                 // Only the import sets SkipIfNoEmail. Counting and extension tests
                                 // leave the rule's default.
-                                up.SkipIfNoEmail = true;
-                                PowerSchoolImporter importer = new PowerSchoolImporter(up, session, authToken);
-                                var task3 = importer.Import();
+                                userImportRule.SkipIfNoEmail = true;
+                                PowerSchoolImporter importer = new PowerSchoolImporter(userImportRule, session, authToken);
+                                var importTask = importer.Import();
                                 // The import result is also awaited with a blocking 12 hour wait,
                                 // so rules are imported strictly in sequence.
-                                if (task3.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
+                                if (importTask.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
                                 {
                                     MqEventLog.LogInformation($"PowerSchoolConnector.GetUsers: Finished getting Users");
                                     // The run is recorded only when the import finishes inside the
@@ -197,14 +197,12 @@ namespace RecordImporter
                 var strContent = "grant_type=client_credentials";
                 message.Content = new StringContent(strContent, Encoding.UTF8, "application/x-www-form-urlencoded");
 
-                var task = client.SendAsync(message).ConfigureAwait(false);
-                HttpResponseMessage response = await task;
+                HttpResponseMessage response = await client.SendAsync(message).ConfigureAwait(false);
                 // On a non-success status strResponse stays empty. Json.NET then yields null, so
                 // the access_token read throws and the catch returns "".
                 if (response.IsSuccessStatusCode)
                 {
-                    var apitask = response.Content.ReadAsStringAsync();
-                    strResponse = await apitask;
+                    strResponse = await response.Content.ReadAsStringAsync();
                 }
 
                 var psOAuth = JsonConvert.DeserializeObject<PowerSchoolOAuth>(strResponse);
@@ -254,11 +252,11 @@ namespace RecordImporter
 
             try
             {
-                SQLStatementBuilder WhereSql = new SQLStatementBuilder();
+                SQLStatementBuilder whereSql = new SQLStatementBuilder();
 
-                WhereSql.AddCondition_IsNull("Related_Money_Transaction");
+                whereSql.AddCondition_IsNull("Related_Money_Transaction");
 
-                response = project.Records.GetIDs(WhereSql);
+                response = project.Records.GetIDs(whereSql);
             }
             catch (Exception ex)
             {

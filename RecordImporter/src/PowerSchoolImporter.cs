@@ -106,8 +106,6 @@ namespace RecordImporter
                         var studentConverter = new PowerSchoolDataConverter();
                         studentConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, null);
                         LogTestDetails(dataTable, _importRule.ImpRuleDefinition.MappedFields, _session.Projects.Get(VNProject.ProjTemplate.Users));
-
-                        dataTable = null;
                       }
                     }
                   }
@@ -222,7 +220,7 @@ namespace RecordImporter
 
     void LogTestDetails(DataTable dataTable, List<MqCenCore.MappedField> mappedFields, MqCenCore.VNProject usersProject)
     {
-      int x = 1;
+      int studentNumber = 1;
       foreach (DataRow row in dataTable.Rows)
       {
         string testResults = "";
@@ -246,8 +244,8 @@ namespace RecordImporter
             }
           }
         }
-        MqEventLog.LogInformation("student " + x + "\r\n" + testResults);
-        x++;
+        MqEventLog.LogInformation("student " + studentNumber + "\r\n" + testResults);
+        studentNumber++;
       }
     }
 
@@ -301,9 +299,9 @@ namespace RecordImporter
           // deserializes with a null school list, so one empty request always follows the last
           // full page.
           intCurrentPage++;
-          string strQuery2 = $@"ws/v1/district/school?pagesize=100&page=" + intCurrentPage;
-          MqEventLog.LogInformation("PowerSchoolImporter.Import strQuery=" + strQuery2, MqEventLog.EventLogLevel.Details);
-          response = await client.GetAsync(strQuery2).ConfigureAwait(false);
+          string strSchoolsQuery = $@"ws/v1/district/school?pagesize=100&page=" + intCurrentPage;
+          MqEventLog.LogInformation("PowerSchoolImporter.Import strQuery=" + strSchoolsQuery, MqEventLog.EventLogLevel.Details);
+          response = await client.GetAsync(strSchoolsQuery).ConfigureAwait(false);
           if (response.IsSuccessStatusCode)
           {
             string responseString = await response.Content.ReadAsStringAsync();
@@ -315,7 +313,7 @@ namespace RecordImporter
               {
                 // Ending the loop on a null school list is the only normal exit. If the service
                 // kept returning the last page for any page number, this loop would not end.
-                boolMoreRecords = false; ;
+                boolMoreRecords = false;
               }
               else
               {
@@ -522,7 +520,7 @@ namespace RecordImporter
               List<RecordImporter.Entities.PowerSchool.PowerSchoolStudentDetail> students = container.students.student;
               if (students == null)
               {
-                boolMoreRecords = false; ;
+                boolMoreRecords = false;
               }
               else
               {
@@ -608,7 +606,7 @@ namespace RecordImporter
               List<RecordImporter.Entities.PowerSchool.PowerSchoolStaffDetail> staffList = container.staffs.staff;
               if (staffList == null)
               {
-                boolMoreRecords = false; ;
+                boolMoreRecords = false;
               }
               else
               {
