@@ -19,8 +19,8 @@ namespace RecordImporter
         {
             try
             {
-                UserDataConverter tmp = new UserDataConverter(session);
-                tmp.ImportRule = rule;
+                UserDataConverter converter = new UserDataConverter(session);
+                converter.ImportRule = rule;
 
                 if (records != null)
                 {
@@ -58,10 +58,9 @@ namespace RecordImporter
                                 }
                             }
                         }
-                        MappedField categoryField = (from f in rule.MappedFields where f.FieldID == UserAccount.DtsFields.Category.ID select f).FirstOrDefault();
                         // Conversion runs on the row after the rewrites above, so the mapped
                         // fields see the changed values.
-                        tmp.ConvertMappedDataRow(record, records.Columns);
+                        converter.ConvertMappedDataRow(record, records.Columns);
                     }
                 }
             }

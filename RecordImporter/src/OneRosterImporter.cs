@@ -141,11 +141,11 @@ namespace RecordImporter
             VNLocation location = null;
             try
             {
-                Field userProjField = _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Location);
+                Field locationField = _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Location);
 
                 // This function searches for a location with this name at the last level that has locations. See note in function about change on 7/25/14.
                 MqEventLog.LogInformation("looking for location " + school.name, MqEventLog.EventLogLevel.on, "AddLocation");
-                VNLocation rootLocation = _session.Locations.FindMatchOrCreateInLevel(school.name, null, userProjField);
+                VNLocation rootLocation = _session.Locations.FindMatchOrCreateInLevel(school.name, null, locationField);
                 if (rootLocation == null)
                 {
                     // Only creates a fake location if there is more information about that school
@@ -290,8 +290,8 @@ namespace RecordImporter
                                 // because the converter reads it to decide how to treat the rows.
                                 _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.student).ToString());
 
-                                OneRosterDataConverter myConverter = new OneRosterDataConverter();
-                                myConverter.ConvertAll(table, _session, _importRule.ImpRuleDefinition, schoolLocation);
+                                OneRosterDataConverter studentConverter = new OneRosterDataConverter();
+                                studentConverter.ConvertAll(table, _session, _importRule.ImpRuleDefinition, schoolLocation);
 
                                 // Import students into: BuiltinGroups.Students
                                 _importRule.Import(table, new string[] { UserGroup.BuiltinGroups.Students.Name });
@@ -382,10 +382,10 @@ namespace RecordImporter
                                 DataTable table = converter.Convert(data, _importRule.ImpRuleDefinition);
                                 _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.staff).ToString());
 
-                                OneRosterDataConverter myConverter = new OneRosterDataConverter();
+                                OneRosterDataConverter staffConverter = new OneRosterDataConverter();
                                 // Staff get the school's location, as students do, so that the
                                 // students' homeroom teacher lookups find them at that school.
-                                myConverter.ConvertAll(table, _session, _importRule.ImpRuleDefinition, schoolLocation);
+                                staffConverter.ConvertAll(table, _session, _importRule.ImpRuleDefinition, schoolLocation);
 
                                 // Import staff into: BuiltinGroups.Teachers
                                 _importRule.Import(table, new string[] { UserGroup.BuiltinGroups.Teachers.Name });
