@@ -114,19 +114,19 @@ namespace RecordImporter
         /// </summary>
         public override string GetCommonID(DataRow sourceEntity)
         {
-            Field userField = _project.Fields.GetField(Asset.DtsFields.SerialNumber);
-            string cid = VNDataRow.Get(sourceEntity, userField.GID);
+            Field serialNumberField = _project.Fields.GetField(Asset.DtsFields.SerialNumber);
+            string commonID = VNDataRow.Get(sourceEntity, serialNumberField.GID);
 
-            if (string.IsNullOrEmpty(cid)){
-                cid = VNDataRow.Get(sourceEntity, userField.Caption);
+            if (string.IsNullOrEmpty(commonID)){
+                commonID = VNDataRow.Get(sourceEntity, serialNumberField.Caption);
             }            
             
-            if (string.IsNullOrEmpty(cid)){
-                cid = VNDataRow.Get(sourceEntity, userField.Name);
+            if (string.IsNullOrEmpty(commonID)){
+                commonID = VNDataRow.Get(sourceEntity, serialNumberField.Name);
             }
 
-            MqEventLog.LogInformationDebug("GetCommonID returned:" + cid);
-            return cid;
+            MqEventLog.LogInformationDebug("GetCommonID returned:" + commonID);
+            return commonID;
         }
 
         public override int GetExternalIDField()
@@ -162,8 +162,8 @@ namespace RecordImporter
         /// </summary>
         public void LoadAdditionalMappings(DataTable records, VNProject projectAssets, ImportRule rule)
         {
-            ExcelDataConverter c = new ExcelDataConverter();
-            c.LoadAdditionalMappings(records, projectAssets, rule);
+            ExcelDataConverter converter = new ExcelDataConverter();
+            converter.LoadAdditionalMappings(records, projectAssets, rule);
         }
 
         public override bool ValidateAdd(DataRow objectToAdd, ImportProcess<DataRow, AssetBase, List<DataRow>> importProcess)
@@ -175,18 +175,18 @@ namespace RecordImporter
         /// Disables only the first mapping for the field. Any further mappings with the same
         /// FieldID stay enabled.
         /// </summary>
-        private void DisableMappedFields(DeclaredDtsField assetMPField)
+        private void DisableMappedFields(DeclaredDtsField assetField)
         {
             try
             {
-                var fldAssetGroups = ImpRuleDefinition.MappedFields.Where(f => f.FieldID == assetMPField.ID);
+                var mappedFields = ImpRuleDefinition.MappedFields.Where(f => f.FieldID == assetField.ID);
 
-                if (fldAssetGroups != null)
+                if (mappedFields != null)
                 {
-                    MappedField fldAssetGroup = fldAssetGroups.FirstOrDefault();
-                    if (fldAssetGroup != null)
+                    MappedField mappedField = mappedFields.FirstOrDefault();
+                    if (mappedField != null)
                     {
-                        fldAssetGroup.Disabled = true;                        
+                        mappedField.Disabled = true;                        
                     }
                 }
             }

@@ -79,9 +79,9 @@ namespace RecordImporter
                         filePath = ReplaceWithDeltaFile(filePath, out idsOfUnchangedRecords);
                     }
 
-                    Profiler p = new Profiler();
+                    Profiler profiler = new Profiler();
 
-                    p.Start(@"ImportUsersFromFile");
+                    profiler.Start(@"ImportUsersFromFile");
 
                     // Values are trimmed here, so the column mappings and conversions below see
                     // cells without surrounding whitespace.
@@ -120,8 +120,8 @@ namespace RecordImporter
                         ret = true;
                     }
 
-                    p.Stop();
-                    p.Finish();
+                    profiler.Stop();
+                    profiler.Finish();
                 }
             }
             catch (Exception e)
@@ -412,8 +412,8 @@ namespace RecordImporter
                 VNAttachment attach = new VNAttachment(project) { ID = rule.ID };
                 // The folder for this rule is derived from the ImportFiles field of an attachment
                 // that carries the rule ID.
-                string PathToImportFolder = attach.BasePath(ConfigurationItem.DtsFields.ImportFiles.GID);
-                retVal = GetFolderFiles(project, rule, PathToImportFolder);
+                string pathToImportFolder = attach.BasePath(ConfigurationItem.DtsFields.ImportFiles.GID);
+                retVal = GetFolderFiles(project, rule, pathToImportFolder);
             }
             catch (Exception e)
             {
@@ -435,8 +435,8 @@ namespace RecordImporter
             try
             {
                 // Example: rule 42 maps to "<external imports folder>\42".
-                string PathToImportFolder = Path.Combine(BRAVOVIOInstallationPaths.ExternalImportsFolder(), rule.ID.ToString());
-                retVal = GetFolderFiles(project, rule, PathToImportFolder);
+                string pathToImportFolder = Path.Combine(BRAVOVIOInstallationPaths.ExternalImportsFolder(), rule.ID.ToString());
+                retVal = GetFolderFiles(project, rule, pathToImportFolder);
             }
             catch (Exception e)
             {
