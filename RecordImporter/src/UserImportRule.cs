@@ -144,11 +144,11 @@ namespace RecordImporter
       int resultID = 0;
       try
       {
-        StringBuilder Query = new StringBuilder();
+        StringBuilder query = new StringBuilder();
         // Match query is built by concatenating each configured field name with its quoted value.
         // Values go through ToSqlStringLiteral, which doubles single quotes; field names are
         // inserted as they are.
-        Query.Append("SELECT nID FROM tblUser WHERE ");
+        query.Append("SELECT nID FROM tblUser WHERE ");
         StringBuilder addToQuery = new StringBuilder();
    
         
@@ -187,20 +187,20 @@ namespace RecordImporter
           {
             // IfNullL turns a null scalar (no row found) into a non-positive value, which the
             // check below treats as no match.
-            int existantUser= _projectUsers.DataStore(DataStoreType.User).ExecuteScalar(Query.ToString() + addToQuery.ToString()).IfNullL();
-            if (existantUser> 0)
+            int existingUserID= _projectUsers.DataStore(DataStoreType.User).ExecuteScalar(query.ToString() + addToQuery.ToString()).IfNullL();
+            if (existingUserID> 0)
             {
-              resultID = existantUser;
+              resultID = existingUserID;
               break;
             }
-            else if (lastlookForEmail && !string.IsNullOrEmpty(valueSearched) && ImpRuleDefinition.Organization!=null && ((UserAccount)ImpRuleDefinition.Organization).ID > 0)
+            else if (lastlookForEmail && !string.IsNullOrEmpty(valueSearched) && ImpRuleDefinition.Organization!=null && ImpRuleDefinition.Organization.ID > 0)
             {
               /* No match with email, might be user email from a different domain: 
                * Final Test, look for an user account with a 2Logon email domain for this organization*/
-                 existantUser=MatchEmailOtherDomains(valueSearched, ((UserAccount)ImpRuleDefinition.Organization).ID);
-                 if (existantUser > 0)
+                 existingUserID=MatchEmailOtherDomains(valueSearched, ImpRuleDefinition.Organization.ID);
+                 if (existingUserID > 0)
                  {
-                   resultID = existantUser;
+                   resultID = existingUserID;
                    break;
                  }
 
