@@ -43,9 +43,9 @@ namespace ServiceCensusCore
             _dataLogonsManager.SetDataOnDataTable(dataList);
 
             var lastActiveUserData = _dataLogonsManager.GetUserLastActiveData();
-            var logonsUserByMontsData = _dataLogonsManager.GetLogonsUserByMonths();
+            var logonsUserByMonthsData = _dataLogonsManager.GetLogonsUserByMonths();
 
-            var logonsData = FormatLogonsData(lastActiveUserData, logonsUserByMontsData);
+            var logonsData = FormatLogonsData(lastActiveUserData, logonsUserByMonthsData);
 
 
 
@@ -111,7 +111,7 @@ namespace ServiceCensusCore
 
         }
 
-        public string FormatLogonsData(string lastActiveUserData, string logonsUserByMontsData)
+        public string FormatLogonsData(string lastActiveUserData, string logonsUserByMonthsData)
         {
             StringBuilder logonsData = new StringBuilder();
 
@@ -119,7 +119,7 @@ namespace ServiceCensusCore
             // The leading blank line puts the text on its own line. For "A" and "B" the result is
             // "\r\nA B\r\n".
             logonsData.AppendLine();
-            logonsData.AppendLine(string.Format("{0} {1}", lastActiveUserData, logonsUserByMontsData));
+            logonsData.AppendLine(string.Format("{0} {1}", lastActiveUserData, logonsUserByMonthsData));
 
 
             return logonsData.ToString();
