@@ -8,12 +8,12 @@ using CyneZo;
 
 namespace RecordImporter
 {
+    /// <summary>
+    /// Turns source records of type S into assets and either updates a match or creates a new
+    /// asset, depending on the rule's import or sync setting.
+    /// </summary>
     public partial class AssetConverter<S, U> : IExternalEntityConverter<S, AssetBase, U>
     {
-        /// <summary>
-        /// Turns source records of type S into assets and either updates a match or creates a new
-        /// asset, depending on the rule's import or sync setting.
-        /// </summary>
         private readonly MqCensusSessionCore _session;
         private readonly StringBuilder _logAssetsImported;
         private readonly StringBuilder _logAssetsSynced;

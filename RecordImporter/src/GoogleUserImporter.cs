@@ -9,12 +9,12 @@ using System.Security.Policy;
 
 namespace RecordImporter
 {
+    /// <summary>
+    /// Imports Google Workspace users into the HR system, first from the mapped organisational
+    /// units and then from the mapped groups.
+    /// </summary>
     public partial class GoogleUserImporter
     {
-        /// <summary>
-        /// Imports Google Workspace users into the HR system, first from the mapped organisational
-        /// units and then from the mapped groups.
-        /// </summary>
         private MqCensusSessionCore _session;
         private DirectoryService _directoryService;
         private ImportRule _importRule;
