@@ -205,13 +205,3 @@ namespace RecordImporter
         }
     }
 }
-
-namespace BaseCoreInterface
-{
-    /// <summary>
-    /// The same converter, under the name that some converters implement it by.
-    /// </summary>
-    interface IImportRecordConverter : RecordImporter.IImportRecordConverter
-    {
-    }
-}

@@ -14,7 +14,7 @@ namespace RecordImporter
     /// Rewrites imported row values in place so department, job and choice fields hold directory
     /// entries rather than the raw source text.
     /// </summary>
-    internal class UserDataConverter : DataConverter, BaseCoreInterface.IImportRecordConverter
+    internal class UserDataConverter : DataConverter, IImportRecordConverter
     {
         MqCensusSessionCore _session;
         public List<MqCenCore.MappedField> RequiredMappedFields { get; set; }
