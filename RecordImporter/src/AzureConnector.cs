@@ -1,7 +1,6 @@
 using Azure.Core;
 using Azure.Identity;
 using Microsoft.Graph;
-using Microsoft.Graph.CallRecords;
 using MqCenCore;
 using MqUtilsNET;
 using RestSharp;

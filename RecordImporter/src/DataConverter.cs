@@ -6,7 +6,6 @@ using MqUtilsNET;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.NetworkInformation;
 using Azure.Core;
-using Microsoft.Graph.ExternalConnectors;
 using Google.Apis.Admin.Directory.directory_v1.Data;
 
 namespace RecordImporter
