@@ -1061,8 +1061,8 @@ namespace RecordImporter
                     var cond = assetProject.Queries.Get(Query.ASSETS_ALLOWED_TO_UPDATE_GOOGLE).ConditionExpressions.Clone();
                     cond.AndEquals(assetProject.Fields.GetField(Asset.DtsFields.IntegrationSource), _importRule.ID);
                     cond.AndGTE(assetProject.Fields.GetField(Asset.DtsFields.UpdatedDate), onlyIfUpdateSince);
-                    var de = new DtsRecordEnumerator(assetProject, cond);
-                    foreach (DtsRecord assetRec in de)
+                    var assetRecords = new DtsRecordEnumerator(assetProject, cond);
+                    foreach (DtsRecord assetRec in assetRecords)
                     {
                         UpdateDeviceInGoogle(assetRec, onlyUpdateIfGoogleValueEmpty, false);
                     }

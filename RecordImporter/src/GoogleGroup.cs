@@ -62,10 +62,10 @@ namespace RecordImporter
                 // is returned so the caller's loop stops.
                 if(members !=null && !error)
                 {
-                    IList<Member> ms = members.MembersValue;
-                    if(ms!=null && ms.Count > 0)
+                    IList<Member> memberList = members.MembersValue;
+                    if(memberList!=null && memberList.Count > 0)
                     {
-                        foreach(Member m in ms)
+                        foreach(Member m in memberList)
                         {
                             // A nested group is expanded with a new GoogleGroup that shares the
                             // groups already expanded, so a group that contains itself, directly or
@@ -209,31 +209,31 @@ namespace RecordImporter
         {
             // Built by string concatenation, so the cost grows with the square of the number of
             // groups.
-            String AllGroups = "";
+            String allGroups = "";
             int numOfGroups = 0;
             try
             {
                 GroupsResource.ListRequest request = gdirectorySvc.Groups.List();
                 request.Customer = importRule.TenantID;
-                Groups grs = GoogleConnector.ExecuteRequest(request, importRule, out bool error);
+                Groups groups = GoogleConnector.ExecuteRequest(request, importRule, out bool error);
                 // Only the first page's count is logged, not the total across all pages.
-                if (grs != null && grs.GroupsValue != null)
-                    numOfGroups = grs.GroupsValue.Count;
-                while (grs != null && grs.GroupsValue != null && grs.GroupsValue.Count > 0 && !error)
+                if (groups != null && groups.GroupsValue != null)
+                    numOfGroups = groups.GroupsValue.Count;
+                while (groups != null && groups.GroupsValue != null && groups.GroupsValue.Count > 0 && !error)
                 {
-                    foreach (Group gr in grs.GroupsValue)
+                    foreach (Group group in groups.GroupsValue)
                     {
-                        AllGroups += gr.Name + "; Email: " + gr.Email + "; ID: " + gr.Id + "\n";
+                        allGroups += group.Name + "; Email: " + group.Email + "; ID: " + group.Id + "\n";
                     }
-                    request.PageToken = grs.NextPageToken;
+                    request.PageToken = groups.NextPageToken;
                     if (!String.IsNullOrEmpty(request.PageToken))
                     {
-                        grs = GoogleConnector.ExecuteRequest(request, importRule, out error);
+                        groups = GoogleConnector.ExecuteRequest(request, importRule, out error);
                     }
                     else
-                        grs = null;
+                        groups = null;
                 }
-                importRule.Logger.LogInformation($"All groups found ({numOfGroups}):\n" + AllGroups, MqEventLog.EventLogLevel.Info);
+                importRule.Logger.LogInformation($"All groups found ({numOfGroups}):\n" + allGroups, MqEventLog.EventLogLevel.Info);
             }
             catch (Exception ex)
             {

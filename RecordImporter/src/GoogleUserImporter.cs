@@ -108,14 +108,14 @@ namespace RecordImporter
         {
             try
             {
-                var gs = _importRule.MappedGroups.GetExternalGroups();
-                if (gs != null)
+                var groups = _importRule.MappedGroups.GetExternalGroups();
+                if (groups != null)
                 {
-                    foreach (string g in gs)
+                    foreach (string group in groups)
                     {
-                        _importRule.Logger.LogInformation($"Starting to import users from group: " + g, MqEventLog.EventLogLevel.ProcessFlow);
+                        _importRule.Logger.LogInformation($"Starting to import users from group: " + group, MqEventLog.EventLogLevel.ProcessFlow);
 
-                        SyncUsersFromGroup(userImpRule, g, progress, parameters);
+                        SyncUsersFromGroup(userImpRule, group, progress, parameters);
                         _importRule.CommitLog(LOG_NUMBER);
                     }
                 }
@@ -134,8 +134,8 @@ namespace RecordImporter
                 //It might synchronize different emails for the same user (alias emails).
                 List<string> emailsProcessed = new List<string>();
 
-                GoogleGroup gg = new GoogleGroup(group, _directoryService, _importRule);
-                List<string> memberUsers = gg.GetAllMemberUsers();
+                GoogleGroup googleGroup = new GoogleGroup(group, _directoryService, _importRule);
+                List<string> memberUsers = googleGroup.GetAllMemberUsers();
                 if (memberUsers != null)
                 {
                     //Iterate all users and get the information for each one
