@@ -34,7 +34,6 @@ namespace RecordImporter
                 {
                     if (rules.Count > 0)
                     {
-                        session.Projects.GetUsersProject();
                         foreach (ImportRule rule in rules)
                         {
                             MqEventLog.LogInformation($"PowerSchoolConnector.GetStudentsCount. Executing # rule: {rule.ID}");
@@ -82,7 +81,6 @@ namespace RecordImporter
                     if (rules.Count > 0)
                     {
                         MqEventLog.LogInformation($"PowerSchoolConnector.TestPowerSchoolExtensions. Executing # rules: {rules.Count}");
-                        session.Projects.GetUsersProject();
                         foreach (ImportRule rule in rules)
                         {
                             MqEventLog.LogInformation($"PowerSchoolConnector.TestPowerSchoolExtensions. Executing # rule: {rule.ID}");
@@ -125,7 +123,6 @@ namespace RecordImporter
                     if (rules.Count > 0)
                     {
                         MqEventLog.LogInformation($"PowerSchoolConnector.ImportUsers. Executing # rules: {rules.Count}");
-                        session.Projects.GetUsersProject();
                         foreach (ImportRule rule in rules)
                         {
                             MqEventLog.LogInformation($"PowerSchoolConnector.ImportUsers. Executing # rule: {rule.ID}");
