@@ -55,6 +55,7 @@ namespace MqMailCheck
         /// Adds a mail record for each message that was not seen before. With timestamp logic
         /// (POP3), the integration's timestamp moves to the newest message's received time; with
         /// history, each message is kept as seen. A message that cannot be saved is marked failed.
+        /// A saved message's attachments are copied to its record's folder of the Attachments field.
         /// </summary>
         public void ProcessEmails(List<MqEMail> emails, bool blnEnableTimestampLogic, bool keepHistoryOfEachEmailProcessed)
         {
@@ -74,11 +75,20 @@ namespace MqMailCheck
                 values.Add(EMailMessage.DtsFields.MessageUID, email.UID);
                 values.Add(EMailMessage.DtsFields.Mailbox, _integration.EMailAddress);
                 values.Add(EMailMessage.DtsFields.Attachments, string.Join(";", email.Attachments.Select(System.IO.Path.GetFileName)));
-                if (_project.Records.Create(values) <= 0)
+                int recordID = _project.Records.Create(values);
+                if (recordID <= 0)
                 {
                     MqEventLog.LogWarning("MailboxProcessor.ProcessEmails, the mail with UID " + email.UID + " of " + _integration.EMailAddress + " could not be saved");
                     if (!_integrParams.Debug) _integration.MarkRecentlySeenEmailAsFailed(email.UID);
                     continue;
+                }
+                // The attachments are saved in the project's temp folder, which is deleted after
+                // the project's task: the record keeps them in its folder of the Attachments field.
+                string attachmentsFolder = new VNAttachment(_project) { ID = recordID }.BasePath(EMailMessage.DtsFields.Attachments.GID);
+                foreach (string file in email.Attachments)
+                {
+                    System.IO.Directory.CreateDirectory(attachmentsFolder);
+                    System.IO.File.Copy(file, System.IO.Path.Combine(attachmentsFolder, System.IO.Path.GetFileName(file)), true);
                 }
                 if (keepHistoryOfEachEmailProcessed) _integration.MarkRecentlySeenEmail(email.UID, email.ReceivedDateUTC);
                 lastUID = email.UID;
